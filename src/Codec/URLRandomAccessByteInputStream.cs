@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Net;
+
+namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
+{
+	/// <summary>
+	/// Wraps a file or web stream so that Position can move backward by reopening the source from
+	/// the start.
+	/// </summary>
+	public class URLRandomAccessByteInputStream : Stream
+	{
+        private Uri url;
+		private Stream inputStream;
+		private bool endOfStream = false;
+
+        public override bool CanRead { get { return true; } }
+        public override bool CanWrite { get { return false; } }
+        public override bool CanSeek { get { return true; } }
+        public override long Length { get { return inputStream.Length; } }
+        public override long Position
+        {
+            get { return inputStream.Position; }
+            set
+            {
+				// Once the stream has ended or been closed, and whenever a non-seekable source is
+				// asked to move backward, the source is reopened before the position is set.
+				if ((endOfStream) || ((!inputStream.CanSeek) && (inputStream.Position > value)))
+				{
+				    Rewind();
+				}
+                inputStream.Position = value;
+            }
+        }
+
+        public override void Flush()
+		{
+			throw new System.NotSupportedException("Flush not supported");
+		}
+
+        public override void Close()
+		{
+			// Close only marks the end. A later Position set reopens the source.
+			SetEndOfStream();
+		}
+		private void SetEndOfStream()
+		{
+			if (!endOfStream)
+			{
+				inputStream.Close();
+				endOfStream = true;
+			}
+		}
+        public override void SetLength(long value)
+        {
+            throw new System.NotSupportedException("SetLength not supported");
+        }
+		public override int ReadByte()
+		{
+			int res = - 1;
+			
+			if (!endOfStream)
+			{
+				res = inputStream.ReadByte();
+				
+				if (res == - 1)
+				{
+					SetEndOfStream();
+				}
+			}
+			return res;
+		}
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+			int res = -1;
+			
+			if (!endOfStream)
+			{
+				res = inputStream.Read(buffer, offset, count);
+				// Reaching the length counts as end, so the next read returns -1 rather than 0.
+				if (inputStream.Position >= inputStream.Length)
+				{
+                    SetEndOfStream();
+				}
+			}
+			return res;
+        }
+
+        public override void WriteByte(byte value)
+        {
+            throw new System.NotSupportedException("WriteByte not supported");
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            throw new System.NotSupportedException("Write not supported");
+        }
+
+        public override long Seek(long offset, System.IO.SeekOrigin origin)
+        {
+            throw new System.NotSupportedException("Seek not supported");
+        }
+
+        public URLRandomAccessByteInputStream(Uri anURL)
+        {
+            url = anURL;
+			Rewind();
+        }
+
+        private void Rewind()
+        {
+            if (inputStream != null)
+            {
+                inputStream.Close();
+            }
+			
+			if (url.IsFile)
+			{
+				// The fragment is added back because LocalPath leaves out anything after '#'.
+				inputStream = File.OpenRead(url.LocalPath + url.Fragment);
+			}
+			else
+            {
+				WebClient webClient = new WebClient();
+				inputStream = webClient.OpenRead(url.AbsoluteUri);
+			}
+            endOfStream = false;
+		}
+    }
+}

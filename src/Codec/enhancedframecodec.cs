@@ -1,0 +1,287 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
+{
+	/// <summary>
+	/// Reads per-frame values from the enhanced functional groups, trying the frame's own groups
+	/// first, then the first shared item of the parent, then the parent's plain attributes.
+	/// </summary>
+	internal class EnhancedFrameCodec : DICOMCodec
+	{
+		public EnhancedFrameCodec(object resource) : base(resource)
+		{
+		}
+
+		public override DICOM.ModalityGLTrafo[] ModalityGLTrafos 
+		{ 
+			get 
+			{ 
+				DICOM.ModalityGLTrafo[] val = null;
+				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				if (dataObjects != null && dataObjects.Length > 0)
+				{
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					val = fgc.ModalityGLTrafos;
+					// OpOk from the frame group decides whether the parent is consulted at all.
+					OpOk = fgc.OpOk;
+					
+				}
+				DICOMCodec dfc = null;
+				if (!OpOk)
+				{
+					IDataObject df = ParentDataObject;
+					dfc = new DICOMCodec(df);
+					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
+					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					{
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						val = fgc.ModalityGLTrafos;
+						OpOk = fgc.OpOk;
+					}
+				}
+				// If the first lookup failed dfc was created above, so it is not null here.
+				if (!OpOk)
+				{
+					val = dfc.ModalityGLTrafos;
+					OpOk = dfc.OpOk;
+				}
+				
+				return val; 
+			}
+		}
+
+		public override DICOM.VOIGLTrafo[] VOIGLTrafos 
+		{ 
+			get 
+			{ 
+				DICOM.VOIGLTrafo[] val = null;
+				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				if (dataObjects != null && dataObjects.Length > 0)
+				{
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					val = fgc.VOIGLTrafos;
+					OpOk = fgc.OpOk;
+					
+				}
+				DICOMCodec dfc = null;
+				if (!OpOk)
+				{
+					IDataObject df = ParentDataObject;
+					dfc = new DICOMCodec(df);
+					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
+					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					{
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						val = fgc.VOIGLTrafos;
+						OpOk = fgc.OpOk;
+					}
+				}
+				if (!OpOk)
+				{
+					val = dfc.VOIGLTrafos;
+					OpOk = dfc.OpOk;
+				}
+				
+				return val; 
+			}
+		}
+
+		public override double[] Spacing
+		{ 	
+			get
+			{
+				double[] val = null;
+				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				if (dataObjects != null && dataObjects.Length > 0)
+				{
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					val = fgc.Spacing;
+					OpOk = fgc.OpOk;
+					
+				}
+				DICOMCodec dfc = null;
+				if (!OpOk)
+				{
+					IDataObject df = ParentDataObject;
+					dfc = new DICOMCodec(df);
+					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
+					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					{
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						val = fgc.Spacing;
+						OpOk = fgc.OpOk;
+					}
+				}
+				if (!OpOk)
+				{
+					val = dfc.Spacing;
+					OpOk = dfc.OpOk;
+				}
+				
+				return val; 
+			}
+		} 
+
+		public override double SpacingBetweenSlices
+		{ 	
+			get
+			{
+				double val = 0;
+				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				if (dataObjects != null && dataObjects.Length > 0)
+				{
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					val = fgc.SpacingBetweenSlices;
+					OpOk = fgc.OpOk;
+					
+				}
+				DICOMCodec dfc = null;
+				if (!OpOk)
+				{
+					IDataObject df = ParentDataObject;
+					dfc = new DICOMCodec(df);
+					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
+					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					{
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						val = fgc.SpacingBetweenSlices;
+						OpOk = fgc.OpOk;
+					}
+				}
+				if (!OpOk)
+				{
+					val = dfc.SpacingBetweenSlices;
+					OpOk = dfc.OpOk;
+				}
+		
+				return val; 
+			}
+		} 
+
+		public override double SliceThickness
+		{ 	
+			get
+			{
+				double val = 0;
+				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				if (dataObjects != null && dataObjects.Length > 0)
+				{
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					val = fgc.SliceThickness;
+					OpOk = fgc.OpOk;
+				}
+				DICOMCodec dfc = null;
+				if (!OpOk)
+				{
+					IDataObject df = ParentDataObject;
+					dfc = new DICOMCodec(df);
+					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
+					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					{
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						val = fgc.SliceThickness;
+						OpOk = fgc.OpOk;
+					}
+				}
+				if (!OpOk)
+				{
+					val = dfc.SliceThickness;
+					OpOk = dfc.OpOk;
+				}
+			
+				return val; 
+			}
+		} 
+
+		public override double[] ImageOrientation
+		{ 	
+			get
+			{
+				double[] val = null;
+				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				if (dataObjects != null && dataObjects.Length > 0)
+				{
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					val = fgc.ImageOrientation;
+					OpOk = fgc.OpOk;
+				}
+				DICOMCodec dfc = null;
+				if (!OpOk)
+				{
+					IDataObject df = ParentDataObject;
+					dfc = new DICOMCodec(df);
+					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
+					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					{
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						val = fgc.ImageOrientation;
+						OpOk = fgc.OpOk;
+					}
+				}
+				if (!OpOk)
+				{
+					val = dfc.ImageOrientation;
+					OpOk = dfc.OpOk;
+				}
+				
+				return val; 
+			}
+		} 
+
+		public override double[] ImagePosition 
+		{ 
+			get 
+			{ 
+				double[] val = null;
+				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				if (dataObjects != null && dataObjects.Length > 0) 
+				{ 
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]); 
+					val = fgc.ImagePosition; 
+					OpOk = fgc.OpOk; 
+					// A position found in the frame's own groups is returned as is, without the
+					// per-frame offset below.
+					if (val != null) 
+						return val; 
+				} 
+				DICOMCodec dfc = null;
+				if (!OpOk) 
+				{ 
+					IDataObject df = ParentDataObject; 
+					dfc = new DICOMCodec(df); 
+					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229); 
+					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0) 
+					{ 
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]); 
+						val = fgc.ImagePosition; 
+						OpOk = fgc.OpOk; 
+					} 
+				} 
+				if (!OpOk) 
+				{ 
+					val = dfc.ImagePosition; 
+					OpOk = dfc.OpOk; 
+				} 
+				if (val != null) 
+				{ 
+					// Reset before ImageOrientation is read so its outcome decides whether the
+					// position is adjusted.
+					Ok = true; 
+					
+					uint iFrameIndexNumber = GetUInt32(0x2001107C);
+					double d0 = GetDouble(0x00180088);
+					double[] ui = ImageOrientation;
+					
+					if (Ok) 
+					{ 
+						// Shifts the shared position to this frame using the frame index number,
+						// the spacing value and the orientation.
+						val = ComputeImagePositionForFrame(ui, val, d0, iFrameIndexNumber);
+					} 
+				} 
+				
+				return val; 
+			}
+		} 
+	}
+}
