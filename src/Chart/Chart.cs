@@ -8,6 +8,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
+using Constants = Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
 {

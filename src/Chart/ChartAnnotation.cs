@@ -3,6 +3,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Constants = Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
 {

@@ -9,6 +9,7 @@ using FontFactory = Zentevik.EvvaVex.Private.Viewing.Display.Basic.FontFactory;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
 {

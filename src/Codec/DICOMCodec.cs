@@ -29,7 +29,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.Services.MemoryManager;
-using DICOM = Zentevik.EvvaVex.Private.Viewing.Display.Basic;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 
@@ -3683,6 +3683,51 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				}
 				bmp.UnlockBits(bmpData);
 				return bmp;
+			}
+		}
+
+		#endregion
+
+		#region Transaction
+
+		/// <summary>
+		/// Will set the update transaction flag if the underlying DataObject supports it.
+		/// </summary>
+		public void BeginUpdate()
+		{
+			try
+			{
+				var trans = DataObject as IUpdateTransaction;
+				if (trans != null)
+				{
+					trans.BeginUpdate();
+				}
+			}
+			catch (Exception e)
+			{
+				// Failures are logged and not rethrown, so callers cannot tell whether the update
+				// flag was set.
+				JLog.Error = e;
+			}
+		}
+		/// <summary>
+		/// Will reset the update transaction flag if the underlying DataObject supports it.
+		/// </summary>
+		public void EndUpdate()
+		{
+			try
+			{
+				var trans = DataObject as IUpdateTransaction;
+				if (trans != null)
+				{
+					trans.EndUpdate();
+				}
+			}
+			catch (Exception e)
+			{
+				// Failures are logged and not rethrown, so a failed EndUpdate goes unnoticed by
+				// callers.
+				JLog.Error = e;
 			}
 		}
 

@@ -1,5 +1,5 @@
 using System;
-using DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec

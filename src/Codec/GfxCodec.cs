@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Collections;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
-using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Exceptions;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
-using Zentevik.EvvaVex.Private.Viewing.Display.Basic.FileFormats.BP;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Memory;
@@ -12,11 +9,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Render;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using Zentevik.EvvaVex.Private.Viewing.Display.Annotations;
-using Zentevik.EvvaVex.Private.Viewing.Display.GUITools.Image;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Viewing.Display.Utilities;
-using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Event;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 {

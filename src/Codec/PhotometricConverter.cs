@@ -4,7 +4,6 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Memory;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Base;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 

@@ -1,7 +1,6 @@
 using System;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Base;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec

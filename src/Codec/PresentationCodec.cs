@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Private.Interfaces.Viewing.Base;
-using DICOM = Zentevik.EvvaVex.Public.Viewing.Foundation.Types.Dicom;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;

@@ -1,13 +1,11 @@
 using System;
 using System.Drawing;
-using DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Public.Applications.ServiceToolkit;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.Services;
-using Zentevik.EvvaVex.Public.Interfaces.Services.Configuration;
 using Zentevik.EvvaVex.Private.Base.Utilities;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Streaming;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Memory;
 

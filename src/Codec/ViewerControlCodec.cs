@@ -919,51 +919,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		}
 		#endregion
 
-		#region Transaction
-
-		/// <summary>
-		/// Will set the update transaction flag if the underlying DataObject supports it.
-		/// </summary>
-		public void BeginUpdate()
-		{
-			try
-			{
-				var trans = DataObject as IUpdateTransaction;
-				if (trans != null)
-				{
-					trans.BeginUpdate();
-				}
-			}
-			catch (Exception e)
-			{
-				// Failures are logged and not rethrown, so callers cannot tell whether the update
-				// flag was set.
-				JLog.Error = e;
-			}
-		}
-		/// <summary>
-		/// Will reset the update transaction flag if the underlying DataObject supports it.
-		/// </summary>
-		public void EndUpdate()
-		{
-			try
-			{
-				var trans = DataObject as IUpdateTransaction;
-				if (trans != null)
-				{
-					trans.EndUpdate();
-				}
-			}
-			catch (Exception e)
-			{
-				// Failures are logged and not rethrown, so a failed EndUpdate goes unnoticed by
-				// callers.
-				JLog.Error = e;
-			}
-		}
-
-		#endregion
-
 		#region private helper methods
 
 		private static string GetName(IDataObject obj)

@@ -48,6 +48,46 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		static int					instanceNr				= 0;
 
+		private const uint PatientNameTag = 0x00100010;
+		private const uint tagPatientId = 0x00100020;
+		private const uint PatientBirthDateTag = 0x00100030;
+		private const uint PatientSexTag = 0x00100040;
+		private const uint StudyDateTag = 0x00080020;
+		private const uint StudyTimeTag = 0x00080030;
+		private const uint AccessionNumberTag = 0x00080050;
+		private const uint ReferringPhysicianNameTag = 0x00080090;
+		private const uint StationNameTag = 0x00081010;
+		private const uint StudyDescriptionTag = 0x00081030;
+		private const uint SeriesDescriptionTag = 0x0008103E;
+		private const uint SeriesNumber = 0x00200011;
+		private const uint ModalityTag = 0x00080060;
+		private const uint SOPClassUIDTag = 0x00080016;
+		private const uint SOPInstanceUIDTag = 0x00080018;
+		private const uint ImageTypeTag = 0x00080008;
+		private const uint ImageOrientationPatientTag = 0x00200037;
+		private const uint ImagePositionPatientTag = 0x00200032;
+		private const uint TagPatientOrientation = 0x00200020;
+		private const uint tagFrameIncrementPointer = 0x00280009;
+		private const uint TagPresentationLabel = 0x00700080;
+		private const uint TagPresentationDescription = 0x00700081;
+		private const uint TagPresentationCreationDate = 0x00700082;
+		private const uint TagPresentationCreationTime = 0x00700083;
+		private const uint tagConversionType = 0x00080064;
+		private const uint tagLossyImageCompression = 0x00282110;
+		private const uint tagTransferSyntaxUID = 0x00020010;
+		private const uint tagSequenceOfUltrasoundRegions = 0x00186011;
+
+		private const string CTImageStorage = "1.2.840.10008.5.1.4.1.1.2";
+		private const string MRImageStorage = "1.2.840.10008.5.1.4.1.1.4";
+		private const string EnhancedMRImageStorage = "1.2.840.10008.5.1.4.1.1.4.1";
+		private const string ComputedRadiographyImageStorage = "1.2.840.10008.5.1.4.1.1.1";
+		private const string SecondaryCaptureImageStorage = "1.2.840.10008.5.1.4.1.1.7";
+		private const string UltrasoundImageStorage = "1.2.840.10008.5.1.4.1.1.6.1";
+		private const string UltrasoundMultiFrameImageStorage = "1.2.840.10008.5.1.4.1.1.3.1";
+		private const string XRayAngiographicImageStorage = "1.2.840.10008.5.1.4.1.1.12.1";
+		private const string XRayRadioFluoroscopicImageStorage = "1.2.840.10008.5.1.4.1.1.12.2";
+		private const string GrayscaleSoftcopyPresentationStateStorage = "1.2.840.10008.5.1.4.1.1.11.1";
+
 		public DICOMRepairUtil(IDataObject dataObject) : base(dataObject)
 		{
 		}
@@ -86,13 +126,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				StudyID = studyid;
 			}
 
-			String studyinstanceuid = GetString(StudyInstanceUID);
+			String studyinstanceuid = GetString(0x0020000DU);
 			if (studyinstanceuid == null)
 			{
 				studyinstanceuid = (String)knownStudies[studyid];
 				if (studyinstanceuid == null)
 					studyinstanceuid = CreateFakeSOPInstanceUIDFrom(studyid);
-				SetString(StudyInstanceUID, studyinstanceuid);
+				SetString(0x0020000DU, studyinstanceuid);
 			}
 			// Recorded even when the object already had a UID, so later objects with this study ID
 			// reuse it.
@@ -118,11 +158,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				SetString(SeriesDescriptionTag, dummyName + " Series");
 			if (!HasAttributeRecursive(0x00081060))
 				SetString(0x00081060, dummyName);
-			if (assignLastKnownSeriesUIDS || !HasAttributeRecursive(SeriesInstanceUID))
-				SetString(SeriesInstanceUID, currentImageSeriesInstanceUID, 21);
+			if (assignLastKnownSeriesUIDS || !HasAttributeRecursive(0x0020000EU))
+				SetString(0x0020000EU, currentImageSeriesInstanceUID, 21);
 			// Read back rather than reusing the local value so an existing UID kept on the object
 			// becomes the shared one for following objects.
-			currentImageSeriesInstanceUID = GetString(SeriesInstanceUID);
+			currentImageSeriesInstanceUID = GetString(0x0020000EU);
 
 			if (!HasAttributeRecursive(SeriesNumber))
 				SetInt32(SeriesNumber, 1);
@@ -243,8 +283,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 							refSopUID = codec.SOPInstanceUID;
 						if (codec.HasAttribute(SOPClassUIDTag))
 							refSopClassUID = codec.SOPClassUID;
-						if (codec.HasAttribute(SeriesInstanceUID))
-							refImageSeriesInstanceUID = codec.GetString(SeriesInstanceUID);
+						if (codec.HasAttribute(0x0020000EU))
+							refImageSeriesInstanceUID = codec.GetString(0x0020000EU);
 					}
 					else
 					{
@@ -444,7 +484,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			if (s != null && !s.Equals(""))
 				currentStudyID = s;
 
-			s = GetString(SeriesInstanceUID);
+			s = GetString(0x0020000EU);
 			if (s != null && !s.Equals(""))
 				currentImageSeriesInstanceUID = s;
 			
@@ -472,7 +512,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				PatientName = currentPatient;
 				PatientID = currentPatientID;
 				StudyID = currentStudyID;
-				SetString(SeriesInstanceUID, currentImageSeriesInstanceUID, 21);
+				SetString(0x0020000EU, currentImageSeriesInstanceUID, 21);
 
 				AddMissingAttributes(null, false);
 				return true;

@@ -5,13 +5,10 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
-using Zentevik.EvvaVex.Private.Viewing.Display.ImageProcessing;
 using Zentevik.EvvaVex.Private.Viewing.Display.Codec;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
-using Zentevik.EvvaVex.Private.Interfaces.Viewing.Foundation.Log;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
-using Zentevik.EvvaVex.Private.Interfaces.Log;
 using Constants = Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 
 

@@ -11,7 +11,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Model;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Gfx;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;

@@ -4,7 +4,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Memory;
 using Zentevik.EvvaVex.Private.Viewing.Display.Pixmap;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.Applications.Services;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk;
@@ -15,6 +15,7 @@ using Zentevik.EvvaVex.Public.Applications.ServiceToolkit;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Services.MemoryManager;
+using Constants = Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 {

@@ -5,13 +5,14 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.Codec;
 using System.Configuration;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model;
 using System.Drawing;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
+using ColorScale = Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw.ColorScale;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 {
@@ -608,7 +609,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                 }
 
                 // Define Window Center and window width apropriately
-                var voiWindowWidth = new[] { slope * (imageMax + 1) * Math.Abs(rescaleSlope) };
+                var voiWindowWidth = new double[] { slope * (imageMax + 1) * Math.Abs(rescaleSlope) };
                 // Centre back in modality units, e.g. 0.5*4095 - 2048 = -0.5 for signed 12-bit
                 // data with slope 1 and intercept 0.
                 var voiWindowCenter = new[] { (i * imageMax - signedDisplacement) * rescaleSlope + offset };

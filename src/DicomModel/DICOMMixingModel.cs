@@ -2,8 +2,9 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using System;
+using Constants = Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 {

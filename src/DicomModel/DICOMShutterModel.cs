@@ -8,7 +8,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Codec;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Shutter;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Gfx;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
 

@@ -8,12 +8,12 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Forms;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
-using Zentevik.EvvaVex.Private.Viewing.Display.Interact;
 using Zentevik.EvvaVex.Private.Viewing.Display.View;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.IPDC;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.Utilities;
+using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
 {

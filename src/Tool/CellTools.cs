@@ -11,9 +11,10 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.UserInterface.Model;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
 using System.Windows.Forms;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Private.Interfaces.ProcessingService;
+using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 
 
 

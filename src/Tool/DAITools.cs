@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool

@@ -10,7 +10,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.View;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -19,6 +19,7 @@ using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.Services;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.Utilities;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.IPDC;
+using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 	public static class GfxPluginTools {

@@ -13,7 +13,7 @@ using Zentevik.EvvaVex.Private.Interfaces.Viewing;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.DataSelection;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using static Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Interfaces;
