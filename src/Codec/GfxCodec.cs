@@ -1813,7 +1813,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             // finds no coordinate count and moves nothing.
             gfxCodec.SetUInt16(NR_OF_COORDINATE_DIMENSIONS, 3);
             gfxCodec.SetSingleArray(GRAPHIC_ANNOTATION_ANCHOR_POINT, new[] { position.X, position.Y, position.Z });
-            gfxCodec.SetString(0x00700015u, "NO");
+            gfxCodec.SetString(0x00700015u, "N");
             //Colors
             if (!textColor.IsEmpty)
             {

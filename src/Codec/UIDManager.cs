@@ -119,7 +119,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			string newDICOMUID = DICOMCodecUtils.GetDicomUID();
 			codec.SOPInstanceUID = newDICOMUID;
 			IDataAttributeValue newUIDValue = codec.GetAttributeValue(Keys.SOP_INSTANCE_UID);
-			if (relations != null)
+			if (relations != null && originalUIDValue != null)
 			{
 				ReplaceReferenceUID(relations, originalUIDValue, newUIDValue);
 			}

@@ -588,9 +588,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				IDataObject element = GetElement(ViewerElement.LayoutManager);
 				if (element != null)
 				{
-					// Reads the first layout config object. The layout manager element must
-					// already hold one.
-					IDataObject LayoutConfigObject = ((IDataObjectReadAccess)element).GetDataObject(LayoutConfigTag)[0];
+					// Reads the first layout config object, if the layout manager element holds one.
+					IDataObject[] configs = ((IDataObjectReadAccess)element).GetDataObject(LayoutConfigTag);
+					IDataObject LayoutConfigObject = (configs != null && configs.Length > 0) ? configs[0] : null;
 					if (LayoutConfigObject != null)
 					{
 						string[] str = ((IDataObjectReadAccess)LayoutConfigObject).GetString(LayoutStringTag);
@@ -610,7 +610,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				IDataObject element = GetElement(ViewerElement.LayoutManager);
 				if (element != null)
 				{
-					IDataObject LayoutConfigObject = ((IDataObjectReadAccess)element).GetDataObject(LayoutConfigTag)[0];
+					IDataObject[] configs = ((IDataObjectReadAccess)element).GetDataObject(LayoutConfigTag);
+					IDataObject LayoutConfigObject = (configs != null && configs.Length > 0) ? configs[0] : null;
 					if (LayoutConfigObject != null)
 					{
 						DAIUtil.SetStringArrayValue(LayoutConfigObject, LayoutStringTag, new string[] { value });

@@ -462,7 +462,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private void RepairSCImage()
 		{
 			if (!HasAttributeRecursive(ModalityTag))
-				SetString(ModalityTag, "US");
+				SetString(ModalityTag, "OT");
 		}
 
 

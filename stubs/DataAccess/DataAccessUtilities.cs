@@ -67,6 +67,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess {
 
 		/// <summary>The first value, or null when the attribute is missing or empty.</summary>
 		public static string GetStringValue(IDataObject dataObject, uint tag) {
+			if (dataObject == null) {
+				return null;
+			}
 			string[] values = Reader(dataObject).GetString(tag);
 			return values != null && values.Length > 0 ? values[0] : null;
 		}
