@@ -93,11 +93,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			PresentationCodec first = new PresentationCodec(parts[0]);
 			Assert.True(first.References(a));
 			Assert.False(first.References(b));
+			Assert.False(new PresentationCodec(codec.ExtractPresentation(b, "9.9")).References(a));
 			IDataObject other = PresentationCodec.CreatePresentationstate(c);
 			codec.Join(other);
 			Assert.True(codec.References(c));
+			new ShutterCodec(ps).DrawRectangle(1, 2, 3, 4);
 			codec.ToDICOM(false);
-			Assert.True(codec.References(c));
+			Assert.False(codec.HasAttribute(0x20011069U));
+			Assert.Equal("RECTANGULAR", codec.GetString(0x00181600U));
 		}
 
 		[Fact]
@@ -200,7 +203,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
-		public void DICOMMergerMergesObjectsAndSeriesReferences() {
+		public void DICOMMergerMergesObjectsAndReferencesAndSqueezesDuplicates() {
 			IDataObject ps1 = PresentationCodec.CreatePresentationstate(Image("1.1", "9.9", 8, 8));
 			IDataObject ps2 = PresentationCodec.CreatePresentationstate(Image("1.2", "9.9", 8, 8));
 			new GfxCodec(ps1).DrawLine(new Pen(Color.Red), 0, 0, 1, 1);
@@ -226,6 +229,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			DICOMMerger.Merge(refs1, refs2);
 			Assert.Equal(2, refs1.AsArray.Length);
 			Assert.Equal(2, refs1.AsArray[0].ImageReferences.AsArray.Length);
+			s2.ImageReferences.Add(Ref("1.2"));
+			Assert.Equal(2, DICOMMerger.Squeeze(s2.ImageReferences, null).AsArray.Length);
 		}
 
 		[Fact]
