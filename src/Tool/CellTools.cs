@@ -556,9 +556,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 				// "cell/3/x" both give 3.
 				if (split.Length >= 2 && split[0] == "cell")
 				{
-					// On a failed parse TryParse writes 0 into cell, so "cell/abc" gives 0 rather
-					// than -1.
-					int.TryParse(split[1], out cell);
+					// A failed parse leaves -1, so "cell/abc" has no cell.
+					if (!int.TryParse(split[1], out cell))
+						cell = -1;
 				}
 			}
 

@@ -481,8 +481,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
             }
             PIIMCodec presCodec = new PIIMCodec(ps);
             Mixing[] mixings = presCodec.Mixings;
-            // More than one mixing is only logged; the first one is used regardless. An empty
-            // mixings array is not checked for here.
+            // Without a mixing no image is a mask, so the first one is returned.
+            if (Utils.IsNullOrEmpty(mixings))
+            {
+                return refImages[0];
+            }
+            // More than one mixing is only logged; the first one is used regardless.
             if (mixings.Length > 1)
             {
                 JLog.Error = "Only one mixing aspect expected";

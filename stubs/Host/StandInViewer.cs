@@ -6,6 +6,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing;
+using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Forms;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
@@ -21,7 +24,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 	/// for data views, "ProcessingPipeline", "#Role.Accessory", "#Role.Annotator", ...) and bound
 	/// to pins such as "cell/2" or a cluster name; a wire with no pins applies everywhere.
 	/// </summary>
-	public class StandInViewer : Control, IViewer, IViewerInteraction, IAttachmentContainer, IInitialize, IViewerInteractionExt {
+	public class StandInViewer : Control, IViewer, IViewerInteraction, IAttachmentContainer, IInitialize, IViewerInteractionExt, IGammaCorrection {
 		private class Attachment {
 			public string Port;
 			public object Wire;
@@ -71,6 +74,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 		public int SelectedCell { get; set; }
 
 		public IDataObject ControlModel { get; set; }
+
+		/// <summary>The display gamma correction the viewer's plugins draw with.</summary>
+		public GammaCorrection GammaCorrection { get; set; }
 
 		/// <summary>The interactor that grabbed the input, or null.</summary>
 		public IInteractor InputGrabber { get; private set; }
@@ -180,7 +186,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 	/// unless set), and optionally a projection plane and the models it shows. The first cluster
 	/// set is the bottom one; a null pin means the bottom cluster.
 	/// </summary>
-	public class StandInCell : Control, ICell, ICellExt, IViewArea {
+	public class StandInCell : Control, ICell, ICellExt, IViewArea, IContrastStretch {
 		private class Cluster {
 			public string Name;
 			public float[] Matrix = { 1, 0, 0, 1, 0, 0 };
@@ -211,6 +217,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 
 		/// <summary>How many times Flush was called.</summary>
 		public int FlushCount { get; private set; }
+
+		/// <summary>The contrast stretch {contrast, brightness} the cell reports for every pin, or null.</summary>
+		public float[] ContrastStretchValues { get; set; }
+
+		/// <summary>The pin of the last ApplyContrastStretch, or null.</summary>
+		public string ContrastStretchedPin { get; private set; }
+
+		public void ApplyContrastStretch(string pin, bool ignoreModality) {
+			ContrastStretchedPin = pin;
+		}
+
+		public float[] GetContrastStretchValues(string pin) {
+			return ContrastStretchValues;
+		}
 
 		public string[] Clusters {
 			get { return clusters.ConvertAll(c => c.Name).ToArray(); }
