@@ -148,18 +148,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			using (Bitmap bitmap = new Bitmap(40, 30, PixelFormat.Format32bppArgb))
 			using (Graphics g = Graphics.FromImage(bitmap))
 			using (Font font = new Font(FontFamily.GenericSansSerif, 14)) {
-				GfxPluginTools.DrawString(plugin, new RenderEventArgs(g), Color.Red, font, "I", new RectangleF(5, 2, 30, 26), StringFormat.GenericDefault, Color.Blue, Color.Empty);
+				// no shadow given: the outline is the contrast of red, white
+				GfxPluginTools.DrawString(plugin, new RenderEventArgs(g), Color.Red, font, "I", new RectangleF(5, 2, 30, 26), StringFormat.GenericDefault, Color.Empty, Color.Empty);
 				bitmap.Save("/tmp/viewertools_outline.png");
-				int red = 0, blue = 0;
+				int red = 0, white = 0;
 				for (int y = 0; y < bitmap.Height; y++) {
 					for (int x = 0; x < bitmap.Width; x++) {
 						Color c = bitmap.GetPixel(x, y);
-						if (c.A == 255 && c.R > 200 && c.B < 50) red++;
-						if (c.A == 255 && c.B > 200 && c.R < 50) blue++;
+						if (c.A == 255 && c.R > 200 && c.G < 50) red++;
+						if (c.A == 255 && c.R > 200 && c.G > 200 && c.B > 200) white++;
 					}
 				}
 				Assert.True(red > 0);
-				Assert.True(blue > 0);
+				Assert.True(white > 0);
 			}
 		}
 
@@ -186,7 +187,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
-		public void PresentationToolsResetTheAreaAndMakeTheVoiDynamic() {
+		public void PresentationToolsResetAndExtendTheAreaAndMakeTheVoiDynamic() {
 			IDataObject picture = CreatePicture();
 			IDataObject ps = PresentationCodec.CreatePresentationstate(picture);
 			StandInViewer viewer = CreateViewer(picture, ps);
@@ -194,11 +195,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			codec.DisplayedAreas = null;
 
 			PresentationTools.ResetDisplayedArea(ps, picture);
-			PresentationTools.ApplyDynamicLinearVoi(viewer, 1, "bottom");
-
 			DICOM.DisplayedArea area = codec.DisplayedAreas[0];
 			Assert.Equal(new Point(1, 1), area.TopLeftHandCorner);
 			Assert.Equal(new Point(64, 32), area.BottomRightHandCorner);
+			// cell 1 shows image pixels -2.5 to 47.5 across and -3 to 47 down
+			viewer[1].SetCluster("bottom", new float[] { 2, 0, 0, 2, 5, 6 }, null, null, null);
+			PresentationTools.ExtendDisplayedAeaToCell(viewer, 1);
+			area = codec.DisplayedAreas[0];
+			Assert.Equal(new Point(-1, -1), area.TopLeftHandCorner);
+			Assert.Equal(new Point(64, 47), area.BottomRightHandCorner);
+
+			PresentationTools.ApplyDynamicLinearVoi(viewer, 1, "bottom");
 			Assert.True(PresentationTools.HasDynamicLinearVoi(ps));
 			DICOM.VOIGLTrafo voi = codec.VOIGLTrafos[0];
 			Assert.Equal(4096, voi.WindowWidth[0], 3);

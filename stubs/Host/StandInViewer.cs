@@ -94,11 +94,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 			attachments.Add(new Attachment { Port = port, Wire = wire, Pins = pins ?? new string[0] });
 		}
 
-		/// <summary>Removes the wire from every port.</summary>
-		public void Detach(object wire) {
-			attachments.RemoveAll(a => ReferenceEquals(a.Wire, wire));
-		}
-
 		public void GrabInput(IInteractor interactor) {
 			InputGrabber = interactor;
 		}
@@ -128,7 +123,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 		}
 
 		public IPoint CellToPoint(int cell, object imageIndex, object frameIndex) {
-			return this[cell] == null ? null : new ViewerPoint(cell);
+			return this[cell] == null ? null : new ViewerPoint();
 		}
 
 		public int GetCellIndex(Point point) {
@@ -221,11 +216,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 		/// <summary>The contrast stretch {contrast, brightness} the cell reports for every pin, or null.</summary>
 		public float[] ContrastStretchValues { get; set; }
 
-		/// <summary>The pin of the last ApplyContrastStretch, or null.</summary>
-		public string ContrastStretchedPin { get; private set; }
-
+		/// <summary>Does nothing: the stand-in computes no stretch.</summary>
 		public void ApplyContrastStretch(string pin, bool ignoreModality) {
-			ContrastStretchedPin = pin;
 		}
 
 		public float[] GetContrastStretchValues(string pin) {
@@ -273,13 +265,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 		}
 	}
 
-	/// <summary>A position in the stand-in viewer: the cell.</summary>
+	/// <summary>A position in the stand-in viewer; its data views show the same in every cell.</summary>
 	public class ViewerPoint : IPoint {
-		public ViewerPoint(int cell) {
-			Cell = cell;
-		}
-
-		public int Cell { get; private set; }
 	}
 
 	/// <summary>A data view that shows one image with its presentation state in every cell.</summary>
