@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Windows.Forms;
 using Xunit;
 using Zentevik.EvvaVex.Private.Interfaces.ProcessingService;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.DataSelection;
