@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using Xunit;
 using Zentevik.EvvaVex.Private.Interfaces.ProcessingService;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.DataSelection;
+using Zentevik.EvvaVex.Private.Interfaces.Viewing.Volume;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Forms;
@@ -13,6 +14,9 @@ using Zentevik.EvvaVex.Private.Viewing.Display.View.Host;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool;
+using Zentevik.EvvaVex.Public.Interfaces.Viewing.IPDC;
+using Zentevik.EvvaVex.Public.Interfaces.Viewing.Volume;
+using Zentevik.EvvaVex.Public.Viewing.Foundation.Types.Geometric;
 using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
@@ -56,6 +60,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		private class Accessory {
+		}
+
+		// The host's data view of one volume.
+		private class VolumeDataView : IVolumeDataView {
+			private readonly IVolume volume;
+			private readonly IDataObject presentationState;
+
+			public VolumeDataView(IVolume volume, IDataObject presentationState) {
+				this.volume = volume;
+				this.presentationState = presentationState;
+			}
+
+			public IDataObject PresentationState(IPoint point) {
+				return presentationState;
+			}
+
+			public IVolume[] Volumes(IPoint point) {
+				return new[] { volume };
+			}
 		}
 
 		// The host's data view, found by SOP instance UID.
@@ -106,6 +129,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			Assert.Equal(1, pin.Rebuilds);
 			Assert.Same(pipeline, CellTools.GetPipeline<Pipeline>(viewer, 1));
 			Assert.Equal(pipeline.PipelineId, CellTools.GetPipelineGuid(viewer, 1));
+		}
+
+		[Fact]
+		public void CellToolsShowTheFirstImageOfAVolumeOnceItLoads() {
+			IDataObject picture = CreatePicture();
+			IDataObject ps = PresentationCodec.CreatePresentationstate(picture);
+			MemoryVolume volume = new MemoryVolume("1.2.3", new Size3i(64, 32, 2), null, 16, 12, 1, false, "1.2", new[] { picture });
+			StandInViewer viewer = new StandInViewer();
+			viewer.Attach("DEFAULT", new VolumeDataView(volume, ps), "bottom");
+
+			Assert.Null(CellTools.GetPicture(viewer, 0, "bottom"));
+			volume.AddSlice(new ushort[64 * 32]);
+			Assert.Same(picture, CellTools.GetPicture(viewer, 0, "bottom"));
+			Assert.Same(ps, CellTools.GetPresentationState(viewer, 0, "bottom"));
+			Assert.Equal(new IVolume[] { volume }, CellTools.GetVolumes(viewer, 0));
 		}
 
 		[Fact]
