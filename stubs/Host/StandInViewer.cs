@@ -6,6 +6,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing;
+using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Forms;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
@@ -21,7 +24,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 	/// for data views, "ProcessingPipeline", "#Role.Accessory", "#Role.Annotator", ...) and bound
 	/// to pins such as "cell/2" or a cluster name; a wire with no pins applies everywhere.
 	/// </summary>
-	public class StandInViewer : Control, IViewer, IViewerInteraction, IAttachmentContainer, IInitialize, IViewerInteractionExt {
+	public class StandInViewer : Control, IViewer, IViewerInteraction, IAttachmentContainer, IInitialize, IViewerInteractionExt, IGammaCorrection {
 		private class Attachment {
 			public string Port;
 			public object Wire;
@@ -72,6 +75,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 
 		public IDataObject ControlModel { get; set; }
 
+		/// <summary>The display gamma correction the viewer's plugins draw with.</summary>
+		public GammaCorrection GammaCorrection { get; set; }
+
 		/// <summary>The interactor that grabbed the input, or null.</summary>
 		public IInteractor InputGrabber { get; private set; }
 
@@ -86,11 +92,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 		/// <summary>Attaches a wire to the port, bound to the pins (none: everywhere).</summary>
 		public void Attach(string port, object wire, params string[] pins) {
 			attachments.Add(new Attachment { Port = port, Wire = wire, Pins = pins ?? new string[0] });
-		}
-
-		/// <summary>Removes the wire from every port.</summary>
-		public void Detach(object wire) {
-			attachments.RemoveAll(a => ReferenceEquals(a.Wire, wire));
 		}
 
 		public void GrabInput(IInteractor interactor) {
@@ -122,7 +123,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 		}
 
 		public IPoint CellToPoint(int cell, object imageIndex, object frameIndex) {
-			return this[cell] == null ? null : new ViewerPoint(cell);
+			return this[cell] == null ? null : new ViewerPoint();
 		}
 
 		public int GetCellIndex(Point point) {
@@ -180,7 +181,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 	/// unless set), and optionally a projection plane and the models it shows. The first cluster
 	/// set is the bottom one; a null pin means the bottom cluster.
 	/// </summary>
-	public class StandInCell : Control, ICell, ICellExt, IViewArea {
+	public class StandInCell : Control, ICell, ICellExt, IViewArea, IContrastStretch {
 		private class Cluster {
 			public string Name;
 			public float[] Matrix = { 1, 0, 0, 1, 0, 0 };
@@ -211,6 +212,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 
 		/// <summary>How many times Flush was called.</summary>
 		public int FlushCount { get; private set; }
+
+		/// <summary>The contrast stretch {contrast, brightness} the cell reports for every pin, or null.</summary>
+		public float[] ContrastStretchValues { get; set; }
+
+		/// <summary>Does nothing: the stand-in computes no stretch.</summary>
+		public void ApplyContrastStretch(string pin, bool ignoreModality) {
+		}
+
+		public float[] GetContrastStretchValues(string pin) {
+			return ContrastStretchValues;
+		}
 
 		public string[] Clusters {
 			get { return clusters.ConvertAll(c => c.Name).ToArray(); }
@@ -253,13 +265,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 		}
 	}
 
-	/// <summary>A position in the stand-in viewer: the cell.</summary>
+	/// <summary>A position in the stand-in viewer; its data views show the same in every cell.</summary>
 	public class ViewerPoint : IPoint {
-		public ViewerPoint(int cell) {
-			Cell = cell;
-		}
-
-		public int Cell { get; private set; }
 	}
 
 	/// <summary>A data view that shows one image with its presentation state in every cell.</summary>
