@@ -1,7 +1,12 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using Zentevik.EvvaVex.Private.Viewing.Display.Model;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Example {
 	/// <summary>
@@ -17,6 +22,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Example {
 				png = Path.ChangeExtension(args[0], ".png");
 			} else {
 				codec = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+				codec.SOPClassUID = "1.2.840.10008.5.1.4.1.1.7";
+				codec.CreateSOPInstanceUID();
+				codec.SeriesInstanceUID = DICOMCodecUtils.GetDicomUID();
 				codec.Size = new Size(64, 32);
 				codec.SamplesPerPixel = 1;
 				codec.PhotometricInterpretation = "MONOCHROME2";
@@ -42,6 +50,39 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Example {
 				codec.WritePngStream(0, output);
 			}
 			Console.WriteLine("frame 0:     " + png);
+
+			// The presentation model of a new presentation state for the image, aspect by aspect.
+			IDataObject ps = PresentationCodec.CreatePresentationstate(codec.DataObject);
+			DICOMPresentationModel model = DICOMPresentationModel.Create(ps, codec.DataObject);
+			LutModel lut = model.Lut as LutModel;
+			Console.WriteLine("presentation: lut " + model.Lut.GetType().Name + (lut == null ? "" : " (window " + lut.WindowCenter + " / " + lut.WindowWidth + ")"));
+			Console.WriteLine("              modality " + model.ModalityLut.GetType().Name + ", gfx " + model.Gfx.GetType().Name
+				+ ", shutters " + model.Shutters.GetType().Name + ", transformation " + model.Transformation.GetType().Name);
+			Console.WriteLine("              filter " + model.Filter.GetType().Name + ", mixing " + model.Mixing.GetType().Name
+				+ ", scene " + model.Scene.GetType().Name + ", blending " + model.Blending.GetType().Name);
+
+			// A histogram of frame 0 as a bar chart.
+			Array pixels0 = codec.GetPixels(0);
+			int[] counts = new int[64];
+			int max = (1 << codec.BitsStored) - 1;
+			foreach (object value in pixels0) {
+				counts[Convert.ToInt32(value) * (counts.Length - 1) / max]++;
+			}
+			Chart.Chart chart = new Chart.Chart("Histogram of frame 0");
+			ChartFunction histogram = new ChartFunction("pixels");
+			histogram.FunctionStyle = ChartFunction.Style.Bar;
+			for (int i = 0; i < counts.Length; i++) {
+				histogram[(float)i * max / (counts.Length - 1)] = counts[i];
+			}
+			chart.Functions.Add(histogram);
+			string chartPng = Path.ChangeExtension(png, ".histogram.png");
+			using (Bitmap bitmap = new Bitmap(480, 320)) {
+				using (Graphics g = Graphics.FromImage(bitmap)) {
+					chart.Paint(g, bitmap.Size);
+				}
+				bitmap.Save(chartPng, ImageFormat.Png);
+			}
+			Console.WriteLine("histogram:   " + chartPng);
 			return 0;
 		}
 
