@@ -335,8 +335,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 
             /// <summary>
-            /// The first series' ImageReferences object itself is returned and then changed by Add.
-            /// Reading this property therefore adds the later series' images into that series.
+            /// The image references of all series, collected into a new ImageReferences, so the
+            /// series' own lists are left unchanged. Null when no series has image references.
             /// </summary>
             public virtual ImageReferences ImageReferences
             {
@@ -348,14 +348,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                         for (int i = 0; i < seriesReferenceArray.Length; i++)
                         {
                             ImageReferences isr = seriesReferenceArray[i].ImageReferences;
-                            // A series with no image references leaves rp null when it comes
-                            // first. A null later in the loop would be dereferenced.
-                            if (rp == null)
+                            if (isr != null)
                             {
-                                rp = isr;
-                            }
-                            else
-                            {
+                                if (rp == null)
+                                {
+                                    rp = new ImageReferences();
+                                }
                                 ImageReference[] lst = isr.AsArray;
                                 if (lst != null)
                                 {
@@ -1078,12 +1076,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 {
                     slope = value;
                     // Slopes below 1e-4 in magnitude are forced to ±1e-4, so later division by the
-                    // slope cannot hit zero. A slope of exactly 0 gives Math.Sign 0, so it stays
-                    // 0.
+                    // slope cannot hit zero. A slope of exactly 0 becomes +1e-4.
                     if (Math.Abs(slope) < 1e-4f)
                     {
                         JLog.Error = "Invalid RescaleSlope:" + slope;
-                        slope = Math.Sign(slope) * 1e-4f;
+                        slope = slope < 0 ? -1e-4f : 1e-4f;
                     }
                 }
             }

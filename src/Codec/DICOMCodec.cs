@@ -234,7 +234,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				// Plain file names are turned into file: URIs so they go through the same reader
 				// as Uri sources. Every failure is rewrapped as an IOException that names the
 				// file.
-				this.ComposeDataObject(new Uri("file:" + filename));
+				this.ComposeDataObject(new Uri("file://" + Path.GetFullPath(filename)));
 			} catch (Exception e) {
 				JLog.Error = e;
 				throw new IOException("cannot read " + filename, e);
@@ -434,13 +434,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				SaveOk();
 				int nrFrames = NumberOfFrames;
 				if (nrFrames > 0) {
-					Array pixels = Pixels;
+					Array pixels = GetRawPixels(-1, 0x7FE00010U);
 					// Ok is false when NumberOfFrames reports frames but the pixel data could not
 					// be read.
 					if (Ok) {
-						Array combined = ArrayFactory.Concatenate(pixels, (Array)frame);
+						byte[] frameBytes = ConvertPixelsToByteArray(frame);
+						Array combined = ArrayFactory.Concatenate(pixels, frameBytes);
 						ArrayFactory.ReUse(pixels);
-						ArrayFactory.ReUse((Array)frame);
+						ArrayFactory.ReUse(frameBytes);
 						Pixels = combined;
 					} else {
 						throw new Exception("nrOfFrames > 0 but no pixels found.");
@@ -763,22 +764,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				bulk.Init(bits);
 				SetAttributeValue(groupMask | 0x60003000U, 21, 13, (IDataAttributeValue)bulk);
 				if (overlay.Description != null) {
-					SetString(0x60000022U, overlay.Description, 10);
+					SetString(groupMask | 0x60000022U, overlay.Description, 10);
 				}
 				if (overlay.Subtype != null) {
-					SetString(0x60000045U, overlay.Subtype, 10);
+					SetString(groupMask | 0x60000045U, overlay.Subtype, 10);
 				}
 				if (overlay.Label != null) {
-					SetString(0x60001500U, overlay.Label, 10);
+					SetString(groupMask | 0x60001500U, overlay.Label, 10);
 				}
 				if (!double.IsNaN(overlay.RoiArea)) {
-					SetInt32String(0x60001301U, (int)overlay.RoiArea);
+					SetInt32String(groupMask | 0x60001301U, (int)overlay.RoiArea);
 				}
 				if (!double.IsNaN(overlay.RoiMean)) {
-					SetDoubleString(0x60001302U, overlay.RoiMean);
+					SetDoubleString(groupMask | 0x60001302U, overlay.RoiMean);
 				}
 				if (!double.IsNaN(overlay.RoiStandardDeviation)) {
-					SetDoubleString(0x60001303U, overlay.RoiStandardDeviation);
+					SetDoubleString(groupMask | 0x60001303U, overlay.RoiStandardDeviation);
 				}
 			}
 		}
@@ -863,24 +864,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 						// apply only when pixels were found, because retVal is still null
 						// otherwise.
 						if (HasAttribute(groupMask | 0x60000022U)) {
-							retVal.Description = GetString(0x60000022U);
+							retVal.Description = GetString(groupMask | 0x60000022U);
 						}
 						if (HasAttribute(groupMask | 0x60000045U)) {
-							retVal.Subtype = GetString(0x60000045U);
+							retVal.Subtype = GetString(groupMask | 0x60000045U);
 						}
 						if (HasAttribute(groupMask | 0x60001500U)) {
-							retVal.Label = GetString(0x60001500U);
+							retVal.Label = GetString(groupMask | 0x60001500U);
 						}
 						if (HasAttribute(groupMask | 0x60001301U)) {
-							int? area = GetNullableInt32(0x60001301U);
+							int? area = GetNullableInt32(groupMask | 0x60001301U);
 							retVal.RoiArea = !area.HasValue ? double.NaN : area.Value;
 						}
 						if (HasAttribute(groupMask | 0x60001302U)) {
-							double? mean = GetNullableDouble(0x60001302U);
+							double? mean = GetNullableDouble(groupMask | 0x60001302U);
 							retVal.RoiMean = !mean.HasValue ? double.NaN : mean.Value;
 						}
 						if (HasAttribute(groupMask | 0x60001303U)) {
-							double? deviation = GetNullableDouble(0x60001303U);
+							double? deviation = GetNullableDouble(groupMask | 0x60001303U);
 							retVal.RoiStandardDeviation = !deviation.HasValue ? double.NaN : deviation.Value;
 						}
 					}
@@ -2223,7 +2224,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 						} else {
 							frameNr = GetUInt32(0x2001107CU);
 							ushort[] framePointers = GetUInt16Array( 0x00540080U, GetInt32( 0x00280008U ));
-							if (framePointers != null) {
+							if (framePointers != null && frameNr > 0) {
 								frameNr = framePointers[frameNr - 1];
 							}
 						}
@@ -3193,8 +3194,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 
 		/// <summary>
-		/// input must be a path containing a backslash. The part before the last backslash becomes
-		/// the reader's home directory and the rest is read as the file name.
+		/// input must be a path containing a directory separator. The part before the last separator
+		/// becomes the reader's home directory and the rest is read as the file name.
 		/// </summary>
 		public virtual IDataObject ReadDICOMStream(string input) {
 			IDataObject localMemory = CreatePersistentDataObject(null, "DICOM");
@@ -3204,7 +3205,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			if (ic != null) {
 				ic.ImportContext = importContext;
 			}
-			int pos = input.LastIndexOf('\\');
+			int pos = input.LastIndexOf(Path.DirectorySeparatorChar);
 			string filename = input.Substring(pos + 1);
 			string homedir = input.Remove(pos);
 			IDICOMHomeDir local = dicom as IDICOMHomeDir;
@@ -3325,14 +3326,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				}
 				SetInt32StringArray(0x00181620U, convertedCoords);
 			} else if (Compare.EqualsIgnoreCase(shape, "RECTANGULAR")) {
-				this.SetInt32(0x00181602U, (int)coords[0]);
-				this.SetInt32(0x00181606U, (int)coords[1]);
-				this.SetInt32(0x00181604U, (int)coords[4]);
-				this.SetInt32(0x00181608U, (int)coords[5]);
+				this.SetInt32String(0x00181602U, (int)coords[0]);
+				this.SetInt32String(0x00181606U, (int)coords[1]);
+				this.SetInt32String(0x00181604U, (int)coords[4]);
+				this.SetInt32String(0x00181608U, (int)coords[5]);
 			} else if (Compare.EqualsIgnoreCase(shape, "CIRCULAR")) {
 				int[] points = {(int)coords[1], (int)coords[0]};
-				this.SetInt32Array(0x00181610U, points);
-				this.SetInt32(0x00181612U, (int)coords[2]);
+				this.SetInt32StringArray(0x00181610U, points);
+				this.SetInt32String(0x00181612U, (int)coords[2]);
 			} else if (Compare.EqualsIgnoreCase(shape, "BITMAP")) { 
 				// A bitmap shutter points at overlay group 0x6000. The overlay itself must be
 				// written separately.

@@ -133,8 +133,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     codecImage.InstanceNumber = TimeStamp.Next.GetHashCode();
 
                     codecImage.FrameNumber = codecFrame.FrameNumber;
-                    // The new image's series UID is taken from the frame's UID.
-                    codecImage.SeriesInstanceUID = codecFrame.UID;
+                    // The new image's series UID is taken from the frame's UID, without the "#"
+                    // that UID appends.
+                    codecImage.SeriesInstanceUID = codecFrame.UID.TrimEnd('#');
                 }
                 return newImage;
             }

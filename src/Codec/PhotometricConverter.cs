@@ -105,7 +105,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				throw new Exception("photometricInterpretation undefined");
 			}
 
-			if (Compare.Equals(srcPhotometricInterpretation, photometricInterpretation))
+			if (Compare.EqualsIgnoreCase(srcPhotometricInterpretation, photometricInterpretation))
 			{
 				return false;
 			}

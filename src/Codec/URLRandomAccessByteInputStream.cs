@@ -73,12 +73,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-			int res = -1;
+			int res = 0;
 			
 			if (!endOfStream)
 			{
 				res = inputStream.Read(buffer, offset, count);
-				// Reaching the length counts as end, so the next read returns -1 rather than 0.
+				// Reaching the length counts as end, so the next read returns 0 without touching
+				// the closed source.
 				if (inputStream.Position >= inputStream.Length)
 				{
                     SetEndOfStream();

@@ -1,0 +1,393 @@
+using System;
+using System.Drawing;
+using System.IO;
+using Xunit;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
+	public class CodecCoreTests {
+		private static readonly string Dir = Path.Combine(Path.GetTempPath(), "codec-core-tests");
+
+		private static string TempFile(string name) {
+			Directory.CreateDirectory(Dir);
+			return Path.Combine(Dir, name);
+		}
+
+		private static DICOMCodec NewImage(int bitsStored, int highBit, ushort[] pixels) {
+			DICOMCodec codec = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			codec.SOPClassUID = "1.2.840.10008.5.1.4.1.1.7";
+			codec.SOPInstanceUID = "1.2.3.4";
+			codec.Size = new Size(2, 2);
+			codec.SamplesPerPixel = 1;
+			codec.PhotometricInterpretation = "MONOCHROME2";
+			codec.BitsAllocated = 16;
+			codec.BitsStored = bitsStored;
+			codec.HighBit = highBit;
+			codec.Pixels = pixels;
+			return codec;
+		}
+
+		// 1. Open a data object
+
+		[Fact]
+		public void OpensTheSameImageFromPathUriStreamArrayAndXml() {
+			DICOMCodec image = NewImage(12, 11, new ushort[] { 1, 2, 3, 4 });
+			string dcm = TempFile("open.dcm");
+			string xml = TempFile("open.xml");
+			image.WriteDICOMFile(dcm);
+			image.WriteXMLFile(xml);
+			Assert.Equal("1.2.3.4", new DICOMCodec(dcm).SOPInstanceUID);
+			Assert.Equal("1.2.3.4", new DICOMCodec(new Uri(dcm)).SOPInstanceUID);
+			Assert.Equal("1.2.3.4", new DICOMCodec(new Uri(xml)).SOPInstanceUID);
+			using (Stream stream = File.OpenRead(dcm)) {
+				Assert.Equal(new ushort[] { 1, 2, 3, 4 }, new DICOMCodec(stream).Pixels);
+			}
+			Assert.Same(image.DataObject, new DICOMCodec(image.DataObject).DataObject);
+			DICOMCodec patient = new DICOMCodec(DICOMCodec.CreateDataObject("Patient", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			patient.PatientName = "Doe^John";
+			DICOMCodec merged = new DICOMCodec(new object[] { dcm, patient.DataObject });
+			Assert.Equal("1.2.3.4", merged.SOPInstanceUID);
+			Assert.Equal("Doe^John", merged.PatientName);
+			Assert.Equal("Image", merged.ObjectType);
+		}
+
+		[Fact]
+		public void OpeningAMissingFileRaisesAnIOExceptionNamingIt() {
+			string missing = TempFile("missing.dcm");
+			IOException e = Assert.Throws<IOException>(() => new DICOMCodec(missing).DataObject);
+			Assert.Contains(missing, e.Message);
+		}
+
+		// 2. Typed attributes and the parent lookup
+
+		[Fact]
+		public void MissingAttributesComeFromTheParentExceptGroup0028OfAnImage() {
+			IDataObject series = DICOMCodec.CreateHierarchicalDataObject("Series", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.AddChild(image, series);
+			DICOMCodec parent = new DICOMCodec(series);
+			parent.SetString(0x00100010U, "Doe^Jane");
+			parent.SetUInt16(0x00280010U, 512);
+			DICOMCodec child = new DICOMCodec(image);
+			Assert.Equal("Doe^Jane", child.GetString(0x00100010U));
+			Assert.True(child.OpOk);
+			Assert.Equal(0, child.GetUInt16(0x00280010U));
+			Assert.False(child.OpOk);
+			Assert.False(child.Ok);
+		}
+
+		// 3. Named properties, layout and geometry
+
+		[Fact]
+		public void EnhancedFrameTakesItsPositionFromItsOwnPerFrameGroup() {
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("EnhancedFrame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.AddChild(frame, image);
+			DICOMCodec position = new DICOMCodec(DICOMCodec.CreateDataObject(null, DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			position.SetDoubleStringArray(0x00200032U, new double[] { 1, 2, 30 });
+			DICOMCodec perFrame = new DICOMCodec(DICOMCodec.CreateDataObject(null, DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			perFrame.SetObjectArray(0x00209113U, new IDataObject[] { position.DataObject });
+			new DICOMCodec(frame).SetObjectArray(0x52009230U, new IDataObject[] { perFrame.DataObject });
+			Assert.Equal(new double[] { 1, 2, 30 }, new DICOMCodec(frame).ImagePosition);
+		}
+
+		[Fact]
+		public void FrameWithoutAFrameNumberGetsTheImagePositionUnmoved() {
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("Frame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.AddChild(frame, image);
+			DICOMCodec codec = new DICOMCodec(image);
+			codec.SetDoubleStringArray(0x00200032U, new double[] { 1, 2, 3 });
+			codec.SetDoubleStringArray(0x00200037U, new double[] { 1, 0, 0, 0, 1, 0 });
+			codec.NumberOfFrames = 2;
+			codec.SetUInt16Array(0x00540080U, new ushort[] { 1, 2 });
+			DICOMCodec frameCodec = new DICOMCodec(frame);
+			Assert.Equal(new double[] { 1, 2, 3 }, frameCodec.ImagePosition);
+			Assert.False(frameCodec.Ok);
+		}
+
+		[Fact]
+		public void NamedPropertiesAndGeometryReadTheirTags() {
+			DICOMCodec image = NewImage(12, 11, new ushort[4]);
+			image.SetDoubleStringArray(0x00280030U, new double[] { 0.5, 0.25 });
+			image.SetDoubleStringArray(0x00200037U, new double[] { 1, 0, 0, 0, 1, 0 });
+			image.SetDoubleStringArray(0x00200032U, new double[] { 10, 20, 30 });
+			Assert.Equal(new Size(2, 2), image.Geometry.Size);
+			Assert.Equal(12, image.Geometry.BitsStored);
+			Assert.Equal(2.0, image.PixelAspectRatio);
+			Assert.Equal("1.2.3.4#", image.UID);
+			Assert.Equal(10f, image.Plane.Origin.X);
+			Assert.Equal(30f, image.Plane.Origin.Z);
+		}
+
+		// 4. Pixels
+
+		[Fact]
+		public void PixelsAreAlignedToTheHighBitAndSignedSamplesMovedToUnsigned() {
+			DICOMCodec image = NewImage(8, 9, new ushort[] { 0x0004, 0x03FC, 0, 0 });
+			Assert.Equal(new ushort[] { 0x01, 0xFF, 0, 0 }, image.GetPixels(0));
+			Assert.Equal(new ushort[] { 0x0004, 0x03FC, 0, 0 }, image.GetUnalignedPixels(0));
+			Assert.Equal(new byte[] { 4, 0, 0xFC, 3, 0, 0, 0, 0 }, image.GetRawPixels(0, 0x7FE00010U));
+			image.SignedPixels = true;
+			Assert.Equal(new ushort[] { 0x81, 0x7F, 0x80, 0x80 }, image.GetPixels(0));
+		}
+
+		[Fact]
+		public void AddFrameKeepsTheStoredValuesOfEarlierFrames() {
+			DICOMCodec image = NewImage(8, 9, new ushort[] { 0x0004, 0x03FC, 0, 0 });
+			image.NumberOfFrames = 1;
+			image.AddFrame(new ushort[] { 0x0008, 0, 0, 0 });
+			Assert.Equal(2, image.NumberOfFrames);
+			Assert.Equal(new ushort[] { 0x0004, 0x03FC, 0, 0 }, image.GetUnalignedPixels(0));
+			Assert.Equal(new ushort[] { 0x0008, 0, 0, 0 }, image.GetUnalignedPixels(1));
+		}
+
+		[Fact]
+		public void EightStoredBitsInSixteenAreMinimizedToBytes() {
+			DICOMCodec image = NewImage(8, 9, new ushort[] { 0x0004, 0x03FC, 0, 0 });
+			Array pixels = image.GetPixels(0, 16, 8, 9, 0x7FE00010U, true, true);
+			Assert.Equal(new byte[] { 0x01, 0xFF, 0, 0 }, pixels);
+		}
+
+		[Fact]
+		public void BulkDataIsInitializedOnceAndReadsSegments() {
+			BulkData bulk = new BulkData();
+			bulk.Init(new byte[] { 1, 2, 3 });
+			Assert.Throws<InvalidOperationException>(() => bulk.Init(2));
+			byte[] buffer = new byte[2];
+			Assert.Equal(2, bulk.GetBulkSegment(1, 2, ref buffer, 0));
+			Assert.Equal(new byte[] { 2, 3 }, buffer);
+		}
+
+		// 5. Transforms, palettes, overlays, shutters and references
+
+		[Fact]
+		public void TransformsAndPaletteRoundTrip() {
+			DICOMCodec image = NewImage(12, 11, new ushort[4]);
+			image.RescaleSlope = 2;
+			image.RescaleIntercept = -1024;
+			image.WindowCenter = new double[] { 40 };
+			image.WindowWidth = new double[] { 400 };
+			DICOM.ModalityGLTrafo modality = image.ModalityGLTrafos[0];
+			Assert.Equal(2, modality.RescaleSlope);
+			Assert.Equal(-1024, modality.RescaleIntercept);
+			DICOM.VOIGLTrafo voi = image.VOIGLTrafos[0];
+			Assert.Equal(new double[] { 40 }, voi.WindowCenter);
+			Assert.Equal(new double[] { 400 }, voi.WindowWidth);
+			DICOM.ColorPalette palette = new DICOM.ColorPalette();
+			palette.PaletteData = new ushort[][] { new ushort[] { 0, 0xFFFF }, new ushort[] { 0, 0 }, new ushort[] { 0xFFFF, 0 } };
+			image.ColorPalette = palette;
+			Assert.Equal(new ushort[] { 0xFFFF, 0 }, image.ColorPalette.PaletteData[2]);
+		}
+
+		[Fact]
+		public void RescaleSlopeOfZeroIsForcedAwayFromZero() {
+			DICOM.ModalityGLTrafo modality = new DICOM.ModalityGLTrafo();
+			modality.RescaleSlope = 0;
+			Assert.NotEqual(0, modality.RescaleSlope);
+		}
+
+		[Fact]
+		public void OverlaysKeepTheirOwnDescriptionAndLabel() {
+			DICOMCodec image = NewImage(12, 11, new ushort[4]);
+			for (int index = 0; index < 2; index++) {
+				DICOM.Overlay overlay = new DICOM.Overlay();
+				overlay.Bitmap = new OverlayBitMap(new byte[] { (byte)(0x80 >> index) }, 2, 2);
+				overlay.Graphics = true;
+				overlay.Description = "description " + index;
+				overlay.Label = "label " + index;
+				image.SetOverlay(overlay, index, 0);
+			}
+			DICOM.Overlay first = image.GetOverlay(0, "G");
+			DICOM.Overlay second = image.GetOverlay(1, null);
+			Assert.Equal("label 0", first.Label);
+			Assert.Equal("description 1", second.Description);
+			Assert.Equal("label 1", second.Label);
+			Assert.True(image.HasOverlays());
+		}
+
+		[Fact]
+		public void ShuttersAreWrittenAsIntegerStringsAndReadBack() {
+			DICOMCodec image = NewImage(12, 11, new ushort[4]);
+			DICOM.Shutter shutter = new DICOM.Shutter();
+			shutter.SetCoordinates(new float[] { 1, 2, 30, 2, 30, 40, 1, 40 }, "RECTANGULAR");
+			shutter.SetCoordinates(new float[] { 5, 6, 7 }, "CIRCULAR");
+			image.Shutter = shutter;
+			Assert.Equal(9, image.GetAttribute(0x00181602U).DICOMRepresentation);
+			Assert.Equal(9, image.GetAttribute(0x00181610U).DICOMRepresentation);
+			Assert.Equal(9, image.GetAttribute(0x00181612U).DICOMRepresentation);
+			DICOM.Shutter read = image.Shutter;
+			Assert.Equal(new float[] { 1, 2, 30, 2, 30, 40, 1, 40 }, read.GetCoordinates("RECTANGULAR"));
+			Assert.Equal(new float[] { 5, 6, 7 }, read.GetCoordinates("CIRCULAR"));
+		}
+
+		[Fact]
+		public void ReferencesRoundTripAndReadingAllImagesLeavesEachSeriesAlone() {
+			DICOMCodec ps = new DICOMCodec(DICOMCodec.CreateDataObject("PresentationState", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			DICOM.SeriesReferences refs = new DICOM.SeriesReferences();
+			for (int s = 1; s <= 2; s++) {
+				DICOM.SeriesReference series = new DICOM.SeriesReference("1.9." + s);
+				series.ImageReferences = new DICOM.ImageReferences();
+				series.ImageReferences.Add(new DICOM.ImageReference("1.9." + s + ".1", "1.2.840.10008.5.1.4.1.1.7", null));
+				refs.Add(series);
+			}
+			ps.SeriesReferences = refs;
+			DICOM.SeriesReferences read = ps.SeriesReferences;
+			Assert.Equal(2, read.ImageReferences.AsArray.Length);
+			Assert.Single(read.AsArray[0].ImageReferences.AsArray);
+			Assert.Equal("1.9.2.1", read.AsArray[1].ImageReferences.AsArray[0].SOPInstanceUID);
+		}
+
+		// 6. DICOM file, XML form and text
+
+		[Fact]
+		public void WritesADicomFileWithMetaHeaderAndReadsItBack() {
+			DICOMCodec image = NewImage(12, 11, new ushort[] { 1, 2, 3, 0xFFF });
+			image.PatientName = "Doe^John";
+			string dcm = TempFile("roundtrip.dcm");
+			image.WriteDICOMFile(dcm);
+			byte[] bytes = File.ReadAllBytes(dcm);
+			Assert.Equal("DICM", System.Text.Encoding.ASCII.GetString(bytes, 128, 4));
+			DICOMCodec read = new DICOMCodec(image.ReadDICOMStream(dcm));
+			Assert.Equal("Doe^John", read.PatientName);
+			Assert.Equal(new ushort[] { 1, 2, 3, 0xFFF }, read.Pixels);
+			Assert.False(read.HasAttribute(0x00020010U));
+			Assert.Contains("Doe^John", image.ToDICOMString());
+		}
+
+		// 7. Export a frame as an image
+
+		[Fact]
+		public void ExportsAYbrFullFrameAsAnRgbPng() {
+			DICOMCodec image = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			image.Size = new Size(2, 1);
+			image.SamplesPerPixel = 3;
+			image.BandInterleaved = true;
+			image.PhotometricInterpretation = "YBR_FULL";
+			image.BitsAllocated = 8;
+			image.BitsStored = 8;
+			image.HighBit = 7;
+			// planar: Y Y, Cb Cb, Cr Cr; pixel 0 is pure red, pixel 1 mid grey
+			image.Pixels = new byte[] { 76, 128, 85, 128, 255, 128 };
+			string png = Path.Combine(Path.GetTempPath(), "codec-core-ybr.png");
+			using (FileStream output = File.Create(png)) {
+				image.WritePngStream(0, output);
+			}
+			using (Bitmap bitmap = new Bitmap(png)) {
+				Color red = bitmap.GetPixel(0, 0);
+				Color grey = bitmap.GetPixel(1, 0);
+				Assert.InRange(red.R, 250, 255);
+				Assert.InRange(red.G, 0, 5);
+				Assert.InRange(grey.G, 126, 130);
+			}
+		}
+
+		[Fact]
+		public void PaletteColorFrameBecomesTheColoursOfItsPalette() {
+			DICOMCodec image = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			image.Size = new Size(2, 1);
+			image.SamplesPerPixel = 1;
+			image.PhotometricInterpretation = "PALETTE COLOR";
+			image.BitsAllocated = 8;
+			image.BitsStored = 8;
+			image.HighBit = 7;
+			image.Pixels = new byte[] { 0, 1 };
+			DICOM.ColorPalette palette = new DICOM.ColorPalette();
+			palette.PaletteData = new ushort[][] { new ushort[] { 0xFFFF, 0 }, new ushort[] { 0, 0 }, new ushort[] { 0, 0xFFFF } };
+			image.ColorPalette = palette;
+			using (Bitmap bitmap = image.CreateBitmap(0)) {
+				Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+				Assert.Equal(Color.FromArgb(0, 0, 255).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
+			}
+		}
+
+		[Fact]
+		public void ConvertersRewriteTheImageAndIgnoreCaseOfTheTarget() {
+			DICOMCodec image = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			image.Size = new Size(2, 1);
+			image.SamplesPerPixel = 3;
+			image.PhotometricInterpretation = "RGB";
+			image.BitsAllocated = 8;
+			image.BitsStored = 8;
+			image.HighBit = 7;
+			image.Pixels = new byte[] { 1, 2, 3, 4, 5, 6 };
+			Assert.False(new PhotometricConverter(image).ConvertTo("rgb"));
+			Assert.True(new PlanarConverter(image).ConvertTo(1));
+			Assert.True(image.BandInterleaved);
+			Assert.Equal(new byte[] { 1, 4, 2, 5, 3, 6 }, image.Pixels);
+			Assert.True(new PhotometricConverter(image.DataObject).ConvertTo("MONOCHROME2"));
+			Assert.Equal("MONOCHROME2", image.PhotometricInterpretation);
+			Assert.Equal(1, image.SamplesPerPixel);
+		}
+
+		// 8. Tree utilities and frame conversions
+
+		[Fact]
+		public void UnionCopyAndParentChildUtilities() {
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("Frame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.AddChild(frame, image);
+			Assert.Same(image, DICOMCodecUtils.GetParent(frame));
+			Assert.Equal(1, DICOMCodecUtils.GetNumberOfChildrenOfType(image, "Frame"));
+			DICOMCodec a = new DICOMCodec(image);
+			a.PatientName = "A";
+			a.PatientID = "1";
+			DICOMCodec b = new DICOMCodec(DICOMCodec.CreateDataObject(null, DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			b.PatientName = "B";
+			b.StudyID = "7";
+			DICOMCodecUtils.Union(b.DataObject, image);
+			Assert.Equal("B", b.PatientName);
+			Assert.Equal("1", b.PatientID);
+			DICOMCodecUtils.Copy(b.DataObject, image);
+			Assert.Equal("A", b.PatientName);
+			IDataObject copy = DICOMCodecUtils.DeepCopyDataObject(b.DataObject, DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			new DICOMCodec(copy).PatientName = "C";
+			Assert.Equal("A", b.PatientName);
+			Assert.Equal(1, DICOMCodecUtils.ReplaceAll(copy, "7", "8"));
+			Assert.Equal("8", new DICOMCodec(copy).StudyID);
+		}
+
+		[Fact]
+		public void FrameConvertedToImageGetsAValidSeriesUidAndItsPixels() {
+			DICOMCodec source = NewImage(12, 11, new ushort[] { 1, 2, 3, 4 });
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.Copy(image, source.DataObject);
+			IDataObject frame = FrameUtilities.ConvertImageToFrame(image, 1);
+			new DICOMCodec(frame).SOPInstanceUID = "1.2.3.4.1";
+			frame = FrameUtilities.CreateHierarchicalFrame(frame, image);
+			Assert.True(FrameUtilities.IsFrame(frame));
+			IDataObject converted = FrameUtilities.ConvertFrameToImage(frame);
+			DICOMCodec codec = new DICOMCodec(converted);
+			Assert.Equal("1.2.3.4.1", codec.SeriesInstanceUID);
+			Assert.Equal(new ushort[] { 1, 2, 3, 4 }, codec.Pixels);
+		}
+
+		[Fact]
+		public void PiimMultiFrameImageKeepsEveryFrame() {
+			DICOMCodec source = NewImage(12, 11, new ushort[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+			source.NumberOfFrames = 2;
+			IDataObject piim = FrameUtilities.ConvertToPIIMMFImage(source.DataObject);
+			DICOMCodec codec = new DICOMCodec(piim);
+			Assert.Equal(2, codec.NumberOfFrames);
+			Assert.Equal(new ushort[] { 5, 6, 7, 8 }, codec.GetPixels(1));
+		}
+
+		// 9. URLRandomAccessByteInputStream
+
+		[Fact]
+		public void UrlStreamReadsToTheEndAndRewindReopens() {
+			string file = TempFile("url.bin");
+			File.WriteAllBytes(file, new byte[] { 9, 8, 7 });
+			using (URLRandomAccessByteInputStream stream = new URLRandomAccessByteInputStream(new Uri(file))) {
+				MemoryStream copy = new MemoryStream();
+				stream.CopyTo(copy);
+				Assert.Equal(new byte[] { 9, 8, 7 }, copy.ToArray());
+				Assert.Equal(0, stream.Read(new byte[4], 0, 4));
+				stream.Position = 1;
+				Assert.Equal(8, stream.ReadByte());
+			}
+		}
+	}
+}
