@@ -350,6 +350,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
+		public void ImageAndFrameRoidsAreComposedWhenNoRepositoryHoldsThem() {
+			Assert.Equal("IMAGE+<PATIENT>p<STUDY>1<SERIES>1.2<IMAGE>1.2.3", DICOMCodecUtils.GetImageRoid(null, "1.2.3", "1.2", "1", "p"));
+			Assert.Equal("FRAME+2+<PATIENT>p<STUDY>1<SERIES>1.2<IMAGE>1.2.3", DICOMCodecUtils.GetFrameRoid(null, 2, "1.2.3", "1.2", "1", "p"));
+		}
+
+		[Fact]
 		public void FrameConvertedToImageGetsAValidSeriesUidAndItsPixels() {
 			DICOMCodec source = NewImage(12, 11, new ushort[] { 1, 2, 3, 4 });
 			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
