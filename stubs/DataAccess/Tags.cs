@@ -59,7 +59,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels {
 		public const uint SceneSequence = VizRenderPresentationStatePublicTags.SceneSequence;
 		public const uint BlendingSequence = 0x00700402;
 		public const uint MixingSequence = 0x2001106F;
-		public const uint ColorScaleSequence = 0x2001106C;
+		public const uint ColorScaleSequence = 0x20071F01;
 	}
 
 	/// <summary>
