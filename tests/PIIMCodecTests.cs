@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using Xunit;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -9,6 +10,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 	public class PIIMCodecTests {
 		private static IDataObject NewState() {
 			return DICOMCodec.CreateDataObject("PresentationState", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+		}
+		/// <summary>
+		/// Appends a new item to a sequence of the state and gives a codec over it, for writing an
+		/// aspect in its private form.
+		/// </summary>
+		private static PIIMCodec AddItem(PIIMCodec state, uint sequence) {
+			IDataObject item = DICOMCodec.CreateDataObject("Item", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject[] items = state.HasAttribute(sequence) ? state.GetObjectArray(sequence) : new IDataObject[0];
+			Array.Resize(ref items, items.Length + 1);
+			items[items.Length - 1] = item;
+			state.SetObjectArray(sequence, items);
+			return new PIIMCodec(item);
 		}
 
 		[Fact]
@@ -47,6 +60,126 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			Assert.Equal(Color.Black.ToArgb(), text.ShadowColor.ToArgb());
 			Assert.Equal(Color.White.ToArgb(), text.BackColor.ToArgb());
 			Assert.Equal(12f, text.Font.SizeInPoints);
+		}
+
+		[Fact]
+		public void TransformationAspectsRoundTrip() {
+			PIIMCodec state = new PIIMCodec(NewState());
+			DICOM.DisplayedArea area = new DICOM.DisplayedArea();
+			area.TopLeftHandCorner = new Point(3, 4);
+			area.BottomRightHandCorner = new Point(300, 400);
+			area.ZoomMode = "MAGNIFY";
+			area.ZoomFactor = 2f;
+			area.PixelWidth = 0.5f;
+			area.PixelSizeRatio = 2f;
+			state.DisplayedAreas = new[] { area };
+			PIIMCodec spatial = AddItem(state, 0x2001106AU);
+			spatial.SetSingle(0x200110C6U, 90f);
+			spatial.SetString(0x00700041U, "Y");
+
+			DICOM.DisplayedArea readArea = state.DisplayedAreas[0];
+			Assert.Equal(new Point(3, 4), readArea.TopLeftHandCorner);
+			Assert.Equal(new Point(300, 400), readArea.BottomRightHandCorner);
+			Assert.Equal("MAGNIFY", readArea.ZoomMode);
+			Assert.Equal(2f, readArea.ZoomFactor);
+			Assert.Equal(0.5f, readArea.PixelWidth);
+			Assert.Equal(2f, readArea.PixelSizeRatio);
+			DICOM.SpatialTrafo trafo = state.SpatialTrafos[0];
+			Assert.Equal(90f, trafo.Rotation);
+			Assert.True(trafo.Flipped);
+		}
+
+		[Fact]
+		public void LutAspectsRoundTripInTheirPrivateForms() {
+			PIIMCodec state = new PIIMCodec(NewState());
+			DICOM.ModalityGLTrafo modality = new DICOM.ModalityGLTrafo();
+			modality.RescaleIntercept = -1024;
+			modality.RescaleSlope = 2;
+			state.ModalityGLTrafos = new[] { modality };
+			DICOM.PresentationGLTrafo presentation = new DICOM.PresentationGLTrafo();
+			presentation.InverseSub = new ThreeState(true);
+			state.PresentationGLTrafo = presentation;
+			PIIMCodec scale = AddItem(state, 0x20071F01U);
+			scale.SetString(0x200110C7U, "HOT");
+			scale.SetSingleArray(0x200110C9U, new[] { 0f, 0f, 0f, 0f, 1f, 1f, 0.5f, 0f });
+
+			Assert.True(state.HasAttribute(0x20011068U));
+			DICOM.ModalityGLTrafo readModality = state.ModalityGLTrafos[0];
+			Assert.Equal(-1024, readModality.RescaleIntercept);
+			Assert.Equal(2, readModality.RescaleSlope);
+			Assert.True(state.PresentationGLTrafo.InverseSub.IsTrue);
+			DICOM.ColorScale readScale = state.ColorScales[0];
+			Assert.Equal("HOT", readScale.Name);
+			Assert.Equal(new[] { 0f, 0f, 0f, 0f, 1f, 1f, 0.5f, 0f }, readScale.Samples);
+		}
+
+		[Fact]
+		public void FilterAspectsReadFromTheirPrivateForms() {
+			PIIMCodec state = new PIIMCodec(NewState());
+			PIIMCodec edge = AddItem(state, 0x2001106BU);
+			edge.SetSingle(0x200110CBU, 1.5f);
+			edge.SetSingle(0x200110CCU, 0.5f);
+			edge.SetUInt16Array(0x200110CDU, new ushort[] { 7, 5 });
+			edge.SetString(0x200110CFU, "SOFT");
+			PIIMCodec harmonization = AddItem(state, 0x20011079U);
+			harmonization.SetSingle(0x200110CBU, 0.8f);
+			harmonization.SetSingle(0x200110D1U, 0.25f);
+			harmonization.SetDouble(0x200110D2U, 12.5);
+			harmonization.SetUInt16Array(0x200110CDU, new ushort[] { 31, 31 });
+
+			DICOM.EdgeEnhancement readEdge = state.EdgeEnhancement;
+			Assert.Equal(1.5f, readEdge.Gain);
+			Assert.Equal(0.5f, readEdge.GainSub);
+			Assert.Equal(new Size(7, 5), readEdge.KernelSize);
+			Assert.Equal("SOFT", readEdge.TasteAdapt);
+			DICOM.Harmonization readHarmonization = state.Harmonization;
+			Assert.Equal(0.8f, readHarmonization.Gain);
+			Assert.Equal(0.25f, readHarmonization.Factor);
+			Assert.Equal(12.5, readHarmonization.Offset);
+			Assert.Equal(new Size(31, 31), readHarmonization.KernelSize);
+		}
+
+		[Fact]
+		public void MixingReadsItsMasksAndEnabledFlagFromThePrivateForm() {
+			PIIMCodec state = new PIIMCodec(NewState());
+			PIIMCodec mixing = AddItem(state, 0x2001106FU);
+			mixing.SetString(0x200110D3U, "NO");
+			mixing.SetSingleArray(0x200110D9U, new[] { 1.5f, -2f });
+			PIIMCodec mask = AddItem(mixing, 0x200110D4U);
+			mask.ImageReference = new DICOM.ImageReference("1.2.3.4", "1.2.840.10008.5.1.4.1.1.12.1", null);
+
+			DICOM.Mixing read = state.Mixings[0];
+			Assert.False(state.MixingEnabled);
+			Assert.Equal(new[] { 1.5f, -2f }, read.ShiftA);
+			Assert.Equal("1.2.3.4", read.Masks.AsArray[0].SOPInstanceUID);
+			mixing.RemoveTag(0x200110D3U);
+			Assert.True(state.MixingEnabled);
+		}
+
+		[Fact]
+		public void BlendingReadsOpacityPositionAndColorKey() {
+			PIIMCodec state = new PIIMCodec(NewState());
+			PIIMCodec blending = AddItem(state, 0x00700402U);
+			blending.SetSingle(0x00700403U, 0.25f);
+			blending.SetString(0x00700405U, "SUPERIMPOSED");
+			blending.SetUInt32(0x200110CAU, (uint)Color.Magenta.ToArgb());
+
+			DICOM.Blending read = state.Blending[0];
+			Assert.Equal(0.25f, read.Alpha);
+			Assert.False(read.Underlying);
+			Assert.Equal(Color.Magenta.ToArgb(), read.ColorKey.ToArgb());
+		}
+
+		[Fact]
+		public void ShuttersDrawnByShutterCodecReadBackOnePerItem() {
+			IDataObject ps = NewState();
+			ShutterCodec writer = new ShutterCodec(ps);
+			writer.DrawRectangle(10f, 20f, 30f, 40f);
+			writer.DrawRectangle(0f, 0f, 5f, 5f);
+
+			DICOM.Shutter[] shutters = new PIIMCodec(ps).Shutters.AsArray;
+			Assert.Equal(2, shutters.Length);
+			Assert.Equal(new[] { 10f, 20f, 40f, 20f, 40f, 60f, 10f, 60f }, shutters[0].GetCoordinates("RECTANGULAR"));
 		}
 	}
 }
