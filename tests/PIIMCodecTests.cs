@@ -3,7 +3,10 @@ using System.Drawing;
 using Xunit;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
+using Zentevik.EvvaVex.Private.Viewing.Display.Codec;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
@@ -180,6 +183,68 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			DICOM.Shutter[] shutters = new PIIMCodec(ps).Shutters.AsArray;
 			Assert.Equal(2, shutters.Length);
 			Assert.Equal(new[] { 10f, 20f, 40f, 20f, 40f, 60f, 10f, 60f }, shutters[0].GetCoordinates("RECTANGULAR"));
+		}
+
+		[Fact]
+		public void DynamicLinearVoiOfPresentationToolsIsReadBackFromTheSoftcopyVoiItem() {
+			IDataObject ps = NewState();
+			PIIMCodec picture = new PIIMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			picture.SetUInt16(0x00280101U, 12);
+			picture.SetUInt16(0x00280103U, 0);
+
+			PresentationTools.ApplyDynamicLinearVoi(ps, picture.DataObject);
+
+			PIIMCodec state = new PIIMCodec(ps);
+			Assert.Single(state.GetObjectArray(0x00283110U));
+			Assert.False(state.HasAttribute(0x00281050U));
+			DICOM.VOIGLTrafo trafo = state.VOIGLTrafos[0];
+			Assert.True(trafo.DynamicLinearVoi);
+			Assert.Equal(new[] { 2047.5 }, trafo.WindowCenter);
+			Assert.Equal(new[] { 4096.0 }, trafo.WindowWidth);
+		}
+
+		[Fact]
+		public void VoiTrafoKeepsItsSubWindowRoundingAndDynamicFlagInTheSoftcopyVoiSequence() {
+			PIIMCodec state = new PIIMCodec(NewState());
+			DICOM.VOIGLTrafo trafo = new DICOM.VOIGLTrafo();
+			trafo.WindowCenter = new[] { 40.0 };
+			trafo.WindowWidth = new[] { 400.0 };
+			trafo.WindowCenterSub = new[] { 100.0 };
+			trafo.WindowWidthSub = new[] { 200.0 };
+			trafo.WindowRoundingFactor = 0.5f;
+			trafo.DynamicLinearVoi = true;
+
+			state.VOIGLTrafos = new[] { trafo };
+
+			Assert.True(new PIIMCodec(state.GetObjectArray(0x00283110U)[0]).DynamicLinearVoi);
+			Assert.Equal(trafo, state.VOIGLTrafos[0]);
+		}
+
+		[Fact]
+		public void ContrastBrightnessGoesToTheSubWindowOnlyWhileMixingIsEnabled() {
+			PIIMCodec state = new PIIMCodec(NewState());
+			DICOM.VOIGLTrafo trafo = new DICOM.VOIGLTrafo();
+			trafo.WindowCenter = new[] { 40.0 };
+			trafo.WindowWidth = new[] { 400.0 };
+			trafo.WindowCenterSub = new[] { 100.0 };
+			trafo.WindowWidthSub = new[] { 200.0 };
+			state.VOIGLTrafos = new[] { trafo };
+			PIIMCodec mixing = AddItem(state, 0x2001106FU);
+
+			DICOMLutModel.ApplyContrastBrightness(state.DataObject, 12, false, 0f, 0f, true);
+
+			DICOM.VOIGLTrafo mixed = state.VOIGLTrafos[0];
+			Assert.Equal(new[] { 40.0 }, mixed.WindowCenter);
+			Assert.Equal(new[] { 2047.5 }, mixed.WindowCenterSub);
+			Assert.Equal(new[] { 4096.0 }, mixed.WindowWidthSub);
+			ImageGeometry geometry = new ImageGeometry();
+			geometry.BitsStored = 12;
+			Assert.Equal(2047.5f / 4095f, new DICOMLutModel(state, geometry).WindowCenter, 5);
+			mixing.SetString(0x200110D3U, "NO");
+			DICOMLutModel.ApplyContrastBrightness(state.DataObject, 12, false, 0f, 0f, true);
+			DICOM.VOIGLTrafo unmixed = state.VOIGLTrafos[0];
+			Assert.Equal(new[] { 2047.5 }, unmixed.WindowCenter);
+			Assert.Equal(new[] { 4096.0 }, unmixed.WindowWidth);
 		}
 	}
 }
