@@ -174,15 +174,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
-		public void ShuttersDrawnByShutterCodecReadBackOnePerItem() {
+		public void PrivateShuttersReadBackOnePerItemAndToDICOMMergesTheirShapes() {
 			IDataObject ps = NewState();
-			ShutterCodec writer = new ShutterCodec(ps);
-			writer.DrawRectangle(10f, 20f, 30f, 40f);
-			writer.DrawRectangle(0f, 0f, 5f, 5f);
+			new ShutterCodec(ps).DrawRectangle(10f, 20f, 30f, 40f);
+			DICOM.Shutter circle = new DICOM.Shutter();
+			circle.SetCoordinates(new[] { 50f, 60f, 25f }, "CIRCULAR");
+			AddItem(new PIIMCodec(ps), 0x20011069U).Shutter = circle;
 
 			DICOM.Shutter[] shutters = new PIIMCodec(ps).Shutters.AsArray;
 			Assert.Equal(2, shutters.Length);
 			Assert.Equal(new[] { 10f, 20f, 40f, 20f, 40f, 60f, 10f, 60f }, shutters[0].GetCoordinates("RECTANGULAR"));
+			new PresentationCodec(ps).ToDICOM(false);
+			DICOM.Shutter standard = new PIIMCodec(ps).Shutter;
+			Assert.False(new PIIMCodec(ps).HasAttribute(0x20011069U));
+			Assert.Equal(new[] { 10f, 20f, 40f, 20f, 40f, 60f, 10f, 60f }, standard.GetCoordinates("RECTANGULAR"));
+			Assert.Equal(new[] { 50f, 60f, 25f }, standard.GetCoordinates("CIRCULAR"));
 		}
 
 		[Fact]

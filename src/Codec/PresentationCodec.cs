@@ -1067,7 +1067,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 // Shutters are read before removal. Null shutters are removed but not rewritten.
                 RemoveShutters();
                 if (shutt != null)
-                    codec.Shutters = shutt;
+                {
+                    // The standard form holds one shutter, so the shapes of all private shutters
+                    // go into the first; a shape kind it already has cannot be written twice.
+                    DICOM.Shutter[] all = shutt.AsArray;
+                    for (int s = 1; s < all.Length; s++)
+                    {
+                        foreach (string shape in all[s].Shapes)
+                        {
+                            if (all[0].GetCoordinates(shape) == null)
+                                all[0].SetCoordinates(all[s].GetCoordinates(shape), shape);
+                            else
+                                JLog.Error = "Shutter shape dropped, already present: " + shape;
+                        }
+                    }
+                    codec.Shutter = all[0];
+                }
             }
 
             // Runs last, after all conversions, so that it sees the standard attributes only.
