@@ -252,5 +252,26 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			Assert.Equal(new[] { 2047.5 }, unmixed.WindowCenter);
 			Assert.Equal(new[] { 4096.0 }, unmixed.WindowWidth);
 		}
+
+		[Fact]
+		public void PrivateOverlayIsFoundByItsOverlayIDAndToDICOMMovesItToGroup6000() {
+			IDataObject ps = NewState();
+			PIIMCodec item = AddItem(new PIIMCodec(ps), 0x20011065U);
+			item.OverlayID = 2;
+			DICOM.Overlay overlay = new DICOM.Overlay();
+			overlay.Bitmap = new OverlayBitMap(new byte[] { 0xFF, 0, 0, 0, 0, 0, 0, 0x81 }, 8, 8);
+			overlay.Location = new Point(3, 4);
+			overlay.Label = "ROI";
+			item.SetOverlay(overlay, 0, 0);
+
+			PIIMCodec state = new PIIMCodec(ps);
+			Assert.Null(state.GetOverlay(0, "G"));
+			Assert.Equal("ROI", state.GetOverlay(1, "G").Label);
+			new PresentationCodec(ps).ToDICOM(false);
+			Assert.False(state.HasAttribute(0x20011065U));
+			DICOM.Overlay standard = state.GetOverlay(0, "G");
+			Assert.Equal(new Point(3, 4), standard.Location);
+			Assert.Equal(new byte[] { 0xFF, 0, 0, 0, 0, 0, 0, 0x81 }, standard.Bitmap.Bits);
+		}
 	}
 }
