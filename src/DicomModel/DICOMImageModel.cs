@@ -76,6 +76,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                 if (imProxy.Source != value) 
                 {
                     imProxy.Source = value;
+                    if (IsActive())
+                    {
+                        imProxy.Activate();
+                    }
                     
                     Resource = null;
                     uid = null;

@@ -371,7 +371,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             Array pixels = null;
 
             var codec = Codec as PIIMCodec;
-            if (codec != null)
+            // A multi-frame image's bulk holds every frame, so only a frame or a single-frame
+            // image is read from it.
+            if (codec != null && (codec.IsFrame() || !new DICOMCodec(codec).IsMultiFrame()))
             {
                 // Only 8 and 16 bit allocations can map onto byte and ushort arrays as they stand.
                 if ((codec.BitsAllocated != 8) &&

@@ -178,13 +178,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                         var lutsCount = voiLuts.Length;
                                         // Tables are walked last to first and each is added at the
                                         // front, so the final order matches the array order; the
-                                        // input depth for the next table is the output depth of
-                                        // the one just processed.
+                                        // input depth of a table is the output depth of the one
+                                        // before it in the array.
                                         for (var k = lutsCount - 1; k >= 0; k--)
                                         {
                                             var voiLut = voiLuts[k];
-                                            var sampledFunction = GetNormalizedFunction(voiLut, origPixelDepth, signed);
-                                            origPixelDepth = voiLut.Depth;
+                                            var sampledFunction = GetNormalizedFunction(voiLut, k == 0 ? origPixelDepth : voiLuts[k - 1].Depth, signed);
 
                                             // Large tables are flagged for lazy merging; small
                                             // ones stay eligible for eager merging.

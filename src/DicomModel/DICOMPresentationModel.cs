@@ -407,6 +407,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 				if (psProxy.Source != value)
 				{
 					psProxy.Source = value;
+					if (IsActive())
+					{
+						psProxy.Activate();
+					}
 					Resource = null;
 					uid = null;
 					if (psProxy.Source != null)
