@@ -1,0 +1,71 @@
+using System;
+using System.Drawing;
+using Xunit;
+using Zentevik.EvvaVex.Private.Base.DataAccess.Bulk;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
+	public class DICOMImageModelTests {
+		private static Array PixelsOf(DICOMImageModel model) {
+			model.Access();
+			try {
+				return (Array)model.Pixels.Clone();
+			} finally {
+				model.DeAccess();
+			}
+		}
+
+		[Fact]
+		public void SharedModelGivesThePixelsOfTheImage() {
+			IDataObject image = PIIMTestImageFactory.Create("GRADIENT");
+
+			DICOMImageModel model = DICOMImageModel.Create(image);
+
+			Assert.Same(model, DICOMImageModel.GetShared(image));
+			Assert.Equal(new Size(256, 256), model.Size);
+			Assert.Equal(new DICOMCodec(image).GetPixels(0), PixelsOf(model));
+		}
+
+		[Fact]
+		public void MultiFrameModelGivesOneFrame() {
+			IDataObject image = PIIMTestImageFactory.CreateMultiFrame(ImageType.MONO2, 12, new Size(4, 2), 0, null, 3);
+
+			Array pixels = PixelsOf(DICOMImageModel.CreateNonShared(image));
+
+			Assert.Equal(new DICOMCodec(image).GetPixels(0), pixels);
+		}
+
+		[Fact]
+		public void MultiFrameModelOverBulkMemoryGivesOneFrame() {
+			IDataObject image = PIIMTestImageFactory.CreateMultiFrame(ImageType.MONO2, 12, new Size(4, 2), 0, null, 3);
+			ushort[] frames = new ushort[3 * 8];
+			for (int i = 0; i < frames.Length; i++) {
+				frames[i] = (ushort)i;
+			}
+			BulkDataRandom bulk = new BulkDataRandom();
+			bulk.Init(0, frames.Length * 2, new PrimitiveArray(frames));
+			new DICOMCodec(image).SetAttributeValue(0x7FE00010u, bulk);
+
+			Array pixels = PixelsOf(DICOMImageModel.CreateNonShared(image));
+
+			Assert.Equal(8, pixels.Length);
+		}
+
+		[Fact]
+		public void PaletteAndYbrImagesBecomeRgbBytes() {
+			foreach (string photometric in new[] { "PALETTE COLOR", "YBR_FULL", "YBR_FULL_422" }) {
+				IDataObject rgb = PIIMTestImageFactory.Create("CHECKER", ImageType.RGB, 8, new Size(4, 2), 0, null);
+				IDataObject converted = PIIMTestImageFactory.Create("CHECKER", ImageType.RGB, 8, new Size(4, 2), 0, photometric);
+
+				DICOMImageModel model = DICOMImageModel.CreateNonShared(converted);
+
+				Assert.Equal(3, model.NrOfSamples);
+				Assert.Equal(new DICOMCodec(rgb).GetPixels(0), PixelsOf(model));
+			}
+		}
+	}
+}
