@@ -1,0 +1,112 @@
+using System.Collections.Generic;
+using System.Drawing;
+using Xunit;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
+using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
+using Zentevik.EvvaVex.Private.Viewing.Display.Tool;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+
+namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
+	public class ImageModelEncoderTests {
+		[Fact]
+		public void ToDicomWritesTheImageModelWithASeries() {
+			IImageModel model = TestImageFactory.Create("GRADIENT", ImageType.MONO2, 12, 16, new Size(8, 4));
+			IDataObject image = DICOMCodec.CreateDataObject("Image", PIIMCodec.DEFAULT_BROKER_CONTEXT);
+
+			new ImageModelEncoder(image, model).ToDICOM(false);
+
+			DICOMCodec codec = new DICOMCodec(image);
+			Assert.Equal(new Size(8, 4), codec.Size);
+			Assert.Equal("MONOCHROME2", codec.PhotometricInterpretation);
+			Assert.Equal(11, codec.HighBit);
+			model.Access();
+			Assert.Equal(model.Pixels, codec.GetPixels(0));
+			model.DeAccess();
+			Assert.NotNull(codec.SOPInstanceUID);
+			Assert.NotNull(codec.SeriesInstanceUID);
+		}
+
+		[Fact]
+		public void ToPiimWritesBandedRgbWithoutASeries() {
+			IImageModel model = TestImageFactory.Create("CHECKER", ImageType.RGB_banded, 8, 8, new Size(4, 2));
+			IDataObject image = DICOMCodec.CreateDataObject("Image", PIIMCodec.DEFAULT_BROKER_CONTEXT);
+
+			new ImageModelEncoder(image, model).ToPIIM(false);
+
+			DICOMCodec codec = new DICOMCodec(image);
+			Assert.Equal("RGB", codec.PhotometricInterpretation);
+			Assert.True(codec.BandInterleaved);
+			Assert.Null(codec.SeriesInstanceUID);
+		}
+	}
+
+	public class PIIMTestImageFactoryTests {
+		[Fact]
+		public void MultiFrameImageHoldsTheFramesAsked() {
+			IDataObject image = PIIMTestImageFactory.CreateMultiFrame("CHECKER", 3);
+
+			DICOMCodec codec = new DICOMCodec(image);
+			Assert.Equal(3, codec.NumberOfFrames);
+			Assert.Equal(codec.GetPixels(0), codec.GetPixels(2));
+		}
+
+		[Fact]
+		public void StudyHoldsTheImageSeriesAndTheStateSeries() {
+			IDataObject image = PIIMTestImageFactory.Create("GRADIENT");
+			IDataObject ps = PresentationCodec.CreatePresentationstate(image);
+
+			IDataObject study = PIIMTestImageFactory.CreateStudy(image, ps);
+
+			IDataObject imageSeries = DICOMCodecUtils.GetParent(image);
+			IDataObject stateSeries = DICOMCodecUtils.GetParent(ps);
+			Assert.Same(study, DICOMCodecUtils.GetParent(imageSeries));
+			Assert.Same(study, DICOMCodecUtils.GetParent(stateSeries));
+			Assert.Equal(new DICOMCodec(image).SeriesInstanceUID, new DICOMCodec(imageSeries).GetString(0x0020000Eu));
+		}
+	}
+
+	public class DAIToolsTests {
+		[Fact]
+		public void FindsAttributesAndAspectsInNestedItems() {
+			IDataObject ps = PresentationCodec.CreatePresentationstate(PIIMTestImageFactory.Create("GRADIENT"));
+			IDataObject shutter = DICOMCodec.CreateDataObject("DisplayShutter", PIIMCodec.DEFAULT_BROKER_CONTEXT);
+			new DICOMCodec(shutter).SetString(0x00181600u, "RECTANGULAR");
+			new DICOMCodec(ps).SetObjectArray(0x20011069u, new[] { shutter });
+
+			IDataAttribute shape = DAITools.FindAttribute(ps, 0x00181600u);
+			IDataObject[] aspects = DAITools.GetAspects(ps, "displayshutter");
+
+			Assert.Equal(0x00181600u, shape.Tag);
+			Assert.Single(aspects);
+			Assert.Equal("RECTANGULAR", new DICOMCodec(aspects[0]).GetString(0x00181600u));
+			Assert.Null(DAITools.GetAspects(ps, "Graphic"));
+		}
+	}
+
+	public class DataObjectProxyTests {
+		[Fact]
+		public void ActiveProxyRelaysChangesBatchedByAnUpdate() {
+			IDataObject ps = PresentationCodec.CreatePresentationstate(PIIMTestImageFactory.Create("GRADIENT"));
+			List<uint> tags = new List<uint>();
+			DataObjectProxy proxy = new DataObjectProxy(false);
+			proxy.Change += (obj, changed) => tags.AddRange(changed);
+			proxy.Source = ps;
+			proxy.Activate();
+			DICOMCodec codec = new DICOMCodec(ps);
+
+			((IUpdateTransaction)ps).BeginUpdate();
+			codec.SetString(0x00281050u, "100");
+			codec.SetString(0x00281051u, "50");
+			Assert.Empty(tags);
+			((IUpdateTransaction)ps).EndUpdate();
+			Assert.Equal(new[] { 0x00281050u, 0x00281051u }, tags);
+
+			proxy.DeActivate();
+			codec.SetString(0x00281050u, "200");
+			Assert.Equal(2, tags.Count);
+		}
+	}
+}
