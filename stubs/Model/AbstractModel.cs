@@ -261,8 +261,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model {
 		/// <summary>Only the model keeps the values.</summary>
 		Nothing,
 		/// <summary>Written back to the resource, ignoring the modality rescale.</summary>
-		Modify,
-		/// <summary>Written back to the resource in modality units.</summary>
-		All
+		Modify
 	}
 }

@@ -11,19 +11,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model {
 		public GfxModel() {
 		}
 
-		/// <summary>The layers from the lowest level up.</summary>
-		public IGfxLayerModel[] Layers {
-			get {
-				lock (layers) {
-					IGfxLayerModel[] result = new IGfxLayerModel[layers.Count];
-					for (int i = 0; i < result.Length; i++) {
-						result[i] = layers[i].Value;
-					}
-					return result;
-				}
-			}
-		}
-
 		/// <summary>Adds the layer above every layer of a lower or equal level.</summary>
 		public void Put(IGfxLayerModel layer, int level) {
 			if (layer == null) {

@@ -100,11 +100,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model.Gfx {
 			}
 		}
 
-		/// <summary>The child objects in the order they were added.</summary>
-		public IList<IGfxGenericModel> Children {
-			get { return children.AsReadOnly(); }
-		}
-
 		public void AddChild(IGfxGenericModel child) {
 			if (child == null) {
 				throw new ArgumentNullException("child");

@@ -126,11 +126,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model {
 			}
 		}
 
-		/// <summary>Freezes the live contrast stretch into the current window.</summary>
-		public void ConsolidateContrastStretch(Propagate propagate) {
-			ConsolidateContrastStretchValues(propagate);
-		}
-
 		/// <summary>
 		/// Turns the contrast stretch off so the current window (Contrast, Brightness) stays;
 		/// subclasses write it back to their resource as propagate asks.
@@ -173,15 +168,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model {
 			set { SetField(ref linear, value); }
 		}
 
-		/// <summary>The functions in the order they are applied.</summary>
-		public SampledFunction[] Functions {
-			get {
-				lock (functions) {
-					return functions.ToArray();
-				}
-			}
-		}
-
 		public void AddFirst(SampledFunction function) {
 			lock (functions) {
 				functions.Insert(0, function);
@@ -191,7 +177,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model {
 
 		public override object Clone() {
 			ModalityLutModel clone = (ModalityLutModel)base.Clone();
-			clone.functions = new List<SampledFunction>(Functions);
+			lock (functions) {
+				clone.functions = new List<SampledFunction>(functions);
+			}
 			return clone;
 		}
 	}

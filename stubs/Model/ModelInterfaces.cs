@@ -150,25 +150,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces {
 		IImageModel this[int index] { get; }
 	}
 
-	/// <summary>All aspects that together describe how an image is presented.</summary>
+	/// <summary>How an image is presented; only its mixing aspect is read through this interface.</summary>
 	public interface IPresentationModel {
-		IGfxModel Gfx { get; }
-
-		IGfxModel Shutters { get; }
-
-		ITransformationModel Transformation { get; }
-
-		ILutModel Lut { get; }
-
-		IModalityLutModel ModalityLut { get; }
-
-		IFilterModel Filter { get; }
-
 		IMixingModel Mixing { get; }
-
-		ISceneModel Scene { get; }
-
-		IBlendModel Blending { get; }
 	}
 
 	/// <summary>How a volume visual is rendered.</summary>

@@ -26,14 +26,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model.Scene {
 		/// <summary>Frame, cone or ribbon geometry of the view, or null.</summary>
 		public IViewGeometry ViewGeometry { get; set; }
 
-		public Visual[] Visuals {
-			get {
-				lock (visuals) {
-					return visuals.ToArray();
-				}
-			}
-		}
-
 		public void AddVisual(Visual visual) {
 			if (visual == null) {
 				throw new ArgumentNullException("visual");
@@ -59,15 +51,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model.Scene {
 		public double DepthCueLambda { get; set; }
 
 		public RenderPolicy RenderPolicy { get; set; }
-
-		/// <summary>The directed lights (parallel or diverging).</summary>
-		public LightSource[] Lights {
-			get {
-				lock (lights) {
-					return lights.ToArray();
-				}
-			}
-		}
 
 		public void AddLight(LightSource light) {
 			if (light == null) {

@@ -64,15 +64,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model {
 			}
 		}
 
-		/// <summary>The pixels of a present slice.</summary>
-		public IntPtr this[int index] {
-			get {
-				lock (slices) {
-					return slices[index];
-				}
-			}
-		}
-
 		/// <summary>Appends the next slice.</summary>
 		public void Add(IntPtr slice) {
 			if (slice == IntPtr.Zero) {
