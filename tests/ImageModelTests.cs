@@ -58,8 +58,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		[Fact]
 		public void PaletteAndYbrImagesBecomeRgbBytes() {
 			foreach (string photometric in new[] { "PALETTE COLOR", "YBR_FULL", "YBR_FULL_422" }) {
-				IDataObject rgb = PIIMTestImageFactory.Create("CHECKER", ImageType.RGB, 8, new Size(4, 2), 0, null);
-				IDataObject converted = PIIMTestImageFactory.Create("CHECKER", ImageType.RGB, 8, new Size(4, 2), 0, photometric);
+				IDataObject converted = PIIMTestImageFactory.Create("CALIBRATE", ImageType.RGB, 8, new Size(12, 4), 0, photometric);
+				IDataObject rgb = PIIMTestImageFactory.Create("CALIBRATE", ImageType.RGB, 8, new Size(12, 4), 0, photometric);
+				new PhotometricConverter(rgb).ConvertTo("RGB");
 
 				DICOMImageModel model = DICOMImageModel.CreateNonShared(converted);
 
