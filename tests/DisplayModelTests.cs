@@ -55,11 +55,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			object before = model.Lut;
 
 			PresentationCodec codec = new PresentationCodec(ps);
-			codec.WindowCenter = new double[] { 2048 };
-			codec.WindowWidth = new double[] { 100 };
-
-			Assert.True(WaitFor(() => notices > 0));
-			Thread.Sleep(100);
+			int period = DICOMPresentationModel.CollapsePeriod;
+			DICOMPresentationModel.CollapsePeriod = 200;
+			try {
+				codec.WindowCenter = new double[] { 2048 };
+				codec.WindowWidth = new double[] { 100 };
+				Assert.True(WaitFor(() => notices > 0));
+			} finally {
+				DICOMPresentationModel.CollapsePeriod = period;
+			}
+			Thread.Sleep(300);
 			Assert.Equal(1, notices);
 			Assert.True(((AspectArgs)args).Contains(Conditions.AnyData));
 			Assert.NotSame(before, model.Lut);

@@ -88,7 +88,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 
 	public class DataObjectProxyTests {
 		[Fact]
-		public void ActiveProxyRelaysChangesBatchedByAnUpdate() {
+		public void ActiveProxyRelaysAttributeAndItemChangesBatchedByAnUpdate() {
 			IDataObject ps = PresentationCodec.CreatePresentationstate(PIIMTestImageFactory.Create("GRADIENT"));
 			List<uint> tags = new List<uint>();
 			DataObjectProxy proxy = new DataObjectProxy(false);
@@ -104,9 +104,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			((IUpdateTransaction)ps).EndUpdate();
 			Assert.Equal(new[] { 0x00281050u, 0x00281051u }, tags);
 
+			IDataObject shutter = DICOMCodec.CreateDataObject("DisplayShutter", PIIMCodec.DEFAULT_BROKER_CONTEXT);
+			codec.SetObjectArray(0x20011069u, new[] { shutter });
+			tags.Clear();
+			new DICOMCodec(shutter).SetString(0x00181600u, "CIRCULAR");
+			Assert.Equal(new[] { 0x20011069u }, tags);
+
 			proxy.DeActivate();
 			codec.SetString(0x00281050u, "200");
-			Assert.Equal(2, tags.Count);
+			Assert.Single(tags);
 		}
 	}
 }
