@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Threading;
 using Xunit;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Function;
@@ -122,6 +123,27 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			Assert.Equal(2, functions.Length);
 			Assert.Equal(0.5f, functions[0][0.5f], 1);
 			Assert.Equal(0.5f, functions[1][0.5f], 1);
+		}
+
+		[Fact]
+		public void PresentationTableFollowsTheWindowAndTheColourScaleIsTaken() {
+			IDataObject image = PIIMTestImageFactory.Create("GRADIENT");
+			IDataObject ps = DICOMPresentationModelTests.WindowedState(image, 1024, 512);
+			DICOM.PresentationGLTrafo presentation = new DICOM.PresentationGLTrafo();
+			presentation.AddLut(new DICOM.Lut { LutData = new byte[] { 255, 0 }, FirstIndex = 0, Depth = 8 });
+			new PIIMCodec(ps).PresentationGLTrafo = presentation;
+			IDataObject scale = DICOMCodec.CreateDataObject("ColorScale", PIIMCodec.DEFAULT_BROKER_CONTEXT);
+			new DICOMCodec(scale).SetSingleArray(0x200110C9u, new float[] { 0, 0, 0, 0, 1, 1, 0, 0 });
+			new DICOMCodec(ps).SetObjectArray(0x20071F01u, new[] { scale });
+
+			LutModel lut = (LutModel)DICOMPresentationModel.Create(ps, image).Lut;
+
+			SampledFunction[] functions = lut.Functions;
+			Assert.Single(functions);
+			Assert.Equal(1f, functions[0][0f], 3);
+			Assert.Equal(0f, functions[0][1f], 3);
+			Assert.Equal(512f / 4096, lut.WindowWidth, 4);
+			Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), lut.ColorScale[1f].ToArgb());
 		}
 
 		[Fact]
