@@ -50,6 +50,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             {
                 try
                 {
+                    ev.Graphics.Clear(this.BackColor);
                     this.Chart.Paint(ev.Graphics, this.ClientSize);
                 }
                 catch (Exception ex)
@@ -66,8 +67,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         private void InitControl()
         {
             this.SuspendLayout();
-            // Opaque and AllPaintingInWmPaint skip background erasing, since the chart covers the
-            // client area; double buffering avoids flicker.
+            // Opaque and AllPaintingInWmPaint skip background erasing, since OnPaint clears the
+            // client area itself; double buffering avoids flicker.
             SetStyle(ControlStyles.UserPaint | ControlStyles.Opaque | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer,
                      true);
             this.BackColor = Color.Beige;

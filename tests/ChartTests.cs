@@ -1,0 +1,101 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
+using Xunit;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Forms;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart;
+
+namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
+	public class ChartTests {
+		static ChartFunction Function(string name, ChartFunction.Style style, ChartFunction.FillMode fill, Color color, float offset) {
+			ChartFunction f = new ChartFunction(name);
+			f.FunctionStyle = style;
+			f.FunctionFillMode = fill;
+			f.FillColor = Color.FromArgb(96, color);
+			f.Pen = new Pen(color, 1);
+			for (int x = 0; x <= 20; x++) {
+				f[x] = offset + 10 * (float)Math.Sin(x / 3.0);
+			}
+			return f;
+		}
+
+		static int CountColor(Bitmap bmp, Func<Color, bool> match) {
+			int n = 0;
+			for (int y = 0; y < bmp.Height; y++) {
+				for (int x = 0; x < bmp.Width; x++) {
+					if (match(bmp.GetPixel(x, y))) {
+						n++;
+					}
+				}
+			}
+			return n;
+		}
+
+		[Fact]
+		public void PaintsFunctionsOfEveryStyleWithAxesLegendAndAnnotation() {
+			Chart.Chart chart = new Chart.Chart("Styles");
+			chart.BackColor = Color.White;
+			chart.Functions.Add(Function("bar", ChartFunction.Style.Bar, ChartFunction.FillMode.ToMinimum, Color.Blue, 0));
+			chart.Functions.Add(Function("step", ChartFunction.Style.Step, ChartFunction.FillMode.ToOrigin, Color.Green, 20));
+			chart.Functions.Add(Function("linear", ChartFunction.Style.Linear, ChartFunction.FillMode.ToMaximum, Color.Red, 40));
+			chart.Functions.Add(Function("smooth", ChartFunction.Style.Smoothed, ChartFunction.FillMode.None, Color.Magenta, 60));
+			ChartFunction points = Function("points", ChartFunction.Style.Points, ChartFunction.FillMode.None, Color.Orange, 80);
+			points.Marker = LineCap.RoundAnchor;
+			chart.Functions.Add(points);
+			ChartAnnotation note = new ChartAnnotation("an annotation");
+			note.Area = new RectangleF(0.6f, 0.02f, 0.35f, 0.1f);
+			note.ForeColor = Color.Black;
+			chart.Annotations.Add(note);
+			using (Bitmap bmp = new Bitmap(400, 300)) {
+				using (Graphics g = Graphics.FromImage(bmp)) {
+					chart.Paint(g, bmp.Size);
+				}
+				bmp.Save("/tmp/chart-styles.png", ImageFormat.Png);
+				Assert.Equal(new Range(-10, 90), chart.YAxis.Domain);
+				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
+				Assert.True(CountColor(bmp, c => c.R > 200 && c.G > 100 && c.B < 60) > 10);
+			}
+		}
+			static Chart.Chart LineChart() {
+			Chart.Chart chart = new Chart.Chart("Line");
+			chart.Functions.Add(Function("linear", ChartFunction.Style.Linear, ChartFunction.FillMode.None, Color.Blue, 0));
+			return chart;
+		}
+
+		[Fact]
+		public void ChartControlInAFormPaintsItsChartOverItsBackColor() {
+			using (Form form = new Form()) {
+				form.ClientSize = new Size(320, 240);
+				ChartControl control = new ChartControl(LineChart());
+				control.Dock = DockStyle.Fill;
+				form.Controls.Add(control);
+				form.Show();
+				Application.DoEvents();
+				using (Bitmap bmp = new Bitmap(control.Width, control.Height)) {
+					using (Graphics g = Graphics.FromImage(bmp)) {
+						g.CopyFromScreen(control.PointToScreen(Point.Empty), Point.Empty, bmp.Size);
+					}
+					bmp.Save("/tmp/chart-control.png", ImageFormat.Png);
+					Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
+					Assert.Equal(Color.Beige.ToArgb(), bmp.GetPixel(2, 2).ToArgb());
+				}
+			}
+		}
+
+		[Fact]
+		public void ChartPluginPrintsItsChart() {
+			AbstractChartPlugin plugin = new AbstractChartPlugin();
+			plugin.Chart = LineChart();
+			plugin.ClientSize = new Size(200, 150);
+			using (Bitmap bmp = new Bitmap(200, 150)) {
+				using (Graphics g = Graphics.FromImage(bmp)) {
+					plugin.Print(new RenderEventArgs(g), Color.Empty);
+				}
+				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
+			}
+		}
+	}
+}
