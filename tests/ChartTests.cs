@@ -97,5 +97,36 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
 			}
 		}
+			static string Labels(System.Collections.Generic.IList<Scale.Tick> ticks) {
+			System.Collections.Generic.List<string> labels = new System.Collections.Generic.List<string>();
+			foreach (Scale.Tick t in ticks) {
+				labels.Add(t.Label == null ? "-" : t.Label + "@" + t.Position);
+			}
+			return string.Join(" ", labels);
+		}
+
+		[Fact]
+		public void ScaleTransformsBothWaysAndSamplesTicksWithAnExponent() {
+			Assert.Equal(50f, Scale.Transform(5, new Range(0, 10), new Range(0, 100), false), 3);
+			Assert.Equal(5f, Scale.InverseTransform(50, new Range(0, 10), new Range(0, 100), false), 3);
+			Assert.Equal(200f, Scale.Transform(100, new Range(1, 1000), new Range(0, 300), true), 3);
+			Assert.Equal(100f, Scale.InverseTransform(200, new Range(1, 1000), new Range(0, 300), true), 2);
+
+			Scale linear = new Scale(new Range(0, 100000), 1, false);
+			string ticks = Labels(linear.SampleForDisplay(500, 10, 0));
+			Assert.Equal(100f, linear.ExponentValue);
+			Assert.Equal("0@0 200@100 400@200 600@300 800@400 1000@500", ticks);
+
+			Scale log = new Scale(new Range(1, 1000), 1, false);
+			log.Logarithmic = true;
+			Assert.Equal("1@0 10@100 100@200 1000@300" + string.Concat(System.Linq.Enumerable.Repeat(" -", 24)), Labels(log.SampleForDisplay(300, 10, 0)));
+		}
+
+		[Fact]
+		public void ScaleRoundsTheMajorStepUpToKeepLabelsApart() {
+			// 60 pixel labels on 100 pixels for 0..100 ask for a step of 66: 50 would let them overlap.
+			Scale scale = new Scale(new Range(0, 100), 1, false);
+			Assert.Equal("0@0 100@100", Labels(scale.SampleForDisplay(100, 10, 60)));
+		}
 	}
 }

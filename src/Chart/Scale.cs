@@ -361,9 +361,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                     {
                         majortickF = 0.2f;
                     }
-                    else
+                    else if (majortickF < 0.5)
                     {
                         majortickF = 0.5f;
+                    }
+                    else
+                    {
+                        majortickF = 1.0f;
                     }
 
                     majorTick = majortickF * magScale * magnitude;
