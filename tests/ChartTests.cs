@@ -59,7 +59,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				Assert.True(CountColor(bmp, c => c.R > 200 && c.G > 100 && c.B < 60) > 10);
 			}
 		}
-			static Chart.Chart LineChart() {
+			[Fact]
+		public void PaintsABarChartOfOneSample() {
+			Chart.Chart chart = new Chart.Chart(null);
+			ChartFunction bar = Function("one", ChartFunction.Style.Bar, ChartFunction.FillMode.ToMinimum, Color.Blue, 0);
+			bar.Clear();
+			bar[3] = 7;
+			chart.Functions.Add(bar);
+			using (Bitmap bmp = new Bitmap(200, 150)) {
+				using (Graphics g = Graphics.FromImage(bmp)) {
+					chart.Paint(g, bmp.Size);
+				}
+				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
+			}
+		}
+
+		static Chart.Chart LineChart() {
 			Chart.Chart chart = new Chart.Chart("Line");
 			chart.Functions.Add(Function("linear", ChartFunction.Style.Linear, ChartFunction.FillMode.None, Color.Blue, 0));
 			return chart;

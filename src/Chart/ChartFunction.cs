@@ -392,9 +392,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                     else
                     {
                         // The first bar borrows the width of the gap to its right, the last bar
-                        // the gap to its left; a function with a single sample has no neighbour to
-                        // read.
-                        width1 = funcPoints[j + 1].X - funcPoints[j].X;
+                        // the gap to its left; a function with a single sample has no neighbour, so
+                        // its bar takes the width of the function area.
+                        width1 = funcPoints.Length > 1 ? funcPoints[j + 1].X - funcPoints[j].X : functionArea.Width;
                     }
 
                     if (j + 1 < funcPoints.Length)
@@ -403,7 +403,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                     }
                     else
                     {
-                        width2 = funcPoints[j].X - funcPoints[j - 1].X;
+                        width2 = funcPoints.Length > 1 ? funcPoints[j].X - funcPoints[j - 1].X : functionArea.Width;
                     }
 
                     // Each bar spans half the gap to each neighbour and runs from the sample to
