@@ -4,6 +4,8 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using Xunit;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Forms;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart;
@@ -72,6 +74,32 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				}
 				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
 			}
+		}
+
+		[Fact]
+		public void PaintsChartLayersIntoAPresentationStateAndRemovesThem() {
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", null);
+			DICOMCodec imageCodec = new DICOMCodec(image);
+			imageCodec.SOPInstanceUID = "1.1";
+			imageCodec.SOPClassUID = "1.2.840.10008.5.1.4.1.1.4";
+			imageCodec.SeriesInstanceUID = "9.9";
+			imageCodec.StudyInstanceUID = "1.2.3";
+			imageCodec.Size = new Size(64, 32);
+			IDataObject ps = PresentationCodec.CreatePresentationstate(image);
+			Chart.Chart chart = LineChart();
+			chart.BackColor = Color.White;
+			chart.Annotations.Add(new ChartAnnotation("note"));
+			chart.Paint(ps);
+			chart.Paint(ps, new Size(64, 32));
+			GfxCodec gfx = new GfxCodec(ps);
+			string[] layers = { "ChartLayer", "ChartGridLayer", "ChartFunctionLayer", "ChartAxisLayer", "ChartAnnotationLayer" };
+			foreach (string layer in layers) {
+				Assert.True(gfx.HasLayer(layer), layer);
+			}
+			Assert.Equal(5, gfx.NrOfLayers);
+			Assert.True(gfx.NrOfGfxObjects > 0);
+			Chart.Chart.RemoveAllCharts(ps);
+			Assert.Equal(0, new GfxCodec(ps).NrOfLayers);
 		}
 
 		static Chart.Chart LineChart() {
