@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Windows.Forms;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Interfaces;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Forms;
+using Zentevik.EvvaVex.Public.Interfaces.Viewing.IPDC;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Display.View {
 	/// <summary>
@@ -12,8 +14,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View {
 	/// EventInfo of the Control event (MouseDown, MouseMove, KeyDown, ...). When HandleEvent
 	/// consumes an event, the control's ordinary event is not raised; otherwise it is.
 	/// The view of each cluster is placed at ViewLocation and mapped by GetViewMatrix; this pane
-	/// renders nothing, so the matrix is the identity and there is no projection plane unless a
-	/// derived pane says otherwise.
+	/// renders nothing; the matrix and projection plane are those of the view area (cell) it sits in,
+	/// else the identity and no plane, unless a derived pane says otherwise.
 	/// </summary>
 	public class UIPane : Control {
 		private static readonly EventInfo MouseDownEvent = typeof(Control).GetEvent("MouseDown");
@@ -37,14 +39,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View {
 		/// <summary>Where the view's origin lies in the pane.</summary>
 		public Point ViewLocation { get; set; }
 
-		/// <summary>The matrix from the cluster's image pixels to view pixels.</summary>
+		/// <summary>The matrix from the cluster's image pixels to view pixels: the one of the view area (cell) the pane sits in, else the identity.</summary>
 		public virtual Matrix2D GetViewMatrix(string cluster) {
-			return new Matrix2D();
+			IViewArea area = FormUtil.FindParent(this, typeof(IViewArea)) as IViewArea;
+			return area != null ? area.GetMatrix(cluster) : new Matrix2D();
 		}
 
-		/// <summary>The projection plane of the cluster (3D data), or null for 2D.</summary>
+		/// <summary>The projection plane of the cluster (3D data) in the view area the pane sits in, or null for 2D.</summary>
 		public virtual IImagePlane GetProjectionPlane(string cluster) {
-			return null;
+			IViewArea area = FormUtil.FindParent(this, typeof(IViewArea)) as IViewArea;
+			return area != null ? area.GetProjectionPlane(cluster) : null;
 		}
 
 		/// <summary>

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom;
+using Zentevik.EvvaVex.Private.Viewing.Display.View.Host;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool;
+using Zentevik.EvvaVex.Public.Interfaces.Viewing.Utilities;
+using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
+
+namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
+	public class InteractTests {
+		class Recorder : AbstractInteractor {
+			readonly List<string> log;
+			readonly uint bid;
+			readonly bool consumes;
+			public object LastSender;
+
+			public Recorder(string name, List<string> log, uint bid, bool consumes) {
+				Name = name;
+				this.log = log;
+				this.bid = bid;
+				this.consumes = consumes;
+			}
+
+			public override string Cursor {
+				get { return "cross"; }
+			}
+
+			public override uint Solicit(object sender, EventInfo eventInfo, EventArgs args, Keys modifiers) {
+				return bid;
+			}
+
+			public override bool Action(object sender, EventInfo eventInfo, EventArgs args, Keys modifiers) {
+				log.Add(Name);
+				LastSender = sender;
+				if (eventInfo.Name == "MouseDown") {
+					StartInteraction(sender, ((MouseEventArgs)args).Location, false);
+				} else if (eventInfo.Name == "MouseUp") {
+					StopInteraction();
+				}
+				return consumes;
+			}
+		}
+
+		static void Send(Control pane, string handler, EventArgs args) {
+			typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(pane, new object[] { args });
+		}
+
+		static InteractorPane PaneInViewer(Form form, out StandInViewer viewer, out StandInCell cell) {
+			viewer = new StandInViewer();
+			viewer.Dock = DockStyle.Fill;
+			form.ClientSize = new Size(600, 600);
+			form.Controls.Add(viewer);
+			cell = viewer[0];
+			InteractorPane pane = new InteractorPane();
+			pane.Dock = DockStyle.Fill;
+			cell.Controls.Add(pane);
+			form.Show();
+			Application.DoEvents();
+			return pane;
+		}
+
+		static void Pump(int milliseconds) {
+			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+			while (DateTime.Now < end) {
+				Application.DoEvents();
+				Thread.Sleep(10);
+			}
+		}
+
+		[Fact]
+		public void PaneDispatchesToGrabbingFirstBiddingAndLastInteractorsAndAnInteractorGrabsTheViewer() {
+			List<string> log = new List<string>();
+			using (Form form = new Form()) {
+				StandInViewer viewer;
+				StandInCell cell;
+				InteractorPane pane = PaneInViewer(form, out viewer, out cell);
+				Recorder first = new Recorder("first", log, 0, false);
+				Recorder low = new Recorder("low", log, AbstractInteractor.LowPriority, false);
+				Recorder high = new Recorder("high", log, AbstractInteractor.HighPriority, false);
+				Recorder last = new Recorder("last", log, 0, false);
+				Recorder none = new Recorder("none", log, AbstractInteractor.NotInterested, true);
+				pane.FirstInteractors.Add(first);
+				pane.Interactors.Add(low);
+				pane.Interactors.Add(none);
+				pane.Interactors.Add(high);
+				pane.LastInteractors.Add(last);
+
+				Send(pane, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 5, 5, 0));
+				Assert.Equal("first high low last", string.Join(" ", log));
+				Assert.Same(viewer, first.LastSender);
+				Assert.Same(cell, last.LastSender);
+
+				log.Clear();
+				Recorder grabber = new Recorder("grabber", log, 0, true);
+				pane.GrabInput(grabber);
+				Send(pane, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+				Assert.Equal("grabber", string.Join(" ", log));
+				Assert.Same(grabber, viewer.InputGrabber);
+				Pump(400);
+				Assert.Equal("cross", viewer.CursorName);
+				Send(pane, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+				Assert.Null(viewer.InputGrabber);
+				Assert.Null(viewer.CursorName);
+				pane.UngrabInput(grabber);
+			}
+		}
+
+		[Fact]
+		public void PaneConvertsBetweenImageAndViewerCoordinates() {
+			using (Form form = new Form()) {
+				StandInViewer viewer;
+				StandInCell cell;
+				InteractorPane pane = PaneInViewer(form, out viewer, out cell);
+				cell.SetCluster("c", new float[] { 2, 0, 0, 2, 10, 20 }, null, null, null);
+				pane.ViewLocation = new Point(5, 5);
+				// DICOM (3, 4) is pixel centre (2.5, 3.5): times 2, plus (10, 20), plus the view location (5, 5).
+				Point view = pane.ImageToViewer(new PointF(3, 4), "c");
+				Assert.Equal(new Point(20, 32), view);
+				Assert.Equal(new PointF(3, 4), pane.ViewerToImage(view, "c"));
+			}
+		}
+	}
+}
