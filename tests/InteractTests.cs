@@ -126,5 +126,58 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				Assert.Equal(new PointF(3, 4), pane.ViewerToImage(view, "c"));
 			}
 		}
+			static string Hits(IDataObject[] hits) {
+			if (hits == null) {
+				return "none";
+			}
+			List<string> types = new List<string>();
+			foreach (IDataObject hit in hits) {
+				PIIMCodec codec = new PIIMCodec(hit);
+				types.Add(codec.GfxObject != null ? codec.GfxObject.Type : codec.GfxText != null ? "TEXT" : "SHUTTER");
+			}
+			return string.Join(" ", types);
+		}
+
+		[Fact]
+		public void ProbeFindsGraphicsTextsAndShuttersWithinTheToleranceAndNothingElsewhere() {
+			IDataObject ps = PresentationCodec.CreatePresentationstate(PIIMTestImageFactory.Create("GRADIENT"));
+			GfxCodec gfx = new GfxCodec(ps);
+			Pen pen = new Pen(Color.Red, 1);
+			gfx.DrawLine(pen, 10, 10, 60, 10);
+			gfx.DrawCircle(pen, 100, 100, 20, Color.Empty);
+			gfx.DrawEllipse(pen, new PointF(140, 40), new PointF(180, 40), new PointF(160, 30), new PointF(160, 50), Color.Empty);
+			gfx.DrawPoint(pen, 200, 200);
+			gfx.DrawLine(pen, new Point3F(10, 150, 0), new Point3F(60, 150, 0));
+			gfx.DrawString(Color.Yellow, "hello", new PointF(20, 220));
+			new ShutterCodec(ps).DrawRectangle(5, 5, 240, 240);
+			ImagePlane plane = new ImagePlane();
+			plane.Origin = new Point3F(0, 0, 0);
+			plane.AxisX = new Point3F(1, 0, 0);
+			plane.AxisY = new Point3F(0, 1, 0);
+			plane.Size = new Size(256, 256);
+			plane.CellWidth = 1;
+			plane.CellHeight = 1;
+			plane.Thickness = 1;
+			string[] all = { "Graphic", "Text", "DisplayShutter" };
+			using (Form form = new Form()) {
+				StandInViewer viewer;
+				StandInCell cell;
+				InteractorPane pane = PaneInViewer(form, out viewer, out cell);
+				cell.SetCluster("c", null, plane, null, null);
+				Func<int, int, HitTestProbePolicy, string> probe = (x, y, policy) => Hits(pane.Probe("c", ps, all, new Point(x, y), policy, 4));
+				Assert.Equal("POLYLINE", probe(35, 11, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("CIRCLE", probe(110, 100, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("none", probe(100, 100, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("CIRCLE SHUTTER", probe(100, 100, HitTestProbePolicy.AddUnprioritized));
+				Assert.Equal("ELLIPSE", probe(140, 40, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("POINT", probe(200, 200, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("POLYLINE", probe(35, 150, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("TEXT", probe(25, 225, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("SHUTTER", probe(245, 120, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("none", probe(80, 180, HitTestProbePolicy.OutlineOnly));
+				cell.SetCluster("c", null, null, null, null);
+				Assert.Equal("none", probe(35, 150, HitTestProbePolicy.OutlineOnly));
+			}
+		}
 	}
 }
