@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -177,6 +178,33 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				Assert.Equal("none", probe(80, 180, HitTestProbePolicy.OutlineOnly));
 				cell.SetCluster("c", null, null, null, null);
 				Assert.Equal("none", probe(35, 150, HitTestProbePolicy.OutlineOnly));
+			}
+		}
+			[Fact]
+		public void ProbeTreatsALowerCaseSmoothPathAsACurve() {
+			IDataObject ps = PresentationCodec.CreatePresentationstate(PIIMTestImageFactory.Create("GRADIENT"));
+			IDataObject path = new GfxCodec(ps).DrawPath(new Pen(Color.Red), new[] { new PointF(0, 0), new PointF(100, 100), new PointF(200, 0) }, LineCap.Flat, true);
+			new GfxCodec(path).SetString(PIIMCodec.PATH_TYPE, "smooth");
+			using (Control target = new Control()) {
+				HitTest ht = new HitTest(ps, target);
+				// Halfway along the first curve segment, about 9 pixels off the straight line through the points.
+				Assert.NotNull(ht.Probe(new[] { "Graphic" }, new PointF(43.25f, 55.75f), HitTestProbePolicy.OutlineOnly, 3, new Matrix2D(), null));
+			}
+		}
+
+		[Fact]
+		public void ProbeGivesATextTheToleranceMarginOnEverySide() {
+			IDataObject ps = PresentationCodec.CreatePresentationstate(PIIMTestImageFactory.Create("GRADIENT"));
+			new GfxCodec(ps).DrawString(Color.Yellow, "hello", new PointF(20, 20));
+			string[] text = { "Text" };
+			using (Control target = new Control()) {
+				target.CreateControl();
+				HitTest ht = new HitTest(ps, target);
+				ht.Probe(text, PointF.Empty, HitTestProbePolicy.OutlineOnly, 0, new Matrix2D(), null);
+				RectangleF box = ht.HitPath.GetBounds();
+				Assert.NotNull(ht.Probe(text, new PointF(box.Left - 4, box.Top - 4), HitTestProbePolicy.OutlineOnly, 10, new Matrix2D(), null));
+				Assert.NotNull(ht.Probe(text, new PointF(box.Right + 4, box.Bottom + 4), HitTestProbePolicy.OutlineOnly, 10, new Matrix2D(), null));
+				Assert.Null(ht.Probe(text, new PointF(box.Right + 6, box.Bottom + 6), HitTestProbePolicy.OutlineOnly, 10, new Matrix2D(), null));
 			}
 		}
 	}

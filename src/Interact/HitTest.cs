@@ -277,7 +277,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                      else if (Compare.EqualsIgnoreCase(graphicType, "POLYGON") ||
                               Compare.EqualsIgnoreCase(graphicType, "IMAGE_RECTANGLE"))
                      {
-                        if (gfxObj.InterpolationMethod == "SMOOTH")
+                        if (Compare.EqualsIgnoreCase(gfxObj.InterpolationMethod, "SMOOTH"))
                         {
                            hitTestPath.AddClosedCurve(points);
                         }
@@ -289,7 +289,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
 
                         outOnly = outlineOnly;
                      }
-                     else if (points.Length > 2 && (gfxObj.InterpolationMethod == "SMOOTH" ||
+                     else if (points.Length > 2 && (Compare.EqualsIgnoreCase(gfxObj.InterpolationMethod, "SMOOTH") ||
                                                     Compare.EqualsIgnoreCase(graphicType, "INTERPOLATED")))
                      {
                         // Arc or other line
@@ -549,12 +549,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          GraphicsPath hitTestPath = new GraphicsPath();
 
          // Example: tolerance 4 at anchor (100, 50) with text 30 by 12 gives a rectangle from (98,
-         // 48), 32 wide and 14 high; the margin on the far sides is half that on the near sides.
+         // 48), 34 wide and 16 high: a margin of half the tolerance on every side.
          RectangleF rect = new RectangleF(
             point.X - screenTolerance / 2,
             point.Y - screenTolerance / 2,
-            sz.Width + (screenTolerance / 2),
-            sz.Height + (screenTolerance / 2));
+            sz.Width + screenTolerance,
+            sz.Height + screenTolerance);
          hitTestPath.AddRectangle(rect);
          totalHitPath.AddPath(hitTestPath, false);
 
