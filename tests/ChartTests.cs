@@ -11,6 +11,8 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
+	// WinForms under Mono is not thread safe: test classes that create controls share one collection, so they never run in parallel.
+	[Collection("WinForms")]
 	public class ChartTests {
 		static ChartFunction Function(string name, ChartFunction.Style style, ChartFunction.FillMode fill, Color color, float offset) {
 			ChartFunction f = new ChartFunction(name);
@@ -118,9 +120,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				form.Show();
 				Application.DoEvents();
 				using (Bitmap bmp = new Bitmap(control.Width, control.Height)) {
-					using (Graphics g = Graphics.FromImage(bmp)) {
-						g.CopyFromScreen(control.PointToScreen(Point.Empty), Point.Empty, bmp.Size);
-					}
+					control.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
 					bmp.Save("/tmp/chart-control.png", ImageFormat.Png);
 					Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
 					Assert.Equal(Color.Beige.ToArgb(), bmp.GetPixel(2, 2).ToArgb());
