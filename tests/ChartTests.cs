@@ -53,6 +53,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			note.Area = new RectangleF(0.6f, 0.02f, 0.35f, 0.1f);
 			note.ForeColor = Color.Black;
 			chart.Annotations.Add(note);
+			chart.LegendPosition = new PointF(0.12f, 0.91f);
 			using (Bitmap bmp = new Bitmap(400, 300)) {
 				using (Graphics g = Graphics.FromImage(bmp)) {
 					chart.Paint(g, bmp.Size);
@@ -61,6 +62,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				Assert.Equal(new Range(-10, 90), chart.YAxis.Domain);
 				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
 				Assert.True(CountColor(bmp, c => c.R > 200 && c.G > 100 && c.B < 60) > 10);
+				using (Bitmap legend = bmp.Clone(new RectangleF(70, 272, 40, 14), bmp.PixelFormat)) {
+					Assert.True(CountColor(legend, c => c.B > 150 && c.R < 100 && c.G < 100) > 5);
+				}
 			}
 		}
 			[Fact]

@@ -172,6 +172,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				Assert.Equal("none", probe(100, 100, HitTestProbePolicy.OutlineOnly));
 				Assert.Equal("CIRCLE SHUTTER", probe(100, 100, HitTestProbePolicy.AddUnprioritized));
 				Assert.Equal("ELLIPSE", probe(140, 40, HitTestProbePolicy.OutlineOnly));
+				Assert.Equal("ELLIPSE", probe(160, 50, HitTestProbePolicy.OutlineOnly));
 				Assert.Equal("POINT", probe(200, 200, HitTestProbePolicy.OutlineOnly));
 				Assert.Equal("POLYLINE", probe(35, 150, HitTestProbePolicy.OutlineOnly));
 				Assert.Equal("TEXT", probe(25, 225, HitTestProbePolicy.OutlineOnly));

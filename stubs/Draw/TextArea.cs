@@ -154,7 +154,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw {
 		/// box gives, else null (the font fits).
 		/// </summary>
 		private Font FitFont(Graphics g, Font font, RectangleF box, StringFormat format) {
-			SizeF need = g.MeasureString(Text, font, Wrap ? box.Size : new SizeF(float.MaxValue, float.MaxValue), format);
+			SizeF need = g.MeasureString(Text, font, new SizeF(Wrap ? box.Width : float.MaxValue, float.MaxValue), format);
 			float scale = 1f;
 			if (need.Width > box.Width && need.Width > 0) {
 				scale = Math.Min(scale, box.Width / need.Width);
@@ -165,13 +165,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw {
 			if (scale >= 1f) {
 				return null;
 			}
-			// Wrapped text reflows when the font shrinks, so its height shrinks faster than the
-			// font; the square root keeps it from shrinking too far.
-			if (Wrap) {
-				scale = (float)Math.Sqrt(scale);
+			// Wrapped text reflows when the font shrinks, so it is measured again at each smaller
+			// size until all its lines fit the box.
+			float size = font.Size;
+			while (size > 1f) {
+				size = Math.Max(1f, size * (Wrap ? 0.9f : scale));
+				Font smaller = new Font(font.FontFamily, size, font.Style, font.Unit);
+				need = g.MeasureString(Text, smaller, new SizeF(Wrap ? box.Width : float.MaxValue, float.MaxValue), format);
+				if (!Wrap || (need.Width <= box.Width && need.Height <= box.Height)) {
+					return smaller;
+				}
+				smaller.Dispose();
 			}
-			float size = Math.Max(1f, font.Size * scale);
-			return new Font(font.FontFamily, size, font.Style, font.Unit);
+			return new Font(font.FontFamily, 1f, font.Style, font.Unit);
 		}
 	}
 }
