@@ -167,6 +167,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			Scale log = new Scale(new Range(1, 1000), 1, false);
 			log.Logarithmic = true;
 			Assert.Equal("1@0 10@100 100@200 1000@300" + string.Concat(System.Linq.Enumerable.Repeat(" -", 24)), Labels(log.SampleForDisplay(300, 10, 0)));
+			Assert.Throws<ArgumentException>(() => log.Domain = new Range(2, 1));
 		}
 
 		[Fact]
