@@ -12,7 +12,6 @@ using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 	// WinForms under Mono is not thread safe: test classes that create controls share one collection, so they never run in parallel.
-	[Collection("WinForms")]
 	public class ChartTests {
 		static ChartFunction Function(string name, ChartFunction.Style style, ChartFunction.FillMode fill, Color color, float offset) {
 			ChartFunction f = new ChartFunction(name);

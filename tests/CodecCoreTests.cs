@@ -6,6 +6,9 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
+// Mono's WinForms does not bear controls built on several threads at once: tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 	public class CodecCoreTests {
 		private static readonly string Dir = Path.Combine(Path.GetTempPath(), "codec-core-tests");

@@ -15,7 +15,6 @@ using Zentevik.EvvaVex.Public.Interfaces.Viewing.Utilities;
 using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
-	[Collection("WinForms")]
 	public class InteractTests {
 		class Recorder : AbstractInteractor {
 			readonly List<string> log;
