@@ -234,7 +234,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				// Plain file names are turned into file: URIs so they go through the same reader
 				// as Uri sources. Every failure is rewrapped as an IOException that names the
 				// file.
-				this.ComposeDataObject(new Uri("file://" + Path.GetFullPath(filename)));
+				this.ComposeDataObject(new Uri(Path.GetFullPath(filename)));
 			} catch (Exception e) {
 				JLog.Error = e;
 				throw new IOException("cannot read " + filename, e);
