@@ -383,6 +383,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			Assert.Equal(new ushort[] { 5, 6, 7, 8 }, codec.GetPixels(1));
 		}
 
+		[Fact]
+		public void EmrImageHoldsEveryFrameAsAnImage() {
+			DICOMCodec source = NewImage(12, 11, new ushort[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+			source.NumberOfFrames = 2;
+
+			IDataObject[] images = new DICOMCodec(FrameUtilities.ConvertToEMRImage(source.DataObject)).GetObjectArray(0x10011011u);
+
+			Assert.Equal(2, images.Length);
+			Assert.Equal(new ushort[] { 5, 6, 7, 8 }, new DICOMCodec(images[1]).GetPixels(0));
+		}
+
 		// 9. URLRandomAccessByteInputStream
 
 		[Fact]

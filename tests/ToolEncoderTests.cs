@@ -5,6 +5,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Tool;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
@@ -51,6 +52,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			DICOMCodec codec = new DICOMCodec(image);
 			Assert.Equal(3, codec.NumberOfFrames);
 			Assert.Equal(codec.GetPixels(0), codec.GetPixels(2));
+		}
+
+		[Fact]
+		public void FramesAreTheNumberedChildrenOfTheMultiFrameImageWithItsPixels() {
+			IDataObject[] frames = PIIMTestImageFactory.CreateFrames("CHECKER", 3);
+
+			Assert.Equal(3, frames.Length);
+			IDataObject image = DICOMCodecUtils.GetParent(frames[0]);
+			for (int i = 0; i < frames.Length; i++) {
+				Assert.Same(frames[i], FrameUtilities.GetFrame(image, i + 1));
+				DICOMImageModel model = DICOMImageModel.CreateNonShared(frames[i]);
+				model.Access();
+				Assert.Equal(new DICOMCodec(image).GetPixels(i), model.Pixels);
+				model.DeAccess();
+			}
 		}
 
 		[Fact]

@@ -71,6 +71,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		private const uint MIXING_SEQUENCE = 0x2001106FU;
 		private const uint HARMONIZATION_SEQUENCE = 0x20011079U;
 		private const uint FRAME_NUMBER = 0x2001107CU;
+		private const uint FRAME_PIXEL_DATA = 0x2001107DU;
 		private const uint COLOR_SCALE_SEQUENCE = 0x20071F01U;
 		private const uint SOFTCOPY_VOI_LUT_SEQUENCE = 0x00283110U;
 		private const uint DISPLAYED_AREA_SEQUENCE = 0x0070005AU;
@@ -141,6 +142,51 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			}
 			set {
 				SetUInt32(FRAME_NUMBER, (uint)value);
+			}
+		}
+		/// <summary>
+		/// Appends the frame to the pixel data and keeps the frames as child objects: the object
+		/// is made hierarchical (use DataObject afterwards) and frame n gets a "Frame" child with
+		/// FrameNumber n holding its pixels in 2001,107D. Frame 1 may have been written through
+		/// Pixels, as the converters do before adding the others, so its child is rewritten when
+		/// the second frame is added; an existing child of the same number is rewritten too.
+		/// </summary>
+		public override void AddFrame(object frame) {
+			lock (this) {
+				base.AddFrame(frame);
+				ConvertToHierarchicalDataObject();
+				int nrFrames = NumberOfFrames;
+				for (int i = nrFrames > 2 ? nrFrames - 1 : 0; i < nrFrames; i++) {
+					IDataObject child = FrameUtilities.GetFrame(DataObject, i + 1);
+					if (child == null) {
+						PIIMCodec codecFrame = new PIIMCodec();
+						codecFrame.ObjectType = "Frame";
+						codecFrame.FrameNumber = i + 1;
+						child = FrameUtilities.CreateHierarchicalFrame(codecFrame.DataObject, DataObject);
+					}
+					new PIIMCodec(child).SetRawPixels(GetRawPixels(i, 0x7FE00010U), FRAME_PIXEL_DATA);
+				}
+			}
+		}
+		/// <summary>
+		/// A frame object holds its one frame in 2001,107D; the pixel data it would find through
+		/// its parent holds every frame of the image. So a frame's pixels are read from 2001,107D
+		/// whatever frame is asked, the way DICOMCodec reads an image's.
+		/// </summary>
+		public override Array GetPixels(int frame) {
+			if (!IsFrame()) {
+				return base.GetPixels(frame);
+			}
+			lock (this) {
+				int bitsAllocated = BitsAllocated;
+				int bitsStored = BitsStored;
+				SaveOk();
+				int highBit = GetUInt16(0x00280102U);
+				RestoreOk();
+				if (!OpOk) {
+					highBit = bitsStored - 1;
+				}
+				return GetPixels(-1, bitsAllocated, bitsStored, highBit, FRAME_PIXEL_DATA, true, false);
 			}
 		}
 		/// <summary>
