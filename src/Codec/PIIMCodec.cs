@@ -171,23 +171,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		/// <summary>
 		/// A frame object holds its one frame in 2001,107D; the pixel data it would find through
 		/// its parent holds every frame of the image. So a frame's pixels are read from 2001,107D
-		/// whatever frame is asked, the way DICOMCodec reads an image's.
+		/// whatever frame is asked.
 		/// </summary>
-		public override Array GetPixels(int frame) {
-			if (!IsFrame()) {
-				return base.GetPixels(frame);
+		public override Array GetPixels(int frame, int bitsAllocated, int bitsStored, int highBit, uint tag, bool alignHighbit, bool minimizeBitsAllocated) {
+			if (tag == 0x7FE00010U && IsFrame()) {
+				return base.GetPixels(-1, bitsAllocated, bitsStored, highBit, FRAME_PIXEL_DATA, alignHighbit, minimizeBitsAllocated);
 			}
-			lock (this) {
-				int bitsAllocated = BitsAllocated;
-				int bitsStored = BitsStored;
-				SaveOk();
-				int highBit = GetUInt16(0x00280102U);
-				RestoreOk();
-				if (!OpOk) {
-					highBit = bitsStored - 1;
-				}
-				return GetPixels(-1, bitsAllocated, bitsStored, highBit, FRAME_PIXEL_DATA, true, false);
-			}
+			return base.GetPixels(frame, bitsAllocated, bitsStored, highBit, tag, alignHighbit, minimizeBitsAllocated);
 		}
 		/// <summary>
 		/// Overlay group offset (0, 2, 4, ...) of an item of the overlay sequence (2001,1065). A
