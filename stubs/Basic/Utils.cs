@@ -41,10 +41,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Basic {
 			return value.ToString("X" + digits, CultureInfo.InvariantCulture);
 		}
 
-		public static bool IsNullOrEmpty(Array a) {
-			return a == null || a.Length == 0;
-		}
-
 		public static bool IsNullOrEmpty<T>(T collection) where T : ICollection {
 			return collection == null || collection.Count == 0;
 		}

@@ -37,14 +37,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Basic {
 			return state;
 		}
 
-		public static bool operator ==(ThreeState a, ThreeState b) {
-			return a.state == b.state;
-		}
-
-		public static bool operator !=(ThreeState a, ThreeState b) {
-			return a.state != b.state;
-		}
-
 		public override string ToString() {
 			return IsTrue ? "True" : IsFalse ? "False" : "Undefined";
 		}

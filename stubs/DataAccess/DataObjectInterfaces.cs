@@ -215,7 +215,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository {
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query {
 
 	public interface IDataQueryExpression {
-		bool Matches(IDataObject dataObject);
 	}
 
 	public interface IDataQuery {

@@ -14,16 +14,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model.Gfx {
 	/// <summary>How the points of a polyline are joined: 0 straight segments, 1 a Bezier curve.</summary>
 	public class GfxShape {
 		public const int POLYLINE = 0;
-		public const int BEZIER = 1;
 
 		private readonly int kind;
 
 		public GfxShape(int kind) {
 			this.kind = kind;
-		}
-
-		public int Kind {
-			get { return kind; }
 		}
 
 		public override bool Equals(object obj) {
@@ -111,9 +106,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model.Gfx {
 	/// <summary>A 3D object in patient coordinates, projected through the view geometry.</summary>
 	public abstract class GfxGeneric3DModel : GfxGenericModel {
 		private Point3F[] coords;
-
-		protected GfxGeneric3DModel() : this(0) {
-		}
 
 		protected GfxGeneric3DModel(int nrOfPoints) {
 			coords = new Point3F[Math.Max(0, nrOfPoints)];

@@ -5,8 +5,8 @@ using System;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Display.Model {
 	/// <summary>
-	/// The image is first turned by Rotation degrees clockwise (kept in [0..360)), then mirrored
-	/// left-right when Flipped is set.
+	/// The image is first turned by the rotation in degrees clockwise (kept in [0..360)), then
+	/// mirrored left-right when flipped.
 	/// </summary>
 	public class Orientation {
 		private float rotation;
@@ -15,16 +15,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model {
 		/// <summary>Turned by degrees, counter-clockwise when counterClockwise is set.</summary>
 		public Orientation(float degrees, bool counterClockwise) {
 			rotation = Normalize(counterClockwise ? -degrees : degrees);
-		}
-
-		/// <summary>Clockwise rotation in degrees, in [0..360).</summary>
-		public float Rotation {
-			get { return rotation; }
-		}
-
-		/// <summary>True when the rotated image is mirrored left-right.</summary>
-		public bool Flipped {
-			get { return flipped; }
 		}
 
 		/// <summary>Mirrors the oriented image left-right (a second call undoes it).</summary>
