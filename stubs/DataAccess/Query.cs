@@ -1,5 +1,5 @@
-// Stand-in for the framework's data query and repository connection: a query (type + expression)
-// evaluated over data objects handed to the stand-in connection (the real repository is a server).
+// Stand-in for the framework's data query: an object type and an expression, handed to a repository
+// connection (the real repository is a server that the hosting program hands in).
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.Query {
