@@ -13,6 +13,7 @@ using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Base.Utilities.IO;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess {
 
@@ -96,7 +97,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess {
 			if (value == null) {
 				x.WriteAttributeString("null", "true");
 			} else if (pms == 19 || pms == 20) {
-				foreach (IDataObject item in Items(value)) {
+				foreach (IDataObject item in DicomStreaming.Items(value)) {
 					WriteObject(x, item, dictionary, false);
 				}
 			} else if (pms == 21) {
@@ -257,7 +258,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess {
 				if (value == null) {
 					sb.AppendLine(" = <null>");
 				} else if (pms == 19 || pms == 20) {
-					IDataObject[] items = Items(value);
+					IDataObject[] items = DicomStreaming.Items(value);
 					sb.AppendFormat(" = <{0} items>", items.Length).AppendLine();
 					for (int i = 0; i < items.Length; i++) {
 						sb.Append(indent).AppendFormat("  > item {0}", i + 1).AppendLine();
@@ -338,18 +339,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess {
 					Convert.ToString(v, invariant) ?? "";
 			}
 			return s;
-		}
-
-		private static IDataObject[] Items(IDataAttributeValue value) {
-			IDataObjectArray array = value as IDataObjectArray;
-			if (array != null) {
-				IDataObject[] items = new IDataObject[array.NrOfElements];
-				for (int i = 0; i < items.Length; i++) {
-					items[i] = array[i];
-				}
-				return items;
-			}
-			return value is IDataObject ? new[] { (IDataObject)value } : new IDataObject[0];
 		}
 
 		private static byte[] BulkBytes(IDataAttributeValue value) {

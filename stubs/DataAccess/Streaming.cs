@@ -331,7 +331,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO {
 			w.Write(0u);
 		}
 
-		private static IDataObject[] Items(IDataAttributeValue value) {
+		internal static IDataObject[] Items(IDataAttributeValue value) {
 			IDataObjectArray array = value as IDataObjectArray;
 			if (array != null) {
 				IDataObject[] items = new IDataObject[array.NrOfElements];
