@@ -32,6 +32,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			return codec;
 		}
 
+		private static DICOMCodec NewByteImage(int width, int samples, string photometric, byte[] pixels) {
+			DICOMCodec codec = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			codec.Size = new Size(width, 1);
+			codec.SamplesPerPixel = samples;
+			codec.PhotometricInterpretation = photometric;
+			codec.BitsAllocated = 8;
+			codec.BitsStored = 8;
+			codec.HighBit = 7;
+			codec.Pixels = pixels;
+			return codec;
+		}
+
 		// 1. Open a data object
 
 		[Fact]
@@ -264,16 +276,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 
 		[Fact]
 		public void ExportsAYbrFullFrameAsAnRgbPng() {
-			DICOMCodec image = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
-			image.Size = new Size(2, 1);
-			image.SamplesPerPixel = 3;
-			image.BandInterleaved = true;
-			image.PhotometricInterpretation = "YBR_FULL";
-			image.BitsAllocated = 8;
-			image.BitsStored = 8;
-			image.HighBit = 7;
 			// planar: Y Y, Cb Cb, Cr Cr; pixel 0 is pure red, pixel 1 mid grey
-			image.Pixels = new byte[] { 76, 128, 85, 128, 255, 128 };
+			DICOMCodec image = NewByteImage(2, 3, "YBR_FULL", new byte[] { 76, 128, 85, 128, 255, 128 });
+			image.BandInterleaved = true;
 			string png = Path.Combine(Path.GetTempPath(), "codec-core-ybr.png");
 			using (FileStream output = File.Create(png)) {
 				image.WritePngStream(0, output);
@@ -289,14 +294,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 
 		[Fact]
 		public void PaletteColorFrameBecomesTheColoursOfItsPalette() {
-			DICOMCodec image = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
-			image.Size = new Size(2, 1);
-			image.SamplesPerPixel = 1;
-			image.PhotometricInterpretation = "PALETTE COLOR";
-			image.BitsAllocated = 8;
-			image.BitsStored = 8;
-			image.HighBit = 7;
-			image.Pixels = new byte[] { 0, 1 };
+			DICOMCodec image = NewByteImage(2, 1, "PALETTE COLOR", new byte[] { 0, 1 });
 			DICOM.ColorPalette palette = new DICOM.ColorPalette();
 			palette.PaletteData = new ushort[][] { new ushort[] { 0xFFFF, 0 }, new ushort[] { 0, 0 }, new ushort[] { 0, 0xFFFF } };
 			image.ColorPalette = palette;
@@ -308,14 +306,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 
 		[Fact]
 		public void ConvertersRewriteTheImageAndIgnoreCaseOfTheTarget() {
-			DICOMCodec image = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
-			image.Size = new Size(2, 1);
-			image.SamplesPerPixel = 3;
-			image.PhotometricInterpretation = "RGB";
-			image.BitsAllocated = 8;
-			image.BitsStored = 8;
-			image.HighBit = 7;
-			image.Pixels = new byte[] { 1, 2, 3, 4, 5, 6 };
+			DICOMCodec image = NewByteImage(2, 3, "RGB", new byte[] { 1, 2, 3, 4, 5, 6 });
 			Assert.False(new PhotometricConverter(image).ConvertTo("rgb"));
 			Assert.True(new PlanarConverter(image).ConvertTo(1));
 			Assert.True(image.BandInterleaved);
