@@ -57,7 +57,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				using (Graphics g = Graphics.FromImage(bmp)) {
 					chart.Paint(g, bmp.Size);
 				}
-				bmp.Save("/tmp/chart-styles.png", ImageFormat.Png);
+				bmp.Save(CodecCoreTests.TempFile("chart-styles.png"), ImageFormat.Png);
 				Assert.Equal(new Range(-10, 90), chart.YAxis.Domain);
 				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
 				Assert.True(CountColor(bmp, c => c.R > 200 && c.G > 100 && c.B < 60) > 10);
@@ -124,7 +124,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				Application.DoEvents();
 				using (Bitmap bmp = new Bitmap(control.Width, control.Height)) {
 					control.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
-					bmp.Save("/tmp/chart-control.png", ImageFormat.Png);
+					bmp.Save(CodecCoreTests.TempFile("chart-control.png"), ImageFormat.Png);
 					Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
 					Assert.Equal(Color.Beige.ToArgb(), bmp.GetPixel(2, 2).ToArgb());
 				}

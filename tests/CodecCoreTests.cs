@@ -11,9 +11,10 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 	public class CodecCoreTests {
-		private static readonly string Dir = Path.Combine(Path.GetTempPath(), "codec-core-tests");
+		// One directory of this run's own, so that two runs on one machine do not meet.
+		private static readonly string Dir = Path.Combine(Path.GetTempPath(), "display-adapter-tests-" + Guid.NewGuid().ToString("N"));
 
-		private static string TempFile(string name) {
+		internal static string TempFile(string name) {
 			Directory.CreateDirectory(Dir);
 			return Path.Combine(Dir, name);
 		}
@@ -279,7 +280,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			// planar: Y Y, Cb Cb, Cr Cr; pixel 0 is pure red, pixel 1 mid grey
 			DICOMCodec image = NewByteImage(2, 3, "YBR_FULL", new byte[] { 76, 128, 85, 128, 255, 128 });
 			image.BandInterleaved = true;
-			string png = Path.Combine(Path.GetTempPath(), "codec-core-ybr.png");
+			string png = TempFile("ybr.png");
 			using (FileStream output = File.Create(png)) {
 				image.WritePngStream(0, output);
 			}

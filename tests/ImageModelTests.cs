@@ -27,32 +27,47 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 
 			Assert.Same(model, DICOMImageModel.GetShared(image));
 			Assert.Equal(new Size(256, 256), model.Size);
-			Assert.Equal(new DICOMCodec(image).GetPixels(0), PixelsOf(model));
+			// the 12-bit diagonal ramp: (x + y) / 510 of 4095
+			ushort[] pixels = (ushort[])PixelsOf(model);
+			Assert.Equal(new ushort[] { 0, 2048, 4095 }, new[] { pixels[0], pixels[255], pixels[256 * 256 - 1] });
 		}
 
 		[Fact]
 		public void MultiFrameModelGivesOneFrame() {
 			IDataObject image = PIIMTestImageFactory.CreateMultiFrame(ImageType.MONO2, 12, new Size(4, 2), 0, null, 3);
+			DICOMCodec codec = new DICOMCodec(image);
+			codec.Pixels = Frames();
+			codec.NumberOfFrames = 3;
 
 			Array pixels = PixelsOf(DICOMImageModel.CreateNonShared(image));
 
-			Assert.Equal(new DICOMCodec(image).GetPixels(0), pixels);
+			Assert.Equal(FirstFrame(), pixels);
+		}
+
+		// Three 4 x 2 frames whose pixels are their index in the pixel data, and the first of them.
+		private static ushort[] Frames() {
+			ushort[] frames = new ushort[3 * 8];
+			for (int i = 0; i < frames.Length; i++) {
+				frames[i] = (ushort)i;
+			}
+			return frames;
+		}
+
+		private static ushort[] FirstFrame() {
+			return new ushort[] { 0, 1, 2, 3, 4, 5, 6, 7 };
 		}
 
 		[Fact]
 		public void MultiFrameModelOverBulkMemoryGivesOneFrame() {
 			IDataObject image = PIIMTestImageFactory.CreateMultiFrame(ImageType.MONO2, 12, new Size(4, 2), 0, null, 3);
-			ushort[] frames = new ushort[3 * 8];
-			for (int i = 0; i < frames.Length; i++) {
-				frames[i] = (ushort)i;
-			}
+			ushort[] frames = Frames();
 			BulkDataRandom bulk = new BulkDataRandom();
 			bulk.Init(0, frames.Length * 2, new PrimitiveArray(frames));
 			new DICOMCodec(image).SetAttributeValue(0x7FE00010u, bulk);
 
 			Array pixels = PixelsOf(DICOMImageModel.CreateNonShared(image));
 
-			Assert.Equal(8, pixels.Length);
+			Assert.Equal(FirstFrame(), pixels);
 		}
 
 		[Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Xunit;
@@ -45,28 +46,49 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 	}
 
 	public class PIIMTestImageFactoryTests {
+		// A 256 x 256 frame unlike the CHECKER pattern: its pixels are their index modulo 4096.
+		private static ushort[] Ramp() {
+			ushort[] ramp = new ushort[256 * 256];
+			for (int i = 0; i < ramp.Length; i++) {
+				ramp[i] = (ushort)(i % 4096);
+			}
+			return ramp;
+		}
+
+		// CHECKER of 256 x 256: squares of 32 pixels, the first 0 and the next 4095.
+		private static void AssertChecker(Array pixels) {
+			Assert.Equal(new ushort[] { 0, 4095 }, new[] { ((ushort[])pixels)[0], ((ushort[])pixels)[32] });
+		}
+
 		[Fact]
 		public void MultiFrameImageHoldsTheFramesAsked() {
 			IDataObject image = PIIMTestImageFactory.CreateMultiFrame("CHECKER", 3);
+			new PIIMCodec(image).AddFrame(Ramp());
 
 			DICOMCodec codec = new DICOMCodec(image);
-			Assert.Equal(3, codec.NumberOfFrames);
-			Assert.Equal(codec.GetPixels(0), codec.GetPixels(2));
+			Assert.Equal(4, codec.NumberOfFrames);
+			AssertChecker(codec.GetPixels(2));
+			Assert.Equal(Ramp(), codec.GetPixels(3));
 		}
 
 		[Fact]
 		public void FramesAreTheNumberedChildrenOfTheMultiFrameImageWithItsPixels() {
 			IDataObject[] frames = PIIMTestImageFactory.CreateFrames("CHECKER", 3);
+			IDataObject image = DICOMCodecUtils.GetParent(frames[0]);
+			new PIIMCodec(image).AddFrame(Ramp());
 
 			Assert.Equal(3, frames.Length);
-			IDataObject image = DICOMCodecUtils.GetParent(frames[0]);
 			for (int i = 0; i < frames.Length; i++) {
 				Assert.Same(frames[i], FrameUtilities.GetFrame(image, i + 1));
-				DICOMImageModel model = DICOMImageModel.CreateNonShared(frames[i]);
-				model.Access();
-				Assert.Equal(new DICOMCodec(image).GetPixels(i), model.Pixels);
-				model.DeAccess();
 			}
+			DICOMImageModel model = DICOMImageModel.CreateNonShared(frames[2]);
+			model.Access();
+			AssertChecker(model.Pixels);
+			model.DeAccess();
+			model = DICOMImageModel.CreateNonShared(FrameUtilities.GetFrame(image, 4));
+			model.Access();
+			Assert.Equal(Ramp(), model.Pixels);
+			model.DeAccess();
 		}
 
 		[Fact]

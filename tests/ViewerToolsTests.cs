@@ -186,7 +186,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			using (Font font = new Font(FontFamily.GenericSansSerif, 14)) {
 				// no shadow given: the outline is the contrast of red, white
 				GfxPluginTools.DrawString(plugin, new RenderEventArgs(g), Color.Red, font, "I", new RectangleF(5, 2, 30, 26), StringFormat.GenericDefault, Color.Empty, Color.Empty);
-				bitmap.Save("/tmp/viewertools_outline.png");
+				bitmap.Save(CodecCoreTests.TempFile("viewertools-outline.png"));
 				int red = 0, white = 0;
 				for (int y = 0; y < bitmap.Height; y++) {
 					for (int x = 0; x < bitmap.Width; x++) {
@@ -249,13 +249,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
-		public void PresentationToolsFreezeTheContrastStretchIntoTheState() {
+		public void PresentationToolsStretchTheContrastOfThePinAndFreezeItIntoTheState() {
 			IDataObject picture = CreatePicture();
 			IDataObject ps = PresentationCodec.CreatePresentationstate(picture);
 			IDataObject privatePs = PresentationCodec.CreatePresentationstate(picture);
 			StandInViewer viewer = CreateViewer(picture, ps);
+			PresentationTools.ApplyContrastStretch(viewer, 1, "bottom", true);
+			Assert.True(viewer[1].GetAppliedContrastStretch("bottom"));
+			Assert.Null(viewer[0].GetAppliedContrastStretch("bottom"));
 			PresentationTools.ApplyDynamicLinearVoi(viewer, 1, "bottom");
-			viewer[1].ContrastStretchValues = new float[] { 0, 0.5f };
+			viewer[1].SetContrastStretchValues("bottom", new float[] { 0, 0.5f });
 
 			PresentationTools.ConsolidateDynamicLinearVoi(viewer, 1, "bottom", privatePs);
 

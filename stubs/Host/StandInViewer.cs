@@ -213,15 +213,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.View.Host {
 		/// <summary>How many times Flush was called.</summary>
 		public int FlushCount { get; private set; }
 
-		/// <summary>The contrast stretch {contrast, brightness} the cell reports for every pin, or null.</summary>
-		public float[] ContrastStretchValues { get; set; }
+		// Per pin name (a null pin is ""): the stretch values set for it, and the ignoreModality flag of the last stretch applied to it.
+		private readonly Dictionary<string, float[]> contrastStretchValues = new Dictionary<string, float[]>();
+		private readonly Dictionary<string, bool> appliedContrastStretches = new Dictionary<string, bool>();
 
-		/// <summary>Does nothing: the stand-in computes no stretch.</summary>
-		public void ApplyContrastStretch(string pin, bool ignoreModality) {
+		/// <summary>Sets the contrast stretch {contrast, brightness} the cell reports for the pin.</summary>
+		public void SetContrastStretchValues(string pin, float[] values) {
+			contrastStretchValues[pin ?? ""] = values;
 		}
 
+		/// <summary>The ignoreModality flag of the last stretch applied to the pin, or null if none was.</summary>
+		public bool? GetAppliedContrastStretch(string pin) {
+			bool ignoreModality;
+			return appliedContrastStretches.TryGetValue(pin ?? "", out ignoreModality) ? ignoreModality : (bool?)null;
+		}
+
+		/// <summary>Records the request: the stand-in computes no stretch.</summary>
+		public void ApplyContrastStretch(string pin, bool ignoreModality) {
+			appliedContrastStretches[pin ?? ""] = ignoreModality;
+		}
+
+		/// <summary>The values set for the pin, or null for a pin that has none.</summary>
 		public float[] GetContrastStretchValues(string pin) {
-			return ContrastStretchValues;
+			float[] values;
+			return contrastStretchValues.TryGetValue(pin ?? "", out values) ? values : null;
 		}
 
 		public string[] Clusters {
