@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using Xunit;
+using Zentevik.EvvaVex.Private.Base.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -344,9 +345,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
-		public void ImageAndFrameRoidsAreComposedWhenNoRepositoryHoldsThem() {
-			Assert.Equal("IMAGE+<PATIENT>p<STUDY>1<SERIES>1.2<IMAGE>1.2.3", DICOMCodecUtils.GetImageRoid(null, "1.2.3", "1.2", "1", "p"));
-			Assert.Equal("FRAME+2+<PATIENT>p<STUDY>1<SERIES>1.2<IMAGE>1.2.3", DICOMCodecUtils.GetFrameRoid(null, 2, "1.2.3", "1.2", "1", "p"));
+		public void ImageAndFrameRoidsComeFromTheRepositoryOrAreComposed() {
+			DataRepositoryConnection repository = new DataRepositoryConnection();
+			IDataObject image = DICOMCodec.CreatePersistentDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			new DICOMCodec(image).SOPInstanceUID = "1.2.3.13";
+			DICOMCodecUtils.SetROID(image, "image-roid");
+			for (uint nr = 1; nr <= 2; nr++) {
+				IDataObject frame = DICOMCodec.CreatePersistentDataObject("Frame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+				new DICOMCodec(frame).SetUInt32(0x2001107Cu, nr);
+				DICOMCodecUtils.SetROID(frame, "frame-roid-" + nr);
+				DICOMCodecUtils.AddChild(frame, image);
+			}
+			repository.Store(image);
+			Assert.Equal("image-roid", DICOMCodecUtils.GetImageRoid(repository, "1.2.3.13", "1.2", "1", "p"));
+			Assert.Equal("frame-roid-2", DICOMCodecUtils.GetFrameRoid(repository, 2, "1.2.3.13", "1.2", "1", "p"));
+			Assert.Equal("IMAGE+<PATIENT>p<STUDY>1<SERIES>1.2<IMAGE>1.2.3", DICOMCodecUtils.GetImageRoid(repository, "1.2.3", "1.2", "1", "p"));
+			Assert.Equal("FRAME+2+<PATIENT>p<STUDY>1<SERIES>1.2<IMAGE>1.2.3", DICOMCodecUtils.GetFrameRoid(repository, 2, "1.2.3", "1.2", "1", "p"));
 		}
 
 		[Fact]

@@ -203,7 +203,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels {
 
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository {
 
-	/// <summary>A connection to a data repository (a server; see Private.Base.DataAccess.Repository for the stand-in).</summary>
+	/// <summary>A connection to a data repository (a server; the stand-in is DataRepositoryConnection in Repository.cs).</summary>
 	public interface IDataRepositoryConnection {
 	}
 
