@@ -32,6 +32,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			return codec;
 		}
 
+		/// <summary>A functional group item holding one item of sequenceTag that holds tag = values.</summary>
+		private static IDataObject FunctionalGroup(uint sequenceTag, uint tag, double[] values) {
+			DICOMCodec inner = new DICOMCodec(DICOMCodec.CreateDataObject(null, DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			inner.SetDoubleStringArray(tag, values);
+			DICOMCodec group = new DICOMCodec(DICOMCodec.CreateDataObject(null, DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			group.SetObjectArray(sequenceTag, new IDataObject[] { inner.DataObject });
+			return group.DataObject;
+		}
+
 		private static DICOMCodec NewByteImage(int width, int samples, string photometric, byte[] pixels) {
 			DICOMCodec codec = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
 			codec.Size = new Size(width, 1);
@@ -121,6 +130,60 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			DICOMCodec frameCodec = new DICOMCodec(frame);
 			Assert.Equal(new double[] { 1, 2, 3 }, frameCodec.ImagePosition);
 			Assert.False(frameCodec.Ok);
+		}
+
+		[Fact]
+		public void FrameWithoutFramePointersIsMovedByItsFrameNumber() {
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("Frame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.AddChild(frame, image);
+			DICOMCodec codec = new DICOMCodec(image);
+			codec.SetDoubleStringArray(0x00200032U, new double[] { 0, 0, 10 });
+			codec.SetDoubleStringArray(0x00200037U, new double[] { 1, 0, 0, 0, 1, 0 });
+			codec.SetDoubleStringArray(0x00180088U, new double[] { 2.5 });
+			codec.NumberOfFrames = 4;
+			DICOMCodec frameCodec = new DICOMCodec(frame);
+			frameCodec.SetUInt32(0x2001107CU, 4);
+			// frame 4: 10 + 3 * 2.5 along the normal (0,0,1)
+			Assert.Equal(new double[] { 0, 0, 17.5 }, frameCodec.ImagePosition);
+		}
+
+		[Fact]
+		public void EnhancedFrameWithoutItsOwnGroupTakesTheSharedGroupNotFrameOne() {
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("EnhancedFrame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.AddChild(frame, image);
+			DICOMCodec codec = new DICOMCodec(image);
+			IDataObject[] perFrame = new IDataObject[4];
+			for (int k = 1; k <= 4; k++) {
+				perFrame[k - 1] = FunctionalGroup(0x00209113U, 0x00200032U, new double[] { 0, 0, 10 * k });
+			}
+			codec.SetObjectArray(0x52009230U, perFrame);
+			codec.SetObjectArray(0x52009229U, new IDataObject[] { FunctionalGroup(0x00209113U, 0x00200032U, new double[] { 1, 2, 3 }) });
+			new DICOMCodec(frame).SetUInt32(0x2001107CU, 4);
+			Assert.Equal(new double[] { 1, 2, 3 }, new DICOMCodec(frame).ImagePosition);
+		}
+
+		[Fact]
+		public void EnhancedFrameMovesTheParentPositionWithTheSharedOrientation() {
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("EnhancedFrame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.AddChild(frame, image);
+			DICOMCodec codec = new DICOMCodec(image);
+			codec.SetDoubleStringArray(0x00200032U, new double[] { 5, 5, 0 });
+			codec.SetDoubleStringArray(0x00180088U, new double[] { 2 });
+			codec.SetObjectArray(0x52009229U, new IDataObject[] { FunctionalGroup(0x00209116U, 0x00200037U, new double[] { 1, 0, 0, 0, 1, 0 }) });
+			new DICOMCodec(frame).SetUInt32(0x2001107CU, 4);
+			// frame 4: 0 + 3 * 2 along the normal (0,0,1)
+			Assert.Equal(new double[] { 5, 5, 6 }, new DICOMCodec(frame).ImagePosition);
+		}
+
+		[Fact]
+		public void PixelAspectRatioWithoutSpacingOrRatioIsOneAndKeepsOk() {
+			DICOMCodec image = NewImage(12, 11, new ushort[4]);
+			Assert.True(image.Ok);
+			Assert.Equal(1.0, image.PixelAspectRatio);
+			Assert.True(image.Ok);
 		}
 
 		[Fact]

@@ -2077,6 +2077,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 						} else {
 							OpOk = false;
 						}
+					} else {
+						OpOk = true;
 					}
 				} else {
 					if (values[0] == values[1]) {
@@ -2223,15 +2225,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 							frameNr = (uint) GetUInt16(0x200110D7U);
 						} else {
 							frameNr = GetUInt32(0x2001107CU);
+							SaveOk();
 							ushort[] framePointers = GetUInt16Array( 0x00540080U, GetInt32( 0x00280008U ));
+							RestoreOk();
 							if (framePointers != null && frameNr > 0) {
 								frameNr = framePointers[frameNr - 1];
 							}
 						}
 						double[] iOrient = ImageOrientation;
 						double   sliceSpacing = GetDouble( 0x00180088U );
-						// Ok was set to true above, so this tests only whether reading the
-						// orientation and slice spacing failed since then.
+						// Ok was set to true above and the optional frame pointers do not count, so this
+						// tests only whether reading the frame number, orientation or slice spacing failed.
 						if (Ok) {
 							retVal = ComputeImagePositionForFrame(iOrient, retVal, sliceSpacing, frameNr);
 						}

@@ -17,7 +17,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get 
 			{ 
 				DICOM.ModalityGLTrafo[] val = null;
+				DisableRecursion();
 				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				EnableRecursion();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -55,7 +57,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get 
 			{ 
 				DICOM.VOIGLTrafo[] val = null;
+				DisableRecursion();
 				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				EnableRecursion();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -91,7 +95,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] val = null;
+				DisableRecursion();
 				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				EnableRecursion();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -127,7 +133,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double val = 0;
+				DisableRecursion();
 				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				EnableRecursion();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -163,7 +171,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double val = 0;
+				DisableRecursion();
 				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				EnableRecursion();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -198,7 +208,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] val = null;
+				DisableRecursion();
 				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				EnableRecursion();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -233,7 +245,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get 
 			{ 
 				double[] val = null;
+				DisableRecursion();
 				IDataObject[] dataObjects = GetObjectArray(0x52009230);
+				EnableRecursion();
 				if (dataObjects != null && dataObjects.Length > 0) 
 				{ 
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]); 
@@ -264,13 +278,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				} 
 				if (val != null) 
 				{ 
-					// Reset before ImageOrientation is read so its outcome decides whether the
-					// position is adjusted.
-					Ok = true; 
+					// Ok takes the outcome of ImageOrientation (not its failed try of the frame's own group);
+					// with the frame number and spacing reads after it, Ok decides whether the position is adjusted.
+					double[] ui = ImageOrientation;
+					Ok = OpOk; 
 					
 					uint iFrameIndexNumber = GetUInt32(0x2001107C);
 					double d0 = GetDouble(0x00180088);
-					double[] ui = ImageOrientation;
 					
 					if (Ok) 
 					{ 
