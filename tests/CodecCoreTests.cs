@@ -383,6 +383,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 
 			Assert.Equal(2, images.Length);
 			Assert.Equal(new ushort[] { 5, 6, 7, 8 }, new DICOMCodec(images[1]).GetPixels(0));
+			string uid0 = new DICOMCodec(images[0]).SOPInstanceUID;
+			Assert.NotNull(uid0);
+			Assert.NotEqual("1.2.3.4", uid0);
+			Assert.NotEqual(uid0, new DICOMCodec(images[1]).SOPInstanceUID);
 		}
 
 		// 9. URLRandomAccessByteInputStream

@@ -158,7 +158,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			ShutterCodec one = new ShutterCodec(shutter);
 			Assert.Equal(new int[] { 10, 20, 40, 20, 40, 60, 10, 60 }, one.GetCoordinates("RECTANGULAR"));
 			one.Translate(new Size(1, 2), "RECTANGULAR");
+			one.Translate(new Size(5, 5), "CIRCULAR");
 			Assert.Equal(new int[] { 11, 22, 41, 22, 41, 62, 11, 62 }, one.GetCoordinates("RECTANGULAR"));
+			Assert.Null(one.GetCoordinates("ELLIPSE"));
+			Assert.Null(one.GetCoordinates("POLYGONAL"));
 			Assert.Single(codec.GetObjectArray(0x20011069U));
 			codec.RemoveShutterObject(shutter);
 			Assert.False(codec.HasAttribute(0x20011069U));
@@ -234,6 +237,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
+		public void DICOMMergerLeavesTheSecondInputAsItWas() {
+			IDataObject[] states = new IDataObject[2];
+			for (int i = 0; i < 2; i++) {
+				DICOM.DisplayedArea area = new DICOM.DisplayedArea();
+				area.ImageReferences = new DICOM.ImageReferences();
+				area.ImageReferences.Add(Ref("1." + (i + 1)));
+				states[i] = PresentationCodec.CreatePresentationstate();
+				new PIIMCodec(states[i]).DisplayedAreas = new DICOM.DisplayedArea[] { area };
+			}
+			IDataObject merged = DICOMMerger.Merge(states[0], states[1]);
+			Assert.Equal(2, new PIIMCodec(merged).DisplayedAreas[0].ImageReferences.AsArray.Length);
+			Assert.Equal("1.2", Assert.Single(new PIIMCodec(states[1]).DisplayedAreas[0].ImageReferences.AsArray).SOPInstanceUID);
+		}
+
+		[Fact]
 		public void DICOMRepairUtilRepairsAnImageAndAPresentationState() {
 			IDataObject image = Image("1.1", "9.9", 8, 8);
 			new DICOMCodec(image).RemoveTag(0x0020000DU);
@@ -247,6 +265,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			Assert.True(new PresentationCodec(ps).References(image));
 			new DICOMRepairUtil(ps).ConvertToPureDICOM();
 			Assert.True(DICOMRepairUtil.IsPureDicom(ps));
+		}
+
+		[Fact]
+		public void DICOMRepairUtilGivesEveryRepairedImageItsOwnUIDs() {
+			DICOMCodec a = new DICOMCodec(Image("1.1", "9.9", 8, 8)), b = new DICOMCodec(Image("1.2", "9.9", 8, 8));
+			a.RemoveTag(0x00080018U);
+			b.RemoveTag(0x00080018U);
+			new DICOMRepairUtil(a.DataObject).Repair();
+			new DICOMRepairUtil(b.DataObject).Repair();
+			Assert.NotEqual(a.SOPInstanceUID, b.SOPInstanceUID);
+			Assert.NotEqual(a.SOPInstanceUID, a.GetString(0x00200052U));
 		}
 
 		[Fact]

@@ -3352,10 +3352,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			float[] coords = null;
 			if (Compare.EqualsIgnoreCase(shape, "POLYGONAL")) {
 				int[] points =     this.GetInt32Array(0x00181620U);
-				coords = new float[points.Length];
-				for (int i = 0; i < points.Length; i+=2) {
-					coords[i] = points[i + 1];
-					coords[i + 1] = points[i];
+				if (points != null) {
+					coords = new float[points.Length];
+					for (int i = 0; i < points.Length; i+=2) {
+						coords[i] = points[i + 1];
+						coords[i + 1] = points[i];
+					}
 				}
 			} else if (Compare.EqualsIgnoreCase(shape, "RECTANGULAR")) {
 				int[] left =  this.GetInt32Array(0x00181602U, 1);
@@ -3421,8 +3423,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		/// <summary>
 		/// Builds a new object with this image's layout and identifying attributes, without pixel
-		/// data. A fresh instance UID is created only when the source has none, so a source that
-		/// has one leaves the template without an instance UID.
+		/// data. The template is a new image, so it always gets a fresh instance UID.
 		/// </summary>
 		public virtual IDataObject ExtractImageTemplate() {
 			IDataObject retVal = null;
@@ -3455,10 +3456,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				String sopCU = this.SOPClassUID;
 				if (this.OpOk) {
 					codec.SOPClassUID = sopCU;
-					String sopIU = this.SOPInstanceUID;
-					if (sopIU == null) {
-						codec.CreateSOPInstanceUID();
-					}
+					codec.CreateSOPInstanceUID();
 					int inst = this.InstanceNumber;
 					if (this.OpOk) {
 						codec.InstanceNumber = inst;

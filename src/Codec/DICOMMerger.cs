@@ -58,12 +58,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		/// </param>
 		public static IDataObject Merge(IDataObject dataObject1, IDataObject dataObject2)
 		{
-			// Work on a copy so neither input is modified; attributes from dataObject2 are written
-			// over this copy.
+			// Work on copies so neither input is modified; attributes from dataObject2 are written
+			// over the copy of dataObject1.
 			IDataObject mergedDataObject = DICOMCodecUtils.DeepCopyDataObject(dataObject1, null);
 			PIIMCodec mergedPIIMCodec    = new PIIMCodec(mergedDataObject);
 
-			IList attributes = dataObject2.Attributes;
+			IList attributes = DICOMCodecUtils.DeepCopyDataObject(dataObject2, null).Attributes;
 			if (attributes != null && attributes.Count > 0)
 			{
 				int length = attributes.Count;

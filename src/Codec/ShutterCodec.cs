@@ -84,6 +84,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		public int[] GetCoordinates(string shape)
 		{
 			float[] original = GetShutterCoords(shape);
+			if (original == null)
+			{
+				return null;
+			}
 			int[] res = new int[original.Length];
 			for (int elem = 0; elem < original.Length; elem++)
 			{

@@ -537,8 +537,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		public static String CreateFakeSOPInstanceUID()
 		{
-			// Built from the tick count, so two calls within the same tick return the same UID.
-			String d = UID_BASE + (Environment.TickCount & 0xFFFFFFFF);
+			// Taken from the codec's UID generator, so every call returns a new UID.
+			String d = DICOMCodecUtils.GetDicomUID();
 			return d; 
 		}
 
