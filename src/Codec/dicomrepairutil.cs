@@ -47,6 +47,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private const string DEFAULT_DATE = "19960729";
 
 		static int					instanceNr				= 0;
+		static int					fakeUIDCount;
 
 		private const uint PatientNameTag = 0x00100010;
 		private const uint tagPatientId = 0x00100020;
@@ -537,8 +538,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		public static String CreateFakeSOPInstanceUID()
 		{
-			// Taken from the codec's UID generator, so every call returns a new UID.
-			String d = DICOMCodecUtils.GetDicomUID();
+			// The tick count and a running number, so every call returns a new UID.
+			String d = UID_BASE + (Environment.TickCount & 0xFFFFFFFF) + "." + System.Threading.Interlocked.Increment(ref fakeUIDCount);
 			return d; 
 		}
 
