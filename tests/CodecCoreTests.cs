@@ -43,6 +43,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			return group.DataObject;
 		}
 
+		/// <summary>A hierarchical image with one child of frameType: the image's codec, and the frame's.</summary>
+		private static DICOMCodec[] ImageWithFrame(string frameType) {
+			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject(frameType, DICOMCodec.DEFAULT_BROKER_CONTEXT);
+			DICOMCodecUtils.AddChild(frame, image);
+			return new[] { new DICOMCodec(image), new DICOMCodec(frame) };
+		}
+
 		private static DICOMCodec NewByteImage(int width, int samples, string photometric, byte[] pixels) {
 			DICOMCodec codec = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
 			codec.Size = new Size(width, 1);
@@ -108,43 +116,33 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 
 		[Fact]
 		public void EnhancedFrameTakesItsPositionFromItsOwnPerFrameGroup() {
-			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("EnhancedFrame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			DICOMCodecUtils.AddChild(frame, image);
-			DICOMCodec position = new DICOMCodec(DICOMCodec.CreateDataObject(null, DICOMCodec.DEFAULT_BROKER_CONTEXT));
-			position.SetDoubleStringArray(0x00200032U, new double[] { 1, 2, 30 });
-			DICOMCodec perFrame = new DICOMCodec(DICOMCodec.CreateDataObject(null, DICOMCodec.DEFAULT_BROKER_CONTEXT));
-			perFrame.SetObjectArray(0x00209113U, new IDataObject[] { position.DataObject });
-			new DICOMCodec(frame).SetObjectArray(0x52009230U, new IDataObject[] { perFrame.DataObject });
-			Assert.Equal(new double[] { 1, 2, 30 }, new DICOMCodec(frame).ImagePosition);
+			DICOMCodec frame = ImageWithFrame("EnhancedFrame")[1];
+			frame.SetObjectArray(0x52009230U, new IDataObject[] { FunctionalGroup(0x00209113U, 0x00200032U, new double[] { 1, 2, 30 }) });
+			Assert.Equal(new double[] { 1, 2, 30 }, frame.ImagePosition);
 		}
 
 		[Fact]
 		public void FrameWithoutAFrameNumberGetsTheImagePositionUnmoved() {
-			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("Frame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			DICOMCodecUtils.AddChild(frame, image);
-			DICOMCodec codec = new DICOMCodec(image);
+			DICOMCodec[] codecs = ImageWithFrame("Frame");
+			DICOMCodec codec = codecs[0];
 			codec.SetDoubleStringArray(0x00200032U, new double[] { 1, 2, 3 });
 			codec.SetDoubleStringArray(0x00200037U, new double[] { 1, 0, 0, 0, 1, 0 });
 			codec.NumberOfFrames = 2;
 			codec.SetUInt16Array(0x00540080U, new ushort[] { 1, 2 });
-			DICOMCodec frameCodec = new DICOMCodec(frame);
+			DICOMCodec frameCodec = codecs[1];
 			Assert.Equal(new double[] { 1, 2, 3 }, frameCodec.ImagePosition);
 			Assert.False(frameCodec.Ok);
 		}
 
 		[Fact]
 		public void FrameWithoutFramePointersIsMovedByItsFrameNumber() {
-			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("Frame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			DICOMCodecUtils.AddChild(frame, image);
-			DICOMCodec codec = new DICOMCodec(image);
+			DICOMCodec[] codecs = ImageWithFrame("Frame");
+			DICOMCodec codec = codecs[0];
 			codec.SetDoubleStringArray(0x00200032U, new double[] { 0, 0, 10 });
 			codec.SetDoubleStringArray(0x00200037U, new double[] { 1, 0, 0, 0, 1, 0 });
 			codec.SetDoubleStringArray(0x00180088U, new double[] { 2.5 });
 			codec.NumberOfFrames = 4;
-			DICOMCodec frameCodec = new DICOMCodec(frame);
+			DICOMCodec frameCodec = codecs[1];
 			frameCodec.SetUInt32(0x2001107CU, 4);
 			// frame 4: 10 + 3 * 2.5 along the normal (0,0,1)
 			Assert.Equal(new double[] { 0, 0, 17.5 }, frameCodec.ImagePosition);
@@ -152,32 +150,28 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 
 		[Fact]
 		public void EnhancedFrameWithoutItsOwnGroupTakesTheSharedGroupNotFrameOne() {
-			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("EnhancedFrame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			DICOMCodecUtils.AddChild(frame, image);
-			DICOMCodec codec = new DICOMCodec(image);
+			DICOMCodec[] codecs = ImageWithFrame("EnhancedFrame");
+			DICOMCodec codec = codecs[0];
 			IDataObject[] perFrame = new IDataObject[4];
 			for (int k = 1; k <= 4; k++) {
 				perFrame[k - 1] = FunctionalGroup(0x00209113U, 0x00200032U, new double[] { 0, 0, 10 * k });
 			}
 			codec.SetObjectArray(0x52009230U, perFrame);
 			codec.SetObjectArray(0x52009229U, new IDataObject[] { FunctionalGroup(0x00209113U, 0x00200032U, new double[] { 1, 2, 3 }) });
-			new DICOMCodec(frame).SetUInt32(0x2001107CU, 4);
-			Assert.Equal(new double[] { 1, 2, 3 }, new DICOMCodec(frame).ImagePosition);
+			codecs[1].SetUInt32(0x2001107CU, 4);
+			Assert.Equal(new double[] { 1, 2, 3 }, codecs[1].ImagePosition);
 		}
 
 		[Fact]
 		public void EnhancedFrameMovesTheParentPositionWithTheSharedOrientation() {
-			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			IDataObject frame = DICOMCodec.CreateHierarchicalDataObject("EnhancedFrame", DICOMCodec.DEFAULT_BROKER_CONTEXT);
-			DICOMCodecUtils.AddChild(frame, image);
-			DICOMCodec codec = new DICOMCodec(image);
+			DICOMCodec[] codecs = ImageWithFrame("EnhancedFrame");
+			DICOMCodec codec = codecs[0];
 			codec.SetDoubleStringArray(0x00200032U, new double[] { 5, 5, 0 });
 			codec.SetDoubleStringArray(0x00180088U, new double[] { 2 });
 			codec.SetObjectArray(0x52009229U, new IDataObject[] { FunctionalGroup(0x00209116U, 0x00200037U, new double[] { 1, 0, 0, 0, 1, 0 }) });
-			new DICOMCodec(frame).SetUInt32(0x2001107CU, 4);
+			codecs[1].SetUInt32(0x2001107CU, 4);
 			// frame 4: 0 + 3 * 2 along the normal (0,0,1)
-			Assert.Equal(new double[] { 5, 5, 6 }, new DICOMCodec(frame).ImagePosition);
+			Assert.Equal(new double[] { 5, 5, 6 }, codecs[1].ImagePosition);
 		}
 
 		[Fact]
