@@ -10,7 +10,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 	public class DICOMImageModelTests {
-		private static Array PixelsOf(DICOMImageModel model) {
+		internal static Array PixelsOf(DICOMImageModel model) {
 			model.Access();
 			try {
 				return (Array)model.Pixels.Clone();

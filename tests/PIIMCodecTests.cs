@@ -14,6 +14,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		private static IDataObject NewState() {
 			return DICOMCodec.CreateDataObject("PresentationState", DICOMCodec.DEFAULT_BROKER_CONTEXT);
 		}
+		// A VOI of centre 40, width 400 with a sub window of centre 100, width 200.
+		private static DICOM.VOIGLTrafo SubWindowTrafo() {
+			DICOM.VOIGLTrafo trafo = new DICOM.VOIGLTrafo();
+			trafo.WindowCenter = new[] { 40.0 };
+			trafo.WindowWidth = new[] { 400.0 };
+			trafo.WindowCenterSub = new[] { 100.0 };
+			trafo.WindowWidthSub = new[] { 200.0 };
+			return trafo;
+		}
+
 		/// <summary>
 		/// Appends a new item to a sequence of the state and gives a codec over it, for writing an
 		/// aspect in its private form.
@@ -212,11 +222,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		[Fact]
 		public void VoiTrafoKeepsItsSubWindowRoundingAndDynamicFlagInTheSoftcopyVoiSequence() {
 			PIIMCodec state = new PIIMCodec(NewState());
-			DICOM.VOIGLTrafo trafo = new DICOM.VOIGLTrafo();
-			trafo.WindowCenter = new[] { 40.0 };
-			trafo.WindowWidth = new[] { 400.0 };
-			trafo.WindowCenterSub = new[] { 100.0 };
-			trafo.WindowWidthSub = new[] { 200.0 };
+			DICOM.VOIGLTrafo trafo = SubWindowTrafo();
 			trafo.WindowRoundingFactor = 0.5f;
 			trafo.DynamicLinearVoi = true;
 
@@ -229,11 +235,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		[Fact]
 		public void ContrastBrightnessGoesToTheSubWindowOnlyWhileMixingIsEnabled() {
 			PIIMCodec state = new PIIMCodec(NewState());
-			DICOM.VOIGLTrafo trafo = new DICOM.VOIGLTrafo();
-			trafo.WindowCenter = new[] { 40.0 };
-			trafo.WindowWidth = new[] { 400.0 };
-			trafo.WindowCenterSub = new[] { 100.0 };
-			trafo.WindowWidthSub = new[] { 200.0 };
+			DICOM.VOIGLTrafo trafo = SubWindowTrafo();
 			state.VOIGLTrafos = new[] { trafo };
 			PIIMCodec mixing = AddItem(state, 0x2001106FU);
 

@@ -81,14 +81,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			for (int i = 0; i < frames.Length; i++) {
 				Assert.Same(frames[i], FrameUtilities.GetFrame(image, i + 1));
 			}
-			DICOMImageModel model = DICOMImageModel.CreateNonShared(frames[2]);
-			model.Access();
-			AssertChecker(model.Pixels);
-			model.DeAccess();
-			model = DICOMImageModel.CreateNonShared(FrameUtilities.GetFrame(image, 4));
-			model.Access();
-			Assert.Equal(Ramp(), model.Pixels);
-			model.DeAccess();
+			AssertChecker(DICOMImageModelTests.PixelsOf(DICOMImageModel.CreateNonShared(frames[2])));
+			Assert.Equal(Ramp(), DICOMImageModelTests.PixelsOf(DICOMImageModel.CreateNonShared(FrameUtilities.GetFrame(image, 4))));
 		}
 
 		[Fact]

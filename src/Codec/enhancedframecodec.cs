@@ -12,14 +12,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 		}
 
+		/// <summary>
+		/// The frame's own per-frame functional groups (5200,9230), not looked up in the parent,
+		/// whose sequence holds the groups of every frame.
+		/// </summary>
+		private IDataObject[] GetOwnPerFrameGroups()
+		{
+			DisableRecursion();
+			IDataObject[] dataObjects = GetObjectArray(0x52009230);
+			EnableRecursion();
+			return dataObjects;
+		}
+
 		public override DICOM.ModalityGLTrafo[] ModalityGLTrafos 
 		{ 
 			get 
 			{ 
 				DICOM.ModalityGLTrafo[] val = null;
-				DisableRecursion();
-				IDataObject[] dataObjects = GetObjectArray(0x52009230);
-				EnableRecursion();
+				IDataObject[] dataObjects = GetOwnPerFrameGroups();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -57,9 +67,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get 
 			{ 
 				DICOM.VOIGLTrafo[] val = null;
-				DisableRecursion();
-				IDataObject[] dataObjects = GetObjectArray(0x52009230);
-				EnableRecursion();
+				IDataObject[] dataObjects = GetOwnPerFrameGroups();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -95,9 +103,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] val = null;
-				DisableRecursion();
-				IDataObject[] dataObjects = GetObjectArray(0x52009230);
-				EnableRecursion();
+				IDataObject[] dataObjects = GetOwnPerFrameGroups();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -133,9 +139,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double val = 0;
-				DisableRecursion();
-				IDataObject[] dataObjects = GetObjectArray(0x52009230);
-				EnableRecursion();
+				IDataObject[] dataObjects = GetOwnPerFrameGroups();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -171,9 +175,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double val = 0;
-				DisableRecursion();
-				IDataObject[] dataObjects = GetObjectArray(0x52009230);
-				EnableRecursion();
+				IDataObject[] dataObjects = GetOwnPerFrameGroups();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -208,9 +210,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] val = null;
-				DisableRecursion();
-				IDataObject[] dataObjects = GetObjectArray(0x52009230);
-				EnableRecursion();
+				IDataObject[] dataObjects = GetOwnPerFrameGroups();
 				if (dataObjects != null && dataObjects.Length > 0)
 				{
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
@@ -245,9 +245,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get 
 			{ 
 				double[] val = null;
-				DisableRecursion();
-				IDataObject[] dataObjects = GetObjectArray(0x52009230);
-				EnableRecursion();
+				IDataObject[] dataObjects = GetOwnPerFrameGroups();
 				if (dataObjects != null && dataObjects.Length > 0) 
 				{ 
 					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]); 
