@@ -240,7 +240,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                         }
                      }
 
-                     GraphicsPath hitTestPath = new GraphicsPath();
+                     using GraphicsPath hitTestPath = new GraphicsPath();
 
                      // Open shapes such as lines and curves default to outline testing, because
                      // they enclose no area that IsVisible could hit.
@@ -316,7 +316,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                      // The pen width equals the tolerance, so an outline hit means the click lies
                      // within about half the tolerance of the line; square caps extend that margin
                      // past open ends.
-                     Pen hitTestPen = DrawUtil.CreatePen(Color.Empty, screenTolerance);
+                     using Pen hitTestPen = DrawUtil.CreatePen(Color.Empty, screenTolerance);
                      hitTestPen.StartCap = LineCap.Square;
                      hitTestPen.EndCap = LineCap.Square;
 
@@ -393,7 +393,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                         points[i] = points[i] * imageToScreen;
                      }
 
-                     GraphicsPath hitTestPath = new GraphicsPath();
+                     using GraphicsPath hitTestPath = new GraphicsPath();
 
                      // Switch on type - not all are implemented
                      if (Compare.EqualsIgnoreCase(shutterType, "RECTANGULAR"))
@@ -402,7 +402,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                         hitTestPath.CloseAllFigures();
                      }
 
-                     Pen hitTestPen = DrawUtil.CreatePen(Color.Empty, screenTolerance);
+                     using Pen hitTestPen = DrawUtil.CreatePen(Color.Empty, screenTolerance);
                      hitTestPen.StartCap = LineCap.Square;
                      hitTestPen.EndCap = LineCap.Square;
 
@@ -546,7 +546,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          SizeF sz = g.MeasureString(text, font);
          g.Dispose();
 
-         GraphicsPath hitTestPath = new GraphicsPath();
+         using GraphicsPath hitTestPath = new GraphicsPath();
 
          // Example: tolerance 4 at anchor (100, 50) with text 30 by 12 gives a rectangle from (98,
          // 48), 34 wide and 16 high: a margin of half the tolerance on every side.
@@ -587,7 +587,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          PointF src = new PointF(anchor.Point[0], anchor.Point[1]);
          PointF vp = DICOMCoordConverter.FromDICOM(src) * imageToScreen;
 
-         GraphicsPath hitTestPath = new GraphicsPath();
+         using GraphicsPath hitTestPath = new GraphicsPath();
 
          RectangleF rect = new RectangleF(vp.X - screenTolerance / 2, vp.Y - screenTolerance / 2, screenTolerance, screenTolerance);
          hitTestPath.AddRectangle(rect);
@@ -595,7 +595,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
 
          // The tolerance square is tested by its outline with a tolerance-wide pen, so the click
          // must land near the square's edge.
-         var pen = DrawUtil.CreatePen(Color.Empty, screenTolerance);
+         using var pen = DrawUtil.CreatePen(Color.Empty, screenTolerance);
          return hitTestPath.IsOutlineVisible(screenCoord, pen);
       }
 
@@ -631,7 +631,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
 
          RectangleF rect = new RectangleF(x, y, width, height);
 
-         GraphicsPath hitTestPath = new GraphicsPath();
+         using GraphicsPath hitTestPath = new GraphicsPath();
          hitTestPath.AddRectangle(rect);
          totalHitPath.AddPath(hitTestPath, false);
 

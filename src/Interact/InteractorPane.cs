@@ -297,7 +297,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
             // Hit paths are in view coordinates relative to ViewLocation, so the graphics are
             // shifted to match.
             g.TranslateTransform(ViewLocation.X, ViewLocation.Y);
-            g.DrawPath(DrawUtil.CreatePen(Color.FromArgb(119, Color.Blue), screenTolerance), hitPath);
+            using Pen hitPathPen = DrawUtil.CreatePen(Color.FromArgb(119, Color.Blue), screenTolerance);
+            g.DrawPath(hitPathPen, hitPath);
             // The path is drawn only once; later paints show it again only after a new probe
             // stores one.
             hitPath = null;

@@ -251,10 +251,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
         /// contrast of the text color when no shadow is given.
         /// </summary>
         public static void DrawString(Control plugin, RenderEventArgs ev, System.Drawing.Color color, System.Drawing.Font font, string str, System.Drawing.RectangleF area, System.Drawing.StringFormat stringFormat, System.Drawing.Color shadowColor, System.Drawing.Color background) {
-			System.Drawing.Brush brush = DrawUtil.CreateBrush(color, HasContrastedGfx(plugin));
+			using System.Drawing.Brush brush = DrawUtil.CreateBrush(color, HasContrastedGfx(plugin));
 			if (GfxPluginTools.HasOutlinedGfx(plugin)) {
 				System.Drawing.Color noFill = shadowColor.IsEmpty ? ColorUtils.Contrast(color) : shadowColor;
-				System.Drawing.Brush outlinedTextColorBrush = DrawUtil.CreateBrush(noFill, false);
+				using System.Drawing.Brush outlinedTextColorBrush = DrawUtil.CreateBrush(noFill, false);
 				// The shadow is cleared so that neither the outline passes nor the final pass draw
 				// a shadow; the outline replaces it.
 				shadowColor = System.Drawing.Color.Empty;
