@@ -7,6 +7,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Model;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool;
+using Zentevik.EvvaVex.Public.Applications.DataAccess.ImageInformationModel;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
@@ -83,6 +84,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			model.PresentationState = next;
 
 			new PresentationCodec(next).WindowCenter = new double[] { 200 };
+
+			Assert.True(WaitFor(() => notices > 0));
+		}
+
+		[Fact]
+		public void SceneNoticeWithoutAnImageGeometryStillPublishes() {
+			IDataObject ps = PresentationCodec.CreatePresentationstate();
+			DICOMPresentationModel model = DICOMPresentationModel.Create(ps, (IDataObject)null);
+			int notices = 0;
+			model.Changed += (sender, a) => notices++;
+			model.Activate();
+			IDataObject frame = DICOMCodec.CreateDataObject("FrameGeometry", null);
+			new SceneCodec(frame).FrameExtent = new SizeF(400, 300);
+			SceneCodec scene = new SceneCodec(DICOMCodec.CreateDataObject("Scene", null));
+			scene.SetObjectArray(TagFactory.TagSceneViewGeometry, new IDataObject[] { frame });
+			scene.DisplayColumns = 200;
+			scene.DisplayRows = 100;
+
+			new SceneCodec(ps).Scene = scene.DataObject;
 
 			Assert.True(WaitFor(() => notices > 0));
 		}

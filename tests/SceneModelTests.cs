@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using Xunit;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.Volume;
@@ -50,6 +51,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 	}
 
 	public class DICOMVolumeModelTests {
+		/// <summary>A volume whose next slice finishes loading just before a handler is subscribed.</summary>
+		private sealed class LateVolume : MemoryVolume, IVolumePartialLoad {
+			public LateVolume(Brick3d brick)
+				: base("1.2.3", new Size3i(4, 2, 3), brick, 16, 12, 1, false, "1.2.9", null) {
+			}
+
+			event EventHandler IVolumePartialLoad.LoadProgressChanged {
+				add { AddSlice(new ushort[8]); LoadProgressChanged += value; }
+				remove { LoadProgressChanged -= value; }
+			}
+		}
+
 		[Fact]
 		public void ActiveVolumeModelGrowsAsSlicesLoad() {
 			Brick3d brick = new Brick3d(new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(0, 1, 0), new Point3d(4, 2, 3));
@@ -64,6 +77,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				Assert.Equal(3, model.Capacity);
 				Assert.Equal(new Point3F(0, 0, 1), model.AxisZ);
 				Assert.Equal("1.2.9", model.FrameOfReferenceUid);
+			}
+		}
+
+		[Fact]
+		public void SliceLoadedWhileTheModelSubscribesIsAdded() {
+			Brick3d brick = new Brick3d(new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(0, 1, 0), new Point3d(4, 2, 3));
+			using (LateVolume volume = new LateVolume(brick)) {
+				volume.AddSlice(new ushort[8]);
+				DICOMVolumeModel model = DICOMVolumeModel.Create(volume);
+
+				model.Activate();
+
+				Assert.Equal(2, model.Count);
 			}
 		}
 	}

@@ -93,7 +93,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                 PresentationCodec presentationCodec = new PresentationCodec(codec);
                                 if (presentationCodec.HasScene())
                                 {
-                                    DICOMSceneModel dicomSceneModel = new DICOMSceneModel(codec, geometry);
+                                    DICOMSceneModel dicomSceneModel = new DICOMSceneModel(presentationCodec, geometry);
                                     viewGeometry = dicomSceneModel.ViewGeometry;
                                 }
 

@@ -176,6 +176,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                 // retried on a later read rather than replacing a buffer in use.
                 if ((pixmap == null) || pixmapSwapRequired) {
                     lock (this) {
+                        // Another reader may have built the pixmap while this one waited.
+                        if (pixmap != null && !pixmapSwapRequired) return pixmap;
                         if (pixmap != null && ((Zentevik.EvvaVex.Private.Interfaces.Viewing.Display.IAccess)pixmap).IsAccessed()) {
                             JLog.Info = "Swap later";
                             //request repaint

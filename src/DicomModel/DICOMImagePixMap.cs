@@ -342,10 +342,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                         if (bulkTicket != null)
                         {
                             bulkPtr = BulkDataService.Access(bulkTicket);
+                            // Compose runs on every first access inside the lock, unless another
+                            // thread has already cleared the ticket.
+                            BulkDataService.Compose(bulkTicket);
                         }
-                        // Compose runs on every first access inside the lock, even when another
-                        // thread has already cleared the ticket.
-                        BulkDataService.Compose(bulkTicket);
                     }
                 }
                 return bulkPtr;
@@ -647,13 +647,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             }
             else if (bitsAllocated <= 16)
             {
-                // An odd byte count drops its last byte here, while the copy below still moves
-                // nrOfBytes bytes into the word array.
+                // An odd byte count drops its last byte, so only whole words are copied into the
+                // word array.
                 long count = nrOfBytes / 2;
                 ushort[] words = (ushort[])ArrayFactory.Create(typeof(ushort), count);
                 fixed (ushort* target = words)
                 {
-                    ArrayFactory.Copy(bulkPtr, new IntPtr(target), nrOfBytes);
+                    ArrayFactory.Copy(bulkPtr, new IntPtr(target), count * 2);
                 }
                 if (isSigned)
                 {

@@ -281,10 +281,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
 						// A new scene may bring a different result grid. Geometry is rebuilt from
 						// that grid but keeps the stored and allocated bits and the signedness of
-						// the current geometry. Transformation is dropped only when the geometry
-						// really differs.
+						// the current geometry, so it is rebuilt only when there is one.
+						// Transformation is dropped only when the geometry really differs.
 						var grid = new SceneCodec(PresentationState).SceneResultGrid;
-						if (grid != null)
+						if (grid != null && geometry != null)
 						{
 							var newGeometry =
 								new ImageGeometry(

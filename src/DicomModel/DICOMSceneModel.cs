@@ -885,6 +885,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     // both rotated and shifted by the frame origin.
                     m3DLightOrign = m3DLightOrign * RotateMatrix(origin, axisX, axisY);
                 }
+                // case ConeGeometry
+                if (scene.Geometry as Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ConeGeometry != null)
+                {
+                    Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ConeGeometry coneGeo = (Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ConeGeometry)scene.Geometry;
+
+                    System.Windows.Media.Media3D.Vector3D axisX = new System.Windows.Media.Media3D.Vector3D(coneGeo.AxisX.X, coneGeo.AxisX.Y, coneGeo.AxisX.Z);
+                    System.Windows.Media.Media3D.Vector3D axisY = new System.Windows.Media.Media3D.Vector3D(coneGeo.AxisY.X, coneGeo.AxisY.Y, coneGeo.AxisY.Z);
+                    System.Windows.Media.Media3D.Point3D origin = new System.Windows.Media.Media3D.Point3D(coneGeo.Origin.X, coneGeo.Origin.Y, coneGeo.Origin.Z);
+
+                    m3DLightOrign = m3DLightOrign * RotateMatrix(origin, axisX, axisY);
+                }
                 
             }
 

@@ -225,8 +225,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
         }
 
         /// <summary>
-        /// Converts every x,y pair in place to coordinates relative to the given image size; the
-        /// array is expected to have even length.
+        /// Converts every x,y pair in place to coordinates relative to the given image size; an
+        /// odd trailing value is left as it is.
         /// </summary>
         private void Normalize(float[] coords, Size size)
         {
@@ -236,7 +236,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
                 int num = coords.Length;
 
-                for (int i = 0; i < num; i += 2)
+                for (int i = 0; i + 1 < num; i += 2)
                 {
                     float x = coords[i];
                     float y = coords[i + 1];

@@ -169,10 +169,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                 {
                     if (!(volume is IVolumePartialCompose))
                     {
-                        // Catching up before subscribing avoids missing slices that finished
-                        // loading while inactive.
-                        SynchronizeWithDataView();
+                        // Subscribing before catching up avoids missing slices that finished
+                        // loading while inactive or while subscribing.
                         ((IVolumePartialLoad)volume).LoadProgressChanged += OnVolumeImagesAdded;
+                        SynchronizeWithDataView();
                     }
                     activeModels[volume] = this;
                 }
@@ -224,21 +224,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
         {
             // Adds only the slices between those already held and the count implied by load
             // progress. For example 50% of 200 slices with 40 held adds slices 40 to 99.
-            int i0 = Count;
-            int iN = (int)Math.Round(((IVolumePartialLoad)volume).LoadProgress / 100d * volume.Geometry.NumberOfVoxels.Z);
-
-            for (int iz = i0; iz < iN; iz++)
+            // Locked so that a progress event during Activate's catch-up adds no slice twice.
+            lock (this)
             {
-                ISlicedVolume slicedVolume = volume as ISlicedVolume;
-                IVolumeSlice sm = slicedVolume[iz];
-                if (sm == null)
+                int i0 = Count;
+                int iN = (int)Math.Round(((IVolumePartialLoad)volume).LoadProgress / 100d * volume.Geometry.NumberOfVoxels.Z);
+
+                for (int iz = i0; iz < iN; iz++)
                 {
-                    // Stops at the first slice not yet in memory; a later sync resumes from there
-                    // because Count has not grown past it.
-                    break; // not in memory
+                    ISlicedVolume slicedVolume = volume as ISlicedVolume;
+                    IVolumeSlice sm = slicedVolume[iz];
+                    if (sm == null)
+                    {
+                        // Stops at the first slice not yet in memory; a later sync resumes from there
+                        // because Count has not grown past it.
+                        break; // not in memory
+                    }
+                    IntPtr pixel = sm.Pixels; // pointer to image 
+                    Add(pixel);
                 }
-                IntPtr pixel = sm.Pixels; // pointer to image 
-                Add(pixel);
             }
         }
     }
