@@ -82,6 +82,51 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
+		public void PaintsTheGridOfAnAxisWithoutAPen() {
+			Chart.Chart chart = LineChart();
+			chart.BackColor = Color.White;
+			chart.XAxis.Pen = null;
+			chart.XAxis.GridPen = new Pen(Color.Red, 1);
+			using (Bitmap bmp = new Bitmap(400, 300)) {
+				using (Graphics g = Graphics.FromImage(bmp)) {
+					chart.Paint(g, bmp.Size);
+				}
+				Assert.True(CountColor(bmp, c => c.R > 200 && c.G < 100 && c.B < 100) > 100);
+			}
+		}
+
+		[Fact]
+		public void AxesThatFallBackToTheTopAndRightEdgesLabelOutsideThePlot() {
+			// Every sample lies left of and below zero, so the X axis falls back to the top edge of the
+			// function area (40,30 320x240) and the Y axis to its right edge.
+			Chart.Chart chart = new Chart.Chart(null);
+			chart.BackColor = Color.White;
+			chart.ShowLegend = false;
+			ChartFunction f = Function("negative", ChartFunction.Style.Linear, ChartFunction.FillMode.None, Color.Blue, -30);
+			f.Clear();
+			for (int x = -25; x <= -5; x++) {
+				f[x] = -30 + 10 * (float)Math.Sin(x / 3.0);
+			}
+			chart.Functions.Add(f);
+			using (Bitmap bmp = new Bitmap(400, 300)) {
+				using (Graphics g = Graphics.FromImage(bmp)) {
+					chart.Paint(g, bmp.Size);
+				}
+				bmp.Save(CodecCoreTests.TempFile("chart-top-right-axes.png"), ImageFormat.Png);
+				Func<Color, bool> dark = c => c.R < 100 && c.G < 100 && c.B < 100;
+				using (Bitmap plot = bmp.Clone(new RectangleF(42, 33, 315, 235), bmp.PixelFormat)) {
+					Assert.Equal(0, CountColor(plot, dark));
+				}
+				using (Bitmap above = bmp.Clone(new RectangleF(40, 0, 320, 28), bmp.PixelFormat)) {
+					Assert.True(CountColor(above, dark) > 20);
+				}
+				using (Bitmap right = bmp.Clone(new RectangleF(363, 30, 37, 240), bmp.PixelFormat)) {
+					Assert.True(CountColor(right, dark) > 20);
+				}
+			}
+		}
+
+		[Fact]
 		public void PaintsChartLayersIntoAPresentationStateAndRemovesThem() {
 			IDataObject image = DICOMCodec.CreateHierarchicalDataObject("Image", null);
 			DICOMCodec imageCodec = new DICOMCodec(image);

@@ -194,7 +194,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         /// <summary>
         /// Draws grid lines on their own layer, below the axis layer that holds ticks, labels and
         /// the axis line. Nothing is drawn for an empty area, an empty domain, or when both pens
-        /// are null.
+        /// are null; without an axis pen only the grid is drawn.
         /// </summary>
         internal void Paint(IDataObject ps, Graphics graphics, RectangleF functionArea, RectangleF chartArea, bool normalized)
         {
@@ -299,13 +299,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             // Collects the regions already taken by the name and labels; the name is drawn first,
             // so its region is in the list before any tick label.
             RectangleFList tickLabelRegions = new RectangleFList();
-            DrawNameAndUnits(axisLocation, axisLength, painter, functionArea, chartArea, tickLabelRegions);
+            if (this.axisPen != null)
+            {
+                DrawNameAndUnits(axisLocation, axisLength, painter, functionArea, chartArea, tickLabelRegions);
+            }
 
             TextArea textArea = new TextArea();
             textArea.Size = tickSize;
             textArea.TextDirection = tickDirection;
-            textArea.ForeColor = axisPen.Color;
-            textArea.ShadowColor = TextShadow ? ColorUtils.CreateShadowColor(axisPen.Color) : Color.Empty;
+            textArea.ForeColor = axisPen?.Color ?? Color.Empty;
+            textArea.ShadowColor = TextShadow && axisPen != null ? ColorUtils.CreateShadowColor(axisPen.Color) : Color.Empty;
             textArea.Font = TickFont;
             // Ticks with a label get a full-length tick, a grid line and the label; ticks without
             // one get a half-length tick only.
@@ -334,6 +337,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                         }
                         gridPainter.DrawLine(this.GridPen, gridOrigin.X, gridOrigin.Y, gridEnd.X, gridEnd.Y);
 
+                    }
+                    if (this.axisPen == null)
+                    {
+                        continue;
                     }
                     //draw tick
                     LineF line = new LineF();
@@ -370,8 +377,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                             textArea.StringAlignment = StringAlignment.Center;
                         }
                         PointF tp = new PointF(axisLocation.X + tick.Position, axisLocation.Y + tickDirectionSign*tickLength);
-                        // Top labels sit above the tick end, others below it, centred on the tick.
-                        if (this.Position == ScalePosition.Top)
+                        // Labels of upward ticks (top edge) sit above the tick end, others below
+                        // it, centred on the tick.
+                        if (tickDirectionSign < 0)
                         {
                             textArea.X = tp.X - textArea.Width/2;
                             textArea.Y = tp.Y - textArea.Height;
@@ -393,9 +401,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                             textArea.StringAlignment = StringAlignment.Center;
                         }
                         PointF tp = new PointF(axisLocation.X + tickDirectionSign*tickLength, axisLocation.Y - tick.Position);
-                        // Right-side labels start at the tick end; others end there, centred
-                        // vertically on the tick.
-                        if (this.Position == ScalePosition.Right)
+                        // Labels of rightward ticks (right edge) start at the tick end; others end
+                        // there, centred vertically on the tick.
+                        if (tickDirectionSign > 0)
                         {
                             textArea.X = tp.X;
                             textArea.Y = tp.Y - textArea.Height/2;
@@ -408,7 +416,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                     }
                     painter.DrawTextArea(textArea, tickLabelRegions);
                 }
-                else
+                else if (this.axisPen != null)
                 {
                     LineF line = new LineF();
                     if (this.orientation == Orientation.Horizontal)
@@ -429,7 +437,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                 }
             }
             // A zero-width pen still draws ticks but skips the axis line itself.
-            if (0 < Pen.Width)
+            if (Pen != null && 0 < Pen.Width)
             {
                 if (this.orientation == Orientation.Horizontal)
                 {
