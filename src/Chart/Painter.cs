@@ -209,13 +209,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             if (this.graphics != null)
             {
                 GraphicsPath gpath = new GraphicsPath();
-                // Only straight segments are added on screen, so the bezier flag affects only
-                // codec output.
-                gpath.AddLines(contourPoints);
+                // A bezier contour is added as a curve, as DrawPath draws its outline.
+                if (bezier)
+                {
+                    gpath.AddCurve(contourPoints);
+                }
+                else
+                {
+                    gpath.AddLines(contourPoints);
+                }
                 // Closing the figure joins the last contour point back to the first, along the
                 // fill baseline.
                 gpath.CloseAllFigures();
                 GdiGraphicsUtil.FillPath(this.graphics, DrawUtil.CreateBrush(fillColor), gpath);
+                gpath.Dispose();
             }
             else
             {
@@ -245,6 +252,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                 }
 
                 GdiGraphicsUtil.DrawPath(this.graphics, PixelPen(pen), gpath);
+                gpath.Dispose();
             }
             else
             {

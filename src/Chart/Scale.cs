@@ -46,11 +46,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             get => domain;
             set
             {
-                domain = value;
-                if (Compare.Floats(domain.Low, domain.High) > 0)
+                if (Compare.Floats(value.Low, value.High) > 0)
                 {
-                    throw new ArgumentException("Illegal domain:" + domain);
+                    throw new ArgumentException("Illegal domain:" + value);
                 }
+                domain = value;
             }
         }
 
