@@ -95,8 +95,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         {
             if (this.graphics != null)
             {
-                // A new brush is created on every call.
-                GdiGraphicsUtil.FillRectangle(this.graphics, DrawUtil.CreateBrush(fillColor), left, top, width, height);
+                // A new brush is created on every call and disposed after the fill.
+                using Brush fillBrush = DrawUtil.CreateBrush(fillColor);
+                GdiGraphicsUtil.FillRectangle(this.graphics, fillBrush, left, top, width, height);
             }
             else
             {
@@ -119,11 +120,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             {
                 if (!fillColor.IsEmpty)
                 {
-                    GdiGraphicsUtil.FillRectangle(this.graphics, DrawUtil.CreateBrush(fillColor), left, top, width,
+                    using Brush fillBrush = DrawUtil.CreateBrush(fillColor);
+                    GdiGraphicsUtil.FillRectangle(this.graphics, fillBrush, left, top, width,
                                                   height);
                 }
                 // The outline is drawn after the fill, so the fill never covers it.
-                GdiGraphicsUtil.DrawRectangle(this.graphics, PixelPen(pen), left, top, width, height);
+                using Pen pixelPen = PixelPen(pen);
+                GdiGraphicsUtil.DrawRectangle(this.graphics, pixelPen, left, top, width, height);
             }
             else
             {
@@ -144,9 +147,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             {
                 // The marker is sized at twice the pen width, converted from points to pixels at
                 // the target DPI.
+                using Pen pixelPen = PixelPen(pen);
                 GdiGraphicsUtil.DrawMarker(this.graphics,
                                            (float) Resolution.PointsToPixels(pen.Width*2, graphics.DpiX),
-                                           PixelPen(pen),
+                                           pixelPen,
                                            GdiGraphicsUtil.LineCapToMarker(marker), new PointF(x, y));
             }
             else
@@ -167,7 +171,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         {
             if (this.graphics != null)
             {
-                GdiGraphicsUtil.DrawLine(this.graphics, PixelPen(pen), x1, y1, x2, y2);
+                using Pen pixelPen = PixelPen(pen);
+                GdiGraphicsUtil.DrawLine(this.graphics, pixelPen, x1, y1, x2, y2);
             }
             else
             {
@@ -188,7 +193,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         {
             if (this.graphics != null)
             {
-                GdiGraphicsUtil.DrawLine(this.graphics, PixelPen(pen), x1, y1, x2, y2,
+                using Pen pixelPen = PixelPen(pen);
+                GdiGraphicsUtil.DrawLine(this.graphics, pixelPen, x1, y1, x2, y2,
                                          GdiGraphicsUtil.LineCapToMarker(lineCap),
                                          GdiGraphicsUtil.LineCapToMarker(lineCap));
             }
@@ -221,7 +227,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                 // Closing the figure joins the last contour point back to the first, along the
                 // fill baseline.
                 gpath.CloseAllFigures();
-                GdiGraphicsUtil.FillPath(this.graphics, DrawUtil.CreateBrush(fillColor), gpath);
+                using Brush fillBrush = DrawUtil.CreateBrush(fillColor);
+                GdiGraphicsUtil.FillPath(this.graphics, fillBrush, gpath);
                 gpath.Dispose();
             }
             else
@@ -251,7 +258,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                     gpath.AddLines(points);
                 }
 
-                GdiGraphicsUtil.DrawPath(this.graphics, PixelPen(pen), gpath);
+                using Pen pixelPen = PixelPen(pen);
+                GdiGraphicsUtil.DrawPath(this.graphics, pixelPen, gpath);
                 gpath.Dispose();
             }
             else
