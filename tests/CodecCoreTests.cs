@@ -1,8 +1,11 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Threading;
 using Xunit;
 using Zentevik.EvvaVex.Private.Base.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -233,6 +236,50 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			byte[] buffer = new byte[2];
 			Assert.Equal(2, bulk.GetBulkSegment(1, 2, ref buffer, 0));
 			Assert.Equal(new byte[] { 2, 3 }, buffer);
+		}
+
+		/// <summary>Stream bulk whose first open waits, up to half a second, until another reader is done.</summary>
+		private class SlowStreamBulk : IBulkDataStreamAccess, IDataAttributeValue {
+			private readonly byte[] bytes;
+			internal readonly ManualResetEventSlim Opened = new ManualResetEventSlim();
+			internal readonly ManualResetEventSlim OtherReaderDone = new ManualResetEventSlim();
+
+			internal SlowStreamBulk(byte[] bytes) {
+				this.bytes = bytes;
+			}
+
+			public Stream OpenStream() {
+				if (!Opened.IsSet) {
+					Opened.Set();
+					OtherReaderDone.Wait(500);
+				}
+				return new MemoryStream(bytes);
+			}
+
+			public void Init(long length) { throw new NotSupportedException(); }
+			public void Init(byte[] bulk) { throw new NotSupportedException(); }
+			public long Size { get { return bytes.Length; } }
+			public void InitFrom(IDataAttributeValue dataAttributeValue) { throw new NotSupportedException(); }
+			public int NrOfElements { get { return 1; } }
+			public CompareResult Compare(IDataAttributeValue compareValue) { return CompareResult.CouldNotBeCompared; }
+		}
+
+		[Fact]
+		public void TwoCodecsReadingOneStreamBulkAtOnceBothGetItsBytes() {
+			SlowStreamBulk bulk = new SlowStreamBulk(new byte[] { 1, 2, 3, 4 });
+			DICOMCodec first = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			DICOMCodec second = new DICOMCodec(DICOMCodec.CreateDataObject("Image", DICOMCodec.DEFAULT_BROKER_CONTEXT));
+			first.SetAttributeValue(0x7FE00010U, 21, 13, bulk);
+			second.SetAttributeValue(0x7FE00010U, 21, 13, bulk);
+			byte[] firstBytes = null;
+			Thread reader = new Thread(() => firstBytes = first.GetRawPixels(-1, 0x7FE00010U));
+			reader.Start();
+			Assert.True(bulk.Opened.Wait(5000));
+			byte[] secondBytes = second.GetRawPixels(-1, 0x7FE00010U);
+			bulk.OtherReaderDone.Set();
+			reader.Join();
+			Assert.Equal(new byte[] { 1, 2, 3, 4 }, firstBytes);
+			Assert.Equal(new byte[] { 1, 2, 3, 4 }, secondBytes);
 		}
 
 		// 5. Transforms, palettes, overlays, shutters and references
@@ -471,6 +518,45 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				MemoryStream copy = new MemoryStream();
 				stream.CopyTo(copy);
 				Assert.Equal(new byte[] { 9, 8, 7 }, copy.ToArray());
+				Assert.Equal(0, stream.Read(new byte[4], 0, 4));
+				stream.Position = 1;
+				Assert.Equal(8, stream.ReadByte());
+			}
+		}
+
+		/// <summary>Answers every address of its scheme with Bytes through a stream that cannot seek, as a web response does.</summary>
+		private class ForwardOnlyRequest : WebRequest, IWebRequestCreate {
+			internal static readonly byte[] Bytes = { 9, 8, 7 };
+
+			public WebRequest Create(Uri uri) {
+				return new ForwardOnlyRequest();
+			}
+
+			public override WebResponse GetResponse() {
+				return new ForwardOnlyResponse();
+			}
+		}
+
+		private class ForwardOnlyResponse : WebResponse {
+			public override Stream GetResponseStream() {
+				return new ForwardOnlyStream(ForwardOnlyRequest.Bytes);
+			}
+		}
+
+		private class ForwardOnlyStream : MemoryStream {
+			public ForwardOnlyStream(byte[] bytes) : base(bytes) {}
+			public override bool CanSeek { get { return false; } }
+			public override long Length { get { throw new NotSupportedException(); } }
+			public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+		}
+
+		[Fact]
+		public void UrlStreamFromAWebAddressReadsToTheEndAndRewindReopens() {
+			WebRequest.RegisterPrefix("forward-only", new ForwardOnlyRequest());
+			using (URLRandomAccessByteInputStream stream = new URLRandomAccessByteInputStream(new Uri("forward-only://host/url.bin"))) {
+				MemoryStream copy = new MemoryStream();
+				stream.CopyTo(copy);
+				Assert.Equal(ForwardOnlyRequest.Bytes, copy.ToArray());
 				Assert.Equal(0, stream.Read(new byte[4], 0, 4));
 				stream.Position = 1;
 				Assert.Equal(8, stream.ReadByte());

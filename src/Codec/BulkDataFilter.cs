@@ -284,8 +284,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
            if (minimizeBitsAllocated)
            {
                // Example: 12 bits stored in 16 allocated stays 16; 8 stored in 16 allocated drops
-               // to 8.
+               // to 8, and a high bit above the smaller allocation is aligned down into it.
                convertedBitsAllocated = (8 * NrOfBytesFor(bitsStored));
+               if (convertedHighBit >= convertedBitsAllocated)
+               {
+                   convertedHighBit = bitsStored - 1;
+               }
            }
            else
            {

@@ -39,6 +39,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		private static readonly DICOMCodec NULL_CODEC = new DICOMCodec();
 		private static IBulkDataStreamAccess bulkDataStream = null;
 		private static BulkDataWindow bulkDataStreamProxy = null;
+		private static readonly object bulkDataStreamLock = new object();
 
 		private IDataObject dataObject;
 		private DICOMCodec parentCodec;
@@ -100,15 +101,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			}
 		}
 		/// <summary>
-		/// The data object is built lazily from whatever was passed to Init. The outer null check
-		/// skips the lock once it is set. The Compose methods read DataObject, HasPixelData and
-		/// Dictionary themselves; the lock is reentrant, so those reads come back into this getter
-		/// on the same thread. The composing flag makes such a reentrant call return the current
+		/// The data object is built lazily from whatever was passed to Init. The outer check skips
+		/// the lock once it is set and no compose is running. The Compose methods read DataObject,
+		/// HasPixelData and Dictionary themselves; the lock is reentrant, so those reads come back
+		/// into this getter on the same thread. The composing flag makes such a reentrant call return the current
 		/// field, which may still be null, instead of composing again without end.
 		/// </summary>
 		public virtual IDataObject DataObject {
 			get {
-				if (this.dataObject != null) {
+				if (this.dataObject != null && !this.composing) {
 					return dataObject;
 				}
 				lock (this) {
@@ -181,6 +182,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				} catch {
 					this.dataObject = null;
 				}
+				inStream.Close();
 				if (this.dataObject == null) {
 					try {
 						this.dataObject = StreamerUtil.ReadHierarchicalDataObjectFromXMLFile(anURL.LocalPath + anURL.Fragment, this.Dictionary);
@@ -197,10 +199,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				if (this.dataObject == null) {
 					dataObject = StreamerUtil.ReadDataObjectFromXMLFile(anURL.LocalPath + anURL.Fragment, this.Dictionary);
 				}
-				inStream.Close();
 			} else {
-				// url_stream is constructed but the read below goes through the local path.
+				// url_stream is constructed, and closed again at once, but the read below goes
+				// through the local path.
 				URLRandomAccessByteInputStream url_stream = new URLRandomAccessByteInputStream(anURL);
+				url_stream.Close();
 				
 				string path = anURL.LocalPath;
 				dataObject = ReadDICOMStream(path);
@@ -698,15 +701,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				} else {
 					segment = (byte[])ArrayFactory.Create(typeof(byte), size);
 					// Stream bulk goes through a BulkDataWindow kept in static fields. The window
-					// is shared by all codec instances and rebuilt whenever a different bulk
-					// object arrives. Otherwise it is reused even when offset and size differ from
-					// those it was set up with.
-					if (!ReferenceEquals(bulkDataStream, bulkData)) {
-						bulkDataStream = (IBulkDataStreamAccess)bulkData;
-						bulkDataStreamProxy = new BulkDataWindow();
-						bulkDataStreamProxy.Init(offset, size, bulkData);
+					// is shared by all codec instances, so it is set up and read under one static
+					// lock, and rebuilt whenever a different bulk object arrives. Otherwise it is
+					// reused even when offset and size differ from those it was set up with.
+					long read;
+					lock (bulkDataStreamLock) {
+						if (!ReferenceEquals(bulkDataStream, bulkData)) {
+							bulkDataStream = (IBulkDataStreamAccess)bulkData;
+							bulkDataStreamProxy = new BulkDataWindow();
+							bulkDataStreamProxy.Init(offset, size, bulkData);
+						}
+						read = bulkDataStreamProxy.GetBulkSegment(offset, size, ref segment, 0L);
 					}
-					long read = bulkDataStreamProxy.GetBulkSegment(offset, size, ref segment, 0L);
 					if (read != size) {
 						ArrayFactory.ReUse(segment);
 						JLog.Error = "Error reading DAI.IBulkDataStreamAccess: " +
@@ -859,10 +865,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 						} else {
 							Ok = false;
 							JLog.Error = "overlay pixels not found";
+							return null;
 						}
 						// Presence is checked in the overlay's own group. These optional fields
-						// apply only when pixels were found, because retVal is still null
-						// otherwise.
+						// apply only when pixels were found; without them no overlay is returned.
 						if (HasAttribute(groupMask | 0x60000022U)) {
 							retVal.Description = GetString(groupMask | 0x60000022U);
 						}
@@ -3138,10 +3144,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			Stream fileStream = new FileStream(filename, FileMode.Create );
 			Stream outStream = new BufferedStream(fileStream, STREAM_BUFFER_SIZE);
 			byte[] bytes = memStream.ToArray();
-			outStream.Write(bytes, 0, bytes.Length);
-			memStream.Close();
-			outStream.Close();
-			fileStream.Close();
+			try {
+				outStream.Write(bytes, 0, bytes.Length);
+			} finally {
+				memStream.Close();
+				outStream.Close();
+				fileStream.Close();
+			}
 		}
 		public override void WriteDicomStream(int aFrame, Stream output) {
 			this.WriteDicomStream(output);
@@ -3567,16 +3576,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 
 		/// <summary>
 		/// A MIME type with no installed GDI+ encoder gives a null info, which Save does not
-		/// accept. The bitmap is disposed only after a successful save.
+		/// accept. The bitmap is disposed whether or not the save succeeds.
 		/// </summary>
 		private void WriteEncodedStream(int aFrame, Stream output, String encoderMimeType, EncoderParameters encoderParameters) {
 			Bitmap image = this.CreateBitmap(aFrame);
 
 			ImageCodecInfo info = GetEncoderInfo(encoderMimeType);
 
-			image.Save(output, info, encoderParameters);
-
-			image.Dispose();
+			try {
+				image.Save(output, info, encoderParameters);
+			} finally {
+				image.Dispose();
+			}
 		}
 
 		private void WriteEncodedStream(int aFrame, Stream output, String encoderMimeType) {

@@ -1098,8 +1098,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
             // Tags come only from object1. Because the attribute counts already match, a tag
             // present in object2 but missing from object1 shows up as a null value on one side and
-            // fails the comparison. When one of the counted attributes is the ignored tag, the
-            // extra tags in the other object go unchecked.
+            // fails the comparison. When object1 counts the ignored tag and object2 does not,
+            // object2 holds a tag that object1 lacks, so the objects differ.
             uint[] t1 = object1.AttributeTags;
 
             for (int i = 0; i < n1; i++)
@@ -1117,6 +1117,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     {
                         return false;
                     }
+                }
+                else if (!object2.HasAttribute(t))
+                {
+                    return false;
                 }
             }
 

@@ -16,7 +16,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
         public override bool CanRead { get { return true; } }
         public override bool CanWrite { get { return false; } }
-        public override bool CanSeek { get { return true; } }
+        public override bool CanSeek { get { return url.IsFile; } }
         public override long Length { get { return inputStream.Length; } }
         public override long Position
         {
@@ -24,12 +24,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             set
             {
 				// Once the stream has ended or been closed, and whenever a non-seekable source is
-				// asked to move backward, the source is reopened before the position is set.
-				if ((endOfStream) || ((!inputStream.CanSeek) && (inputStream.Position > value)))
+				// asked to move, the source is reopened before the position is set. A non-seekable
+				// source knows no position, so it is read forward from the start up to value.
+				if ((endOfStream) || (!inputStream.CanSeek))
 				{
 				    Rewind();
 				}
-                inputStream.Position = value;
+				if (inputStream.CanSeek)
+				{
+					inputStream.Position = value;
+				}
+				else
+				{
+					byte[] skipped = new byte[4096];
+					int read = 1;
+					for (long left = value; left > 0 && read > 0; left -= read)
+					{
+						read = inputStream.Read(skipped, 0, (int)Math.Min(skipped.Length, left));
+					}
+				}
             }
         }
 
@@ -78,9 +91,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			if (!endOfStream)
 			{
 				res = inputStream.Read(buffer, offset, count);
-				// Reaching the length counts as end, so the next read returns 0 without touching
-				// the closed source.
-				if (inputStream.Position >= inputStream.Length)
+				// Reaching the length (or, for a non-seekable source, a read of nothing) counts as
+				// end, so the next read returns 0 without touching the closed source.
+				if (inputStream.CanSeek ? inputStream.Position >= inputStream.Length : (res == 0 && count > 0))
 				{
                     SetEndOfStream();
 				}
