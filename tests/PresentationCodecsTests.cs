@@ -59,6 +59,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 		}
 
 		[Fact]
+		public void GfxCodecRemovingAnObjectAddsNoAnnotationGroupsForOtherLayers() {
+			GfxCodec gfx = new GfxCodec(PresentationCodec.CreatePresentationstate());
+			gfx.ActiveLayerName = "first";
+			gfx.ActiveLayerName = "second";
+			gfx.ActiveLayerName = "third";
+			IDataObject line = gfx.DrawLine(new Pen(Color.Red), 0, 0, 5, 5);
+			gfx.RemoveGfxObject(line);
+			Assert.Equal(0, gfx.NrOfAnnotations);
+		}
+
+		[Fact]
 		public void GfxCodecArrowEndCapIsDecodedAsArrowhead() {
 			IDataObject ps = PresentationCodec.CreatePresentationstate();
 			GfxCodec gfx = new GfxCodec(ps);
@@ -136,6 +147,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			IGrid grid = psCodec.SceneResultGrid;
 			Assert.Equal(2f, grid.CellWidth);
 			Assert.Equal(1.5f, grid.CellSizeRatio);
+		}
+
+		[Fact]
+		public void PresentationCodecGivesNoLightForAnUnsupportedLightType() {
+			PresentationCodec light = new PresentationCodec(DICOMCodec.CreateDataObject("SpotLight", null));
+			light.SetDouble(TagFactory.TagSceneLightIntensity, 0.5);
+			Assert.Null(light.LightSource);
+		}
+
+		[Fact]
+		public void GrayLevelTrafosAreEqualBothWaysOrNeither() {
+			DICOM.PresentationGLTrafo inverse = new DICOM.PresentationGLTrafo(), alsoInverse = new DICOM.PresentationGLTrafo();
+			inverse.Inverse = true;
+			alsoInverse.Inverse = true;
+			Assert.True(inverse.Equals(alsoInverse));
+			Assert.False(inverse.Equals(new DICOM.PresentationGLTrafo()));
+			DICOM.ModalityGLTrafo withLut = new DICOM.ModalityGLTrafo();
+			withLut.AddLut(new DICOM.Lut());
+			Assert.False(withLut.Equals(new DICOM.ModalityGLTrafo()));
 		}
 
 		[Fact]
@@ -323,6 +353,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			Assert.Single(left.AsArray);
 			Assert.False(left.References(Ref("1.1"), null));
 			Assert.True(left.References(Ref("1.2"), "9.9"));
+		}
+
+		[Fact]
+		public void ImageReferencesKeepFramesAndWholeImagesAddedAfterFramesOfTheSameImage() {
+			const string mr = "1.2.840.10008.5.1.4.1.1.4";
+			DICOM.SeriesReferences refs = new DICOM.SeriesReferences();
+			DICOM.SeriesReference s1 = new DICOM.SeriesReference("9.9");
+			s1.ImageReferences = new DICOM.ImageReferences();
+			s1.ImageReferences.Add(new DICOM.ImageReference("1.1", mr, new[] { 1, 2 }));
+			s1.ImageReferences.Add(new DICOM.ImageReference("1.1", mr, new[] { 2, 3 }));
+			s1.ImageReferences.Add(new DICOM.ImageReference("1.2", mr, new[] { 1 }));
+			s1.ImageReferences.Add(Ref("1.2"));
+			refs.Add(s1);
+			refs.Add(new DICOM.SeriesReference("9.8"));
+			DICOM.ImageReferences all = refs.ImageReferences;
+			Assert.True(all.References(new DICOM.ImageReference("1.1", mr, new[] { 3 })));
+			Assert.True(all.References(new DICOM.ImageReference("1.2", mr, new[] { 2 })));
 		}
 
 		[Fact]

@@ -161,9 +161,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
             public virtual void Add(ImageReference aReference)
             {
-                // Anything already covered by an existing entry is dropped. This includes a
-                // reference whose frames overlap only partly, so its other frames are not added.
-                if (ExplicitlyReferences(aReference))
+                // Anything already covered by a whole-image entry of the same instance is dropped.
+                // Frames are merged below, so frames not listed yet are kept.
+                if (imageReferenceList != null && imageReferenceList.Exists(r => r.Frames == null && r.References(aReference)))
                 {
                     return;
                 }
@@ -1009,11 +1009,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     return false;
                 }
                 var oluts = other.Luts;
-                // Two trafos with no LUTs are never equal here. Subclasses compare their own
-                // parameters in that case.
+                // Two trafos with no LUTs are equal here, one with LUTs and one without are not.
+                // Subclasses compare their own parameters as well.
                 if (oluts == null || luts == null)
                 {
-                    return false;
+                    return oluts == luts;
                 }
                 if (oluts.Length != luts.Length)
                 {
@@ -1102,9 +1102,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 var other = obj as ModalityGLTrafo;
                 if (other != null)
                 {
-                    // When the other side has no LUTs, only rescale type, slope and intercept are
-                    // compared. This side's LUTs are ignored.
-                    if (other.Luts == null)
+                    // When neither side has LUTs, only rescale type, slope and intercept are
+                    // compared. Otherwise only the LUT lists are.
+                    if (other.Luts == null && Luts == null)
                     {
                         // The rescale type is compared without regard to case.
                         if ((string.Compare(type, other.RescaleType, StringComparison.InvariantCultureIgnoreCase) == 0) &&
@@ -1237,9 +1237,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 var other = obj as VOIGLTrafo;
                 if (other != null)
                 {
-                    // Without LUTs on the other side, the window parameters are compared.
+                    // Without LUTs on either side, the window parameters are compared.
                     // Otherwise only the LUT lists are.
-                    if (other.Luts == null)
+                    if (other.Luts == null && Luts == null)
                     {
                         return
                             Compare.Equals(other.WindowCenter, windowCenter) &&
@@ -1311,8 +1311,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             public override bool Equals(object obj)
             {
                 var other = obj as PresentationGLTrafo;
-                // Base equality is required, so two presentation trafos without LUTs are never
-                // equal, whatever their inverse flags.
+                // Base equality is required, so the LUT lists must match as well as the inverse
+                // flags.
                 return other != null && base.Equals(other) && inverse == other.inverse && inverseSub.Equals(other.inverseSub);
             }
             public override int GetHashCode()

@@ -119,7 +119,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             DICOMCodec dicomCodecHierarchicalDataObject = new DICOMCodec(FindImage(frame));
             IDataObject newImage = dicomCodecHierarchicalDataObject.ExtractImageTemplate();
             // Pixels are copied only when the template was extracted. If the frame's pixel read
-            // fails, the template is returned without pixel data.
+            // fails, the conversion fails and throws below.
             if (dicomCodecHierarchicalDataObject.Ok)
             {
                 PIIMCodec codecFrame = new PIIMCodec(frame);
@@ -136,8 +136,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     // The new image's series UID is taken from the frame's UID, without the "#"
                     // that UID appends.
                     codecImage.SeriesInstanceUID = codecFrame.UID.TrimEnd('#');
+                    return newImage;
                 }
-                return newImage;
             }
 		    JLog.Error = "image = " + new Msg(newImage) + "\nframe = " + new Msg(frame);
             throw new InvalidOperationException("Unable to convert frame to DICOM image. frame:" + Utils.Id(frame));

@@ -1965,16 +1965,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             {
                 return null;
             }
-            GfxCodec gfxCodec = new GfxCodec(DataObject);
+            IDataObject[] annotations = GetObjectArray(GRAPHIC_ANNOTATION_SEQUENCE) ?? new IDataObject[0];
             for (int i = 0; i < layers.Length; i++)
             {
                 LayerInfo layer = GetLayerInfo(layers[i]);
-                // This separate codec works on the same data object, so switching its active layer
-                // leaves this codec's own active layer unchanged. Reading its ActiveAnnotation for
-                // each layer appends an empty annotation group for any layer that has none yet, so
-                // a lookup can grow the annotation sequence.
-                gfxCodec.ActiveLayerName = layer.Name;
-                IDataObject annotation = gfxCodec.ActiveAnnotation;
+                // The layer's annotation group is only looked up, so a layer that has none yet
+                // holds no object and the annotation sequence is left as it is.
+                IDataObject annotation = Array.Find(annotations, a => Zentevik.EvvaVex.Private.Viewing.Display.Basic.Compare.Equals(new PIIMCodec(a).GetString(GRAPHIC_LAYER), layer.Name));
+                if (annotation == null)
+                {
+                    continue;
+                }
                 PIIMCodec annotationCodec = new PIIMCodec(annotation);
                 IDataObject[] gfxItems = annotationCodec.GetObjectArray(GRAPHIC_OBJECT_SEQUENCE);
                 if (gfxItems != null)

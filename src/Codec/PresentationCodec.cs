@@ -1525,6 +1525,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 else
                 {
                     JLog.Info = "Unsupported LightSource type found.";
+                    return null;
                 }
 
                 if (HasAttribute(VizRenderPresentationStatePublicTags.Intensity))

@@ -545,9 +545,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		public static String CreateFakeSOPInstanceUIDFrom(String name)
 		{
-			// Only the low 16 bits of the hash are used, so different names can map to the same
-			// UID; string hash codes may also differ between runs.
-			return UID_BASE + (name.GetHashCode() & 0xFFFF);
+			// The first 64 bits of the name's MD5 hash, so different names practically never map
+			// to the same UID and a name gives the same UID in every run.
+			using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+				return UID_BASE + BitConverter.ToUInt64(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(name)), 0);
 		}
 
 		/// <summary>
