@@ -16,7 +16,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 		/// <summary>
 		/// Converts an IDataObjectArray to the .NET-ArrayList equivalent.
 		/// </summary>
-		/// <param name="objectArray">metal array</param>
+		/// <param name="objectArray">data object array</param>
 		/// <returns>managed list</returns>
 		public static System.Collections.IList ConvertToList(IDataObjectArray objectArray)
 		{
@@ -24,12 +24,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 			if (objectArray != null)
 			{
 				// A count of zero or less returns null, not an empty list.
-				int attrLength = ((IDataAttributeValue)objectArray).NrOfElements;
-				if (attrLength > 0)
+				int nrOfElements = objectArray.NrOfElements;
+				if (nrOfElements > 0)
 				{
 					// The end index is inclusive. Example: 3 elements request range (0, 2).
-					IDataObject[] objArray = objectArray.GetElementsRange(0, attrLength - 1);
-					list = Utils.MakeList(objArray);
+					IDataObject[] elements = objectArray.GetElementsRange(0, nrOfElements - 1);
+					list = Utils.MakeList(elements);
 				}
 			}
 			return list;
@@ -46,24 +46,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 		{
 			// Results from all matching parent objects are merged into one list, in dictionary
 			// enumeration order.
-			IList<IDataObject> graphics = new List<IDataObject>();
+			IList<IDataObject> aspects = new List<IDataObject>();
 			if (Compare.EqualsIgnoreCase(searchType, "Graphic"))
 			{
 				Dictionary<IDataObject, IDataAttribute> macroAttributeTable = new Dictionary<IDataObject, IDataAttribute>();
-				DAITools.FindAttributes(dataObject, 0x00700009, false, true, macroAttributeTable);	//graphic object sequence (0070,0009)
-				System.Collections.Generic.ICollection<IDataAttribute> nosedives = macroAttributeTable.Values;
-				foreach (IDataAttribute nose in nosedives)
+				DAITools.FindAttributes(dataObject, PIIMCodec.GRAPHIC_OBJECT_SEQUENCE, false, true, macroAttributeTable);	//graphic object sequence (0070,0009)
+				foreach (IDataAttribute sequenceAttribute in macroAttributeTable.Values)
 				{
-					if (null != nose)
+					if (null != sequenceAttribute)
 					{
-						IDataAttributeValue dataAttributeValue = nose.Value;
+						IDataAttributeValue dataAttributeValue = sequenceAttribute.Value;
 						// A matching attribute whose value is not a sequence is skipped.
 						if (dataAttributeValue is IDataObjectArray)
 						{
-							for (int ii = dataAttributeValue.NrOfElements, indx = 0; indx < ii; indx++)
+							for (int nrOfItems = dataAttributeValue.NrOfElements, index = 0; index < nrOfItems; index++)
 							{
-								IDataObject nosq = ((IDataObjectArray)dataAttributeValue).get_Element(indx);
-								graphics.Add(nosq);
+								IDataObject item = ((IDataObjectArray)dataAttributeValue).get_Element(index);
+								aspects.Add(item);
 							}
 						}
 					}
@@ -73,18 +72,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 			{
 				Dictionary<IDataObject, IDataAttribute> macroAttributeTable = new Dictionary<IDataObject, IDataAttribute>();
 				DAITools.FindAttributes(dataObject, 0x20011069, false, true, macroAttributeTable);
-				System.Collections.Generic.ICollection<IDataAttribute> nosedives = macroAttributeTable.Values;
-				foreach (IDataAttribute nose in nosedives)
+				foreach (IDataAttribute sequenceAttribute in macroAttributeTable.Values)
 				{
-					if (null != nose)
+					if (null != sequenceAttribute)
 					{
-						IDataAttributeValue dataAttributeValue = nose.Value;
+						IDataAttributeValue dataAttributeValue = sequenceAttribute.Value;
 						if (dataAttributeValue is IDataObjectArray)
 						{
-							for (int ii = dataAttributeValue.NrOfElements, indx = 0; indx < ii; indx++)
+							for (int nrOfItems = dataAttributeValue.NrOfElements, index = 0; index < nrOfItems; index++)
 							{
-								IDataObject nosq = ((IDataObjectArray)dataAttributeValue).get_Element(indx);
-								graphics.Add(nosq);
+								IDataObject item = ((IDataObjectArray)dataAttributeValue).get_Element(index);
+								aspects.Add(item);
 							}
 						}
 					}
@@ -93,33 +91,32 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 			else if (Compare.EqualsIgnoreCase(searchType, "Text"))
 			{
 				Dictionary<IDataObject, IDataAttribute> macroAttributeTable = new Dictionary<IDataObject, IDataAttribute>();
-				DAITools.FindAttributes(dataObject, 0x00700008, false, true, macroAttributeTable);	//text object sequence (0070,0008)
-				System.Collections.Generic.ICollection<IDataAttribute> nosedives = macroAttributeTable.Values;
-				foreach (IDataAttribute nose in nosedives)
+				DAITools.FindAttributes(dataObject, PIIMCodec.TEXT_OBJECT_SEQUENCE, false, true, macroAttributeTable);	//text object sequence (0070,0008)
+				foreach (IDataAttribute sequenceAttribute in macroAttributeTable.Values)
 				{
-					if (null != nose)
+					if (null != sequenceAttribute)
 					{
-						IDataAttributeValue dataAttributeValue = nose.Value;
+						IDataAttributeValue dataAttributeValue = sequenceAttribute.Value;
 						if (dataAttributeValue is IDataObjectArray)
 						{
-							for (int ii = dataAttributeValue.NrOfElements, indx = 0; indx < ii; indx++)
+							for (int nrOfItems = dataAttributeValue.NrOfElements, index = 0; index < nrOfItems; index++)
 							{
-								IDataObject nosq = ((IDataObjectArray)dataAttributeValue).get_Element(indx);
-								graphics.Add(nosq);
+								IDataObject item = ((IDataObjectArray)dataAttributeValue).get_Element(index);
+								aspects.Add(item);
 							}
 						}
 					}
 				}
 			}
-			if (graphics.Count > 0)
+			if (aspects.Count > 0)
 			{
-				IDataObject[] graphicsArray = new IDataObject[graphics.Count];
-				for (int idx = 0; idx < graphics.Count; idx++)
+				IDataObject[] aspectArray = new IDataObject[aspects.Count];
+				for (int idx = 0; idx < aspects.Count; idx++)
 				{
-					graphicsArray[idx] = graphics[idx];
+					aspectArray[idx] = aspects[idx];
 				}
 
-				return graphicsArray;
+				return aspectArray;
 			}
 			return null;
 		}
@@ -137,10 +134,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 			// call.
 			if (FindAttributes(aDataObject, tag, false, true, attributes))
 			{
-				System.Collections.Generic.ICollection<IDataAttribute> soul = attributes.Values;
-				System.Collections.Generic.IEnumerator<IDataAttribute> lyrics = soul.GetEnumerator();
-				lyrics.MoveNext();
-				return lyrics.Current;
+				System.Collections.Generic.IEnumerator<IDataAttribute> enumerator = attributes.Values.GetEnumerator();
+				enumerator.MoveNext();
+				return enumerator.Current;
 			}
 			return null;
 		}
