@@ -47,9 +47,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 		}
 
 		private static IGfxPluginOwner GetGfxPluginOwner(Control plugin) {
-			IGfxPlugin control = plugin as IGfxPlugin;
-			if (control != null) {
-				IGfxPluginOwner owner = control.Owner;
+			IGfxPlugin gfxPlugin = plugin as IGfxPlugin;
+			if (gfxPlugin != null) {
+				IGfxPluginOwner owner = gfxPlugin.Owner;
 				if (owner != null) {
 					return owner;
 				}
@@ -86,7 +86,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 			if (attachmentContainer == null) {
 				return default(Wire);
 			}
-			Wire result;
 			object[] wires = attachmentContainer.get_Wires(port, null);
 			if (wires != null) {
 				int cell = CellTools.GetCell(plugin);
@@ -99,21 +98,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 						// A wire with no pins, or an empty first pin, applies to every cell and is
 						// taken at once.
 						if (pins == null || pins.Length == 0 || string.IsNullOrEmpty(pins[0])) {
-							result = wire;
-							return result;
+							return wire;
 						}
-						string[] array = pins;
-						for (int j = 0; j < array.Length; j++) {
-							string pin = array[j];
+						foreach (string pin in pins) {
 							int cellIndex = CellTools.GetCell(pin);
 							// A pin without a cell index (-1) also counts as matching every cell.
 							if (cellIndex == -1) {
-								result = wire;
-								return result;
+								return wire;
 							}
 							if (cell == cellIndex) {
-								result = wire;
-								return result;
+								return wire;
 							}
 						}
 					}
@@ -133,11 +127,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 			object[] wires = container.get_Wires(port, null);
 			IList<Wire> list = new List<Wire>();
 			if (wires != null) {
-				Type typeFromHandle = typeof(Wire);
-				object[] array = wires;
-				for (int i = 0; i < array.Length; i++) {
-					object current = array[i];
-					Wire wire = ((current.GetType() != typeFromHandle) ? default(Wire) : (current as Wire));
+				foreach (object current in wires) {
+					Wire wire = ((current.GetType() != typeof(Wire)) ? default(Wire) : (current as Wire));
 					if (wire != null) {
 						list.Add(wire);
 					}
@@ -253,8 +244,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
         public static void DrawString(Control plugin, RenderEventArgs ev, System.Drawing.Color color, System.Drawing.Font font, string str, System.Drawing.RectangleF area, System.Drawing.StringFormat stringFormat, System.Drawing.Color shadowColor, System.Drawing.Color background) {
 			using System.Drawing.Brush brush = DrawUtil.CreateBrush(color, HasContrastedGfx(plugin));
 			if (GfxPluginTools.HasOutlinedGfx(plugin)) {
-				System.Drawing.Color noFill = shadowColor.IsEmpty ? ColorUtils.Contrast(color) : shadowColor;
-				using System.Drawing.Brush outlinedTextColorBrush = DrawUtil.CreateBrush(noFill, false);
+				System.Drawing.Color outlineColor = shadowColor.IsEmpty ? ColorUtils.Contrast(color) : shadowColor;
+				using System.Drawing.Brush outlinedTextColorBrush = DrawUtil.CreateBrush(outlineColor, false);
 				// The shadow is cleared so that neither the outline passes nor the final pass draw
 				// a shadow; the outline replaces it.
 				shadowColor = System.Drawing.Color.Empty;
