@@ -133,7 +133,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 			if (loc == null)
 				return null;
 
-			IDataObject presentationStates = null;
+			IDataObject picture = null;
 			object[] dataViews = ((IAttachmentContainer)viewer).get_Wires("DEFAULT", pin);
 			if (dataViews != null && dataViews.Length > 0)
 			{
@@ -141,10 +141,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 				// NotSupportedException rather than picking one.
 				if (dataViews.Length > 1)
 					throw new NotSupportedException("only one dataview expected");
-				// This resolves the picture from the data view, despite the variable name.
-				presentationStates = GetPicture(dataViews[0], loc);
+				picture = GetPicture(dataViews[0], loc);
 			}
-			return presentationStates;
+			return picture;
 		}
 
 
@@ -237,16 +236,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 			if (loc == null)
 				return null;
 
-			IDataObject presentationStates = null;
+			IDataObject presentationState = null;
 			object[] dataViews = ((IAttachmentContainer)viewer).get_Wires("DEFAULT", pin);
 			if (dataViews != null && dataViews.Length > 0)
 			{
 				// More than one data view on the pin throws instead of choosing one.
 				if (dataViews.Length > 1)
 					throw new NotSupportedException("only one dataview expected");
-				presentationStates = GetPresentationState(dataViews[0], loc);
+				presentationState = GetPresentationState(dataViews[0], loc);
 			}
-			return presentationStates;
+			return presentationState;
 		}
 
 
@@ -433,22 +432,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 					// the cell holding most of it. Example: Location (10,20) with size 40x30 gives
 					// (30,35).
 					System.Drawing.Point location = child.Location + new System.Drawing.Size(child.Width / 2, child.Height / 2);
-					Control rightOne = child.Parent;
+					Control ancestor = child.Parent;
 					// Each ancestor's Location shifts the point into viewer coordinates. A parent
 					// at (100,0) turns (30,35) into (130,35).
-					while ((rightOne != viewer))
+					while ((ancestor != viewer))
 					{
 						// If the chain ends before reaching the viewer, no coordinate frame is
 						// shared, so -1 is returned.
-						if (rightOne == null)
+						if (ancestor == null)
 						{
 							//viewer not found...
 							return -1;
 						}
 						else
 						{
-							location = location + (System.Drawing.Size)rightOne.Location;
-							rightOne = rightOne.Parent;
+							location = location + (System.Drawing.Size)ancestor.Location;
+							ancestor = ancestor.Parent;
 						}
 					}
 					cell = viewer.GetCellIndex(location);
