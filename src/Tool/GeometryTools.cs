@@ -7,6 +7,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Render;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.IPDC;
 using System;
 using System.Drawing;
@@ -25,11 +26,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
         public static Matrix3D GetPatientToCellMatrix(IViewerInteraction viewer, int cell, string pin)
         {
             JLog.Info = "This method is deprecated. Use GetPatientToCell() instead!!!";
-            Matrix3D m1 = new Matrix3D(new Matrix2D(viewer.GetCell(cell).GetTransformationMatrix(pin)));
+            Matrix3D cellMatrix = new Matrix3D(new Matrix2D(viewer.GetCell(cell).GetTransformationMatrix(pin)));
             // consider only scaling, ignore rotation
-            m1[0, 3] = 0;
-            m1[1, 3] = 0;
-            m1[2, 3] = 0;
+            cellMatrix[0, 3] = 0;
+            cellMatrix[1, 3] = 0;
+            cellMatrix[2, 3] = 0;
 
             Matrix3D iScene;
             Matrix3D scene = GetSceneMatrix(viewer, cell);
@@ -56,10 +57,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
             }
             // For orthonormal axes the inverse equals the transpose, so this should be about the
             // cell scaling alone; a deviation above 0.01 is only logged.
-            Matrix3D m2 = m1 * iScene.CreateTransposed();
-            if (!m2.IsUnity(0.01f)) // this really shouldn't happen!
-                JLog.Info = "Not Unity:" + m2;
-            return m2;
+            Matrix3D patientToCell = cellMatrix * iScene.CreateTransposed();
+            if (!patientToCell.IsUnity(0.01f)) // this really shouldn't happen!
+                JLog.Info = "Not Unity:" + patientToCell;
+            return patientToCell;
         }
 
         /// <summary>
@@ -70,7 +71,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
         private static Matrix3D GetSceneMatrix(IViewerInteraction viewer, int cell)
         {
             IDataObject state = Tool.CellTools.GetBottomPresentationState(viewer, cell);
-            if (state != null && state.HasAttribute(0x2001700E))
+            if (state != null && state.HasAttribute(ImageBrokerPublicTags.SceneSequence))
             {
                 SceneCodec stateCodec = new SceneCodec(state);
                 SceneCodec sceneCodec = new SceneCodec(stateCodec.Scene);
@@ -79,10 +80,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
                 Point3F[] axes = sceneViewCodec.FrameAxes;
                 // Assumes FrameAxes holds at least two entries; the normal follows the right-hand
                 // rule from axis 0 to axis 1.
-                Point3F thirdAxes = Point3F.CrossProduct(axes[0], axes[1]);
-                return new Matrix3D((float)axes[0].X, (float)axes[0].Y, (float)axes[0].Z, 0,//xx, xy, xz, 0
-                            (float)axes[1].X, (float)axes[1].Y, (float)axes[1].Z, 0,//yx, yy, yz, 0
-                            (float)thirdAxes.X, (float)thirdAxes.Y, (float)thirdAxes.Z, 0);//zx, zy, zz, 0
+                Point3F thirdAxis = Point3F.CrossProduct(axes[0], axes[1]);
+                return new Matrix3D(axes[0].X, axes[0].Y, axes[0].Z, 0,//xx, xy, xz, 0
+                            axes[1].X, axes[1].Y, axes[1].Z, 0,//yx, yy, yz, 0
+                            thirdAxis.X, thirdAxis.Y, thirdAxis.Z, 0);//zx, zy, zz, 0
             }
             return null;
 
@@ -144,7 +145,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 
             IDataObject imageObject = CellTools.GetPicture(viewer, cell, pin);
             if (imageObject != null)
-                return new Display.Basic.Grid((IGrid)DICOMImageModel.Create(imageObject));
+                return new Display.Basic.Grid(DICOMImageModel.Create(imageObject));
 
             return null;
         }
@@ -176,10 +177,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
                 // flush cells
                 if (flushCells)
                 {
-                    Size clayout = new ViewerControlCodec(((IInitialize)viewer).ControlModel).Layout;
+                    Size layout = new ViewerControlCodec(((IInitialize)viewer).ControlModel).Layout;
                     // The cell count is layout width times height; for example a 2x3 layout
                     // flushes cells 0 to 5. Cells that do not exist are skipped by FlushCell.
-                    int numCells = clayout.Width * clayout.Height;
+                    int numCells = layout.Width * layout.Height;
                     for (int i = 0; i < numCells; i++)
                         FlushCell(viewer, i);
                 }
@@ -249,12 +250,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
                 IImagePlane inputPlane = GetInputPlane(viewArea, pin);
                 if (inputPlane != null)
                 {
-                    float CellWidth = inputPlane.CellWidth;
-                    float CellHeight = inputPlane.CellHeight;
+                    float cellWidth = inputPlane.CellWidth;
+                    float cellHeight = inputPlane.CellHeight;
 
                     // Both spacings must be real numbers and greater than zero, otherwise the
                     // result is Empty.
-                    if (!float.IsNaN(CellWidth) && !float.IsNaN(CellHeight) && Compare.Floats(CellWidth, 0f) > 0 && Compare.Floats(CellHeight, 0f) > 0)
+                    if (!float.IsNaN(cellWidth) && !float.IsNaN(cellHeight) && Compare.Floats(cellWidth, 0f) > 0 && Compare.Floats(cellHeight, 0f) > 0)
                     {
 						// calculate image size in viewport
 						Matrix2D m = viewArea.GetMatrix(pin).CreateInverse();
@@ -267,17 +268,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
 						// spacing per axis. For example, a delta of (200, 0) pixels at 0.5 mm
 						// gives a width of 100 mm.
 						PointF upperRightDelta = Util2D.Subtract(ptUpperRight, ptUpperLeft);
-						double dx = (upperRightDelta.X * CellWidth);
-						double dy = (upperRightDelta.Y * CellHeight);
+						double dx = (upperRightDelta.X * cellWidth);
+						double dy = (upperRightDelta.Y * cellHeight);
 						double width = Math.Sqrt(dx * dx + dy * dy);
-						//  lower right corner
-						PointF ptLowerRight = (new PointF(0, ((Control)viewArea).Height)) * m;
+						//  lower left corner
+						PointF ptLowerLeft = (new PointF(0, ((Control)viewArea).Height)) * m;
 
 						// The left edge, from (0,0) to (0,Height), gives the height in the same
 						// way; rotated views are covered because the full vector length is used.
-						PointF lowerRightDelta = Util2D.Subtract(ptLowerRight, ptUpperLeft);
-						dx = lowerRightDelta.X * CellWidth;
-						dy = lowerRightDelta.Y * CellHeight;
+						PointF lowerLeftDelta = Util2D.Subtract(ptLowerLeft, ptUpperLeft);
+						dx = lowerLeftDelta.X * cellWidth;
+						dy = lowerLeftDelta.Y * cellHeight;
 
 						double height = Math.Sqrt(dx * dx + dy * dy);
 
@@ -315,10 +316,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
                 IImagePlane inputPlane = GetInputPlane(viewer, cell, pin);
                 if (inputPlane != null)
                 {
-                    float CellWidth = inputPlane.CellWidth;
-                    float CellHeight = inputPlane.CellHeight;
+                    float cellWidth = inputPlane.CellWidth;
+                    float cellHeight = inputPlane.CellHeight;
 
-                    if (!float.IsNaN(CellWidth) && !float.IsNaN(CellHeight) && Compare.Floats(CellWidth, 0f) > 0 && Compare.Floats(CellHeight, 0f) > 0)
+                    if (!float.IsNaN(cellWidth) && !float.IsNaN(cellHeight) && Compare.Floats(cellWidth, 0f) > 0 && Compare.Floats(cellHeight, 0f) > 0)
                     {
                         // calculate image size in viewport
                         Matrix2D m = viewArea.GetMatrix(pin).CreateInverse();
@@ -328,15 +329,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
                         PointF ptUpperRight = (new PointF(((Control)viewArea).Width, 0)) * m;
 
                         PointF upperRightDelta = Util2D.Subtract(ptUpperRight, ptUpperLeft);
-                        double dx = (upperRightDelta.X * CellWidth);
-                        double dy = (upperRightDelta.Y * CellHeight);
+                        double dx = (upperRightDelta.X * cellWidth);
+                        double dy = (upperRightDelta.Y * cellHeight);
                         double width = Math.Sqrt(dx * dx + dy * dy);
-                        //  lower right corner
-                        PointF ptLowerRight = (new PointF(0, ((Control)viewArea).Height)) * m;
+                        //  lower left corner
+                        PointF ptLowerLeft = (new PointF(0, ((Control)viewArea).Height)) * m;
 
-                        PointF lowerRightDelta = Util2D.Subtract(ptLowerRight, ptUpperLeft);
-                        dx = lowerRightDelta.X * CellWidth;
-                        dy = lowerRightDelta.Y * CellHeight;
+                        PointF lowerLeftDelta = Util2D.Subtract(ptLowerLeft, ptUpperLeft);
+                        dx = lowerLeftDelta.X * cellWidth;
+                        dy = lowerLeftDelta.Y * cellHeight;
 
                         double height = Math.Sqrt(dx * dx + dy * dy);
 
