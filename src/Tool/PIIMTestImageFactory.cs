@@ -8,6 +8,7 @@ using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 using Zentevik.EvvaVex.Private.Viewing.Display.Tool;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 	public class PIIMTestImageFactory : TestImageFactory {
@@ -21,16 +22,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 		public static IDataObject Create(string id) {
 			IImageModel imageModel = TestImageFactory.Create(id);
 			IDataObject dataObject = DICOMCodec.CreateHierarchicalDataObject("SFImage", PIIMCodec.DEFAULT_BROKER_CONTEXT);
-			ImageModelEncoder imageModelPIIMAnnotator = new ImageModelEncoder(dataObject, imageModel);
-			imageModelPIIMAnnotator.ToDICOM(true);
+			ImageModelEncoder encoder = new ImageModelEncoder(dataObject, imageModel);
+			encoder.ToDICOM(true);
 			return dataObject;
 		}
 
 		public static IDataObject CreateMultiFrame(string id, int nrOfFrames) {
 			IImageModel imageModel = TestImageFactory.Create(id);
 			IDataObject dataObject = DICOMCodec.CreateHierarchicalDataObject("MFImage", PIIMCodec.DEFAULT_BROKER_CONTEXT);
-			ImageModelEncoder imageModelPIIMAnnotator = new ImageModelEncoder(dataObject, imageModel);
-			imageModelPIIMAnnotator.ToDICOM(true);
+			ImageModelEncoder encoder = new ImageModelEncoder(dataObject, imageModel);
+			encoder.ToDICOM(true);
 			PIIMCodec codec = new PIIMCodec(dataObject);
 			// The encoded image already holds one frame, so nrOfFrames - 1 copies are added. A
 			// value of 0 or 1 leaves a single frame.
@@ -65,8 +66,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 			// fit within that size.
 			int bitsAllocated = imageType == ImageType.MONO2 ? 16 : 8;
 			IImageModel imageModel = TestImageFactory.Create(id, imageType, bitsStored, bitsAllocated, size);
-			ImageModelEncoder imageModelPIIMAnnotator = new ImageModelEncoder(dataObject, imageModel);
-			imageModelPIIMAnnotator.ToDICOM(true);
+			ImageModelEncoder encoder = new ImageModelEncoder(dataObject, imageModel);
+			encoder.ToDICOM(true);
 			new DICOMRepairUtil(dataObject).Repair();
 			// Conversion runs after repair. A null interpretation keeps the encoded one, while the
 			// planar configuration is always applied.
@@ -81,8 +82,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 			IDataObject dataObject = DICOMCodec.CreateHierarchicalDataObject("MFImage", PIIMCodec.DEFAULT_BROKER_CONTEXT);
 			int bitsAllocated = imageType == ImageType.MONO2 ? 16 : 8;
 			IImageModel imageModel = TestImageFactory.Create("CALIBRATE", imageType, bitsStored, bitsAllocated, size);
-			ImageModelEncoder imageModelPIIMAnnotator = new ImageModelEncoder(dataObject, imageModel);
-			imageModelPIIMAnnotator.ToDICOM(true);
+			ImageModelEncoder encoder = new ImageModelEncoder(dataObject, imageModel);
+			encoder.ToDICOM(true);
 			PIIMCodec codec = new PIIMCodec(dataObject);
 			for (int i = 0; i < nrOfFrames - 1; i++) {
 				codec.AddFrame(imageModel.Pixels.Clone());
@@ -137,16 +138,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool {
 			}
 			// The series UID is copied from the image, or generated when absent, so the series
 			// object and its child carry the same UID.
-			string imageSeriesUID = new DICOMCodec(image).GetString(0x0020000Eu);
+			string imageSeriesUID = new DICOMCodec(image).GetString(ImageBrokerPublicTags.DicomSeriesInstanceUID);
 			if (imageSeriesUID == null) {
 				imageSeriesUID = DICOMCodecUtils.GetDicomUID();
 			}
-			new DICOMCodec(imageSeries).SetString(0x0020000Eu, imageSeriesUID, 0x15);
-			string psSeriesUID = new DICOMCodec(ps).GetString(0x0020000Eu);
+			new DICOMCodec(imageSeries).SetString(ImageBrokerPublicTags.DicomSeriesInstanceUID, imageSeriesUID, 0x15);
+			string psSeriesUID = new DICOMCodec(ps).GetString(ImageBrokerPublicTags.DicomSeriesInstanceUID);
 			if (psSeriesUID == null) {
 				psSeriesUID = DICOMCodecUtils.GetDicomUID();
 			}
-			new DICOMCodec(psSeries).SetString(0x0020000Eu, psSeriesUID, 0x15);
+			new DICOMCodec(psSeries).SetString(ImageBrokerPublicTags.DicomSeriesInstanceUID, psSeriesUID, 0x15);
 			DICOMCodecUtils.AddChild(ps, psSeries);
 			if (areFrame) {
 				DICOMCodecUtils.AddChild(image, imageSeries);
