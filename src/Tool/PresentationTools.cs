@@ -96,24 +96,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
             // floor(100.8) = 100; the extra one in the left edge matches the one-based corners of
             // a displayed area.
             RectangleF imageRectF = GeometryTools.GetVisibleImageRect(viewer, cell, null);
-            Point minI = new Point((int) Math.Ceiling(imageRectF.X + 1.5f), (int) Math.Ceiling(imageRectF.Y + 1.5f));
-            Point maxI = new Point((int) Math.Floor(imageRectF.X + imageRectF.Width + 0.5f), (int) Math.Floor(imageRectF.Y + imageRectF.Height + 0.5f));
+            Point topLeft = new Point((int) Math.Ceiling(imageRectF.X + 1.5f), (int) Math.Ceiling(imageRectF.Y + 1.5f));
+            Point bottomRight = new Point((int) Math.Floor(imageRectF.X + imageRectF.Width + 0.5f), (int) Math.Floor(imageRectF.Y + imageRectF.Height + 0.5f));
             PIIMCodec presentationCodec = new PIIMCodec(ps);
             DisplayedArea[] dispAreas = presentationCodec.DisplayedAreas;
             if (!Utils.IsNullOrEmpty<DisplayedArea[]>(dispAreas))
             {
                 // The area only ever grows: each corner is the outermost of the stored area and
                 // the visible rectangle, so repeated calls never shrink it.
-                minI.X = Math.Min(minI.X, dispAreas[0].TopLeftHandCorner.X);
-                minI.Y = Math.Min(minI.Y, dispAreas[0].TopLeftHandCorner.Y);
-                maxI.X = Math.Max(maxI.X, dispAreas[0].BottomRightHandCorner.X);
-                maxI.Y = Math.Max(maxI.Y, dispAreas[0].BottomRightHandCorner.Y);
+                topLeft.X = Math.Min(topLeft.X, dispAreas[0].TopLeftHandCorner.X);
+                topLeft.Y = Math.Min(topLeft.Y, dispAreas[0].TopLeftHandCorner.Y);
+                bottomRight.X = Math.Max(bottomRight.X, dispAreas[0].BottomRightHandCorner.X);
+                bottomRight.Y = Math.Max(bottomRight.Y, dispAreas[0].BottomRightHandCorner.Y);
                 // The codec is written only when a corner actually moved, which avoids an update
                 // when the area already covers the view.
-                if ((dispAreas[0].TopLeftHandCorner != minI) || (dispAreas[0].BottomRightHandCorner != maxI))
+                if ((dispAreas[0].TopLeftHandCorner != topLeft) || (dispAreas[0].BottomRightHandCorner != bottomRight))
                 {
-                    dispAreas[0].TopLeftHandCorner = minI;
-                    dispAreas[0].BottomRightHandCorner = maxI;
+                    dispAreas[0].TopLeftHandCorner = topLeft;
+                    dispAreas[0].BottomRightHandCorner = bottomRight;
                     presentationCodec.DisplayedAreas = dispAreas;
                 }
             }
@@ -312,8 +312,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
         {
             if ((presState != null) && (image != null))
             {
-                PIIMCodec p = new PIIMCodec(image);
-                DICOMLutModel.ApplyContrastBrightness(presState, p.BitsStored, p.SignedPixels, contrast, brightness, false );
+                PIIMCodec imageCodec = new PIIMCodec(image);
+                DICOMLutModel.ApplyContrastBrightness(presState, imageCodec.BitsStored, imageCodec.SignedPixels, contrast, brightness, false );
              }
         }
         public static void ApplyContrastBrightness(IDataObject presState, int imageBitsStored, bool signedPixels , float contrast, float brightness , bool ignoreModTrafos )
@@ -329,8 +329,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
         public static void AssureValidVoi(IDataObject presState, IDataObject picture)
         {
             PIIMCodec presentationCodec = new PIIMCodec(presState);
-            VOIGLTrafo[] voiTrafo = presentationCodec.VOIGLTrafos;
-            if (Utils.IsNullOrEmpty<VOIGLTrafo[]>(voiTrafo))
+            VOIGLTrafo[] voiTrafos = presentationCodec.VOIGLTrafos;
+            if (Utils.IsNullOrEmpty<VOIGLTrafo[]>(voiTrafos))
             {
                 CreateUnityVoi(presState, picture);
             }
@@ -500,8 +500,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tool
             }
             foreach (IDataObject picture in refImages)
             {
-                PIIMCodec p = new PIIMCodec(picture);
-                ImageReference reference = p.CreateImageReference();
+                PIIMCodec pictureCodec = new PIIMCodec(picture);
+                ImageReference reference = pictureCodec.CreateImageReference();
                 if (!maskRefs.References(reference))
                 {
                     return picture;
