@@ -97,8 +97,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          // text anchor be skipped below.
          if (projectionPlane != null)
          {
-            ImagePlane image = new ImagePlane(projectionPlane);
-            worldToScreen = image.WorldToPlanePixels;
+            worldToScreen = new ImagePlane(projectionPlane).WorldToPlanePixels;
          }
 
          IDataObject[] graphic = null;
@@ -115,23 +114,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          {
             // Each recognised type overwrites its own result, so listing a type twice repeats the
             // probe without adding duplicates; unknown types are only logged.
-            foreach (string llType in searchTypes)
+            foreach (string searchType in searchTypes)
             {
-               if (Compare.EqualsIgnoreCase(llType, "Graphic"))
+               if (Compare.EqualsIgnoreCase(searchType, "Graphic"))
                {
                   graphic = ProbeGraphics(screenCoord, screenTolerance, imageToScreen, worldToScreen, outlineOnly);
                }
-               else if (Compare.EqualsIgnoreCase(llType, "Text"))
+               else if (Compare.EqualsIgnoreCase(searchType, "Text"))
                {
                   text = ProbeText(screenCoord, screenTolerance, imageToScreen, worldToScreen);
                }
-               else if (Compare.EqualsIgnoreCase(llType, "DisplayShutter"))
+               else if (Compare.EqualsIgnoreCase(searchType, "DisplayShutter"))
                {
                   shutter = ProbeShutters(screenCoord, screenTolerance, imageToScreen, outlineOnly);
                }
                else
                {
-                  JLog.Info = "No HitTest implemented for: " + llType;
+                  JLog.Info = "No HitTest implemented for: " + searchType;
                }
             }
          }
@@ -244,7 +243,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
 
                      // Open shapes such as lines and curves default to outline testing, because
                      // they enclose no area that IsVisible could hit.
-                     bool outOnly = true;
+                     bool testOutline = true;
 
                      // Switch on type - not all are implemented
                      if (Compare.EqualsIgnoreCase(graphicType, "ELLIPSE"))
@@ -254,14 +253,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                         points = GraphicSampler.SampleEllipse(points[0], points[1], points[2], points[3], 27);
                         hitTestPath.AddLines(points);
                         hitTestPath.CloseAllFigures();
-                        outOnly = outlineOnly;
+                        testOutline = outlineOnly;
                      }
                      else if (Compare.EqualsIgnoreCase(graphicType, "CIRCLE"))
                      {
                         points = GraphicSampler.SampleCircle(points[0], points[1], 27);
                         hitTestPath.AddLines(points);
                         hitTestPath.CloseAllFigures();
-                        outOnly = outlineOnly;
+                        testOutline = outlineOnly;
                      }
                      else if (Compare.EqualsIgnoreCase(graphicType, "POINT"))
                      {
@@ -272,7 +271,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                         hitTestPath.AddRectangle(rect);
                         // A point has no outline of its own, so the tolerance square around it is
                         // tested as a filled area.
-                        outOnly = false; // Ignore tolerance and use as point
+                        testOutline = false; // Ignore tolerance and use as point
                      }
                      else if (Compare.EqualsIgnoreCase(graphicType, "POLYGON") ||
                               Compare.EqualsIgnoreCase(graphicType, "IMAGE_RECTANGLE"))
@@ -287,7 +286,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                            hitTestPath.CloseAllFigures();
                         }
 
-                        outOnly = outlineOnly;
+                        testOutline = outlineOnly;
                      }
                      else if (points.Length > 2 && (Compare.EqualsIgnoreCase(gfxObj.InterpolationMethod, "SMOOTH") ||
                                                     Compare.EqualsIgnoreCase(graphicType, "INTERPOLATED")))
@@ -299,7 +298,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                         {
                            points = (PointF[])ArrayFactory.Resize(points, points.Length - 1);
                            hitTestPath.AddClosedCurve(points);
-                           outOnly = outlineOnly;
+                           testOutline = outlineOnly;
                         }
                         else
                         {
@@ -320,7 +319,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                      hitTestPen.StartCap = LineCap.Square;
                      hitTestPen.EndCap = LineCap.Square;
 
-                     if (outOnly)
+                     if (testOutline)
                      {
                         if (hitTestPath.IsOutlineVisible(screenCoord, hitTestPen))
                         {
@@ -543,7 +542,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          // Measuring needs a device context from the target control; it is disposed at once to
          // release the GDI handle.
          Graphics g = target.CreateGraphics();
-         SizeF sz = g.MeasureString(text, font);
+         SizeF textSize = g.MeasureString(text, font);
          g.Dispose();
 
          using GraphicsPath hitTestPath = new GraphicsPath();
@@ -553,8 +552,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          RectangleF rect = new RectangleF(
             point.X - screenTolerance / 2,
             point.Y - screenTolerance / 2,
-            sz.Width + screenTolerance,
-            sz.Height + screenTolerance);
+            textSize.Width + screenTolerance,
+            textSize.Height + screenTolerance);
          hitTestPath.AddRectangle(rect);
          totalHitPath.AddPath(hitTestPath, false);
 
@@ -604,7 +603,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
       /// Probes a text annotation box.
       /// </summary>
       /// <param name="box">annotation box</param>
-      /// <param name="screenCoord">dicom location</param>
+      /// <param name="screenCoord">location in view coordinates</param>
       /// <param name="imageToScreen">the transform</param>
       /// <returns>true or false if the box is visible on the screen</returns>
       private bool ProbeTextBox(Box box, PointF screenCoord, Matrix2D imageToScreen)
@@ -614,13 +613,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
             return false;
          }
 
-         PointF ptSrcTL = DICOMCoordConverter.FromDICOM(box.TopLeftHandCorner) * imageToScreen;
-         PointF ptSrcBR = DICOMCoordConverter.FromDICOM(box.BottomRightHandCorner) * imageToScreen;
+         PointF topLeft = DICOMCoordConverter.FromDICOM(box.TopLeftHandCorner) * imageToScreen;
+         PointF bottomRight = DICOMCoordConverter.FromDICOM(box.BottomRightHandCorner) * imageToScreen;
          // Min and Abs normalise the corners, since a transform such as a flip can swap them.
-         float x = Math.Min(ptSrcTL.X, ptSrcBR.X);
-         float y = Math.Min(ptSrcTL.Y, ptSrcBR.Y);
-         float width = Math.Abs(ptSrcBR.X - ptSrcTL.X);
-         float height = Math.Abs(ptSrcBR.Y - ptSrcTL.Y);
+         float x = Math.Min(topLeft.X, bottomRight.X);
+         float y = Math.Min(topLeft.Y, bottomRight.Y);
+         float width = Math.Abs(bottomRight.X - topLeft.X);
+         float height = Math.Abs(bottomRight.Y - topLeft.Y);
 
          // Boxes smaller than one unit in either direction after transformation are treated as not
          // hittable and are left out of the hit path.
