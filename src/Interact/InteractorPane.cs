@@ -161,13 +161,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
             {
                // Iterating over a copy lets interactors change the list during Action without
                // breaking the loop.
-               IList<IInteractor> ias = new List<IInteractor>(firstInteractors);
+               IList<IInteractor> candidates = new List<IInteractor>(firstInteractors);
 
-               foreach (IInteractor ai in ias)
+               foreach (IInteractor interactor in candidates)
                {
                   try
                   {
-                     consumed = ai.Action(view, info, args, Control.ModifierKeys);
+                     consumed = interactor.Action(view, info, args, Control.ModifierKeys);
                      if (consumed)
                      {
                         return true;
@@ -184,26 +184,26 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
 
             if (Interactors.Count > 0)
             {
-               IList<IInteractor> ias = new List<IInteractor>(interactors);
+               IList<IInteractor> candidates = new List<IInteractor>(interactors);
 
                // Each round asks every remaining interactor to bid with Solicit; the highest
                // nonzero bid acts and is removed. This repeats until one consumes the event or
                // none bids.
-               while (!consumed && ias.Count != 0)
+               while (!consumed && candidates.Count != 0)
                {
-                  IInteractor ia = null;
-                  uint maxCallResponse = 0;
+                  IInteractor bestBidder = null;
+                  uint highestBid = 0;
 
-                  foreach (IInteractor item in ias)
+                  foreach (IInteractor item in candidates)
                   {
                      try
                      {
-                        uint resp = item.Solicit(view, info, args, Control.ModifierKeys);
+                        uint bid = item.Solicit(view, info, args, Control.ModifierKeys);
                         // Ties keep the earliest interactor, and a bid of zero never selects one.
-                        if (resp > maxCallResponse)
+                        if (bid > highestBid)
                         {
-                           maxCallResponse = resp;
-                           ia = item;
+                           highestBid = bid;
+                           bestBidder = item;
                         }
                      }
                      catch (Exception ex)
@@ -213,13 +213,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                      }
                   }
 
-                  if (ia != null)
+                  if (bestBidder != null)
                   {
-                     ias.Remove(ia);
+                     candidates.Remove(bestBidder);
 
                      try
                      {
-                        consumed = ia.Action(view, info, args, Control.ModifierKeys);
+                        consumed = bestBidder.Action(view, info, args, Control.ModifierKeys);
                      }
                      catch (Exception ex)
                      {
@@ -232,22 +232,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                   {
                      // No interactor bid above zero, so the remaining ones are dropped and the
                      // loop ends.
-                     ias.Clear();
+                     candidates.Clear();
                   }
                }
             }
 
             if (LastInteractors.Count > 0)
             {
-               IList<IInteractor> ias = new List<IInteractor>(lastInteractors);
+               IList<IInteractor> candidates = new List<IInteractor>(lastInteractors);
 
-               foreach (IInteractor ai in ias)
+               foreach (IInteractor interactor in candidates)
                {
                   try
                   {
                      // Last interactors receive the Parent control rather than the viewer that the
                      // earlier groups got.
-                     bool lastConsumed = ai.Action(Parent, info, args, Control.ModifierKeys);
+                     bool lastConsumed = interactor.Action(Parent, info, args, Control.ModifierKeys);
                      if (lastConsumed)
                      {
                         return true;
@@ -319,8 +319,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          PointF vp = point * m;
          // Rounding rather than truncating keeps this close to the inverse conversion in
          // ViewerToImage.
-         Point pt = new Point((int)Math.Round(vp.X + vl.X), (int)Math.Round(vp.Y + vl.Y));
-         return pt;
+         return new Point((int)Math.Round(vp.X + vl.X), (int)Math.Round(vp.Y + vl.Y));
       }
 
       /// <summary>
@@ -336,8 +335,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          // This relies on the view matrix being invertible.
          var inv = m.CreateInverse();
          PointF point = new PointF(viewerPoint.X - vl.X, viewerPoint.Y - vl.Y) * inv;
-         point = DICOMCoordConverter.ToDICOM(point);
-         return point;
+         return DICOMCoordConverter.ToDICOM(point);
       }
 
       /// <summary>
@@ -348,8 +346,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
       /// <param name="searchTypes">Valid search types.</param>
       /// <param name="p">point in view coordinates to probe.</param>
       /// <param name="probePolicy">HitTestProbePolicy to measure.</param>
-      /// <param name="tolerance">of which Point determines hit.</param>
-      /// <returns>IndexedObject[] of the poits.</returns>
+      /// <param name="tolerance">distance in view units within which a point counts as a hit.</param>
+      /// <returns>the data objects hit, or null if none.</returns>
       public IDataObject[] Probe(string cluster, IDataObject scope, string[] searchTypes, Point p,
                                  HitTestProbePolicy probePolicy, int tolerance)
       {
@@ -357,17 +355,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
          // The tolerance is kept so OnPaint can draw the stored hit path with the same width used
          // for testing.
          screenTolerance = tolerance;
-         HitTest ht = new HitTest(scope, this);
+         HitTest hitTest = new HitTest(scope, this);
          // The point is made relative to ViewLocation because the hit shapes are built in view
          // coordinates.
-         IDataObject[] hits = ht.Probe(searchTypes, new PointF(p.X - vl.X, p.Y - vl.Y), probePolicy,
-                                       screenTolerance, GetViewMatrix(cluster), GetProjectionPlane(cluster));
+         IDataObject[] hits = hitTest.Probe(searchTypes, new PointF(p.X - vl.X, p.Y - vl.Y), probePolicy,
+                                            screenTolerance, GetViewMatrix(cluster), GetProjectionPlane(cluster));
 
          // A path is kept for drawing only when something was hit, so misses do not replace what
          // is shown.
          if (ShowHitPath && hits != null)
          {
-            hitPath = ht.HitPath;
+            hitPath = hitTest.HitPath;
          }
 
          return hits;
