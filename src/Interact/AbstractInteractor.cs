@@ -23,7 +23,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
         /// either selection or navigation. While this value can be used
         /// for an interactor that is to be solicited randomly at most times. <br><br>
         /// useful for some seldom used kinds of interactions which try not to be
-        /// in your way normall, but are an enhancement to a certain
+        /// in your way normally, but are an enhancement to a certain
         /// gesture if captured by another interactor.
         /// </summary>
         public const uint NotInterested = 0;
@@ -64,8 +64,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
         /// <summary> Answer the cursor name to be used for interaction with viewer.  
         /// The viewer is supposed to load the resource from IzentevikUta.Viewer.Presentation
         /// using the short name; note that the returned string must consist of
-        /// a short name only - no />/.cur suffix, e.g. <u><code>slicer</u></code>
-        /// rather than <code>cursors/slicer.cur.</c>
+        /// a short name only - no path or .cur suffix, e.g. <code>slicer</code>
+        /// rather than <code>cursors/slicer.cur</code>.
         /// </summary>
         public virtual string Cursor
         {
@@ -117,7 +117,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
         /// the Screen Pointer Position.
         /// </param>
         /// <param name="presStateRequired">
-        /// true if presentaion state required for presentaion state interaction, else false.
+        /// true if presentation state required for presentation state interaction, else false.
         /// </param>
         protected virtual bool StartInteraction(object sender, Point aPickPoint, bool presStateRequired)
         {
@@ -258,7 +258,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                 IViewerInteraction currentViewer = InteractedViewer; // can change?
                 if (currentViewer != null)
                 {
-                    Control c = currentViewer as Control;
+                    Control viewerControl = currentViewer as Control;
                     if (handler == null)
                     {
                         handler =
@@ -282,7 +282,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Interact
                     }
                     // The cursor push must run on the viewer's UI thread, so it is marshalled
                     // there from the timer thread.
-                    c.BeginInvoke(handler);
+                    viewerControl.BeginInvoke(handler);
                 }
             }
         }
