@@ -15,7 +15,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 	/// </summary>
 	public class ShutterCodec : PIIMCodec
 	{
-		private const uint PIIM_SHUTTER_SEQ = 536940649u;
+		private const uint PIIM_SHUTTER_SEQ = 0x20011069u;
 
         #region constructor
 		public ShutterCodec(IDataObject presState)
@@ -70,13 +70,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			shutter.SetCoordinates(new float[] {left, top, left + width, top,
 				left + width, top + height, left, top + height}, "RECTANGULAR");
 			
-			string argType = "DisplayShutter";
-			IDataObject res = DICOMCodec.CreateDataObject(argType, BrokerContext);
-			PIIMCodec codec = new PIIMCodec(res);
+			IDataObject shutterObject = DICOMCodec.CreateDataObject("DisplayShutter", BrokerContext);
+			PIIMCodec codec = new PIIMCodec(shutterObject);
 			codec.Shutter = shutter;
 			
-			AddShutterObject(res);
-			return res;
+			AddShutterObject(shutterObject);
+			return shutterObject;
 		}
         #endregion
 		
@@ -100,13 +99,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		
 		public void SetCoordinates(int[] coords, string shape)
 		{
-			float[] tile = new float[coords.Length];
+			float[] floatCoords = new float[coords.Length];
 			for (int elem = 0; elem < coords.Length; elem++)
 			{
-				tile[elem] = coords[elem];
+				floatCoords[elem] = coords[elem];
 			}
 			
-			SetShutterCoords(tile, shape);
+			SetShutterCoords(floatCoords, shape);
 		}
 		
 		public void Translate(Size delta, string shape)
