@@ -160,7 +160,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			{
 				IDataObject propertyObj = GetProperty(ViewerProperty.BorderWidth);
 				// The value is held as a one-item string array, the same layout the getter reads.
-				string[] prop = { Convert.ToString(value) as string };
+				string[] prop = { Convert.ToString(value) };
 				if (propertyObj != null)
 				{
 					DAIUtil.SetStringArrayValue(propertyObj, StringValueTag, prop);
@@ -183,13 +183,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 if (propertyObj != null) {
                     string[] propValue = ((IDataObjectReadAccess)propertyObj).GetString(StringValueTag);
                     if (propValue != null && propValue.Length > 0) {
-                        string s = propValue[0];
                         try {
-							Int32 i = Utils.ParseInt(s);
+							Int32 rgb = Utils.ParseInt(propValue[0]);
                             // Forces the alpha byte to 0xFF, so a stored colour always reads back
                             // fully opaque. For example, a stored "255" reads as 0xFF0000FF,
                             // opaque blue.
-                            theColor = Color.FromArgb(unchecked((int)0xFF000000u) | i);
+                            theColor = Color.FromArgb(unchecked((int)0xFF000000u) | rgb);
                         } catch (FormatException e) {
                             JLog.Error = e;
                         }
@@ -202,7 +201,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 IDataObject propertyObj = GetProperty(ViewerProperty.BorderColor);
                 // Stores the signed decimal of the ARGB value. For example, Color.Red is stored as
                 // "-65536", which the getter turns back into the same colour.
-                string[] prop = { ((int)(value.ToArgb())).ToString() };
+                string[] prop = { value.ToArgb().ToString() };
                 if (propertyObj != null) {
                     DAIUtil.SetStringArrayValue(propertyObj, StringValueTag, prop);
                 } else {
@@ -221,10 +220,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 if (propertyObj != null) {
                     string[] propValue = ((IDataObjectReadAccess)propertyObj).GetString(StringValueTag);
                     if (propValue != null && propValue.Length > 0) {
-                        string s = propValue[0];
                         try {
-							Int32 i = Utils.ParseInt(s);
-                            theColor = Color.FromArgb(unchecked((int)0xFF000000u) | i);
+							Int32 rgb = Utils.ParseInt(propValue[0]);
+                            theColor = Color.FromArgb(unchecked((int)0xFF000000u) | rgb);
                         } catch (FormatException e) {
                             JLog.Error = e;
                         }
@@ -235,7 +233,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             }
             set {
                 IDataObject propertyObj = GetProperty(ViewerProperty.BackColor);
-                string[] prop = { ((int)(value.ToArgb())).ToString() };
+                string[] prop = { value.ToArgb().ToString() };
                 if (propertyObj != null) {
                     DAIUtil.SetStringArrayValue(propertyObj, StringValueTag, prop);
                 } else {
@@ -254,10 +252,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 if (propertyObj != null) {
                     string[] propValue = ((IDataObjectReadAccess)propertyObj).GetString(StringValueTag);
                     if (propValue != null && propValue.Length > 0) {
-                        string s = propValue[0];
                         try {
-							Int32 i = Utils.ParseInt(s);
-                            theColor = Color.FromArgb(unchecked((int)0xFF000000u) | i);
+							Int32 rgb = Utils.ParseInt(propValue[0]);
+                            theColor = Color.FromArgb(unchecked((int)0xFF000000u) | rgb);
                         } catch (FormatException e) {
                             JLog.Error = e;
                         }
@@ -268,7 +265,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             }
             set {
                 IDataObject propertyObj = GetProperty(ViewerProperty.BorderColorActive);
-                string[] prop = { ((int)(value.ToArgb())).ToString() };
+                string[] prop = { value.ToArgb().ToString() };
                 if (propertyObj != null) {
                     DAIUtil.SetStringArrayValue(propertyObj, StringValueTag, prop);
                 } else {
@@ -305,7 +302,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				if (gammaElem != null)
 				{
 					// Returns null when no gamma property exists.
-					gammaValues = (float[])((IDataObjectReadAccess)gammaElem).GetSingle(SingleValuesTag);
+					gammaValues = ((IDataObjectReadAccess)gammaElem).GetSingle(SingleValuesTag);
 				}
 				return gammaValues;
 			}
@@ -342,10 +339,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				// Software is the fallback both when nothing is stored and when the stored id is
 				// unknown.
 				ViewMode viewMode = ViewMode.Software;
-				IDataObject reader = this.GetProperty(ViewerProperty.ViewMode);
-				if (reader != null)
+				IDataObject element = this.GetProperty(ViewerProperty.ViewMode);
+				if (element != null)
 				{
-					string[] values = ((IDataObjectReadAccess)reader).GetString(StringValueTag);
+					string[] values = ((IDataObjectReadAccess)element).GetString(StringValueTag);
 					if (values != null && values.Length > 0)
 					{
 						// Ids are compared without regard to case, so "gdi" and "GDI" select the
@@ -493,7 +490,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				IDataObject propertyObj = this.GetProperty(ViewerProperty.GfxPlugin);
 				if (propertyObj != null)
 				{
-					return (string[])((IDataObjectReadAccess)propertyObj).GetString(StringValueTag);
+					return ((IDataObjectReadAccess)propertyObj).GetString(StringValueTag);
 				}
 				return null;
 			}
@@ -565,7 +562,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 					int[] values = ((IDataObjectReadAccess)element).GetInt32(InputGrabbedTag);
 					if (values != null && values.Length > 0)
 					{
-						return (int)values[0] != 0;
+						return values[0] != 0;
 					}
 				}
 				return false;
@@ -590,13 +587,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				{
 					// Reads the first layout config object, if the layout manager element holds one.
 					IDataObject[] configs = ((IDataObjectReadAccess)element).GetDataObject(LayoutConfigTag);
-					IDataObject LayoutConfigObject = (configs != null && configs.Length > 0) ? configs[0] : null;
-					if (LayoutConfigObject != null)
+					IDataObject layoutConfig = (configs != null && configs.Length > 0) ? configs[0] : null;
+					if (layoutConfig != null)
 					{
-						string[] str = ((IDataObjectReadAccess)LayoutConfigObject).GetString(LayoutStringTag);
-						if (str != null && str.Length> 0)
+						string[] layoutStrings = ((IDataObjectReadAccess)layoutConfig).GetString(LayoutStringTag);
+						if (layoutStrings != null && layoutStrings.Length> 0)
 						{
-							return str[0];
+							return layoutStrings[0];
 						}
 					}
 				}
@@ -611,10 +608,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				if (element != null)
 				{
 					IDataObject[] configs = ((IDataObjectReadAccess)element).GetDataObject(LayoutConfigTag);
-					IDataObject LayoutConfigObject = (configs != null && configs.Length > 0) ? configs[0] : null;
-					if (LayoutConfigObject != null)
+					IDataObject layoutConfig = (configs != null && configs.Length > 0) ? configs[0] : null;
+					if (layoutConfig != null)
 					{
-						DAIUtil.SetStringArrayValue(LayoutConfigObject, LayoutStringTag, new string[] { value });
+						DAIUtil.SetStringArrayValue(layoutConfig, LayoutStringTag, new string[] { value });
 					}
 				}
 			}
@@ -624,32 +621,31 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			get
 			{
-				String LayoutStr = LayoutString;
+				String layoutString = LayoutString;
 				int rows = 1;
 				int cols = 1;
 				// Strings of two characters or fewer keep the 1x1 default.
-				if (LayoutStr != null && LayoutStr.Length > 2)
+				if (layoutString != null && layoutString.Length > 2)
 				{
 					// The text before 'x' is the column count and the text after it is the row
 					// count. Anything after '/' is dropped. For example, "3x2/1" gives Width 3 and
 					// Height 2.
-					string str1 = StringUtils.LeftString(LayoutStr, 'x');
-					string str2 = StringUtils.RightString(LayoutStr, 'x');
-					str2 = StringUtils.LeftString(str2, '/');
+					string colsText = StringUtils.LeftString(layoutString, 'x');
+					string rowsText = StringUtils.RightString(layoutString, 'x');
+					rowsText = StringUtils.LeftString(rowsText, '/');
 					try
 					{
 						// If the column count parses but the row count does not, the parsed column
 						// count is kept. For example, "3xA" gives 3x1.
-						cols = int.Parse(str1);
-						rows = int.Parse(str2);
+						cols = int.Parse(colsText);
+						rows = int.Parse(rowsText);
 					}
 					catch (FormatException e)
 					{
 						JLog.Error = e;
 					}
 				}
-				Size theLayout = new Size(cols, rows);
-				return theLayout;
+				return new Size(cols, rows);
 			}
 			set
 			{
@@ -819,7 +815,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 					IDataObject element = parentCodec.GetElement(ViewerElement.Cine);
                     if (element != null) {
                         // Any non-zero stored value means playing.
-                        return (int)DAIUtil.GetInt32Value(element, CinePlayTag) != 0;
+                        return DAIUtil.GetInt32Value(element, CinePlayTag) != 0;
                     }
                 }
                 return false;
@@ -1122,21 +1118,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			try
 			{
-				var dicoms = ((IDataObjectReadAccess)DataObject).GetDataObject(LocalElementsTag);
-				if (dicoms == null)
+				var elements = ((IDataObjectReadAccess)DataObject).GetDataObject(LocalElementsTag);
+				if (elements == null)
 				{
-					dicoms = new[] { element };
+					elements = new[] { element };
 				}
 				else
 				{
 					// Appends by copying into a new array one longer, then writes the whole array
 					// back.
-					var objTemp = new IDataObject[dicoms.Length + 1];
-					dicoms.CopyTo(objTemp, 0);
-					dicoms = objTemp;
-					dicoms[dicoms.Length - 1] = element;
+					var objTemp = new IDataObject[elements.Length + 1];
+					elements.CopyTo(objTemp, 0);
+					elements = objTemp;
+					elements[elements.Length - 1] = element;
 				}
-				SetObjectArray(LocalElementsTag, dicoms);
+				SetObjectArray(LocalElementsTag, elements);
 			}
 			catch (Exception e)
 			{
