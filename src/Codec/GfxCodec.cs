@@ -719,7 +719,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         /// Start point 
         ///</param>
         ///<param name="p2">
-        /// Start point
+        /// End point
         ///</param>
         public IDataObject DrawLine(Pen pen, Point3F p1, Point3F p2)
         {
@@ -942,8 +942,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 rawPixels = BitmapUtils.GetBGRAPixels(bitmap);
                 imageSize = bitmap.Size;
             }
-            IDataObject retVal = DrawImageRectangle(pen, left, top, width, height, cornerCap, preserveAspectRatio, interpolated, rawPixels, imageSize);
-            return retVal;
+            return DrawImageRectangle(pen, left, top, width, height, cornerCap, preserveAspectRatio, interpolated, rawPixels, imageSize);
         }
         ///<summary>
         /// Draws an image part of the rectangle in the Presentation State IDataObject encapsulated in this codec
@@ -1567,7 +1566,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             }
             //Coordinates of the text box
             gfxCodec.UnformattedText = str;
-            PointF unitialized, bottomRight;
+            PointF topLeft, bottomRight;
             // The two stored corners depend on the text direction. For example, area
             // (10,20,100,30) gives corners (110,20) and (10,50) for LeftRightAndDown, (10,50) and
             // (110,20) for RightLeftAndDown, and (10,20) and (110,50) otherwise.
@@ -1575,26 +1574,26 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             {
                 case TextDirection.LeftRightAndDown:
                     {
-                        unitialized = new PointF(area.X + area.Width, area.Y);
+                        topLeft = new PointF(area.X + area.Width, area.Y);
                         bottomRight = new PointF(area.X, area.Y + area.Height);
                         break;
                     }
                 case TextDirection.RightLeftAndDown:
                     {
-                        unitialized = new PointF(area.X, area.Y + area.Height);
+                        topLeft = new PointF(area.X, area.Y + area.Height);
                         bottomRight = new PointF(area.X + area.Width, area.Y);
                         break;
                     }
                 default:
                     {
-                        unitialized = area.Location;
+                        topLeft = area.Location;
                         bottomRight = new PointF(area.X + area.Width, area.Y + area.Height);
                         break;
                     }
             }
-            float[] unitializedCoordinates = new[] { unitialized.X, unitialized.Y };
+            float[] topLeftCoordinates = new[] { topLeft.X, topLeft.Y };
             float[] bottomRightCoordinates = new[] { bottomRight.X, bottomRight.Y };
-            gfxCodec.SetSingleArray(BOUNDING_BOX_CORNER_0, unitializedCoordinates);
+            gfxCodec.SetSingleArray(BOUNDING_BOX_CORNER_0, topLeftCoordinates);
             gfxCodec.SetSingleArray(BOUNDING_BOX_CORNER_2, bottomRightCoordinates);
 
             //Show it be it is even empty
@@ -1880,7 +1879,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             ActiveLayerName = layer.Name;
         }
         ///<summary>
-        /// Remover given layer (reset active layer).
+        /// Removes the given layer.
         ///</summary>
         public void RemoveLayer(string layerName)
         {
@@ -2257,14 +2256,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 // are left unchanged.
                 if (HasAttribute(BOUNDING_BOX_CORNER_0))
                 {
-                    float[] bb = GetSingleArray(BOUNDING_BOX_CORNER_0, 2);
-                    bb[0] += delta.X;
-                    bb[1] += delta.Y;
-                    SetSingleArray(BOUNDING_BOX_CORNER_0, bb);
-                    bb = GetSingleArray(BOUNDING_BOX_CORNER_2, 2);
-                    bb[0] += delta.X;
-                    bb[1] += delta.Y;
-                    SetSingleArray(BOUNDING_BOX_CORNER_2, bb);
+                    float[] corner = GetSingleArray(BOUNDING_BOX_CORNER_0, 2);
+                    corner[0] += delta.X;
+                    corner[1] += delta.Y;
+                    SetSingleArray(BOUNDING_BOX_CORNER_0, corner);
+                    corner = GetSingleArray(BOUNDING_BOX_CORNER_2, 2);
+                    corner[0] += delta.X;
+                    corner[1] += delta.Y;
+                    SetSingleArray(BOUNDING_BOX_CORNER_2, corner);
                 }
             }
         }
@@ -2342,10 +2341,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                         case 1:
                             {
                                 PointF vector = device1.Subtract(device2);
-                                LineF unitializedLine = new LineF(device1, device2);
+                                LineF major = new LineF(device1, device2);
                                 LineF minor = new LineF(device3, device4);
                                 float size = minor.Size;
-                                PointF centerRef = unitializedLine.Center;
+                                PointF centerRef = major.Center;
                                 // Rotating the vector a-b by a quarter turn gives (-b.Y, a.X)
                                 // style perpendicular offsets. For example, a major axis from
                                 // (0,0) to (10,0) gives the vector (-10,0) and the centre (5,0).
@@ -2368,10 +2367,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                                 PointF centerRef = minor.Center;
                                 device1 = centerRef.Add(new PointF(-vector.Y, vector.X));
                                 device2 = centerRef.Subtract(new PointF(-vector.Y, vector.X));
-                                LineF newMinor = new LineF(device1, device2);
-                                newMinor.Size = size;
-                                device1 = newMinor.P1;
-                                device2 = newMinor.P2;
+                                LineF newMajor = new LineF(device1, device2);
+                                newMajor.Size = size;
+                                device1 = newMajor.P1;
+                                device2 = newMajor.P2;
                             }
                             break;
                     }
