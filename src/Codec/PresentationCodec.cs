@@ -54,7 +54,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             DICOM.SeriesReferences seriesReferences = (frameLevelSplit) ?
                 GetSeriesReferencesWithExplicitFrames() : SeriesReferences;
             // Collects one extracted presentation per image, or per frame when splitting by frame.
-            List<IDataObject> ps = new List<IDataObject>();
+            List<IDataObject> presentations = new List<IDataObject>();
             // Make a copy of each aspect, joined with one image reference
             if (seriesReferences != null)
             {
@@ -92,26 +92,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                                             // presentations without attributes, give null and are
                                             // left out.
                                             if (presentationK != null)
-                                                ps.Add(presentationK);
+                                                presentations.Add(presentationK);
                                         }
                                     else
                                     {
                                         IDataObject presentation = ExtractPresentation(imageRef, seriesInstanceUID);
                                         if (presentation != null)
-                                            ps.Add(presentation);
+                                            presentations.Add(presentation);
                                     }
                                 }
                         }
                     }
             }
 
-            int count = ps.Count;
             // When nothing was extracted the result is null, not an empty array. Callers must test
             // for null.
-            if (count > 0)
+            if (presentations.Count > 0)
             {
-                IDataObject[] psarray = ps.ToArray();
-                return psarray;
+                return presentations.ToArray();
             }
             else
             {
@@ -349,12 +347,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     pCodec.AddAttribute(attribute);
                 else
                 {
-                    IDataObjectArray ssource = (IDataObjectArray)source;
-                    int s = source.NrOfElements;
+                    IDataObjectArray sequence = (IDataObjectArray)source;
+                    int itemCount = source.NrOfElements;
                     List<IDataObject> selection = new List<IDataObject>();
-                    for (int j = 0; j < s; j++)
+                    for (int j = 0; j < itemCount; j++)
                     {
-                        IDataObject element = ssource[j];
+                        IDataObject element = sequence[j];
                         DICOMCodec codec = new DICOMCodec(element);
                         DICOM.ImageReferences references = codec.ImageReferences;
                         // if no explicit references are specified, consider to apply to all images
@@ -402,8 +400,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     // Write only if there is something left (e.g. can't write empty overlaysequences)
                     if (selection.Count > 0)
                     {
-                        IDataObject[] selArray = selection.ToArray();
-                        pCodec.SetObjectArray(attribute.Tag, selArray);
+                        pCodec.SetObjectArray(attribute.Tag, selection.ToArray());
                     }
                 }
             }
@@ -426,13 +423,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 // The references were built for one image, so there is exactly one series and mask
                 // images are added to it.
                 DICOM.SeriesReference seriesRef =  explicitReference.AsArray[0];
-                DICOM.Mixing[] mix = pCodec.Mixings;
-                foreach(DICOM.Mixing m in mix)
+                DICOM.Mixing[] mixings = pCodec.Mixings;
+                foreach(DICOM.Mixing mixing in mixings)
                 {
-                    DICOM.ImageReferences mImageRef = m.Masks;
-                    if (mImageRef != null)
+                    DICOM.ImageReferences masks = mixing.Masks;
+                    if (masks != null)
                     {
-                        foreach(DICOM.ImageReference imageRef in mImageRef.AsArray)
+                        foreach(DICOM.ImageReference imageRef in masks.AsArray)
                         {
                             seriesRef.ImageReferences.Add(imageRef);
                         }
@@ -489,10 +486,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                         report.Append("\nInvestigate:" + rep + "\n");
                     }
 					// A null result means nothing survived, so the whole tag is removed.
-					IDataAttributeValue val = DICOMMerger.SqueezeAspects((IDataObjectArray)attrValue, report);//remove superfluous explicit references
-					if(val != null)
+					IDataAttributeValue squeezed = DICOMMerger.SqueezeAspects((IDataObjectArray)attrValue, report);//remove superfluous explicit references
+					if(squeezed != null)
 					{
-						((IDataAttributeModifyValue)attribute).Value = val;				//force rewrite
+						((IDataAttributeModifyValue)attribute).Value = squeezed;				//force rewrite
 					}
 					else
 					{
@@ -647,8 +644,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                                 aspectCodec.RemoveTag(ImageBrokerPublicTags.ReferencedImageSequence);
                                 if (report != null)
                                 {
-                                    String rep1 = DICOMCodecUtils.GetTagRepresentation(attr);
-                                    report.Append("\nRemoved expicit imagereferences from:" + rep1 + "\n");
+                                    String tagText = DICOMCodecUtils.GetTagRepresentation(attr);
+                                    report.Append("\nRemoved expicit imagereferences from:" + tagText + "\n");
                                 }
                             }
                         }
@@ -783,13 +780,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 // kept as they are.
                 if (rep == PMSValueRepresentation.ATTR_SQ)
                 {
-                    IDataAttribute par = presentation.GetAttribute(attr);
-                    IDataAttribute mre = GetAttribute(attr);
+                    IDataAttribute otherAttribute = presentation.GetAttribute(attr);
+                    IDataAttribute ownAttribute = GetAttribute(attr);
                     // When this presentation lacks the sequence, the other one's is added as is.
-                    if (mre != null)
-                        par = DICOMMerger.Merge(mre, par);
-                    if (par != null)
-                        AddAttribute(par);
+                    if (ownAttribute != null)
+                        otherAttribute = DICOMMerger.Merge(ownAttribute, otherAttribute);
+                    if (otherAttribute != null)
+                        AddAttribute(otherAttribute);
                 }
             }
         }
@@ -820,11 +817,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                             DICOM.ImageReferences imageRefs = aspectCodec.ImageReferences;
                             if (imageRefs != null)
                             {
-                                DICOM.ImageReference[] imageRef = imageRefs.AsArray;
-                                if (imageRef != null)
-                                    for (int m = 0; m < imageRef.Length; m++)
+                                DICOM.ImageReference[] aspectRefArray = imageRefs.AsArray;
+                                if (aspectRefArray != null)
+                                    for (int m = 0; m < aspectRefArray.Length; m++)
                                     {
-                                        DICOM.ImageReference singleRef = imageRef[m];
+                                        DICOM.ImageReference singleRef = aspectRefArray[m];
                                         string uid = singleRef.SOPInstanceUID;
                                         DICOM.ImageReference combinedRef = null;
                                         sopMap.TryGetValue(uid, out combinedRef);
@@ -847,15 +844,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 }
             }
             // add all frames in the sopMap to SR
-            DICOM.SeriesReference[] seriesRefss = seriesReferences.AsArray;
-            if (seriesRefss != null)
-                for (int i = 0; i < seriesRefss.Length; i++)
+            DICOM.SeriesReference[] seriesRefArray = seriesReferences.AsArray;
+            if (seriesRefArray != null)
+                for (int i = 0; i < seriesRefArray.Length; i++)
                 {
-                    DICOM.SeriesReference seriesRef = seriesRefss[i];
-                    DICOM.ImageReferences imageRefss = seriesRef.ImageReferences;
-                    if (imageRefss != null)
+                    DICOM.SeriesReference seriesRef = seriesRefArray[i];
+                    DICOM.ImageReferences imageRefs = seriesRef.ImageReferences;
+                    if (imageRefs != null)
                     {
-                        DICOM.ImageReference[] imageRefArray = imageRefss.AsArray;
+                        DICOM.ImageReference[] imageRefArray = imageRefs.AsArray;
                         if (imageRefArray != null)
                             for (int j = 0; j < imageRefArray.Length; j++)
                             {
@@ -890,11 +887,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             DICOM.SeriesReferences seriesReferences = SeriesReferences;
             if (seriesReferences != null)
             {
-                DICOM.SeriesReference[] seriesRef = seriesReferences.AsArray;
-                if (seriesRef != null)
-                    for (int i = 0; i < seriesRef.Length; i++)
+                DICOM.SeriesReference[] seriesRefArray = seriesReferences.AsArray;
+                if (seriesRefArray != null)
+                    for (int i = 0; i < seriesRefArray.Length; i++)
                     {
-                        DICOM.SeriesReference sr = seriesRef[i];
+                        DICOM.SeriesReference sr = seriesRefArray[i];
                         DICOM.ImageReferences imageRefs = sr.ImageReferences;
                         if (imageRefs != null)
                         {
@@ -926,12 +923,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                         for (int j = aspects.Length, l = 0; l < j; l++)
                         {
                             IDataObject aspectElement = aspects[l];
-                            IDataObject[] aspect = ((IDataObjectReadAccess)aspectElement).GetDataObject(
+                            IDataObject[] imageSops = ((IDataObjectReadAccess)aspectElement).GetDataObject(
                                 ImageBrokerPublicTags.ReferencedImageSequence);
-                            if (aspect != null)
-                                for (int n = aspect.Length, ik = 0; ik < n; ik++)
+                            if (imageSops != null)
+                                for (int n = imageSops.Length, ik = 0; ik < n; ik++)
                                 {
-                                    IDataObject imageSop = aspect[ik];
+                                    IDataObject imageSop = imageSops[ik];
                                     if (imageSop.HasAttribute(ImageBrokerPublicTags.ReferencedFrameNumber))
                                         return true;
                                 }
@@ -1021,41 +1018,41 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
             DICOMCodec codec = new DICOMCodec(DataObject);
 
-            DICOM.ModalityGLTrafo[] modFuncAttr = ModalityGLTrafos;
-            if (modFuncAttr != null)
+            DICOM.ModalityGLTrafo[] modalityTrafos = ModalityGLTrafos;
+            if (modalityTrafos != null)
             {
                 // The value is captured before removal. The private attribute is dropped and the
                 // same data is written back in standard form.
                 RemoveModalityGLTrafos();
-                codec.ModalityGLTrafos = modFuncAttr;
+                codec.ModalityGLTrafos = modalityTrafos;
             }
 
-            DICOM.PresentationGLTrafo gtAttr = PresentationGLTrafo;
-            if (gtAttr != null)
+            DICOM.PresentationGLTrafo presentationTrafo = PresentationGLTrafo;
+            if (presentationTrafo != null)
             {
                 // Same order as above: read, remove, then write the standard form.
                 RemovePresentationGLTrafo();
-                codec.PresentationGLTrafo = gtAttr;
+                codec.PresentationGLTrafo = presentationTrafo;
             }
 
             // Overlay planes
             if (HasOverlays())
             {
-                List<DICOM.Overlay> ol = new List<DICOM.Overlay>();
+                List<DICOM.Overlay> overlays = new List<DICOM.Overlay>();
                 // Overlay groups 0 to 15 are probed. Only present ones are kept and later
                 // renumbered without gaps, so groups 0 and 3 become DICOM overlays 0 and 1.
                 for (int i = 0; i < 16; i++)
                 {
-                    DICOM.Overlay grupAttr = GetOverlay(i, "G");
-                    if (grupAttr != null)
-                        ol.Add(grupAttr);
+                    DICOM.Overlay groupOverlay = GetOverlay(i, "G");
+                    if (groupOverlay != null)
+                        overlays.Add(groupOverlay);
                 }
                 // Overlays are read into the list before removal, because removing first would
                 // lose the values to be rewritten.
                 RemoveOverlays();
-                for (int ik = 0; ik < ol.Count; ik++)
+                for (int ik = 0; ik < overlays.Count; ik++)
                 {
-                    DICOM.Overlay overlay = ol[ik];
+                    DICOM.Overlay overlay = overlays[ik];
                     codec.SetOverlay(overlay, ik, 0);
                 }
             }
@@ -1063,14 +1060,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             // Shutters
             if (HasShutters())
             {
-                DICOM.Shutters shutt = Shutters;
+                DICOM.Shutters shutters = Shutters;
                 // Shutters are read before removal. Null shutters are removed but not rewritten.
                 RemoveShutters();
-                if (shutt != null)
+                if (shutters != null)
                 {
                     // The standard form holds one shutter, so the shapes of all private shutters
                     // go into the first; a shape kind it already has cannot be written twice.
-                    DICOM.Shutter[] all = shutt.AsArray;
+                    DICOM.Shutter[] all = shutters.AsArray;
                     for (int s = 1; s < all.Length; s++)
                     {
                         foreach (string shape in all[s].Shapes)
@@ -1191,9 +1188,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
                 if (HasAttribute(VizRenderPresentationStatePublicTags.VisualSequence))
                 {
-                    foreach (IDataObject visSeq in GetObjectArray(VizRenderPresentationStatePublicTags.VisualSequence))
+                    foreach (IDataObject visualItem in GetObjectArray(VizRenderPresentationStatePublicTags.VisualSequence))
                     {
-                        PresentationCodec visCodec = new PresentationCodec(visSeq);
+                        PresentationCodec visCodec = new PresentationCodec(visualItem);
                         scene.AddVisual(visCodec.Visual);
                     }
                 }
@@ -1226,9 +1223,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
                 if (HasAttribute(VizRenderPresentationStatePublicTags.LightSourceSequence))
                 {
-                    foreach (IDataObject lsSeq in GetObjectArray(VizRenderPresentationStatePublicTags.LightSourceSequence))
+                    foreach (IDataObject lightItem in GetObjectArray(VizRenderPresentationStatePublicTags.LightSourceSequence))
                     {
-                        PresentationCodec lightCodec = new PresentationCodec(lsSeq);
+                        PresentationCodec lightCodec = new PresentationCodec(lightItem);
                         scene.AddLight(lightCodec.LightSource);
                     }
                 }
@@ -1475,8 +1472,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 if (HasAttribute(VizRenderPresentationStatePublicTags.VisualOverlaid))
                 {
                     // Any nonzero stored value means overlaid. Zero means not overlaid.
-                    bool value = (GetUInt16(VizRenderPresentationStatePublicTags.VisualOverlaid) != 0);
-                    vis.Overlaid = value;
+                    vis.Overlaid = GetUInt16(VizRenderPresentationStatePublicTags.VisualOverlaid) != 0;
                 }
 
                 if (HasAttribute(VizRenderPresentationStatePublicTags.VisualInterpolationMode))
@@ -1555,10 +1551,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 if (cutCodec.IsCutPlane)
                 {
                     DICOM.CutPlane plane = new DICOM.CutPlane();
-                    double[] po = cutCodec.CutPlaneOrigin;
-                    plane.Origin = new Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom.Point3F((float)po[0], (float)po[1], (float)po[2]);
-                    double[] pn = cutCodec.CutPlaneNormal;
-                    plane.Normal = new Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom.Point3F((float)pn[0], (float)pn[1], (float)pn[2]);
+                    double[] origin = cutCodec.CutPlaneOrigin;
+                    plane.Origin = new Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom.Point3F((float)origin[0], (float)origin[1], (float)origin[2]);
+                    double[] normal = cutCodec.CutPlaneNormal;
+                    plane.Normal = new Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom.Point3F((float)normal[0], (float)normal[1], (float)normal[2]);
                     cut = plane;
                 }
                 else if (cutCodec.IsCutSet)
@@ -1635,19 +1631,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 DICOM.Mask mask = new DICOM.Mask();
                 if (HasAttribute(VizRenderPresentationStatePublicTags.VolumeAlignment))
                 {
-                    int[] al = GetInt32Array(VizRenderPresentationStatePublicTags.VolumeAlignment);
-                    mask.RowAlignment = al[0];
-                    mask.PlaneAlignment = al[1];
+                    int[] alignment = GetInt32Array(VizRenderPresentationStatePublicTags.VolumeAlignment);
+                    mask.RowAlignment = alignment[0];
+                    mask.PlaneAlignment = alignment[1];
                 }
                 if (HasAttribute(VizRenderPresentationStatePublicTags.VolumeSize))
                 {
-                    int[] si = GetInt32Array(VizRenderPresentationStatePublicTags.VolumeSize);
-                    mask.Size = new Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom.Size3(si[0], si[1], si[2]);
+                    int[] size = GetInt32Array(VizRenderPresentationStatePublicTags.VolumeSize);
+                    mask.Size = new Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom.Size3(size[0], size[1], size[2]);
                 }
                 if (HasAttribute(VizRenderPresentationStatePublicTags.VolumeOffset))
                 {
-                    int[] offs = GetInt32Array(VizRenderPresentationStatePublicTags.VolumeOffset);
-                    mask.Offset = new Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom.Point3(offs[0], offs[1], offs[2]);
+                    int[] offset = GetInt32Array(VizRenderPresentationStatePublicTags.VolumeOffset);
+                    mask.Offset = new Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom.Point3(offset[0], offset[1], offset[2]);
                 }
 
                 if (HasAttribute(VizRenderPresentationStatePublicTags.VolumeData))
@@ -1675,12 +1671,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         {
             get
             {
-                DICOM.Mesh mesh = null;
-
-                mesh = EncodeMesh(DataObject);
-
-
-                return mesh;
+                return DecodeMesh(DataObject);
             }
         }
 
@@ -1746,7 +1737,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             return p;
         }
 
-        private DICOM.Mesh EncodeMesh(IDataObject meshObject)
+        private DICOM.Mesh DecodeMesh(IDataObject meshObject)
         {
             DICOM.Mesh mesh = null;
             SceneCodec meshCodec = new SceneCodec(meshObject);
@@ -1779,7 +1770,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     {
                         IDataObject childMesh = subMeshes[i];
                         // Recursive. A child that is not a mesh becomes a null entry.
-                        children[i] = EncodeMesh(childMesh);
+                        children[i] = DecodeMesh(childMesh);
                     }
                     mesh.ChildMeshes = children;
                 }
