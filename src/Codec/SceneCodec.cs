@@ -6,6 +6,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Geom;
 using Zentevik.EvvaVex.Public.Applications.DataAccess.ImageInformationModel;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Memory;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
@@ -17,8 +18,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 {
 	public class SceneCodec : PIIMCodec
 	{
-		private const uint TagMeshColor = 536965184u;
-		private const uint TagVisualColor = 536965153u;
+		private const uint TagMeshColor = 0x20017040u;
+		private const uint TagVisualColor = VizRenderPresentationStatePublicTags.VisualColor;
 
 		public SceneCodec(IDataObject resource) : base(resource) { }
 
@@ -97,38 +98,38 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				IDataObject viewGeometry = sceneCodec.ViewGeometry;
 				if (viewGeometry == null)
 					return null;
-				SceneCodec gc = new SceneCodec(viewGeometry);
-				if (gc.IsFrameGeometry)
+				SceneCodec geometryCodec = new SceneCodec(viewGeometry);
+				if (geometryCodec.IsFrameGeometry)
 				{
 					// Example: a frame width of 400 over 200 columns gives a column width of 2. A
 					// height of 300 over 100 rows gives a row height of 3, so the aspect is 1.5.
 					// Zero display rows or columns (the getters' fallback) give infinite or NaN
 					// sizes rather than an error.
-					float columnWidth = (float)(gc.FrameExtent.Width / sceneCodec.DisplayColumns);
-					float aspect = (float)(gc.FrameExtent.Height / sceneCodec.DisplayRows) / columnWidth;
+					float columnWidth = (float)(geometryCodec.FrameExtent.Width / sceneCodec.DisplayColumns);
+					float aspect = (float)(geometryCodec.FrameExtent.Height / sceneCodec.DisplayRows) / columnWidth;
 					return new Grid(sceneCodec.DisplayColumns, sceneCodec.DisplayRows, columnWidth, aspect);
 				}
 
-				if (gc.IsConeGeometry)
+				if (geometryCodec.IsConeGeometry)
 				{
 					// The visible extent at the viewer distance is 2·d·tan(fov/2), with the field
 					// of view in radians as Math.Tan expects. Example: d = 100 and fov = π/2 give
 					// 2·100·1 = 200. The distance is made absolute so the sign of the stored
 					// distance does not flip the extent.
-					float xExtent = (float)(2.0f * Math.Abs(gc.ConeViewerDistance) * Math.Tan(gc.ConeFieldOfView.X / 2.0));
-					float yExtent = (float)(2.0f * Math.Abs(gc.ConeViewerDistance) * Math.Tan(gc.ConeFieldOfView.Y / 2.0));
+					float xExtent = (float)(2.0f * Math.Abs(geometryCodec.ConeViewerDistance) * Math.Tan(geometryCodec.ConeFieldOfView.X / 2.0));
+					float yExtent = (float)(2.0f * Math.Abs(geometryCodec.ConeViewerDistance) * Math.Tan(geometryCodec.ConeFieldOfView.Y / 2.0));
 					float columnWidth = xExtent / sceneCodec.DisplayColumns;
 					float rowHeight = yExtent / sceneCodec.DisplayRows;
 					float aspect = rowHeight / columnWidth;
 					return new Grid(sceneCodec.DisplayColumns, sceneCodec.DisplayRows, columnWidth, aspect);
 				}
-				if (gc.IsRibbonGeometry)
+				if (geometryCodec.IsRibbonGeometry)
 				{
 					// RibbonYLowerUpper stores the lower bound in Width and the upper bound in
 					// Height, so the span is Height minus Width. Example: lower -50 and upper 150
 					// give 200 mm.
-					double yLengthMm = gc.RibbonYLowerUpper.Height - gc.RibbonYLowerUpper.Width;
-					float columnWidth = (float)(gc.RibbonXExtent / sceneCodec.DisplayColumns);
+					double yLengthMm = geometryCodec.RibbonYLowerUpper.Height - geometryCodec.RibbonYLowerUpper.Width;
+					float columnWidth = (float)(geometryCodec.RibbonXExtent / sceneCodec.DisplayColumns);
 					float rowHeight = (float)(yLengthMm / sceneCodec.DisplayRows);
 					float aspect = rowHeight / columnWidth;
 					return new Grid(sceneCodec.DisplayColumns, sceneCodec.DisplayRows, columnWidth, aspect);
@@ -237,7 +238,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				uint result = GetUInt32(TagFactory.TagSceneLightColor);
 				// All bits set is the "no colour" marker returned when the read fails, so a stored
 				// value of 0xFFFFFFFF cannot be told apart from a missing one.
-				uint invalidColor = unchecked ((uint)0xFFFFFFFF);
+				uint invalidColor = 0xFFFFFFFF;
 				return OpOk ? result  : invalidColor;
 			}
 			set { SetUInt32(TagFactory.TagSceneLightColor, value); }
@@ -275,8 +276,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				// Expects at least 2 stored values. A missing attribute gives no null check before
 				// indexing.
 				double[] worldCoordinates = GetDoubleArray(TagFactory.TagSceneViewGeometryFrameExtent);
-				SizeF result = new SizeF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
-				return result;
+				return new SizeF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
 			}
 			set
 			{
@@ -289,8 +289,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] worldCoordinates = GetDoubleArray(TagFactory.TagSceneViewGeometryFrameOrigin);
-				Point3F result = new Point3F((float)(worldCoordinates[0]), (float)(worldCoordinates[1]), (float)(worldCoordinates[2]));
-				return result;
+				return new Point3F((float)(worldCoordinates[0]), (float)(worldCoordinates[1]), (float)(worldCoordinates[2]));
 			}
 			set
 			{
@@ -306,11 +305,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				Point3F[] axes = null;
-				double[] viewerZYAxis = GetDoubleArray(TagFactory.TagSceneViewGeometryFrameOrientation);
-				if (viewerZYAxis != null)
+				double[] viewerXYAxes = GetDoubleArray(TagFactory.TagSceneViewGeometryFrameOrientation);
+				if (viewerXYAxes != null)
 				{
-					Point3F viewerXAxis = new Point3F((float)(viewerZYAxis[0]), (float)(viewerZYAxis[1]), (float)(viewerZYAxis[2]));
-					Point3F viewerYAxis = new Point3F((float)(viewerZYAxis[3]), (float)(viewerZYAxis[4]), (float)(viewerZYAxis[5]));
+					Point3F viewerXAxis = new Point3F((float)(viewerXYAxes[0]), (float)(viewerXYAxes[1]), (float)(viewerXYAxes[2]));
+					Point3F viewerYAxis = new Point3F((float)(viewerXYAxes[3]), (float)(viewerXYAxes[4]), (float)(viewerXYAxes[5]));
 					Point3F viewerZAxis = Point3F.CrossProduct(viewerXAxis, viewerYAxis);
 					axes = new Point3F[] { viewerXAxis, viewerYAxis, viewerZAxis };
 				}
@@ -318,8 +317,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			}
 			set
 			{
-				double[] viewerZYAxis = new double[] { value[0].X, value[0].Y, value[0].Z, value[1].X, value[1].Y, value[1].Z };
-				SetDoubleArray(TagFactory.TagSceneViewGeometryFrameOrientation, viewerZYAxis);
+				double[] viewerXYAxes = new double[] { value[0].X, value[0].Y, value[0].Z, value[1].X, value[1].Y, value[1].Z };
+				SetDoubleArray(TagFactory.TagSceneViewGeometryFrameOrientation, viewerXYAxes);
 			}
 		}
 		public PointF FrameSlabLowerUpper
@@ -327,8 +326,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] worldCoordinates = GetDoubleArray(TagFactory.TagSceneViewGeometryFrameSlabSelectionSize);
-				PointF result = new PointF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
-				return result;
+				return new PointF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
 			}
 			set
 			{
@@ -350,8 +348,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] worldCoordinates = GetDoubleArray(TagFactory.TagSceneViewGeometryConeFieldOfView);
-				PointF result = new PointF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
-				return result;
+				return new PointF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
 			}
 			set
 			{
@@ -367,11 +364,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				Point3F[] axes = null;
-				double[] viewerZYAxis = GetDoubleArray(TagFactory.TagSceneViewGeometryConeOrientation);
-				if (viewerZYAxis != null)
+				double[] viewerXYAxes = GetDoubleArray(TagFactory.TagSceneViewGeometryConeOrientation);
+				if (viewerXYAxes != null)
 				{
-					Point3F viewerXAxis = new Point3F((float)(viewerZYAxis[0]), (float)(viewerZYAxis[1]), (float)(viewerZYAxis[2]));
-					Point3F viewerYAxis = new Point3F((float)(viewerZYAxis[3]), (float)(viewerZYAxis[4]), (float)(viewerZYAxis[5]));
+					Point3F viewerXAxis = new Point3F((float)(viewerXYAxes[0]), (float)(viewerXYAxes[1]), (float)(viewerXYAxes[2]));
+					Point3F viewerYAxis = new Point3F((float)(viewerXYAxes[3]), (float)(viewerXYAxes[4]), (float)(viewerXYAxes[5]));
 					Point3F viewerZAxis = Point3F.CrossProduct(viewerXAxis, viewerYAxis);
 					axes = new Point3F[] { viewerXAxis, viewerYAxis, viewerZAxis };
 				}
@@ -379,8 +376,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			}
 			set
 			{
-				double[] viewerZYAxis = new double[] { value[0].X, value[0].Y, value[0].Z, value[1].X, value[1].Y, value[1].Z };
-				SetDoubleArray(TagFactory.TagSceneViewGeometryConeOrientation, viewerZYAxis);
+				double[] viewerXYAxes = new double[] { value[0].X, value[0].Y, value[0].Z, value[1].X, value[1].Y, value[1].Z };
+				SetDoubleArray(TagFactory.TagSceneViewGeometryConeOrientation, viewerXYAxes);
 			}
 		}
 		public PointF ConeSlabLowerUpper
@@ -388,8 +385,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] worldCoordinates = GetDoubleArray(TagFactory.TagSceneViewGeometryConeSlabSelectionSize);
-				PointF result = new PointF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
-				return result;
+				return new PointF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
 			}
 			set
 			{
@@ -474,8 +470,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] worldCoordinates = GetDoubleArray(TagFactory.TagSceneViewGeometryRibbonSlabSelectionSize);
-				PointF result = new PointF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
-				return result;
+				return new PointF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
 			}
 			set
 			{
@@ -488,8 +483,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] worldCoordinates = GetDoubleArray(TagFactory.TagSceneViewGeometryRibbonYSelectionRange);
-				SizeF result = new SizeF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
-				return result;
+				return new SizeF((float)(worldCoordinates[0]), (float)(worldCoordinates[1]));
 			}
 			set
 			{
@@ -909,7 +903,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get { return GetString(TagFactory.TagDrawStyle); }
 			// The style is stored upper-cased with the invariant culture, so the stored text does
 			// not depend on the current locale. A null value throws here.
-			set { SetString(TagFactory.TagDrawStyle, value.ToString().ToUpper(CultureInfo.InvariantCulture)); }
+			set { SetString(TagFactory.TagDrawStyle, value.ToUpper(CultureInfo.InvariantCulture)); }
 		}	
 
 		public string MeshId
@@ -1216,7 +1210,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			{
 				uint result = GetUInt32(TagVisualColor);
 				// Same rule as LightColor: a failed read returns 0xFFFFFFFF.
-				uint invalidColor = unchecked ((uint)0xFFFFFFFF);
+				uint invalidColor = 0xFFFFFFFF;
 				return OpOk ? result  : invalidColor;
 			}
 			set { SetUInt32(TagVisualColor, value); }
@@ -1236,9 +1230,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			double result = double.NaN;
 			if (samples != null)
 			{
-				int numberOfPairs = samples.Length / fieldSize;
+				int recordCount = samples.Length / fieldSize;
 				double firstLevel = samples[0];
-				double lastLevel = samples[(numberOfPairs - 1) * fieldSize];
+				double lastLevel = samples[(recordCount - 1) * fieldSize];
 				result = lastLevel - firstLevel;
 			}
 			return result;
@@ -1255,15 +1249,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			if (samples != null)
 			{
-				int numberOfPairs = samples.Length / fieldSize;
+				int recordCount = samples.Length / fieldSize;
 				double firstLevel = samples[0];
-				double lastLevel = samples[(numberOfPairs - 1) * fieldSize];
+				double lastLevel = samples[(recordCount - 1) * fieldSize];
 				double oldWidth = lastLevel - firstLevel;
 				double oldLevel = (firstLevel + lastLevel) / 2.0;
     
 				// oldLevel and oldWidth are taken before the loop because the loop overwrites the
 				// first and last levels they are derived from.
-				for (int i = 0; i < numberOfPairs; i++)
+				for (int i = 0; i < recordCount; i++)
 					samples[i * fieldSize] = oldLevel + newWidth * (samples[i * fieldSize] - oldLevel) / oldWidth;
 			}
 		}
@@ -1277,9 +1271,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			double result = double.NaN;
 			if (samples != null)
 			{
-				int numberOfPairs = samples.Length / fieldSize;
+				int recordCount = samples.Length / fieldSize;
 				double firstLevel = samples[0];
-				double lastLevel = samples[(numberOfPairs - 1) * fieldSize];
+				double lastLevel = samples[(recordCount - 1) * fieldSize];
 				result = (firstLevel + lastLevel) / 2.0;
 			}
 			return result;
@@ -1293,14 +1287,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			if (samples != null)
 			{
-				int numberOfPairs = samples.Length / fieldSize;
+				int recordCount = samples.Length / fieldSize;
 				double firstLevel = samples[0];
-				double lastLevel = samples[(numberOfPairs - 1) * fieldSize];
+				double lastLevel = samples[(recordCount - 1) * fieldSize];
 				double oldLevel = (firstLevel + lastLevel) / 2.0;
 
 				// oldLevel is fixed before the loop because shifting samples[0] first would
 				// otherwise change the midpoint partway through.
-				for (int i = 0; i < numberOfPairs; i++)
+				for (int i = 0; i < recordCount; i++)
 					samples[i * fieldSize] = samples[i * fieldSize] + newLevel - oldLevel;
 			}
 		}
