@@ -483,7 +483,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             canvasSize = GetCanvasSize(canvasSize, out normalized);
 
             Painter painter = ps != null
-                                  ? new Painter(ps, "ChartLayer", 200, BackColor, normalized)
+                                  ? new Painter(ps, "ChartLayer", ChartConstants.CHART_LAYER_LEVEL, BackColor, normalized)
                                   : new Painter(graphics);
 
             RectangleF chartArea = ChartArea;

@@ -115,7 +115,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             if (!string.IsNullOrEmpty(annotation))
             {
                 Painter painter = ps != null
-                                      ? new Painter(ps, "ChartAnnotationLayer", 204, normalized)
+                                      ? new Painter(ps, "ChartAnnotationLayer", ChartConstants.ANNOTATION_LAYER_LEVEL, normalized)
                                       : new Painter(graphics);
 
                 PointF thePosition = new PointF(chartArea.X + Area.X * chartArea.Width,

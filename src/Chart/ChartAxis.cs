@@ -210,12 +210,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             }
             // With a data object, drawing goes to named layers; otherwise straight to the
             // Graphics.
-            Painter painter = ps != null ? new Painter(ps, "ChartAxisLayer", 203, normalized) : new Painter(graphics);
+            Painter painter = ps != null ? new Painter(ps, "ChartAxisLayer", ChartConstants.AXIS_LAYER_LEVEL, normalized) : new Painter(graphics);
             painter.Transient = true;
             Painter gridPainter = null;
             if (this.GridPen != null)
             {
-                gridPainter = ps != null ? new Painter(ps, "ChartGridLayer", 201, normalized) : new Painter(graphics);
+                gridPainter = ps != null ? new Painter(ps, "ChartGridLayer", ChartConstants.GRID_LAYER_LEVEL, normalized) : new Painter(graphics);
                 gridPainter.Transient = true;
             }
 
@@ -282,18 +282,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             SizeF tickSize = new SizeF(Math.Max(tickMaxSize.Width, tickMinSize.Width), Math.Max(tickMaxSize.Height,
                                                                                                tickMinSize.Height));
             // Ticks scale with the plot width: 196 pixels give ticks 1 pixel long.
-            float tickLength = functionArea.Width*0.0051020407f;
+            float tickLength = functionArea.Width*ChartConstants.TICK_SIZE;
             IList<Tick> ticks;
             if (this.orientation == Orientation.Horizontal)
             {
                 // Sample count follows the pixel size on screen; with no Graphics a fixed 256 is
                 // used. The minimum spacing is the label size plus 10% so labels do not touch.
-                ticks = this.SampleForDisplay(axisLength, graphics != null ? (int) functionArea.Width : 256,
+                ticks = this.SampleForDisplay(axisLength, graphics != null ? (int) functionArea.Width : ChartConstants.DefaultResolutionGuess,
                                               tickSize.Width*1.1f);
             }
             else
             {
-                ticks = this.SampleForDisplay(axisLength, graphics != null ? (int) functionArea.Height : 256,
+                ticks = this.SampleForDisplay(axisLength, graphics != null ? (int) functionArea.Height : ChartConstants.DefaultResolutionGuess,
                                               tickSize.Height*1.1f);
             }
             // Collects the regions already taken by the name and labels; the name is drawn first,

@@ -222,7 +222,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             {
                 // Output goes into the stored layer of the data object instead of the screen
                 // whenever one is given; the graphics argument is then not used.
-                painter = new Painter(ps, "ChartFunctionLayer", 202, normalized);
+                painter = new Painter(ps, "ChartFunctionLayer", ChartConstants.FUNCTION_LAYER_LEVEL, normalized);
             }
             else
             {
