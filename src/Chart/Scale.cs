@@ -177,17 +177,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         /// <returns></returns>
         private static string GetFormatWithAccuracy(float accuracy)
         {
-            int i = 0;
+            int decimals = 0;
             if (accuracy > 0)
             {
                 while (accuracy < 0.9)
                 {
                     accuracy *= 10;
-                    i++;
+                    decimals++;
                 }
             }
 
-            return "{0:F" + i + "}";
+            return "{0:F" + decimals + "}";
         }
 
         #endregion Public Methods
@@ -217,21 +217,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         /// <returns></returns>
         public string Format(string format, float tickValue)
         {
-            string ret = FormatFull(format, tickValue);
-            if (ret.IndexOf(".") > 0)
+            string label = FormatFull(format, tickValue);
+            if (label.IndexOf(".") > 0)
             {
-                while (ret.EndsWith("0"))
+                while (label.EndsWith("0"))
                 {
-                    ret = ret.Substring(0, ret.Length - 1);
+                    label = label.Substring(0, label.Length - 1);
                 }
 
-                if (ret.EndsWith("."))
+                if (label.EndsWith("."))
                 {
-                    ret = ret.Substring(0, ret.Length - 1);
+                    label = label.Substring(0, label.Length - 1);
                 }
             }
 
-            return ret;
+            return label;
         }
 
         protected string FormatFull(string format, float tickValue)
@@ -260,11 +260,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                 ExponentValue = 1;
             }
 
-            IList<Tick> list = new List<Tick>();
+            IList<Tick> ticks = new List<Tick>();
 
             if (domain.IsEmpty || discreteScaleUnits == 0)
             {
-                return list;
+                return ticks;
             }
 
             if (logarithmic)
@@ -299,17 +299,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                             float x = (float)(magn * j);
                             if (x >= domain.Low && x <= domain.High)
                             {
-                                float t = Transform(x, domain, range, logarithmic);
+                                float position = Transform(x, domain, range, logarithmic);
 
                                 float accuracy = Scale.RelativeAccuracy * magn * minorTick / exponentValue;
-                                string format = null;
+                                string label = null;
                                 if (j == 1)
                                 {
-                                    string f = GetFormatWithAccuracy(accuracy);
-                                    format = Format(f, x);
+                                    string format = GetFormatWithAccuracy(accuracy);
+                                    label = Format(format, x);
                                 }
 
-                                list.Add(new Tick(format, t));
+                                ticks.Add(new Tick(label, position));
                             }
 
                             magn *= majorTick;
@@ -390,37 +390,37 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                 }
                 else if (Compare.Equals(majorTick, 0))
                 {
-                    majorTick = (float)(domain.High - domain.Low);
+                    majorTick = domain.High - domain.Low;
                 }
 
                 if (Compare.Floats(majorTick, 0) > 0)
                 {
-                    float tickValue = (float)domain.Low;
-                    float i = 0.0f;
-                    while (i <= scaleLength + discreteScaleDistance * RelativeAccuracy)
+                    float tickValue = domain.Low;
+                    float position = 0.0f;
+                    while (position <= scaleLength + discreteScaleDistance * RelativeAccuracy)
                     {
                         string label = Format(format, tickValue);
-                        list.Add(new Tick(label, i));
+                        ticks.Add(new Tick(label, position));
                         tickValue += majorTick;
-                        i = (float)(scaleLength * (tickValue - domain.Low) / (domain.High - domain.Low));
+                        position = (float)(scaleLength * (tickValue - domain.Low) / (domain.High - domain.Low));
                     }
                 }
 
                 if (Compare.Floats(minorTick, 0) > 0)
                 {
-                    float tickValue = (float)domain.Low;
-                    float i = 0.0f;
-                    while (i <= scaleLength + discreteScaleDistance * RelativeAccuracy)
+                    float tickValue = domain.Low;
+                    float position = 0.0f;
+                    while (position <= scaleLength + discreteScaleDistance * RelativeAccuracy)
                     {
                         const string label = null;
-                        list.Add(new Tick(label, i));
+                        ticks.Add(new Tick(label, position));
                         tickValue += minorTick;
-                        i = (float)(scaleLength * (tickValue - domain.Low) / (domain.High - domain.Low));
+                        position = (float)(scaleLength * (tickValue - domain.Low) / (domain.High - domain.Low));
                     }
                 }
             }
 
-            return list;
+            return ticks;
         }
 
         /// <summary>
@@ -466,8 +466,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                 tX = x;
             }
 
-            double fD = (outputRange.High - outputRange.Low) / (high - low);
-            tX = (tX - low) * fD + outputRange.Low;
+            double scaleFactor = (outputRange.High - outputRange.Low) / (high - low);
+            tX = (tX - low) * scaleFactor + outputRange.Low;
             return (float)tX;
         }
 
@@ -506,16 +506,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                 high = inputRange.High;
             }
 
-            double fD = (outputRange.High - outputRange.Low) / (high - low);
+            double scaleFactor = (outputRange.High - outputRange.Low) / (high - low);
             double diff = x - outputRange.Low;
             if (logarithmic)
             {
-                double y = diff / fD + low;
+                double y = diff / scaleFactor + low;
                 ret = Math.Pow(10, y);
             }
             else
             {
-                ret = diff / fD + low;
+                ret = diff / scaleFactor + low;
             }
 
             return (float)ret;
