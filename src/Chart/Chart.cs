@@ -14,7 +14,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
 {
     /// <summary>
     /// A chart is composed of functions from discrete samples. The number of samples can be heterogeneous for each
-    /// fucntion.
+    /// function.
     /// </summary>
     public class Chart
     {
@@ -424,15 +424,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         /// <param name="canvasSize">Size of the canvas.</param>
         public RectangleF GetAbsChartArea(Size canvasSize)
         {
-            RectangleF chartAreaF;
-
-            chartAreaF = new RectangleF(
+            return new RectangleF(
                 ChartArea.X * canvasSize.Width,
                 ChartArea.Y * canvasSize.Height,
                 ChartArea.Width * canvasSize.Width,
                 ChartArea.Height * canvasSize.Height);
-
-            return chartAreaF;
         }
 
         /// <summary>
@@ -486,8 +482,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                                   ? new Painter(ps, "ChartLayer", ChartConstants.CHART_LAYER_LEVEL, BackColor, normalized)
                                   : new Painter(graphics);
 
-            RectangleF chartArea = ChartArea;
-            RectangleF chartAreaF = new RectangleF(chartArea.X * canvasSize.Width, ChartArea.Y * canvasSize.Height,
+            RectangleF chartAreaF = new RectangleF(ChartArea.X * canvasSize.Width, ChartArea.Y * canvasSize.Height,
                 ChartArea.Width * canvasSize.Width, ChartArea.Height * canvasSize.Height);
 
             RectangleF functionArea = new RectangleF(chartAreaF.X + FunctionArea.X * chartAreaF.Width,
