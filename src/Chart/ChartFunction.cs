@@ -155,11 +155,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
         public override bool Equals(object obj)
         {
             bool retVal = false;
-            ChartFunction cf = obj as ChartFunction;
+            ChartFunction other = obj as ChartFunction;
 
             // Ordinal comparison treats two null names as equal, so unnamed functions with the
             // same samples compare equal.
-            if (cf != null && string.CompareOrdinal(this.Name, cf.Name) == 0 && base.Equals(obj))
+            if (other != null && string.CompareOrdinal(this.Name, other.Name) == 0 && base.Equals(obj))
             {
                 retVal = true;
             }
@@ -382,34 +382,34 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
 
                 for (int j = 0; j < funcPoints.Length; ++j)
                 {
-                    float width1;
-                    float width2;
+                    float leftGap;
+                    float rightGap;
 
                     if (j > 0)
                     {
-                        width1 = funcPoints[j].X - funcPoints[j - 1].X;
+                        leftGap = funcPoints[j].X - funcPoints[j - 1].X;
                     }
                     else
                     {
                         // The first bar borrows the width of the gap to its right, the last bar
                         // the gap to its left; a function with a single sample has no neighbour, so
                         // its bar takes the width of the function area.
-                        width1 = funcPoints.Length > 1 ? funcPoints[j + 1].X - funcPoints[j].X : functionArea.Width;
+                        leftGap = funcPoints.Length > 1 ? funcPoints[j + 1].X - funcPoints[j].X : functionArea.Width;
                     }
 
                     if (j + 1 < funcPoints.Length)
                     {
-                        width2 = funcPoints[j + 1].X - funcPoints[j].X;
+                        rightGap = funcPoints[j + 1].X - funcPoints[j].X;
                     }
                     else
                     {
-                        width2 = funcPoints.Length > 1 ? funcPoints[j].X - funcPoints[j - 1].X : functionArea.Width;
+                        rightGap = funcPoints.Length > 1 ? funcPoints[j].X - funcPoints[j - 1].X : functionArea.Width;
                     }
 
                     // Each bar spans half the gap to each neighbour and runs from the sample to
                     // the fill baseline, whichever of the two is higher on screen.
-                    RectangleF rect = new RectangleF(funcPoints[j].X - (width1 / 2.0f),
-                                                     Math.Min(funcPoints[j].Y, fillFixedY), (width1 + width2) / 2.0f,
+                    RectangleF rect = new RectangleF(funcPoints[j].X - (leftGap / 2.0f),
+                                                     Math.Min(funcPoints[j].Y, fillFixedY), (leftGap + rightGap) / 2.0f,
                                                      Math.Abs(funcPoints[j].Y - fillFixedY));
 
                     painter.DrawRectangle(Pen, rect.X, rect.Y, rect.Width, rect.Height, barColor);
