@@ -275,10 +275,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             }
             // Label size is estimated from the formatted end values of the domain, taking the
             // larger of each dimension, so every label is given the same box.
-            string s = FormatFull(this.TickLabelFormat, Domain.High);
-            SizeF tickMaxSize = Painter.GetTextArea(s, functionArea.Size, this.tickDirection);
-            s = FormatFull(this.TickLabelFormat, Domain.Low);
-            SizeF tickMinSize = Painter.GetTextArea(s, functionArea.Size, this.tickDirection);
+            string endLabel = FormatFull(this.TickLabelFormat, Domain.High);
+            SizeF tickMaxSize = Painter.GetTextArea(endLabel, functionArea.Size, this.tickDirection);
+            endLabel = FormatFull(this.TickLabelFormat, Domain.Low);
+            SizeF tickMinSize = Painter.GetTextArea(endLabel, functionArea.Size, this.tickDirection);
             SizeF tickSize = new SizeF(Math.Max(tickMaxSize.Width, tickMinSize.Width), Math.Max(tickMaxSize.Height,
                                                                                                tickMinSize.Height));
             // Ticks scale with the plot width: 196 pixels give ticks 1 pixel long.
@@ -376,18 +376,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                         {
                             textArea.StringAlignment = StringAlignment.Center;
                         }
-                        PointF tp = new PointF(axisLocation.X + tick.Position, axisLocation.Y + tickDirectionSign*tickLength);
+                        PointF tickEnd = new PointF(axisLocation.X + tick.Position, axisLocation.Y + tickDirectionSign*tickLength);
                         // Labels of upward ticks (top edge) sit above the tick end, others below
                         // it, centred on the tick.
                         if (tickDirectionSign < 0)
                         {
-                            textArea.X = tp.X - textArea.Width/2;
-                            textArea.Y = tp.Y - textArea.Height;
+                            textArea.X = tickEnd.X - textArea.Width/2;
+                            textArea.Y = tickEnd.Y - textArea.Height;
                         }
                         else
                         {
-                            textArea.X = tp.X - textArea.Width/2;
-                            textArea.Y = tp.Y;
+                            textArea.X = tickEnd.X - textArea.Width/2;
+                            textArea.Y = tickEnd.Y;
                         }
                     }
                     else
@@ -400,18 +400,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                         {
                             textArea.StringAlignment = StringAlignment.Center;
                         }
-                        PointF tp = new PointF(axisLocation.X + tickDirectionSign*tickLength, axisLocation.Y - tick.Position);
+                        PointF tickEnd = new PointF(axisLocation.X + tickDirectionSign*tickLength, axisLocation.Y - tick.Position);
                         // Labels of rightward ticks (right edge) start at the tick end; others end
                         // there, centred vertically on the tick.
                         if (tickDirectionSign > 0)
                         {
-                            textArea.X = tp.X;
-                            textArea.Y = tp.Y - textArea.Height/2;
+                            textArea.X = tickEnd.X;
+                            textArea.Y = tickEnd.Y - textArea.Height/2;
                         }
                         else
                         {
-                            textArea.X = tp.X - textArea.Width;
-                            textArea.Y = tp.Y - textArea.Height / 2;
+                            textArea.X = tickEnd.X - textArea.Width;
+                            textArea.Y = tickEnd.Y - textArea.Height / 2;
                         }
                     }
                     painter.DrawTextArea(textArea, tickLabelRegions);
