@@ -319,10 +319,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             // Pen widths are held in points; on screen they are converted to pixels at the target
             // horizontal DPI. Only valid on the graphics path, since graphics is null on codec
             // painters.
-            Pen pen = DrawUtil.CreatePen(pointsPen.Color, pointsPen.DashStyle,
-                                         (float) Resolution.PointsToPixels(pointsPen.Width, graphics.DpiX));
-
-            return pen;
+            return DrawUtil.CreatePen(pointsPen.Color, pointsPen.DashStyle,
+                                      (float) Resolution.PointsToPixels(pointsPen.Width, graphics.DpiX));
         }
 
         /// <summary>
