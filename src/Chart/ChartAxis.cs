@@ -210,12 +210,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             }
             // With a data object, drawing goes to named layers; otherwise straight to the
             // Graphics.
-            Painter painter = ps != null ? new Painter(ps, "ChartAxisLayer", 203, normalized) : new Painter(graphics);
+            Painter painter = ps != null ? new Painter(ps, "ChartAxisLayer", ChartConstants.AXIS_LAYER_LEVEL, normalized) : new Painter(graphics);
             painter.Transient = true;
             Painter gridPainter = null;
             if (this.GridPen != null)
             {
-                gridPainter = ps != null ? new Painter(ps, "ChartGridLayer", 201, normalized) : new Painter(graphics);
+                gridPainter = ps != null ? new Painter(ps, "ChartGridLayer", ChartConstants.GRID_LAYER_LEVEL, normalized) : new Painter(graphics);
                 gridPainter.Transient = true;
             }
 
@@ -275,25 +275,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
             }
             // Label size is estimated from the formatted end values of the domain, taking the
             // larger of each dimension, so every label is given the same box.
-            string s = FormatFull(this.TickLabelFormat, Domain.High);
-            SizeF tickMaxSize = Painter.GetTextArea(s, functionArea.Size, this.tickDirection);
-            s = FormatFull(this.TickLabelFormat, Domain.Low);
-            SizeF tickMinSize = Painter.GetTextArea(s, functionArea.Size, this.tickDirection);
+            string endLabel = FormatFull(this.TickLabelFormat, Domain.High);
+            SizeF tickMaxSize = Painter.GetTextArea(endLabel, functionArea.Size, this.tickDirection);
+            endLabel = FormatFull(this.TickLabelFormat, Domain.Low);
+            SizeF tickMinSize = Painter.GetTextArea(endLabel, functionArea.Size, this.tickDirection);
             SizeF tickSize = new SizeF(Math.Max(tickMaxSize.Width, tickMinSize.Width), Math.Max(tickMaxSize.Height,
                                                                                                tickMinSize.Height));
             // Ticks scale with the plot width: 196 pixels give ticks 1 pixel long.
-            float tickLength = functionArea.Width*0.0051020407f;
+            float tickLength = functionArea.Width*ChartConstants.TICK_SIZE;
             IList<Tick> ticks;
             if (this.orientation == Orientation.Horizontal)
             {
                 // Sample count follows the pixel size on screen; with no Graphics a fixed 256 is
                 // used. The minimum spacing is the label size plus 10% so labels do not touch.
-                ticks = this.SampleForDisplay(axisLength, graphics != null ? (int) functionArea.Width : 256,
+                ticks = this.SampleForDisplay(axisLength, graphics != null ? (int) functionArea.Width : ChartConstants.DefaultResolutionGuess,
                                               tickSize.Width*1.1f);
             }
             else
             {
-                ticks = this.SampleForDisplay(axisLength, graphics != null ? (int) functionArea.Height : 256,
+                ticks = this.SampleForDisplay(axisLength, graphics != null ? (int) functionArea.Height : ChartConstants.DefaultResolutionGuess,
                                               tickSize.Height*1.1f);
             }
             // Collects the regions already taken by the name and labels; the name is drawn first,
@@ -376,18 +376,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                         {
                             textArea.StringAlignment = StringAlignment.Center;
                         }
-                        PointF tp = new PointF(axisLocation.X + tick.Position, axisLocation.Y + tickDirectionSign*tickLength);
+                        PointF tickEnd = new PointF(axisLocation.X + tick.Position, axisLocation.Y + tickDirectionSign*tickLength);
                         // Labels of upward ticks (top edge) sit above the tick end, others below
                         // it, centred on the tick.
                         if (tickDirectionSign < 0)
                         {
-                            textArea.X = tp.X - textArea.Width/2;
-                            textArea.Y = tp.Y - textArea.Height;
+                            textArea.X = tickEnd.X - textArea.Width/2;
+                            textArea.Y = tickEnd.Y - textArea.Height;
                         }
                         else
                         {
-                            textArea.X = tp.X - textArea.Width/2;
-                            textArea.Y = tp.Y;
+                            textArea.X = tickEnd.X - textArea.Width/2;
+                            textArea.Y = tickEnd.Y;
                         }
                     }
                     else
@@ -400,18 +400,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Chart
                         {
                             textArea.StringAlignment = StringAlignment.Center;
                         }
-                        PointF tp = new PointF(axisLocation.X + tickDirectionSign*tickLength, axisLocation.Y - tick.Position);
+                        PointF tickEnd = new PointF(axisLocation.X + tickDirectionSign*tickLength, axisLocation.Y - tick.Position);
                         // Labels of rightward ticks (right edge) start at the tick end; others end
                         // there, centred vertically on the tick.
                         if (tickDirectionSign > 0)
                         {
-                            textArea.X = tp.X;
-                            textArea.Y = tp.Y - textArea.Height/2;
+                            textArea.X = tickEnd.X;
+                            textArea.Y = tickEnd.Y - textArea.Height/2;
                         }
                         else
                         {
-                            textArea.X = tp.X - textArea.Width;
-                            textArea.Y = tp.Y - textArea.Height / 2;
+                            textArea.X = tickEnd.X - textArea.Width;
+                            textArea.Y = tickEnd.Y - textArea.Height / 2;
                         }
                     }
                     painter.DrawTextArea(textArea, tickLabelRegions);
