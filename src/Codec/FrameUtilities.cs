@@ -29,12 +29,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
     {
         private const uint ImagePixelBulkData = 0x7FE00010u;
         private const uint PrivatePixelBulkData = 0x2001107Du;
-        private const uint ImageObjectType = 0x2001107Cu;
+        private const uint FrameNumber = 0x2001107Cu;
         private const uint ImageHierarchicalDataObject = 0x10011011u;
         private const uint ImageSopInstanceUid = 0x00080018u;
         private const uint ImageSopClassUid = 0x00080016u;
         private const uint ImageSeriesInstanceUid = 0x0020000Eu;
-        private const uint ImageArray = 0x00280008u;
+        private const uint NumberOfFrames = 0x00280008u;
 
         private FrameUtilities()
         {
@@ -116,11 +116,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     throw new ArgumentException(
                         "frame does not implement IPMSHierarchicalDataObject.Cannot convert to image.");
 
-            DICOMCodec dicomCodecHierarchicalDataObject = new DICOMCodec(FindImage(frame));
-            IDataObject newImage = dicomCodecHierarchicalDataObject.ExtractImageTemplate();
+            DICOMCodec imageCodec = new DICOMCodec(FindImage(frame));
+            IDataObject newImage = imageCodec.ExtractImageTemplate();
             // Pixels are copied only when the template was extracted. If the frame's pixel read
             // fails, the conversion fails and throws below.
-            if (dicomCodecHierarchicalDataObject.Ok)
+            if (imageCodec.Ok)
             {
                 PIIMCodec codecFrame = new PIIMCodec(frame);
                 byte[] pixels = codecFrame.GetRawPixels(-1, PrivatePixelBulkData);
@@ -161,17 +161,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             if (!codec.Ok)
                 numberOfFrames = 1; // no multiframe image. let's assume ordinary single frame image
 
-            List<Array> arrayList = new List<Array>();
+            List<Array> framePixels = new List<Array>();
             for (int i = 0; i < numberOfFrames; i++ )
             {
                 // Ok is reset before every read so that a failure on one frame does not carry over
                 // and suppress or fail the reads of the following frames.
                 codec.Ok = true; // suppress error messages when getting pixel data for each frame
-                Array a = codec.GetPixels(i);
+                Array pixels = codec.GetPixels(i);
                 // Frames whose pixels cannot be read are logged and skipped. The result then has
                 // fewer frames than the source reported.
-                if(a != null)
-                    arrayList.Add(a);
+                if(pixels != null)
+                    framePixels.Add(pixels);
                 else
                     JLog.Error = "cannot read pixels for frameIndex:" + i;
             }
@@ -185,9 +185,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             piimCodec.Pixels = null;
             piimCodec.NumberOfFrames = 0;
 
-            for (int i = 0; i < arrayList.Count; i++)
+            foreach (Array frameArray in framePixels)
             {
-                Array frameArray = arrayList[i];
                 if (frameArray == null)
                     continue;
 
@@ -216,16 +215,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			IList children = DICOMCodecUtils.GetChildren(image);
 			// A null child list is treated as no children, so an empty array is stored.
 			int count = children != null ? children.Count : 0;
-			IDataObject[] array = new IDataObject[count];
+			IDataObject[] images = new IDataObject[count];
 
 			for (int i = 0; i < count; i++)
 			{
 				IDataObject child = (IDataObject)children[i];
 				// Each child must be a hierarchical frame; otherwise ConvertFrameToImage throws
 				// and the whole conversion fails.
-				array[i] = ConvertFrameToImage(child);
+				images[i] = ConvertFrameToImage(child);
 			}
-			piimCodec.SetObjectArray(ImageHierarchicalDataObject, array);
+			piimCodec.SetObjectArray(ImageHierarchicalDataObject, images);
             return piimCodec.DataObject;
         }
 
@@ -256,18 +255,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     IDataObject currentFrame = (IDataObject)pictures[i];
 
                     PIIMCodec piimCodec = new PIIMCodec(currentFrame);
-                    int frameNumber_ = piimCodec.FrameNumber;
-                    byte[] tempByteArray = piimCodec.GetRawPixels(-1, PrivatePixelBulkData);
+                    int frameNumber = piimCodec.FrameNumber;
+                    byte[] framePixels = piimCodec.GetRawPixels(-1, PrivatePixelBulkData);
                     if (!piimCodec.Ok)
                     {
-                        throw new InvalidOperationException("cannot read bulk from frame:" + frameNumber_);
+                        throw new InvalidOperationException("cannot read bulk from frame:" + frameNumber);
                     }
 
                     if (imagePixelData == null)
                     {
                         // The buffer is sized once, from the first frame read: count * first frame
                         // length. For example, 4 frames of 512 bytes give 2048 bytes.
-                        imagePixelData = (byte[])ArrayFactory.Create(typeof(byte), (long)(numberOfImages * tempByteArray.Length));
+                        imagePixelData = (byte[])ArrayFactory.Create(typeof(byte), numberOfImages * framePixels.Length);
 
                         // The target image is the parent of the first frame, and every later frame
                         // is written into that same image. This relies on all frames in the list
@@ -280,7 +279,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 					// The order of the list does not matter, but every frame must have the size of
 					// the first one and a number from 1 to the list count. Otherwise Array.Copy
 					// throws because the range falls outside the buffer.
-					Array.Copy(tempByteArray, 0, imagePixelData, (frameNumber_ - 1) * tempByteArray.Length, tempByteArray.Length);
+					Array.Copy(framePixels, 0, imagePixelData, (frameNumber - 1) * framePixels.Length, framePixels.Length);
 
                 }
                 DICOMCodec dicomCodec = new DICOMCodec(image);
@@ -310,7 +309,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     IDataObject currentFrame = (IDataObject)images[i];
 
                     PIIMCodec piimCodec = new PIIMCodec(currentFrame);
-                    byte[] tempByteArray = piimCodec.GetRawPixels(0, ImagePixelBulkData);
+                    byte[] framePixels = piimCodec.GetRawPixels(0, ImagePixelBulkData);
                     if (!piimCodec.Ok)
                     {
                         throw new InvalidOperationException("cannot read bulk from frame:" + frameNumber);
@@ -318,7 +317,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
                     if (imagePixelData == null)
                     {
-                        imagePixelData = (byte[])ArrayFactory.Create(typeof(byte), (long)(numberOfImages * tempByteArray.Length));
+                        imagePixelData = (byte[])ArrayFactory.Create(typeof(byte), numberOfImages * framePixels.Length);
 
                         // The first image itself, after write access is assured, becomes the
                         // multi-frame result. Its own pixels are replaced by the combined buffer.
@@ -327,7 +326,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     }
 					// Here the position comes from list order, not from a stored frame number. The
 					// first image becomes frame 1, the second frame 2, and so on.
-					Array.Copy(tempByteArray, 0, imagePixelData, (frameNumber - 1) * tempByteArray.Length, tempByteArray.Length);
+					Array.Copy(framePixels, 0, imagePixelData, (frameNumber - 1) * framePixels.Length, framePixels.Length);
                     frameNumber++;
                 }
                 DICOMCodec dicomCodec = new DICOMCodec(image);
@@ -420,17 +419,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
             if (dataObjects != null)
             {
-                foreach (IDataObject d in dataObjects)
+                foreach (IDataObject child in dataObjects)
                 {
-                    // Only children carrying the object type attribute are compared. The first
+                    // Only children carrying the frame number attribute are compared. The first
                     // child with a matching number is returned, and null is returned when none
                     // matches or there are no children.
-                    if (d.HasAttribute(ImageObjectType))
+                    if (child.HasAttribute(FrameNumber))
                     {
-                        PIIMCodec piimCodec = new PIIMCodec(d);
+                        PIIMCodec piimCodec = new PIIMCodec(child);
                         if (piimCodec.FrameNumber == frameNr)
                         {
-                            return d;
+                            return child;
                         }
                     }
 
@@ -451,9 +450,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
             // Null input yields null. Otherwise the value is read directly from the given object,
             // frame or image alike.
-            DICOMCodec dicomCodecHierarchicalDataObject = new DICOMCodec(picture);
+            DICOMCodec codec = new DICOMCodec(picture);
 
-            return dicomCodecHierarchicalDataObject.GetString(ImageSopInstanceUid);
+            return codec.GetString(ImageSopInstanceUid);
         }
         /// <summary>
         /// Gets the series instance UID.
@@ -465,15 +464,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             if (picture == null)
                 return null;
 
-            DICOMCodec dicomCodecHierarchicalDataObject;
-            IDataObject hierarchicalDataObject;
+            DICOMCodec seriesCodec;
+            IDataObject series;
             IDataObject image = FindImage(picture);
 
             // A series UID is only reachable through the image's parent, so an image that is not
             // hierarchical is rejected.
             if (DICOMCodecUtils.IsHierarchical(image))
             {
-                hierarchicalDataObject = DICOMCodecUtils.GetParent(image);
+                series = DICOMCodecUtils.GetParent(image);
             }
             else
             {
@@ -481,9 +480,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                     "IHierarchicalDataObject.");
             }
 
-            dicomCodecHierarchicalDataObject = new DICOMCodec(hierarchicalDataObject);
+            seriesCodec = new DICOMCodec(series);
 
-            return dicomCodecHierarchicalDataObject.GetString(ImageSeriesInstanceUid);
+            return seriesCodec.GetString(ImageSeriesInstanceUid);
         }
 
         /// <summary>
@@ -496,9 +495,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             if (picture == null)
                 return null;
 
-            DICOMCodec dicomCodecHierarchicalDataObject = new DICOMCodec(picture);
+            DICOMCodec codec = new DICOMCodec(picture);
 
-            return dicomCodecHierarchicalDataObject.GetString(ImageSopClassUid);
+            return codec.GetString(ImageSopClassUid);
         }
         /// <summary>
         /// Returns true if this dataobject is a modifyable single-frame 
@@ -525,9 +524,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             if (dataObject == null)
                 return false;
 
-            // Any object with the image array attribute counts as multi-frame, whatever its frame
-            // count.
-            return dataObject.HasAttribute(ImageArray);
+            // Any object with the number of frames attribute counts as multi-frame, whatever its
+            // frame count.
+            return dataObject.HasAttribute(NumberOfFrames);
         }
     }
 
