@@ -45,7 +45,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
             // A fresh array is always built and returned, and the input array is left unchanged.
             // Callers must store the returned value.
-            objectArray = (IDataObjectArray)DefaultBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[20]);
+            objectArray = (IDataObjectArray)DefaultBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[PMSValueRepresentation.ATTR_SQ]);
             int elementsLength = elements.Length;
             objectArray.Init(elementsLength);
 
@@ -89,7 +89,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 {
                     elements = (IDataObject[])ArrayFactory.RemoveElement(elements, index);
 
-                    objectArray = (IDataObjectArray)DefaultBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[20]);
+                    objectArray = (IDataObjectArray)DefaultBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[PMSValueRepresentation.ATTR_SQ]);
                     int elementsLength = elements.Length;
                     objectArray.Init(elementsLength);
 
@@ -138,7 +138,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
         public static IDataObjectArray CopyDataObjectArray(IDataObjectArray objectArray)
         {
-            IDataObjectArray copyObjectArray = (IDataObjectArray)DefaultBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[20]);
+            IDataObjectArray copyObjectArray = (IDataObjectArray)DefaultBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[PMSValueRepresentation.ATTR_SQ]);
             int nrOfElements = objectArray.NrOfElements;
             copyObjectArray.Init(nrOfElements);
 
@@ -456,11 +456,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             for (int i = 0; i < length; i++)
             {
                 IDataAttribute attribute = (IDataAttribute)attributes[i];
-                uint t = attribute.Tag;
+                uint attributeTag = attribute.Tag;
 
                 // A matching tag is not searched further inside its own value. Only non-matching
                 // sequence attributes are descended into.
-                if (tag == t)
+                if (tag == attributeTag)
                 {
                     // A null oldValue means an unconditional replace; otherwise the value is
                     // replaced only when it compares equal.
@@ -752,13 +752,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             {
                 string s = dataObject.Type;
                 DICOMCodec codec = new DICOMCodec(dataObject);
-                long n = codec.GetInt32(0x00200011u);
+                long seriesNumber = codec.GetInt32(0x00200011u);
 
                 // The series number is appended only when the codec reports that the read
                 // succeeded.
                 if (codec.Ok)
                 {
-                    return s + ":" + n;
+                    return s + ":" + seriesNumber;
                 }
                 else
                 {
@@ -783,12 +783,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             {
                 string s = dataObject.Type;
                 PIIMCodec codec = new PIIMCodec(dataObject);
-                int n = codec.FrameNumber;
+                int frameNumber = codec.FrameNumber;
 
                 if (codec.Ok)
                 {
                     // The frame number is shown as four hex digits.
-                    return s + ":" + Zentevik.EvvaVex.Private.Viewing.Display.Basic.Utils.ToHex(n, 4);
+                    return s + ":" + Zentevik.EvvaVex.Private.Viewing.Display.Basic.Utils.ToHex(frameNumber, 4);
                 }
                 else
                 {
@@ -832,8 +832,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             // Fallback id built from the UIDs, used when the repository has no matching image.
             // Example: patient "P1", study "S", series "R", image "I" gives
             // "IMAGE+<PATIENT>P1<STUDY>S<SERIES>R<IMAGE>I".
-            string r = "IMAGE+<PATIENT>" + patientID + "<STUDY>" + studyInstanceUID + "<SERIES>" + seriesInstanceUID + "<IMAGE>" + imageInstanceUID;
-            return r;
+            return "IMAGE+<PATIENT>" + patientID + "<STUDY>" + studyInstanceUID + "<SERIES>" + seriesInstanceUID + "<IMAGE>" + imageInstanceUID;
         }
 
         private static string ComposeFrameRoid(int frameNr, string imageInstanceUID,
@@ -841,8 +840,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         {
             // Same layout as the image id, prefixed with the frame number. Frame 3 gives
             // "FRAME+3+<PATIENT>...".
-            string r = "FRAME+" + frameNr + "+<PATIENT>" + patientID + "<STUDY>" + studyInstanceUID + "<SERIES>" + seriesInstanceUID + "<IMAGE>" + imageInstanceUID;
-            return r;
+            return "FRAME+" + frameNr + "+<PATIENT>" + patientID + "<STUDY>" + studyInstanceUID + "<SERIES>" + seriesInstanceUID + "<IMAGE>" + imageInstanceUID;
         }
 
         public static string GetFrameRoid(IDataRepositoryConnection connection, int frameNr, string imageInstanceUID,
@@ -894,12 +892,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 return result;
             }
 
-            IDataObject obj = DICOMCodecUtils.GetImage(connection, imageInstanceUID,
+            IDataObject image = DICOMCodecUtils.GetImage(connection, imageInstanceUID,
                                                         seriesInstanceUID, studyInstanceUID, patientID);
 
-            if (obj != null && DICOMCodecUtils.IsPersistent(obj))
+            if (image != null && DICOMCodecUtils.IsPersistent(image))
             {
-                result = DICOMCodecUtils.GetROID(obj);
+                result = DICOMCodecUtils.GetROID(image);
 
                 if (result != null)
                 {
@@ -1004,10 +1002,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             for (int i = 0; i < length; i++)
             {
                 IDataAttribute attribute = (IDataAttribute)attributes[i];
-                uint t = attribute.Tag;
+                uint attributeTag = attribute.Tag;
 
                 // An exact tag match at this level wins before any descent takes place.
-                if (tag == t)
+                if (tag == attributeTag)
                 {
                     return true;
                 }
@@ -1100,25 +1098,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             // present in object2 but missing from object1 shows up as a null value on one side and
             // fails the comparison. When object1 counts the ignored tag and object2 does not,
             // object2 holds a tag that object1 lacks, so the objects differ.
-            uint[] t1 = object1.AttributeTags;
+            uint[] tags = object1.AttributeTags;
 
             for (int i = 0; i < n1; i++)
             {
-                uint t = t1[i];
+                uint tag = tags[i];
 
                 // The ignored tag is skipped at every depth, because it is passed down through
                 // nested sequences and objects.
-                if (t != ignoreTag)
+                if (tag != ignoreTag)
                 {
-                    IDataAttributeValue value1 = object1.GetAttributeValue(t);
-                    IDataAttributeValue value2 = object2.GetAttributeValue(t);
+                    IDataAttributeValue value1 = object1.GetAttributeValue(tag);
+                    IDataAttributeValue value2 = object2.GetAttributeValue(tag);
 
                     if (!EqualsAttributeValue(value1, value2, ignoreTag))
                     {
                         return false;
                     }
                 }
-                else if (!object2.HasAttribute(t))
+                else if (!object2.HasAttribute(tag))
                 {
                     return false;
                 }
@@ -1243,9 +1241,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             // caller may get back a different instance and must use the return value.
             if (dataObject is Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObject)
             {
-                bool access = dataObject is IDataObjectWriteAccess;
+                bool writable = dataObject is IDataObjectWriteAccess;
 
-                if (!access)
+                if (!writable)
                 {
                     dataObject = DataItemsFactoryUtil.ShallowCopyDataObject(dataObject, null, null);
                 }
