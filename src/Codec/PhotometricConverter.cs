@@ -319,15 +319,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 					break;
 
 				case YBR_FULL_TO_RGB:
-					bool bandInterleaved3 = pixelData.bandInterleaved;
-					if (bandInterleaved3)
+					bool ybrBandInterleaved = pixelData.bandInterleaved;
+					if (ybrBandInterleaved)
 					{
 						ConvertToPixelInterleaved(pixelData);
 					}
 					byte[] rgb8 = PixelUtils.ConvertYBR444ToRGB8((byte[]) pixelData.pixels, pixelData.size);
 					ArrayFactory.ReUse(pixelData.pixels);
 					pixelData.pixels = rgb8;
-					if (bandInterleaved3)
+					if (ybrBandInterleaved)
 					{
 						ConvertToBandInterleaved(pixelData);
 					}
@@ -356,9 +356,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				case YBR_FULL_422_TO_RGB:
 					// The input is passed straight to the routine with no planar check or
 					// bit-depth check.
-					byte[] rgb82 = PixelUtils.ConvertYBR422ToRGB8((byte[]) pixelData.pixels, pixelData.size);
+					byte[] rgb8From422 = PixelUtils.ConvertYBR422ToRGB8((byte[]) pixelData.pixels, pixelData.size);
 					ArrayFactory.ReUse(pixelData.pixels);
-					pixelData.pixels = rgb82;
+					pixelData.pixels = rgb8From422;
 					break;
 
 				case YBR_FULL_422_TO_YBR_FULL:
@@ -660,16 +660,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			int blueLast = blue[paletteCount - 1];
 
 			Array pixels = pixelData.pixels;
-			int imageCount = pixels.Length;
+			int pixelCount = pixels.Length;
 
-			byte[] pixels8 = (byte[]) ArrayFactory.Create(typeof(byte), imageCount*3);
+			byte[] pixels8 = (byte[]) ArrayFactory.Create(typeof(byte), pixelCount*3);
 
 			// The index buffer can be either byte[] or UInt16[], and the element type decides how
 			// each index is read.
 			bool is8Bits = pixels.GetType() == typeof(byte[]);
 
 			int j = 0;
-			for (int i = 0; i < imageCount; ++i)
+			for (int i = 0; i < pixelCount; ++i)
 			{
 				int idx;
 				if (is8Bits)
