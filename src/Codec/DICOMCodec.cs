@@ -22,6 +22,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Memory;
 using Zentevik.EvvaVex.Private.Viewing.Display.Codec;
+using Zentevik.EvvaVex.Public.Applications.DataAccess.ImageInformationModel;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.InformationModels.Dicom;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
@@ -400,7 +401,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			lock (this) {
 				BulkData bulk = new BulkData();
 				bulk.Init(val);
-				SetAttributeValue(tag, 21, 13, (IDataAttributeValue)bulk);
+				SetAttributeValue(tag, VR.OB, DCTypes.UInt8, bulk);
 			}
 		}
 		/// <summary>
@@ -768,7 +769,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				byte[] bits = ExtractDICOMOverlay(overlay.Bitmap);
 				BulkData bulk = new BulkData();
 				bulk.Init(bits);
-				SetAttributeValue(groupMask | 0x60003000U, 21, 13, (IDataAttributeValue)bulk);
+				SetAttributeValue(groupMask | 0x60003000U, VR.OB, DCTypes.UInt8, bulk);
 				if (overlay.Description != null) {
 					SetString(groupMask | 0x60000022U, overlay.Description, 10);
 				}
@@ -1402,7 +1403,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			return retVal;
 		}
 		public virtual void SetObjectArray(uint tag, IDataObject[] values) {
-			((IDataObjectWriteAccess)DataObject).SetDataObject(tag, 20, 17, values);
+			((IDataObjectWriteAccess)DataObject).SetDataObject(tag, PMSValueRepresentation.ATTR_SQ, 17, values);
 		}
 		public virtual IDataObject[] GetObjectArray(uint tag) {
 			OpOk = true;
