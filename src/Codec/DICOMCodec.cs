@@ -438,7 +438,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				SaveOk();
 				int nrFrames = NumberOfFrames;
 				if (nrFrames > 0) {
-					Array pixels = GetRawPixels(-1, 0x7FE00010U);
+					Array pixels = GetRawPixels(-1, DicomNodesConstants.BulkPixelDataTag);
 					// Ok is false when NumberOfFrames reports frames but the pixel data could not
 					// be read.
 					if (Ok) {
@@ -476,7 +476,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				if (!OpOk) {
 					highBit = bitsStored - 1;
 				}
-				return GetPixels(frame, bitsAllocated, bitsStored, highBit, 0x7FE00010U, true, false);
+				return GetPixels(frame, bitsAllocated, bitsStored, highBit, DicomNodesConstants.BulkPixelDataTag, true, false);
 			}
 		}
 		/// <summary>
@@ -664,7 +664,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				if (!OpOk) {
 					highBit = bitsStored - 1;
 				}
-				return GetPixels(frame, bitsAllocated, bitsStored, highBit, 0x7FE00010U, false, false);
+				return GetPixels(frame, bitsAllocated, bitsStored, highBit, DicomNodesConstants.BulkPixelDataTag, false, false);
 			}
 		}
 		/// <summary>
@@ -924,7 +924,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		/// True only when pixel data is present on this object itself. No parent is consulted.
 		/// </summary>
 		public virtual bool HasPixelData() {
-			return HasAttribute(0x7FE00010U);
+			return HasAttribute(DicomNodesConstants.BulkPixelDataTag);
 		}
 		//
 		// attribute access
@@ -1745,7 +1745,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				return type != null &&
 					(DICOMSOPConstants.IsImage(type) ||
 					 (Compare.EqualsIgnoreCase(type, "FOREIGN") &&
-					  (obj.HasAttribute(0x7FE00010U) || obj.HasAttribute(0x00280008U))));
+					  (obj.HasAttribute(DicomNodesConstants.BulkPixelDataTag) || obj.HasAttribute(0x00280008U))));
 			}
 			return false;
 		}
@@ -2399,7 +2399,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			}
 			set {
 				lock (this) {
-					this.SetPixels(value, 0x7FE00010U);
+					this.SetPixels(value, DicomNodesConstants.BulkPixelDataTag);
 				}
 			}
 		}
@@ -3412,7 +3412,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			return retVal;
 		}
 		public virtual void AssureRandomBulk() {
-			AssureRandomBulk(0x7FE00010U);
+			AssureRandomBulk(DicomNodesConstants.BulkPixelDataTag);
 		}
 		/// <summary>
 		/// Pixel data held in any non-random-access form is read in full and stored again as

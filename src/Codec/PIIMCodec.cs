@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
@@ -164,7 +165,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 						codecFrame.FrameNumber = i + 1;
 						child = FrameUtilities.CreateHierarchicalFrame(codecFrame.DataObject, DataObject);
 					}
-					new PIIMCodec(child).SetRawPixels(GetRawPixels(i, 0x7FE00010U), FRAME_PIXEL_DATA);
+					new PIIMCodec(child).SetRawPixels(GetRawPixels(i, DicomNodesConstants.BulkPixelDataTag), FRAME_PIXEL_DATA);
 				}
 			}
 		}
@@ -174,7 +175,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		/// whatever frame is asked.
 		/// </summary>
 		public override Array GetPixels(int frame, int bitsAllocated, int bitsStored, int highBit, uint tag, bool alignHighbit, bool minimizeBitsAllocated) {
-			if (tag == 0x7FE00010U && IsFrame()) {
+			if (tag == DicomNodesConstants.BulkPixelDataTag && IsFrame()) {
 				return base.GetPixels(-1, bitsAllocated, bitsStored, highBit, FRAME_PIXEL_DATA, alignHighbit, minimizeBitsAllocated);
 			}
 			return base.GetPixels(frame, bitsAllocated, bitsStored, highBit, tag, alignHighbit, minimizeBitsAllocated);
