@@ -1962,8 +1962,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		public override int BitsAllocated {
 			get {
-				int val = (int)GetUInt16(0x00280100U);
-				return val;
+				return GetUInt16(0x00280100U);
 			}
 			set {
 				SetUInt16(0x00280100U, (ushort)value);
@@ -1971,7 +1970,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		public override int BitsStored {
 			get {
-				return (int)GetUInt16(0x00280101U);
+				return GetUInt16(0x00280101U);
 			}
 			set {
 				SetUInt16(0x00280101U, (ushort)value);
@@ -1991,7 +1990,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		private int RealHighBit {
 			get {
-				return (int)GetUInt16(0x00280102U);
+				return GetUInt16(0x00280102U);
 			}
 		}
 		/// <summary>
@@ -2034,7 +2033,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		public override int SamplesPerPixel {
 			get {
-				return (int)GetUInt16(0x00280002U);
+				return GetUInt16(0x00280002U);
 			}
 			set {
 				SetUInt16(0x00280002U, (ushort)value);
@@ -2043,8 +2042,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		public override System.Drawing.Size Size {
 			get {
 				System.Drawing.Size size = new System.Drawing.Size();
-				size.Width = (int)GetUInt16(0x00280011U);
-				size.Height = (int)GetUInt16(0x00280010U);
+				size.Width = GetUInt16(0x00280011U);
+				size.Height = GetUInt16(0x00280010U);
 				return size;
 			}
 			set {
@@ -2117,7 +2116,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		public override bool BandInterleaved {
 			get {
 				SaveOk();
-				int bandInterleaved = (int)GetUInt16(0x00280006U);
+				int bandInterleaved = GetUInt16(0x00280006U);
 				RestoreOk();
 				if (!OpOk) {
 					return false;
@@ -2229,7 +2228,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 						uint frameNr = 0;
 						Ok = true;
 						if (this.DataObject.HasAttribute(0x200110D7U)) {
-							frameNr = (uint) GetUInt16(0x200110D7U);
+							frameNr = GetUInt16(0x200110D7U);
 						} else {
 							frameNr = GetUInt32(0x2001107CU);
 							SaveOk();
@@ -2282,7 +2281,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		public virtual bool SignedPixels {
 			get {
 				SaveOk();
-				int signedPixels = (int)GetUInt16(0x00280103U);
+				int signedPixels = GetUInt16(0x00280103U);
 				RestoreOk();
 				return OpOk && (signedPixels == 1);
 			}
@@ -2471,7 +2470,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		public virtual int GraphicGrayValue {
 			get {
-				return (int)GetUInt16(0x00700066U);
+				return GetUInt16(0x00700066U);
 			}
 			set {
 				SetUInt16(0x00700066U, (ushort)value);
@@ -2497,7 +2496,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			}
 			set {
 				if (ColorUtils.IsGray(value)) {
-					this.GraphicGrayValue = ((int)(value.R)) << 8; 
+					this.GraphicGrayValue = value.R << 8; 
 				} else {
 					this.GraphicLayerRGBValue = value;
 				}
@@ -2640,8 +2639,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 								lut.FirstIndex = firstIndex;
 								lut.LutData = lutData;
 								lut.Depth = bits;
-								String modalityLutType = this.ModalityLutType;
-								lut.Type = modalityLutType;
+								lut.Type = this.ModalityLutType;
 							}
 						}
 					}
@@ -2677,7 +2675,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					SetUInt16Array(0x00283006U, (ushort[])lutData);     
 				}
 				if (value.Type != null) {
-					ModalityLutType = (string)value.Type;
+					ModalityLutType = value.Type;
 				}
 			}
 		}
