@@ -201,10 +201,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					dataObject = StreamerUtil.ReadDataObjectFromXMLFile(anURL.LocalPath + anURL.Fragment, this.Dictionary);
 				}
 			} else {
-				// url_stream is constructed, and closed again at once, but the read below goes
+				// urlStream is constructed, and closed again at once, but the read below goes
 				// through the local path.
-				URLRandomAccessByteInputStream url_stream = new URLRandomAccessByteInputStream(anURL);
-				url_stream.Close();
+				URLRandomAccessByteInputStream urlStream = new URLRandomAccessByteInputStream(anURL);
+				urlStream.Close();
 				
 				string path = anURL.LocalPath;
 				dataObject = ReadDICOMStream(path);
@@ -2183,11 +2183,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					// Without its own orientation, the first item of the plane sequence is used,
 					// and Ok is set again when that item supplies a value.
 					if ( retVal == null ) {
-						// in Multiframe obj. this iorient. is ommitted
-						IDataObject[] planSequence = GetObjectArray(0x00540022U);
-						if (planSequence != null && planSequence.Length > 0) {
-							IDataObject dObj = planSequence[0];
-							DICOMCodec codec = new DICOMCodec(dObj);
+						// in a multiframe object the orientation is omitted here
+						IDataObject[] planeSequence = GetObjectArray(0x00540022U);
+						if (planeSequence != null && planeSequence.Length > 0) {
+							IDataObject planeItem = planeSequence[0];
+							DICOMCodec codec = new DICOMCodec(planeItem);
 							retVal = codec.ImageOrientation;
 							OpOk = codec.OpOk;
 							if ( retVal != null ) {
@@ -2211,11 +2211,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					retVal = GetDoubleArray(0x00200032U);
 						// ImagePosition was not found
 					if ( retVal == null && HasAttributeRecursive(0x00540022U)) {
-							// in Multiframe obj. this iorient. is ommitted
-						IDataObject[] planSequence = GetObjectArray(0x00540022U);
-						if (planSequence != null && planSequence.Length > 0) {
-							IDataObject dObj = planSequence[0];
-							DICOMCodec codec = new DICOMCodec(dObj);
+							// in a multiframe object the position is omitted here
+						IDataObject[] planeSequence = GetObjectArray(0x00540022U);
+						if (planeSequence != null && planeSequence.Length > 0) {
+							IDataObject planeItem = planeSequence[0];
+							DICOMCodec codec = new DICOMCodec(planeItem);
 							retVal = codec.ImagePosition;
 							OpOk = codec.OpOk;
 							if ( retVal != null ) {
@@ -2238,12 +2238,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 								frameNr = framePointers[frameNr - 1];
 							}
 						}
-						double[] iOrient = ImageOrientation;
+						double[] orientation = ImageOrientation;
 						double   sliceSpacing = GetDouble( 0x00180088U );
 						// Ok was set to true above and the optional frame pointers do not count, so this
 						// tests only whether reading the frame number, orientation or slice spacing failed.
 						if (Ok) {
-							retVal = ComputeImagePositionForFrame(iOrient, retVal, sliceSpacing, frameNr);
+							retVal = ComputeImagePositionForFrame(orientation, retVal, sliceSpacing, frameNr);
 						}
 					}
 				}
@@ -2650,12 +2650,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			// short[]) are stored with the signed representation, descriptor included. Any other
 			// array type must already be ushort[]. Exactly 65536 entries is written as size 0.
 			set {
-				ushort[] mLutDescr = new ushort[3];
+				ushort[] lutDescriptor = new ushort[3];
 				Array lutData = value.LutData;
 				int size = lutData.Length;
-				mLutDescr[0] = (ushort)((size == 1 << 16)?0:size);
-				mLutDescr[1] = (ushort) value.FirstIndex;
-				mLutDescr[2] = (ushort) value.Depth;
+				lutDescriptor[0] = (ushort)((size == 1 << 16)?0:size);
+				lutDescriptor[1] = (ushort) value.FirstIndex;
+				lutDescriptor[2] = (ushort) value.Depth;
 				Type type = lutData.GetType();
 				bool signed = ((type == typeof(sbyte[]) || type == typeof(short[])));
 				if ( type == typeof(byte[]) ) {
@@ -2668,10 +2668,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					lutData = shifted;
 				}
 				if ( signed ) { 
-					SetInt16Array(0x00283002U, (short[])DataConverter.ToSigned(mLutDescr));
+					SetInt16Array(0x00283002U, (short[])DataConverter.ToSigned(lutDescriptor));
 					SetInt16Array(0x00283006U, (short[])lutData );     
 				} else {
-					SetUInt16Array(0x00283002U, mLutDescr);
+					SetUInt16Array(0x00283002U, lutDescriptor);
 					SetUInt16Array(0x00283006U, (ushort[])lutData);     
 				}
 				if (value.Type != null) {
@@ -2911,14 +2911,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				if (value == null) {
 					this.RemoveShutters();
 				} else {
-					Shutter[] ss = value.AsArray;
-					int nrShutters = ss == null ? 0 : ss.Length;
+					Shutter[] shutterArray = value.AsArray;
+					int nrShutters = shutterArray == null ? 0 : shutterArray.Length;
 					if (nrShutters == 0) {
 						return;
 					} else if (nrShutters > 1) {
 						throw new Exception("Shutters may only contain 1 shutter");
 					} else {
-						this.Shutter = ss[0];
+						this.Shutter = shutterArray[0];
 					}
 				}
 			}
@@ -3021,14 +3021,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		/// </summary>
 		public virtual SeriesReference SeriesReference {
 			get {
-				SeriesReference refe = null;
+				SeriesReference reference = null;
 				String seriesUid = GetString(0x0020000EU);
 				if (seriesUid != null) {
-					refe = new SeriesReference(seriesUid);
+					reference = new SeriesReference(seriesUid);
 					ImageReferences imageReferences = this.ImageReferences;
-					refe.ImageReferences = imageReferences;
+					reference.ImageReferences = imageReferences;
 				}
-				return refe;
+				return reference;
 			}
 			set {
 				this.SetString(0x0020000EU, value.SeriesInstanceUID, 21);
@@ -3232,9 +3232,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		/// </summary>
 		public override string ToString() {
 			try {
-				string localResult = this.DataObject.Type;
-				string localResult2 = this.ToDICOMString();
-				return "Type: " + ((localResult == null) ? "null" : localResult) + "\n" + localResult2;
+				string type = this.DataObject.Type;
+				string dicomText = this.ToDICOMString();
+				return "Type: " + ((type == null) ? "null" : type) + "\n" + dicomText;
 			} catch (Exception) {
 			}
 			return null;
@@ -3398,10 +3398,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		public virtual ImageReference CreateImageReference() {
 			ImageReference retVal = null;
 			if (this.IsImage()) {
-				string ainstanceUID = this.SOPInstanceUID;
-				string aclassUID = this.SOPClassUID;
-				if (ainstanceUID != null && aclassUID != null) {
-					retVal = new ImageReference(ainstanceUID, aclassUID, null);
+				string instanceUID = this.SOPInstanceUID;
+				string classUID = this.SOPClassUID;
+				if (instanceUID != null && classUID != null) {
+					retVal = new ImageReference(instanceUID, classUID, null);
 				}
 			} else {
 				JLog.Trace = "Not an image:\n" + this.ToString();
@@ -3456,22 +3456,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				// SaveOk and RestoreOk around the optional fields keep one missing value from
 				// failing the whole template.
 				SaveOk();
-				double par = this.PixelAspectRatio;
+				double pixelAspectRatio = this.PixelAspectRatio;
 				if (this.OpOk) {
-					codec.PixelAspectRatio = par;
+					codec.PixelAspectRatio = pixelAspectRatio;
 				}
-				double[] sp = this.Spacing;
+				double[] spacing = this.Spacing;
 
 				if (this.OpOk) {
-					codec.Spacing = sp;
+					codec.Spacing = spacing;
 				} 
-				String sopCU = this.SOPClassUID;
+				String sopClassUID = this.SOPClassUID;
 				if (this.OpOk) {
-					codec.SOPClassUID = sopCU;
+					codec.SOPClassUID = sopClassUID;
 					codec.CreateSOPInstanceUID();
-					int inst = this.InstanceNumber;
+					int instanceNumber = this.InstanceNumber;
 					if (this.OpOk) {
-						codec.InstanceNumber = inst;
+						codec.InstanceNumber = instanceNumber;
 					}
 				}
 				RestoreOk();
@@ -3506,8 +3506,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				} else {
 					IDataAttributeValue value = DAIUtil.GetAttributeValue( aDataObject, tag );
 					if ( value is IDataObjectArray ) {
-						int nrCs = value.NrOfElements;
-						for (int j = 0; j < nrCs; j++) {
+						int nrItems = value.NrOfElements;
+						for (int j = 0; j < nrItems; j++) {
 							IDataObject child = ((IDataObjectArray)value)[j];
 							DICOMCodec.Purify(child, logIt);
 						} 
@@ -3551,10 +3551,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 
 		public override void WriteJpegStream(int aFrame, Stream output, long compressionRatio) {
-			EncoderParameter myEncoderParameter = new EncoderParameter(Encoder.Quality, compressionRatio);
-			EncoderParameters myEncoderParameters = new EncoderParameters(1);
-			myEncoderParameters.Param[0] = myEncoderParameter;
-			WriteEncodedStream(aFrame, output, "image/jpeg", myEncoderParameters);
+			EncoderParameter qualityParameter = new EncoderParameter(Encoder.Quality, compressionRatio);
+			EncoderParameters encoderParameters = new EncoderParameters(1);
+			encoderParameters.Param[0] = qualityParameter;
+			WriteEncodedStream(aFrame, output, "image/jpeg", encoderParameters);
 		}
 
 		public override void WritePngStream(int aFrame, Stream output) {
