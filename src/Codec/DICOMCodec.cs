@@ -22,6 +22,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Memory;
 using Zentevik.EvvaVex.Private.Viewing.Display.Codec;
+using Zentevik.EvvaVex.Public.Applications.DataAccess.ImageInformationModel;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.InformationModels.Dicom;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
@@ -200,10 +201,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					dataObject = StreamerUtil.ReadDataObjectFromXMLFile(anURL.LocalPath + anURL.Fragment, this.Dictionary);
 				}
 			} else {
-				// url_stream is constructed, and closed again at once, but the read below goes
+				// urlStream is constructed, and closed again at once, but the read below goes
 				// through the local path.
-				URLRandomAccessByteInputStream url_stream = new URLRandomAccessByteInputStream(anURL);
-				url_stream.Close();
+				URLRandomAccessByteInputStream urlStream = new URLRandomAccessByteInputStream(anURL);
+				urlStream.Close();
 				
 				string path = anURL.LocalPath;
 				dataObject = ReadDICOMStream(path);
@@ -400,7 +401,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			lock (this) {
 				BulkData bulk = new BulkData();
 				bulk.Init(val);
-				SetAttributeValue(tag, 21, 13, (IDataAttributeValue)bulk);
+				SetAttributeValue(tag, VR.OB, DCTypes.UInt8, bulk);
 			}
 		}
 		/// <summary>
@@ -437,7 +438,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				SaveOk();
 				int nrFrames = NumberOfFrames;
 				if (nrFrames > 0) {
-					Array pixels = GetRawPixels(-1, 0x7FE00010U);
+					Array pixels = GetRawPixels(-1, DicomNodesConstants.BulkPixelDataTag);
 					// Ok is false when NumberOfFrames reports frames but the pixel data could not
 					// be read.
 					if (Ok) {
@@ -475,7 +476,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				if (!OpOk) {
 					highBit = bitsStored - 1;
 				}
-				return GetPixels(frame, bitsAllocated, bitsStored, highBit, 0x7FE00010U, true, false);
+				return GetPixels(frame, bitsAllocated, bitsStored, highBit, DicomNodesConstants.BulkPixelDataTag, true, false);
 			}
 		}
 		/// <summary>
@@ -663,7 +664,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				if (!OpOk) {
 					highBit = bitsStored - 1;
 				}
-				return GetPixels(frame, bitsAllocated, bitsStored, highBit, 0x7FE00010U, false, false);
+				return GetPixels(frame, bitsAllocated, bitsStored, highBit, DicomNodesConstants.BulkPixelDataTag, false, false);
 			}
 		}
 		/// <summary>
@@ -768,7 +769,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				byte[] bits = ExtractDICOMOverlay(overlay.Bitmap);
 				BulkData bulk = new BulkData();
 				bulk.Init(bits);
-				SetAttributeValue(groupMask | 0x60003000U, 21, 13, (IDataAttributeValue)bulk);
+				SetAttributeValue(groupMask | 0x60003000U, VR.OB, DCTypes.UInt8, bulk);
 				if (overlay.Description != null) {
 					SetString(groupMask | 0x60000022U, overlay.Description, 10);
 				}
@@ -923,7 +924,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		/// True only when pixel data is present on this object itself. No parent is consulted.
 		/// </summary>
 		public virtual bool HasPixelData() {
-			return HasAttribute(0x7FE00010U);
+			return HasAttribute(DicomNodesConstants.BulkPixelDataTag);
 		}
 		//
 		// attribute access
@@ -1402,7 +1403,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			return retVal;
 		}
 		public virtual void SetObjectArray(uint tag, IDataObject[] values) {
-			((IDataObjectWriteAccess)DataObject).SetDataObject(tag, 20, 17, values);
+			((IDataObjectWriteAccess)DataObject).SetDataObject(tag, PMSValueRepresentation.ATTR_SQ, 17, values);
 		}
 		public virtual IDataObject[] GetObjectArray(uint tag) {
 			OpOk = true;
@@ -1744,7 +1745,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				return type != null &&
 					(DICOMSOPConstants.IsImage(type) ||
 					 (Compare.EqualsIgnoreCase(type, "FOREIGN") &&
-					  (obj.HasAttribute(0x7FE00010U) || obj.HasAttribute(0x00280008U))));
+					  (obj.HasAttribute(DicomNodesConstants.BulkPixelDataTag) || obj.HasAttribute(0x00280008U))));
 			}
 			return false;
 		}
@@ -1961,8 +1962,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		public override int BitsAllocated {
 			get {
-				int val = (int)GetUInt16(0x00280100U);
-				return val;
+				return GetUInt16(0x00280100U);
 			}
 			set {
 				SetUInt16(0x00280100U, (ushort)value);
@@ -1970,7 +1970,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		public override int BitsStored {
 			get {
-				return (int)GetUInt16(0x00280101U);
+				return GetUInt16(0x00280101U);
 			}
 			set {
 				SetUInt16(0x00280101U, (ushort)value);
@@ -1990,7 +1990,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		private int RealHighBit {
 			get {
-				return (int)GetUInt16(0x00280102U);
+				return GetUInt16(0x00280102U);
 			}
 		}
 		/// <summary>
@@ -2033,7 +2033,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		public override int SamplesPerPixel {
 			get {
-				return (int)GetUInt16(0x00280002U);
+				return GetUInt16(0x00280002U);
 			}
 			set {
 				SetUInt16(0x00280002U, (ushort)value);
@@ -2042,8 +2042,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		public override System.Drawing.Size Size {
 			get {
 				System.Drawing.Size size = new System.Drawing.Size();
-				size.Width = (int)GetUInt16(0x00280011U);
-				size.Height = (int)GetUInt16(0x00280010U);
+				size.Width = GetUInt16(0x00280011U);
+				size.Height = GetUInt16(0x00280010U);
 				return size;
 			}
 			set {
@@ -2116,7 +2116,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		public override bool BandInterleaved {
 			get {
 				SaveOk();
-				int bandInterleaved = (int)GetUInt16(0x00280006U);
+				int bandInterleaved = GetUInt16(0x00280006U);
 				RestoreOk();
 				if (!OpOk) {
 					return false;
@@ -2183,11 +2183,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					// Without its own orientation, the first item of the plane sequence is used,
 					// and Ok is set again when that item supplies a value.
 					if ( retVal == null ) {
-						// in Multiframe obj. this iorient. is ommitted
-						IDataObject[] planSequence = GetObjectArray(0x00540022U);
-						if (planSequence != null && planSequence.Length > 0) {
-							IDataObject dObj = planSequence[0];
-							DICOMCodec codec = new DICOMCodec(dObj);
+						// in a multiframe object the orientation is omitted here
+						IDataObject[] planeSequence = GetObjectArray(0x00540022U);
+						if (planeSequence != null && planeSequence.Length > 0) {
+							IDataObject planeItem = planeSequence[0];
+							DICOMCodec codec = new DICOMCodec(planeItem);
 							retVal = codec.ImageOrientation;
 							OpOk = codec.OpOk;
 							if ( retVal != null ) {
@@ -2211,11 +2211,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					retVal = GetDoubleArray(0x00200032U);
 						// ImagePosition was not found
 					if ( retVal == null && HasAttributeRecursive(0x00540022U)) {
-							// in Multiframe obj. this iorient. is ommitted
-						IDataObject[] planSequence = GetObjectArray(0x00540022U);
-						if (planSequence != null && planSequence.Length > 0) {
-							IDataObject dObj = planSequence[0];
-							DICOMCodec codec = new DICOMCodec(dObj);
+							// in a multiframe object the position is omitted here
+						IDataObject[] planeSequence = GetObjectArray(0x00540022U);
+						if (planeSequence != null && planeSequence.Length > 0) {
+							IDataObject planeItem = planeSequence[0];
+							DICOMCodec codec = new DICOMCodec(planeItem);
 							retVal = codec.ImagePosition;
 							OpOk = codec.OpOk;
 							if ( retVal != null ) {
@@ -2228,7 +2228,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 						uint frameNr = 0;
 						Ok = true;
 						if (this.DataObject.HasAttribute(0x200110D7U)) {
-							frameNr = (uint) GetUInt16(0x200110D7U);
+							frameNr = GetUInt16(0x200110D7U);
 						} else {
 							frameNr = GetUInt32(0x2001107CU);
 							SaveOk();
@@ -2238,12 +2238,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 								frameNr = framePointers[frameNr - 1];
 							}
 						}
-						double[] iOrient = ImageOrientation;
+						double[] orientation = ImageOrientation;
 						double   sliceSpacing = GetDouble( 0x00180088U );
 						// Ok was set to true above and the optional frame pointers do not count, so this
 						// tests only whether reading the frame number, orientation or slice spacing failed.
 						if (Ok) {
-							retVal = ComputeImagePositionForFrame(iOrient, retVal, sliceSpacing, frameNr);
+							retVal = ComputeImagePositionForFrame(orientation, retVal, sliceSpacing, frameNr);
 						}
 					}
 				}
@@ -2281,7 +2281,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		public virtual bool SignedPixels {
 			get {
 				SaveOk();
-				int signedPixels = (int)GetUInt16(0x00280103U);
+				int signedPixels = GetUInt16(0x00280103U);
 				RestoreOk();
 				return OpOk && (signedPixels == 1);
 			}
@@ -2398,7 +2398,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			}
 			set {
 				lock (this) {
-					this.SetPixels(value, 0x7FE00010U);
+					this.SetPixels(value, DicomNodesConstants.BulkPixelDataTag);
 				}
 			}
 		}
@@ -2470,7 +2470,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 		public virtual int GraphicGrayValue {
 			get {
-				return (int)GetUInt16(0x00700066U);
+				return GetUInt16(0x00700066U);
 			}
 			set {
 				SetUInt16(0x00700066U, (ushort)value);
@@ -2496,7 +2496,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			}
 			set {
 				if (ColorUtils.IsGray(value)) {
-					this.GraphicGrayValue = ((int)(value.R)) << 8; 
+					this.GraphicGrayValue = value.R << 8; 
 				} else {
 					this.GraphicLayerRGBValue = value;
 				}
@@ -2639,8 +2639,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 								lut.FirstIndex = firstIndex;
 								lut.LutData = lutData;
 								lut.Depth = bits;
-								String modalityLutType = this.ModalityLutType;
-								lut.Type = modalityLutType;
+								lut.Type = this.ModalityLutType;
 							}
 						}
 					}
@@ -2651,12 +2650,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			// short[]) are stored with the signed representation, descriptor included. Any other
 			// array type must already be ushort[]. Exactly 65536 entries is written as size 0.
 			set {
-				ushort[] mLutDescr = new ushort[3];
+				ushort[] lutDescriptor = new ushort[3];
 				Array lutData = value.LutData;
 				int size = lutData.Length;
-				mLutDescr[0] = (ushort)((size == 1 << 16)?0:size);
-				mLutDescr[1] = (ushort) value.FirstIndex;
-				mLutDescr[2] = (ushort) value.Depth;
+				lutDescriptor[0] = (ushort)((size == 1 << 16)?0:size);
+				lutDescriptor[1] = (ushort) value.FirstIndex;
+				lutDescriptor[2] = (ushort) value.Depth;
 				Type type = lutData.GetType();
 				bool signed = ((type == typeof(sbyte[]) || type == typeof(short[])));
 				if ( type == typeof(byte[]) ) {
@@ -2669,14 +2668,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 					lutData = shifted;
 				}
 				if ( signed ) { 
-					SetInt16Array(0x00283002U, (short[])DataConverter.ToSigned(mLutDescr));
+					SetInt16Array(0x00283002U, (short[])DataConverter.ToSigned(lutDescriptor));
 					SetInt16Array(0x00283006U, (short[])lutData );     
 				} else {
-					SetUInt16Array(0x00283002U, mLutDescr);
+					SetUInt16Array(0x00283002U, lutDescriptor);
 					SetUInt16Array(0x00283006U, (ushort[])lutData);     
 				}
 				if (value.Type != null) {
-					ModalityLutType = (string)value.Type;
+					ModalityLutType = value.Type;
 				}
 			}
 		}
@@ -2912,14 +2911,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				if (value == null) {
 					this.RemoveShutters();
 				} else {
-					Shutter[] ss = value.AsArray;
-					int nrShutters = ss == null ? 0 : ss.Length;
+					Shutter[] shutterArray = value.AsArray;
+					int nrShutters = shutterArray == null ? 0 : shutterArray.Length;
 					if (nrShutters == 0) {
 						return;
 					} else if (nrShutters > 1) {
 						throw new Exception("Shutters may only contain 1 shutter");
 					} else {
-						this.Shutter = ss[0];
+						this.Shutter = shutterArray[0];
 					}
 				}
 			}
@@ -3022,14 +3021,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		/// </summary>
 		public virtual SeriesReference SeriesReference {
 			get {
-				SeriesReference refe = null;
+				SeriesReference reference = null;
 				String seriesUid = GetString(0x0020000EU);
 				if (seriesUid != null) {
-					refe = new SeriesReference(seriesUid);
+					reference = new SeriesReference(seriesUid);
 					ImageReferences imageReferences = this.ImageReferences;
-					refe.ImageReferences = imageReferences;
+					reference.ImageReferences = imageReferences;
 				}
-				return refe;
+				return reference;
 			}
 			set {
 				this.SetString(0x0020000EU, value.SeriesInstanceUID, 21);
@@ -3233,9 +3232,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		/// </summary>
 		public override string ToString() {
 			try {
-				string localResult = this.DataObject.Type;
-				string localResult2 = this.ToDICOMString();
-				return "Type: " + ((localResult == null) ? "null" : localResult) + "\n" + localResult2;
+				string type = this.DataObject.Type;
+				string dicomText = this.ToDICOMString();
+				return "Type: " + ((type == null) ? "null" : type) + "\n" + dicomText;
 			} catch (Exception) {
 			}
 			return null;
@@ -3399,10 +3398,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		public virtual ImageReference CreateImageReference() {
 			ImageReference retVal = null;
 			if (this.IsImage()) {
-				string ainstanceUID = this.SOPInstanceUID;
-				string aclassUID = this.SOPClassUID;
-				if (ainstanceUID != null && aclassUID != null) {
-					retVal = new ImageReference(ainstanceUID, aclassUID, null);
+				string instanceUID = this.SOPInstanceUID;
+				string classUID = this.SOPClassUID;
+				if (instanceUID != null && classUID != null) {
+					retVal = new ImageReference(instanceUID, classUID, null);
 				}
 			} else {
 				JLog.Trace = "Not an image:\n" + this.ToString();
@@ -3411,7 +3410,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 			return retVal;
 		}
 		public virtual void AssureRandomBulk() {
-			AssureRandomBulk(0x7FE00010U);
+			AssureRandomBulk(DicomNodesConstants.BulkPixelDataTag);
 		}
 		/// <summary>
 		/// Pixel data held in any non-random-access form is read in full and stored again as
@@ -3457,22 +3456,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				// SaveOk and RestoreOk around the optional fields keep one missing value from
 				// failing the whole template.
 				SaveOk();
-				double par = this.PixelAspectRatio;
+				double pixelAspectRatio = this.PixelAspectRatio;
 				if (this.OpOk) {
-					codec.PixelAspectRatio = par;
+					codec.PixelAspectRatio = pixelAspectRatio;
 				}
-				double[] sp = this.Spacing;
+				double[] spacing = this.Spacing;
 
 				if (this.OpOk) {
-					codec.Spacing = sp;
+					codec.Spacing = spacing;
 				} 
-				String sopCU = this.SOPClassUID;
+				String sopClassUID = this.SOPClassUID;
 				if (this.OpOk) {
-					codec.SOPClassUID = sopCU;
+					codec.SOPClassUID = sopClassUID;
 					codec.CreateSOPInstanceUID();
-					int inst = this.InstanceNumber;
+					int instanceNumber = this.InstanceNumber;
 					if (this.OpOk) {
-						codec.InstanceNumber = inst;
+						codec.InstanceNumber = instanceNumber;
 					}
 				}
 				RestoreOk();
@@ -3507,8 +3506,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 				} else {
 					IDataAttributeValue value = DAIUtil.GetAttributeValue( aDataObject, tag );
 					if ( value is IDataObjectArray ) {
-						int nrCs = value.NrOfElements;
-						for (int j = 0; j < nrCs; j++) {
+						int nrItems = value.NrOfElements;
+						for (int j = 0; j < nrItems; j++) {
 							IDataObject child = ((IDataObjectArray)value)[j];
 							DICOMCodec.Purify(child, logIt);
 						} 
@@ -3552,10 +3551,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec {
 		}
 
 		public override void WriteJpegStream(int aFrame, Stream output, long compressionRatio) {
-			EncoderParameter myEncoderParameter = new EncoderParameter(Encoder.Quality, compressionRatio);
-			EncoderParameters myEncoderParameters = new EncoderParameters(1);
-			myEncoderParameters.Param[0] = myEncoderParameter;
-			WriteEncodedStream(aFrame, output, "image/jpeg", myEncoderParameters);
+			EncoderParameter qualityParameter = new EncoderParameter(Encoder.Quality, compressionRatio);
+			EncoderParameters encoderParameters = new EncoderParameters(1);
+			encoderParameters.Param[0] = qualityParameter;
+			WriteEncodedStream(aFrame, output, "image/jpeg", encoderParameters);
 		}
 
 		public override void WritePngStream(int aFrame, Stream output) {
