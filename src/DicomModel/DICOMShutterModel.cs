@@ -63,14 +63,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
         {
             Resource = aResource;
             geometry = aGeometry;
-            System.Threading.Monitor.Enter(this);
-            try
+            lock (this)
             {
                 Initialize();
-            }
-            finally
-            {
-                System.Threading.Monitor.Exit(this);
             }
         }
 
@@ -84,7 +79,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             {
                 // Only a PIIMCodec resource is read; any other ICodec or a null resource leaves
                 // the model empty but still marks it initialized.
-                if (!((Resource == null) || !(Resource is PIIMCodec)))
+                if (Resource != null && Resource is PIIMCodec)
                 {
                     PIIMCodec codec = (PIIMCodec)Resource;
                     if (geometry == null)
@@ -110,8 +105,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     if (piimShutters != null)
                     {
                         Shutter[] shutterArray = piimShutters.AsArray;
-                        int num = (shutterArray != null ? shutterArray.Length : 0);
-                        if (num > 0)
+                        int shutterCount = (shutterArray != null ? shutterArray.Length : 0);
+                        if (shutterCount > 0)
                         {
                             // The shutter layer is created only when at least one shutter exists
                             // and is put at index 0, before any other child.
@@ -147,8 +142,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
         /// </summary>
         private void ComposeShutters(Shutter[] piimShutters, IGfxGeneric2DModel destination, Size imageSize)
         {
-            int num = (piimShutters != null ? piimShutters.Length : 0);
-            for (int i = 0; piimShutters != null && i < num; i++)
+            int shutterCount = (piimShutters != null ? piimShutters.Length : 0);
+            for (int i = 0; piimShutters != null && i < shutterCount; i++)
             {
                 Shutter shutter = piimShutters[i];
                 string[] shapes = shutter.Shapes;
@@ -156,23 +151,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                 {
                     GfxGeneric2DModel shutterModel = null;
                     string kind = shapes[j];
-                    float[] array = shutter.GetCoordinates(kind);
-                    if (array != null)
+                    float[] coords = shutter.GetCoordinates(kind);
+                    if (coords != null)
                     {
                         // Coordinates are stored as x,y pairs, so an odd trailing value is
                         // ignored.
-                        int pointNr = array.Length / 2;
+                        int pointNr = coords.Length / 2;
                         if (kind != null)
                         {
                             if (Compare.EqualsIgnoreCase(kind, "POLYGONAL"))
                             {
                                 shutterModel = new PolygonalShutterModel(pointNr);
-                                ((GfxGenericModel)shutterModel).Closed = true;
+                                shutterModel.Closed = true;
                             }
                             else if (Compare.EqualsIgnoreCase(kind, "RECTANGULAR"))
                             {
                                 shutterModel = new RectangularShutterModel();
-                                ((GfxGenericModel)shutterModel).Closed = true;
+                                shutterModel.Closed = true;
                             }
                             else if (Compare.EqualsIgnoreCase(kind, "CIRCULAR"))
                             {
@@ -180,15 +175,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                 // A circular shutter arrives as center x, center y and radius; it
                                 // is rewritten as two points, the center and a point one radius to
                                 // its left. For example 100, 80, 30 becomes (100,80) and (70,80).
-                                float width = array[2];
-                                float xmid = array[0];
-                                float ymid = array[1];
-                                array = new float[]
+                                float radius = coords[2];
+                                float centerX = coords[0];
+                                float centerY = coords[1];
+                                coords = new float[]
                             {
-                                xmid,
-                                ymid,
-                                xmid - width,
-                                ymid
+                                centerX,
+                                centerY,
+                                centerX - radius,
+                                centerY
                             };
                                 pointNr = 2;
                             }
@@ -202,20 +197,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                         if (shutterModel == null)
                         {
                             shutterModel = new PolygonalShutterModel(pointNr);
-                            ((GfxGenericModel)shutterModel).Closed = true;
+                            shutterModel.Closed = true;
                         }
 
                         // Normalize converts the whole array in place, so it must run before the
                         // points are copied into the model.
-                        Normalize(array, imageSize);
+                        Normalize(coords, imageSize);
                         for (int k = 0; k < pointNr; k++)
                         {
-                            PointF point = new PointF(array[k * 2], array[k * 2 + 1]);
+                            PointF point = new PointF(coords[k * 2], coords[k * 2 + 1]);
                             shutterModel[k] = point;
                         }
 
-                        ((GfxGenericModel)shutterModel).Color = ShutterBorderColor;
-                        ((GfxGenericModel)shutterModel).FillColor = shutter.ShutterColor;
+                        shutterModel.Color = ShutterBorderColor;
+                        shutterModel.FillColor = shutter.ShutterColor;
                         // Border color comes from the shared static ShutterBorderColor, while the
                         // fill color is per shutter.
                         destination.AddChild(shutterModel);
@@ -283,14 +278,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
             Resource = aResource;
             geometry = aGeometry;
-            System.Threading.Monitor.Enter(this);
-            try
+            lock (this)
             {
                 Initialize();
-            }
-            finally
-            {
-                System.Threading.Monitor.Exit(this);
             }
         }
 
@@ -304,7 +294,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             {
                 // Only a PIIMCodec resource is read; otherwise the transformation keeps its
                 // defaults.
-                if (!((Resource == null) || !(Resource is PIIMCodec)))
+                if (Resource != null && Resource is PIIMCodec)
                 {
                     PIIMCodec codec = (PIIMCodec)Resource;
                     DisplayedArea[] displayedAreas = codec.DisplayedAreas;
