@@ -86,7 +86,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                             if (gfxAnnotations != null)
                             {
                                 GfxLayer[] layers = gfxAnnotations.Layers;
-                                int nrOfPolyPointLayers = (layers != null ? layers.Length : 0);
+                                int nrOfLayers = (layers != null ? layers.Length : 0);
 
                                 IViewGeometry viewGeometry = null;
 
@@ -97,7 +97,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                     viewGeometry = dicomSceneModel.ViewGeometry;
                                 }
 
-                                for (int i = 0; i < nrOfPolyPointLayers; i++)
+                                for (int i = 0; i < nrOfLayers; i++)
                                 {
                                     GfxLayerModel layerModel = new GfxLayerModel();
                                     Color color = layers[i].Color;
@@ -111,8 +111,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                     // Annotation layer levels are shifted by 200 so they sort
                                     // above overlay layers placed at level 100.
                                     int level = layers[i].Level + 200;
-                                    ((GfxModel)this).Remove(name);
-                                    ((GfxModel)this).Put(layerModel, level);
+                                    Remove(name);
+                                    Put(layerModel, level);
 
                                     // A failure in one layer is logged and the loop goes on with
                                     // the next layer. The layer model stays in place with whatever
@@ -656,23 +656,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                 Overlay overlayInfo = codec.GetOverlay(index, null);
                 if (overlayInfo != null)
                 {
-                    OverlayBitMap aOverlayBitMap = overlayInfo.Bitmap;
-                    Point aPoint = overlayInfo.Location;
-                    Size aSize = aOverlayBitMap.Size;
+                    OverlayBitMap bitmap = overlayInfo.Bitmap;
+                    Point origin = overlayInfo.Location;
+                    Size bitmapSize = bitmap.Size;
                     // Overlay origin is 1-based: (1,1) is the top-left pixel. Insets are only set
                     // when the bitmap is shifted or its size differs from the image, so a
                     // full-size overlay at (1,1) keeps no insets.
-                    if ((aPoint.X != 1 || aPoint.Y != 1) || aSize.Width != imageSize.Width
-                         || aSize.Height != imageSize.Height)
+                    if ((origin.X != 1 || origin.Y != 1) || bitmapSize.Width != imageSize.Width
+                         || bitmapSize.Height != imageSize.Height)
                     {
                         // Insets are given as top, left, bottom, right, in pixels. Example: a
                         // 512x512 image with a 100x50 overlay at (11,21) gives top 20, left 10,
                         // bottom 512-50-20=442, right 512-100-10=402. A negative value means the
                         // overlay runs past the image edge.
-                        Insets insets = new Insets(aPoint.Y - 1, aPoint.X - 1, 
-                                                    imageSize.Height - aSize.Height - (aPoint.Y - 1),
-                                                    imageSize.Width - aSize.Width - (aPoint.X - 1) );
-                        aOverlayBitMap.Insets = insets;
+                        Insets insets = new Insets(origin.Y - 1, origin.X - 1, 
+                                                    imageSize.Height - bitmapSize.Height - (origin.Y - 1),
+                                                    imageSize.Width - bitmapSize.Width - (origin.X - 1) );
+                        bitmap.Insets = insets;
                     }
 
                     String destName = overlayInfo.Layer;
@@ -710,7 +710,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     // The name is set again because a layer found by name above skips the creation
                     // branch.
                     layer.Name = destName;
-                    layer.BackBitMap = aOverlayBitMap;
+                    layer.BackBitMap = bitmap;
                     layer.Visible = true;
                 }
             }
@@ -723,8 +723,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
         private static void Normalize(float[] coords, Size size)
         {
             DICOMCoordConverter converter = new DICOMCoordConverter(size);
-            int nrOfPoints = coords.Length;
-            for (int i = 0; i < nrOfPoints; i += 2)
+            int nrOfValues = coords.Length;
+            for (int i = 0; i < nrOfValues; i += 2)
             {
                 float x = coords[i + 0];
                 float y = coords[i + 1];
@@ -748,28 +748,28 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
         /// </summary>
         private static bool IsClosedAccordingToDicom(float[] coords, bool twoD)
         {
-            int nrOfPoints = coords.Length;
+            int nrOfValues = coords.Length;
             if (twoD)
             {
-                if (nrOfPoints > 6)
+                if (nrOfValues > 6)
                 {
                     float x0 = coords[0];
                     float y0 = coords[1];
-                    float x1 = coords[nrOfPoints - 2]; 
-                    float y1 = coords[nrOfPoints - 1]; 
+                    float x1 = coords[nrOfValues - 2]; 
+                    float y1 = coords[nrOfValues - 1]; 
                     return Compare.Equals(x0, x1) && Compare.Equals(y0, y1);
                 }
             }
             else
             {
-                if (nrOfPoints > 9)
+                if (nrOfValues > 9)
                 {
                     float x0 = coords[0];
                     float y0 = coords[1];
                     float z0 = coords[2];
-                    float x1 = coords[nrOfPoints - 3];
-                    float y1 = coords[nrOfPoints - 2];
-                    float z1 = coords[nrOfPoints - 1];
+                    float x1 = coords[nrOfValues - 3];
+                    float y1 = coords[nrOfValues - 2];
+                    float z1 = coords[nrOfValues - 1];
                     return Compare.Equals(x0, x1) && Compare.Equals(y0, y1) && Compare.Equals(z0, z1);
                 }
             }
