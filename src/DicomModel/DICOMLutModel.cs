@@ -162,7 +162,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
                                 var origPixelDepth = bitsStored;
 
-                                var mixing = presState.MixingEnabled; 
+                                var mixingEnabled = presState.MixingEnabled; 
 
 
                                 
@@ -199,7 +199,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                     {
                                         double[] windowCenters;
                                         double[] windowWidths;
-                                        if (mixing)
+                                        if (mixingEnabled)
                                         {
                                             windowCenters = trafo.WindowCenterSub ?? trafo.WindowCenter;
                                             windowWidths = trafo.WindowWidthSub ?? trafo.WindowWidth;
@@ -271,7 +271,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
                                     // With mixing active, an explicitly defined subtraction
                                     // inversion overrides the plain inversion flag.
-                                    if (mixing && presentationTrafo.InverseSub.IsDefined)
+                                    if (mixingEnabled && presentationTrafo.InverseSub.IsDefined)
                                         Invert = presentationTrafo.InverseSub.IsTrue;
                                     else
                                         Invert = presentationTrafo.Inverse;
@@ -382,8 +382,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
             // The table holds either bytes or 16-bit unsigned values; only byte tables are sampled
             // at every index.
-            var bytes = lutData.GetType() == typeof (byte[]);
-            if (bytes)
+            var isByteTable = lutData.GetType() == typeof (byte[]);
+            if (isByteTable)
             {
                 if (lutBits > 8)
                     JLog.Error = "Inconsistent lutdata:" + lut;
@@ -418,7 +418,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     }
                     else
                     {
-                        value = (int) data[index - firstIndex];
+                        value = data[index - firstIndex];
                     }
                     sampled[(float) index/imageMaxValue] = ((float) value)/lutMaxValue;
                 }
@@ -447,11 +447,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     else if (index > (firstIndex + size - 1))
                     {
                         index = imageMaxValue;
-                        value = (int) values[size - 1];
+                        value = values[size - 1];
                     }
                     else
                     {
-                        value = (int) values[index - firstIndex];
+                        value = values[index - firstIndex];
                     }
 
                     sampled[(float) index/imageMaxValue] = ((float) value)/lutMaxValue;
@@ -474,8 +474,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             var lutMaxValue = (1 << lut.Depth) - 1;
             var sampled = new SampledFunction();
 
-            var bytes = lutData.GetType() == typeof(byte[]);
-            if (bytes)
+            var isByteTable = lutData.GetType() == typeof(byte[]);
+            if (isByteTable)
             {
                 if (lut.Depth > 8)
                     JLog.Error = "Inconsistent lutdata:" + lut;
@@ -550,9 +550,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                 // Bounded to avoid infinite or zero slope at the ends of the angle range.
                 slope = Utils.Bound(0.0000001f, slope, 1000);
 
-                // Apply reverse linear modality LUT transformationdepending on the modality depending members
-                // inverse offset below
-                var i = (1f - (brightness * slope) - brightness) / 2;
+                // Window centre in [0..1]; the reverse linear modality LUT transformation and the
+                // inverse offset are applied to it below
+                var center = (1f - (brightness * slope) - brightness) / 2;
 
                 var pres = new PIIMCodec(presState);
 
@@ -611,7 +611,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                 var voiWindowWidth = new double[] { slope * (imageMax + 1) * Math.Abs(rescaleSlope) };
                 // Centre back in modality units, e.g. 0.5*4095 - 2048 = -0.5 for signed 12-bit
                 // data with slope 1 and intercept 0.
-                var voiWindowCenter = new[] { (i * imageMax - signedDisplacement) * rescaleSlope + offset };
+                var voiWindowCenter = new[] { (center * imageMax - signedDisplacement) * rescaleSlope + offset };
 
                 // Override window center and width with contrast stretch values
                 if (trafo.WindowCenterSub != null && trafo.WindowWidthSub != null && pres.MixingEnabled)
@@ -634,11 +634,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
         private static void Config()
         {
-            var clippingEnabled = ConfigurationManager.AppSettings["DICOMLutModel.contrastStretchByDefault"];
-            if (clippingEnabled != null)
+            var contrastStretchSetting = ConfigurationManager.AppSettings["DICOMLutModel.contrastStretchByDefault"];
+            if (contrastStretchSetting != null)
             {
                 // Only the exact lower-case text "true" enables it; any other value disables it.
-                ContrastStretchByDefault = clippingEnabled.Equals("true");
+                ContrastStretchByDefault = contrastStretchSetting.Equals("true");
             }
         }
 
