@@ -278,9 +278,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.Visual visual,
             ref bool needLights, Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ModalityGLTrafo[] trafos, int bitsStored, bool signedPixels)
         {
-            Zentevik_EVVAVEX_Private_Viewing_Display_Model_Scene.Visual m_visual = new Zentevik_EVVAVEX_Private_Viewing_Display_Model_Scene.Visual();
+            Zentevik_EVVAVEX_Private_Viewing_Display_Model_Scene.Visual sceneVisual = new Zentevik_EVVAVEX_Private_Viewing_Display_Model_Scene.Visual();
 
-            m_visual.Type = DetermineVisualType(visual);
+            sceneVisual.Type = DetermineVisualType(visual);
 
             // initial bitsStored for the raw data
             int signedOffset = 0;
@@ -293,30 +293,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             }
 
             // Create the colormap to be ready to use.
-            if (m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.ShadedOpacityBlend ||
-                m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.OpacityBlend ||
-                m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.IsoSurface
-                || m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.Minimum
-                || m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.Maximum
-                || m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.Average
+            if (sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.ShadedOpacityBlend ||
+                sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.OpacityBlend ||
+                sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.IsoSurface
+                || sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.Minimum
+                || sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.Maximum
+                || sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.Average
                 )
             {
-                m_visual.ColorMap = InitializeColorMap(visual, trafos, bitsStored, signedOffset);
+                sceneVisual.ColorMap = InitializeColorMap(visual, trafos, bitsStored, signedOffset);
             }
-            if (m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.ShadedOpacityBlend ||
-                m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.OpacityBlend)
+            if (sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.ShadedOpacityBlend ||
+                sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.OpacityBlend)
             {
-                m_visual.OpacityMap = InitializeSampledMap(visual, trafos, bitsStored, signedOffset, visual.OpacityMap);
+                sceneVisual.OpacityMap = InitializeSampledMap(visual, trafos, bitsStored, signedOffset, visual.OpacityMap);
             }
-            if (m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.SummedIntensity)
+            if (sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.SummedIntensity)
             {
-                m_visual.IntensityMap = InitializeSampledMap(visual, trafos, bitsStored, signedOffset, visual.IntensityMap);
+                sceneVisual.IntensityMap = InitializeSampledMap(visual, trafos, bitsStored, signedOffset, visual.IntensityMap);
             }
 
             // Create the illuminaion only if it is needed!
-            if (m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.ShadedOpacityBlend ||
-                m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.IsoSurface ||
-                m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.Mesh)
+            if (sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.ShadedOpacityBlend ||
+                sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.IsoSurface ||
+                sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.Mesh)
             {
                 // Note that iso-surface, mesh, and shaded-opacity-blend visuals require lights.                
                 needLights = true;
@@ -328,7 +328,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                        double.IsNaN(visual.IlluminationSpecular) ||
                        double.IsNaN(visual.IlluminationSpecularPower)))
                 {
-                    m_visual.Illumination = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Illumination(
+                    sceneVisual.Illumination = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Illumination(
                         visual.IlluminationAmbient,
                         visual.IlluminationDiffuse,
                         visual.IlluminationSpecular,
@@ -338,10 +338,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             }
 
 
-            if (m_visual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.IsoSurface)
+            if (sceneVisual.Type == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.VisualType.IsoSurface)
             {
-                m_visual.Color = Color.FromArgb((int)visual.Color);
-                m_visual.Opacity = visual.Opacity;
+                sceneVisual.Color = Color.FromArgb((int)visual.Color);
+                sceneVisual.Opacity = visual.Opacity;
 
                 float[] thresholdValue = new float[] { (float)visual.Threshold };
 
@@ -352,13 +352,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     ApplyReversedModalityGLTrafo(thresholdValue, trafos);
                 }
                 // Initialize the threshold property.
-                m_visual.Threshold = thresholdValue[0] + signedOffset;
+                sceneVisual.Threshold = thresholdValue[0] + signedOffset;
             }
             else
             {
                 // Only iso-surfaces take their opacity from the codec; every other type is fully
                 // opaque.
-                m_visual.Opacity = 1.0;
+                sceneVisual.Opacity = 1.0;
             }
 
 
@@ -367,7 +367,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             {
                 Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM.Mask dicomMask = visual.VolumeMask;
 
-                m_visual.VolumeMask = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.VolumeMask(
+                sceneVisual.VolumeMask = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.VolumeMask(
                     dicomMask.RowAlignment,
                     dicomMask.PlaneAlignment,
                     dicomMask.Size,
@@ -382,31 +382,31 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             // initialize the cut.
             if (visual.VolumeCut != null)
             {
-                m_visual.Cut = InitializeCuts(visual.VolumeCut, ref needLights, trafos, bitsStored, signedPixels);
+                sceneVisual.Cut = InitializeCuts(visual.VolumeCut, ref needLights, trafos, bitsStored, signedPixels);
             }
 
 
             if (visual.VolumeMesh != null)
             {
-                m_visual.Mesh = InitializeMesh(visual.VolumeMesh);
+                sceneVisual.Mesh = InitializeMesh(visual.VolumeMesh);
             }
 
 
-            m_visual.Overlaid = visual.Overlaid;
+            sceneVisual.Overlaid = visual.Overlaid;
 
             // The match is exact and case-sensitive against the enum name. Anything else, null
             // included, falls back to Nearest.
             if (visual.InterpolationMode == Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.InterpolationMode.Trilinear.ToString())
             {
-                m_visual.InterpolationMode = Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.InterpolationMode.Trilinear;
+                sceneVisual.InterpolationMode = Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.InterpolationMode.Trilinear;
             }
             else
             {
-                m_visual.InterpolationMode = Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.InterpolationMode.Nearest;
+                sceneVisual.InterpolationMode = Zentevik_EVVAVEX_Private_Viewing_Display_Model_Interfaces.InterpolationMode.Nearest;
             }
 
 
-            return m_visual;
+            return sceneVisual;
 
         }
 
@@ -594,20 +594,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             {
                 Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.CutPlane cutPlaneSource = (Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.CutPlane)source;
 
-                Zentevik_EVVAVEX_Private_Viewing_Display_Model_Scene.Visual cutVisString = null;
+                Zentevik_EVVAVEX_Private_Viewing_Display_Model_Scene.Visual cutVisual = null;
 
                 if (cutPlaneSource.CutVisual != null)
                 {
                     // A cut visual goes through the same conversion as a top-level visual, so a
                     // shaded cut visual can also set needLights.
-                    cutVisString =
+                    cutVisual =
                             InitializeVisual(cutPlaneSource.CutVisual, ref needLights, trafos, bitsStored, signedPixels);
                 }
 
                 cut = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.CutPlane(
                     cutPlaneSource.Origin,
                     cutPlaneSource.Normal,
-                    cutVisString);
+                    cutVisual);
             }
             else if (source is Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.CutSet)
             {
@@ -615,18 +615,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
                 // Cut sets are converted recursively, element by element. A null Cuts array throws
                 // here.
-                Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Cut [] dCuts = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Cut[cutSetSource.Cuts.Length];
+                Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Cut [] cuts = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Cut[cutSetSource.Cuts.Length];
 
                 for (int i = 0; i < cutSetSource.Cuts.Length; i++)
                 {
-                    dCuts[i] = InitializeCuts(cutSetSource.Cuts[i], ref needLights, trafos, bitsStored, signedPixels);
+                    cuts[i] = InitializeCuts(cutSetSource.Cuts[i], ref needLights, trafos, bitsStored, signedPixels);
                 }
 
 
 
                 cut = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.CutSet(
                     cutSetSource.Type,
-                    dCuts
+                    cuts
                     );
             }
             // A cut of any other type yields null.
@@ -639,24 +639,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             {
                 // Hier darf nicht mehr als ein AmbientLights gesetzt werden sonst 
                 // werden die AmbientLights sehr hell!
-                bool noAmbientLightsSet = false;
+                bool ambientLightSet = false;
 
                 // Each entry is tested against all three light types, and entries of any other
                 // type are silently skipped.
-                foreach (object val in scene.Lights)
+                foreach (object light in scene.Lights)
                 {
 
                     #region Parallel ParallelLightSrc
-                    Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ParallelLightSource parlightsource = val as Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ParallelLightSource;
-                    if (parlightsource != null)
+                    Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ParallelLightSource parallelLightSource = light as Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ParallelLightSource;
+                    if (parallelLightSource != null)
                     {
 
                         this.AddLight(
                             new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.ParallelLightSource
                            (
-                           Color.FromArgb((int)parlightsource.Color),
-                            parlightsource.Intensity,
-                            TransformLightDirectionToPatient(parlightsource, scene))
+                           Color.FromArgb((int)parallelLightSource.Color),
+                            parallelLightSource.Intensity,
+                            TransformLightDirectionToPatient(parallelLightSource, scene))
                            );
                     }
 
@@ -664,16 +664,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
                     #region Divergin
 
-                    Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.DivergingLightSource duvLightSource = val as Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.DivergingLightSource;
-                    if (duvLightSource != null)
+                    Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.DivergingLightSource divergingLightSource = light as Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.DivergingLightSource;
+                    if (divergingLightSource != null)
                     {
 
                         this.AddLight(
                             new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.DivergingLightSource
                             (
-                            Color.FromArgb((int)duvLightSource.Color),
-                            duvLightSource.Intensity,
-                            TransformLightOriginToPatient(duvLightSource,scene))
+                            Color.FromArgb((int)divergingLightSource.Color),
+                            divergingLightSource.Intensity,
+                            TransformLightOriginToPatient(divergingLightSource,scene))
                             );
 
                     }
@@ -681,18 +681,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
                     #region AmbientLights
 
-                    Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.AmbientLightSource ambLightSource = val as Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.AmbientLightSource;
-                    if (ambLightSource != null)
+                    Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.AmbientLightSource ambientLightSource = light as Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.AmbientLightSource;
+                    if (ambientLightSource != null)
                     {
-                        if (!noAmbientLightsSet)
+                        if (!ambientLightSet)
                         {
                             this.AmbientLight = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.LightSource
                                (
-                               Color.FromArgb((int)ambLightSource.Color),
-                               ambLightSource.Intensity
+                               Color.FromArgb((int)ambientLightSource.Color),
+                               ambientLightSource.Intensity
                                );
 
-                            noAmbientLightsSet = true;
+                            ambientLightSet = true;
                         }
                         else
                         {
@@ -748,29 +748,29 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     sections = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.MeshSection[dicomMesh.Sections.Length];
                     for (int i = 0; i < sectionLength; i++)
                     {
-                        Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.MeshSection dicomMS = dicomMesh.Sections[i];
+                        Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.MeshSection dicomSection = dicomMesh.Sections[i];
 
                         sections[i] = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.MeshSection
                             (
-                            dicomMS.Id,
-                            dicomMS.VertexData,
-                            dicomMS.IndexData,
-                            dicomMS.VertexConnectivity,
-                            dicomMS.VertexFormat,
-                            dicomMS.VertexSize,
-                            dicomMS.IndexSize
+                            dicomSection.Id,
+                            dicomSection.VertexData,
+                            dicomSection.IndexData,
+                            dicomSection.VertexConnectivity,
+                            dicomSection.VertexFormat,
+                            dicomSection.VertexSize,
+                            dicomSection.IndexSize
                             );
                     }
                 }
 
 
-                Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Illumination mes_illumination = null;
+                Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Illumination meshIllumination = null;
 
                 // check if we have illumination at all. MaterialDiffuse can always be NaN, but not all of the other values!
                 if (!double.IsNaN(dicomMesh.IlluminationAmbient)
                     || !double.IsNaN(dicomMesh.IlluminationDiffuse))
                 {
-                    mes_illumination = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Illumination(
+                    meshIllumination = new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Scene.Illumination(
                     dicomMesh.IlluminationAmbient,
                     dicomMesh.IlluminationDiffuse,
                     dicomMesh.IlluminationSpecular,
@@ -783,7 +783,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     (
                     dicomMesh.Id,
                     dicomMesh.Color,
-                    mes_illumination,
+                    meshIllumination,
                     dicomMesh.DrawStyle,
                     sections
                     );
@@ -800,7 +800,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.Scene scene)
         {
 
-            System.Windows.Media.Media3D.Vector3D m3DLightDir  = new System.Windows.Media.Media3D.Vector3D(
+            System.Windows.Media.Media3D.Vector3D lightDirection  = new System.Windows.Media.Media3D.Vector3D(
                 lightSource.Direction.X,
                 lightSource.Direction.Y,
                 lightSource.Direction.Z);
@@ -817,14 +817,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     System.Windows.Media.Media3D.Vector3D axisY = new System.Windows.Media.Media3D.Vector3D(frameGeo.AxisY.X, frameGeo.AxisY.Y, frameGeo.AxisY.Z);
                     System.Windows.Media.Media3D.Point3D origin = new System.Windows.Media.Media3D.Point3D(frameGeo.Origin.X, frameGeo.Origin.Y, frameGeo.Origin.Z);
 
-                    m3DLightDir = new System.Windows.Media.Media3D.Vector3D(
+                    lightDirection = new System.Windows.Media.Media3D.Vector3D(
                        lightSource.Direction.X,
                        lightSource.Direction.Y,
                        lightSource.Direction.Z);
 
                     // Vector3D times Matrix3D ignores the translation row, so only the frame axes
                     // rotate the direction.
-                    m3DLightDir = m3DLightDir * RotateMatrix(origin, axisX, axisY);
+                    lightDirection = lightDirection * RotateMatrix(origin, axisX, axisY);
 
                 }
                 // case ConeGeometry
@@ -836,12 +836,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     System.Windows.Media.Media3D.Vector3D axisY = new System.Windows.Media.Media3D.Vector3D(coneGeo.AxisY.X, coneGeo.AxisY.Y, coneGeo.AxisY.Z);
                     System.Windows.Media.Media3D.Point3D origin = new System.Windows.Media.Media3D.Point3D(coneGeo.Origin.X, coneGeo.Origin.Y, coneGeo.Origin.Z);
 
-                    m3DLightDir = new System.Windows.Media.Media3D.Vector3D(
+                    lightDirection = new System.Windows.Media.Media3D.Vector3D(
                         lightSource.Direction.X,
                         lightSource.Direction.Y,
                         lightSource.Direction.Z);
 
-                    m3DLightDir = m3DLightDir * RotateMatrix(origin, axisX, axisY);
+                    lightDirection = lightDirection * RotateMatrix(origin, axisX, axisY);
                     
                 }
 
@@ -849,16 +849,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 
 
             return new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Geom.Point3F(
-                (float)m3DLightDir.X,
-                (float)m3DLightDir.Y,
-                (float)m3DLightDir.Z);
+                (float)lightDirection.X,
+                (float)lightDirection.Y,
+                (float)lightDirection.Z);
         }
 
         private Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Geom.Point3F TransformLightOriginToPatient(
             Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.DivergingLightSource lightSource,
             Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.Scene scene)
         {
-            System.Windows.Media.Media3D.Point3D m3DLightOrign = new System.Windows.Media.Media3D.Point3D(
+            System.Windows.Media.Media3D.Point3D lightOrigin = new System.Windows.Media.Media3D.Point3D(
                 lightSource.Origin.X,
                 lightSource.Origin.Y,
                 lightSource.Origin.Z);
@@ -876,14 +876,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     System.Windows.Media.Media3D.Vector3D axisY = new System.Windows.Media.Media3D.Vector3D(frameGeo.AxisY.X, frameGeo.AxisY.Y, frameGeo.AxisY.Z);
                     System.Windows.Media.Media3D.Point3D origin = new System.Windows.Media.Media3D.Point3D(frameGeo.Origin.X, frameGeo.Origin.Y, frameGeo.Origin.Z);
 
-                    m3DLightOrign = new System.Windows.Media.Media3D.Point3D(
+                    lightOrigin = new System.Windows.Media.Media3D.Point3D(
                        lightSource.Origin.X,
                        lightSource.Origin.Y,
                        lightSource.Origin.Z);
 
                     // Point3D times Matrix3D applies the translation row, so the light origin is
                     // both rotated and shifted by the frame origin.
-                    m3DLightOrign = m3DLightOrign * RotateMatrix(origin, axisX, axisY);
+                    lightOrigin = lightOrigin * RotateMatrix(origin, axisX, axisY);
                 }
                 // case ConeGeometry
                 if (scene.Geometry as Zentevik_EVVAVEX_Private_Viewing_DisplayAdapter_Codec_DICOM.ConeGeometry != null)
@@ -894,16 +894,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                     System.Windows.Media.Media3D.Vector3D axisY = new System.Windows.Media.Media3D.Vector3D(coneGeo.AxisY.X, coneGeo.AxisY.Y, coneGeo.AxisY.Z);
                     System.Windows.Media.Media3D.Point3D origin = new System.Windows.Media.Media3D.Point3D(coneGeo.Origin.X, coneGeo.Origin.Y, coneGeo.Origin.Z);
 
-                    m3DLightOrign = m3DLightOrign * RotateMatrix(origin, axisX, axisY);
+                    lightOrigin = lightOrigin * RotateMatrix(origin, axisX, axisY);
                 }
                 
             }
 
 
             return new Zentevik_EVVAVEX_Private_Viewing_Display_Basic_Geom.Point3F(
-                (float)m3DLightOrign.X,
-                (float)m3DLightOrign.Y,
-                (float)m3DLightOrign.Z);
+                (float)lightOrigin.X,
+                (float)lightOrigin.Y,
+                (float)lightOrigin.Z);
         }
 
 
@@ -921,14 +921,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             {
                 if (trafos[i].Luts == null)
                 {
-                    float RescaleIntercept = (float)trafos[i].RescaleIntercept;
-                    float RescaleSlope = (float)trafos[i].RescaleSlope;
+                    float rescaleIntercept = (float)trafos[i].RescaleIntercept;
+                    float rescaleSlope = (float)trafos[i].RescaleSlope;
 
                     for (int j = 0; j < values.Length; j++)
                     {
                         // A RescaleSlope of zero divides by zero here and yields an infinite or
                         // NaN float rather than an exception.
-                        values[j] = (values[j] - RescaleIntercept) / RescaleSlope;
+                        values[j] = (values[j] - rescaleIntercept) / rescaleSlope;
 
                     }
                 }
