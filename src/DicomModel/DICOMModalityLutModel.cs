@@ -138,11 +138,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                             // range, divided by the largest stored value: at 0 the
                                             // intercept over max, at 1 that plus the slope, e.g. 8
                                             // bits, slope 1, intercept 255 give 1.0 and 2.0.
-                                            var slope = rescaleIntercept/((1 << bitsStored) -1);
-                                            var intercept = slope + rescaleSlope;
+                                            var valueAtZero = rescaleIntercept/((1 << bitsStored) -1);
+                                            var valueAtOne = valueAtZero + rescaleSlope;
 
-                                            sampled[0.0f] = slope;
-                                            sampled[1.0f] = intercept;
+                                            sampled[0.0f] = valueAtZero;
+                                            sampled[1.0f] = valueAtOne;
 
                                             AddFirst(sampled);
                                         }
