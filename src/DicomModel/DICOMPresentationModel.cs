@@ -159,15 +159,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 				if (!changeFlags.Contains(Conditions.Transformation) && transformation != null &&
 					Resource != null && !Blending.Underlying.IsFalse)
 				{
-					var someTransform = new DICOMTransformationModel(Resource, geometry);
+					var currentTransform = new DICOMTransformationModel(Resource, geometry);
 
-					if (!transformation.Equals(someTransform))
+					if (!transformation.Equals(currentTransform))
 					{
 						RegisterAspects(new[] { 0x0070005Au });
 					}
 					// The comparison model is temporary and is disposed right away so it does not
 					// hold resources.
-					someTransform.Dispose();
+					currentTransform.Dispose();
 				}
 			}
 			// Flush must publish pending changes right away, so the sync mode is switched to
@@ -231,7 +231,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 					{
 						// The grey-scale table is built from ModalityLut, so both must be rebuilt
 						// together. Otherwise Lut would keep a stale modality table.
-						changeFlags.Add((Conditions.Lut));
+						changeFlags.Add(Conditions.Lut);
 						Lut = null;
 						ModalityLut = null;
 					}
@@ -364,8 +364,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 		{
 			// A clone shares the presentation state object and the current geometry but starts
 			// with no cached aspects.
-			var clone = Create(PresentationState, geometry);
-			return clone;
+			return Create(PresentationState, geometry);
 		}
 
 		#endregion
