@@ -227,21 +227,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             // Locked so that a progress event during Activate's catch-up adds no slice twice.
             lock (this)
             {
-                int i0 = Count;
-                int iN = (int)Math.Round(((IVolumePartialLoad)volume).LoadProgress / 100d * volume.Geometry.NumberOfVoxels.Z);
+                int heldSlices = Count;
+                int loadedSlices = (int)Math.Round(((IVolumePartialLoad)volume).LoadProgress / 100d * volume.Geometry.NumberOfVoxels.Z);
 
-                for (int iz = i0; iz < iN; iz++)
+                for (int iz = heldSlices; iz < loadedSlices; iz++)
                 {
                     ISlicedVolume slicedVolume = volume as ISlicedVolume;
-                    IVolumeSlice sm = slicedVolume[iz];
-                    if (sm == null)
+                    IVolumeSlice slice = slicedVolume[iz];
+                    if (slice == null)
                     {
                         // Stops at the first slice not yet in memory; a later sync resumes from there
                         // because Count has not grown past it.
                         break; // not in memory
                     }
-                    IntPtr pixel = sm.Pixels; // pointer to image 
-                    Add(pixel);
+                    IntPtr pixels = slice.Pixels; // pointer to image 
+                    Add(pixels);
                 }
             }
         }
