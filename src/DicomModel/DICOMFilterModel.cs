@@ -15,7 +15,7 @@ using Constants = Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 {
     /// <summary>
-    /// DICOM presentation state is available.
+    /// Model that takes the edge enhancement and harmonization of a DICOM presentation state.
     /// </summary>
     public class DICOMFilterModel : Zentevik.EvvaVex.Private.Viewing.Display.Model.SpatialEnhancementModel
     {
@@ -137,8 +137,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                     throw new NotImplementedException ("Unknown tasteAdapt:" + taste);
                                 }
                             }
-                            Harmonization har = piim.Harmonization;
-                            if (har != null)
+                            Harmonization harmonization = piim.Harmonization;
+                            if (harmonization != null)
                             {
                                 SpatialEnhancementModel convolution;
                                 // With edge enhancement present, harmonization goes into a
@@ -154,12 +154,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                     convolution = this;
                                 }
                                 convolution.FilterType = Constants.FilterType.HARMONIZATION;
-                                convolution.Gain = har.Gain;
-                                convolution.ConvolutionFactor = har.Factor;
+                                convolution.Gain = harmonization.Gain;
+                                convolution.ConvolutionFactor = harmonization.Factor;
                                 // The harmonization offset is cast to float to match the model's
                                 // Offset.
-                                convolution.Offset = (float)har.Offset;
-                                convolution.KernelSize = har.KernelSize;
+                                convolution.Offset = (float)harmonization.Offset;
+                                convolution.KernelSize = harmonization.KernelSize;
                             }
                         }
                     }
