@@ -11,7 +11,7 @@ using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
 {
     /// <summary>
-    /// DICOM presentation state is available.
+    /// Model that takes the blending parameters of a DICOM presentation state.
     /// </summary>
     public class DICOMBlendModel : Zentevik.EvvaVex.Private.Viewing.Display.Model.BlendModel
     {
