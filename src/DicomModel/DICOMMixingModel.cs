@@ -134,8 +134,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
                                         // Shift values are stored in sixteenths of a pixel with
                                         // the two components in reverse order, e.g. {32, 16} gives
                                         // width 1 and height 2.
-                                        ShiftA = new System.Drawing.SizeF(shiftA[1] / (float)16,
-                                            shiftA[0] / (float)16);
+                                        ShiftA = new System.Drawing.SizeF(shiftA[1] / 16f,
+                                            shiftA[0] / 16f);
                                     }
                                 }
                             }
