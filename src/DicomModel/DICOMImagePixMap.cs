@@ -357,10 +357,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.DicomModel
             Array pixels = null;
 
             var codec = Codec as PIIMCodec;
-            IntPtr bulkP = PixelsPtr;
-            if (codec != null && bulkP != IntPtr.Zero)
+            IntPtr pixelsPtr = PixelsPtr;
+            if (codec != null && pixelsPtr != IntPtr.Zero)
             {
-                pixels = ConvertToUnsignedPixels(bulkP, bulkSize,
+                pixels = ConvertToUnsignedPixels(pixelsPtr, bulkSize,
                             codec.BitsAllocated, codec.BitsStored, codec.SignedPixels);
             }
             return pixels;
