@@ -342,30 +342,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             {
                 get
                 {
-                    ImageReferences rp = null;
+                    ImageReferences allImages = null;
                     if (seriesReferenceArray != null)
                     {
                         for (int i = 0; i < seriesReferenceArray.Length; i++)
                         {
-                            ImageReferences isr = seriesReferenceArray[i].ImageReferences;
-                            if (isr != null)
+                            ImageReferences seriesImages = seriesReferenceArray[i].ImageReferences;
+                            if (seriesImages != null)
                             {
-                                if (rp == null)
+                                if (allImages == null)
                                 {
-                                    rp = new ImageReferences();
+                                    allImages = new ImageReferences();
                                 }
-                                ImageReference[] lst = isr.AsArray;
-                                if (lst != null)
+                                ImageReference[] images = seriesImages.AsArray;
+                                if (images != null)
                                 {
-                                    for (int j = 0; j < lst.Length; j++)
+                                    for (int j = 0; j < images.Length; j++)
                                     {
-                                        rp.Add(lst[j]);
+                                        allImages.Add(images[j]);
                                     }
                                 }
                             }
                         }
                     }
-                    return rp;
+                    return allImages;
                 }
             }
 
@@ -567,22 +567,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                         return;
                     }
                 }
-                int[] fls = new int[frames.Length + 1];
+                int[] extendedFrames = new int[frames.Length + 1];
                 // Insertion keeps ascending order only if the array was already sorted. An array
                 // adopted through the constructor or AddFrames is not sorted here.
                 for (i = 0; i < frames.Length && frames[i] < frame; i++)
                 {
-                    fls[i] = frames[i];
+                    extendedFrames[i] = frames[i];
                 }
                 // Example: inserting 5 into {2,4,9} copies 2 and 4, puts 5 at index 2, then shifts
                 // 9, giving {2,4,5,9}.
-                fls[i] = frame;
+                extendedFrames[i] = frame;
                 int j = i + 1;
                 while (i < frames.Length)
                 {
-                    fls[j++] = frames[i++];
+                    extendedFrames[j++] = frames[i++];
                 }
-                frames = fls;
+                frames = extendedFrames;
 
             }
 
@@ -664,7 +664,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             /// </summary>
             public virtual int[] GetCommonFrameReference(ImageReference sourceReference)
             {
-                var list = new System.Collections.Generic.List<int>();
+                var commonFrames = new List<int>();
                 var srcFrames = sourceReference.Frames;
                 if (frames != null && srcFrames != null)
                 {
@@ -675,11 +675,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                             // There is no de-duplication. A frame repeated in either array appears
                             // more than once in the result.
                             if (frames[i] == srcFrames[j])
-                                list.Add(frames[i]);
+                                commonFrames.Add(frames[i]);
                         }
                     }
                 }
-                return list.Count == 0 ? null : list.ToArray();
+                return commonFrames.Count == 0 ? null : commonFrames.ToArray();
             }
         }
         #endregion
@@ -1008,20 +1008,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                 {
                     return false;
                 }
-                var oluts = other.Luts;
+                var otherLuts = other.Luts;
                 // Two trafos with no LUTs are equal here, one with LUTs and one without are not.
                 // Subclasses compare their own parameters as well.
-                if (oluts == null || luts == null)
+                if (otherLuts == null || luts == null)
                 {
-                    return oluts == luts;
+                    return otherLuts == luts;
                 }
-                if (oluts.Length != luts.Length)
+                if (otherLuts.Length != luts.Length)
                 {
                     return false;
                 }
                 for (int i = 0; i < luts.Length; i++)
                 {
-                    if (!luts[i].Equals(oluts[i]))
+                    if (!luts[i].Equals(otherLuts[i]))
                     {
                         return false;
                     }
@@ -1044,7 +1044,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         /// </summary>
         public class ModalityGLTrafo : GLTrafo
         {
-            private double rescale;
+            private double intercept;
             private double slope = 1;
             private string type;
 
@@ -1058,11 +1058,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             {
                 get
                 {
-                    return rescale;
+                    return intercept;
                 }
                 set
                 {
-                    rescale = value;
+                    intercept = value;
                 }
             }
 
@@ -1109,7 +1109,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                         // The rescale type is compared without regard to case.
                         if ((string.Compare(type, other.RescaleType, StringComparison.InvariantCultureIgnoreCase) == 0) &&
                             other.RescaleSlope == slope &&
-                            other.RescaleIntercept == rescale)
+                            other.RescaleIntercept == intercept)
                         {
                             return true;
                         }
@@ -1371,27 +1371,27 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                                                       (int) img.GetUInt16(0x00280010u)[0]); // Rows
                     // Spacing is read from the image first. It falls back to the frame object only
                     // when the image has none and the referenced object is itself a frame.
-                    double[] ISpac = new DICOMCodec(img).Spacing;
-                    if (Utils.IsNullOrEmpty(ISpac) && FrameUtilities.IsFrame(referencedImage))
+                    double[] spacing = new DICOMCodec(img).Spacing;
+                    if (Utils.IsNullOrEmpty(spacing) && FrameUtilities.IsFrame(referencedImage))
                     {
-                        ISpac = new DICOMCodec(referencedImage).Spacing;
+                        spacing = new DICOMCodec(referencedImage).Spacing;
                     }
-                    if (!Utils.IsNullOrEmpty(ISpac))
+                    if (!Utils.IsNullOrEmpty(spacing))
                     {
                         // Index 1 is used as the pixel width. A zero there means no usable width,
                         // and control drops to the equal-spacing check below.
-                        if (ISpac != null && ISpac.Length > 1 && !Compare.Equals(ISpac[1], 0))
+                        if (spacing != null && spacing.Length > 1 && !Compare.Equals(spacing[1], 0))
                         {
-                            pixelWidth = (float) ISpac[1];
-                            if (Compare.Equals(ISpac[0], ISpac[1]))
+                            pixelWidth = (float) spacing[1];
+                            if (Compare.Equals(spacing[0], spacing[1]))
                             {
                                 pixelSizeRatio = 1.0f;
                             }
-                            else if (ISpac[0] > 0 && ISpac[1] > 0)
+                            else if (spacing[0] > 0 && spacing[1] > 0)
                             {
                                 // The ratio is spacing[0] / spacing[1]. For spacing {0.5, 0.25} it
                                 // is 2.0, so a pixel is twice as tall as it is wide.
-                                pixelSizeRatio = (float) (ISpac[0]/ISpac[1]);
+                                pixelSizeRatio = (float) (spacing[0]/spacing[1]);
                             }
                             else
                             {
@@ -1401,20 +1401,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
                                 pixelSizeRatio = 1.0f;
                             }
                         }
-                        else if (ISpac != null && ISpac.Length > 1 && Compare.Equals(ISpac[0], ISpac[1]))
+                        else if (spacing != null && spacing.Length > 1 && Compare.Equals(spacing[0], spacing[1]))
                         {
                             pixelSizeRatio = 1.0f;
                         }
                     }
                     else if (img.HasAttribute(0x00280034u)) // Pixel Aspect Ratio
                     {
-                        int[] dis = DAIUtil.GetInt32ArrayValue(img, 0x00280034u);
-                        if (dis != null && dis.Length > 1 && dis[0] > 0 && dis[1] > 0)
+                        int[] aspectRatio = DAIUtil.GetInt32ArrayValue(img, 0x00280034u);
+                        if (aspectRatio != null && aspectRatio.Length > 1 && aspectRatio[0] > 0 && aspectRatio[1] > 0)
                         {
-                            // The float cast applies to dis[0] before the division, so the
+                            // The float cast applies to aspectRatio[0] before the division, so the
                             // division is floating point and not integer. A non-positive or single
                             // value leaves the ratio NaN.
-                            pixelSizeRatio = (float) dis[0]/dis[1];
+                            pixelSizeRatio = (float) aspectRatio[0]/aspectRatio[1];
                         }
                     }
                     else
@@ -3413,8 +3413,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         {
             private Size3 size;
             private Point3 offset;
-            private int ra;
-            private int pa;
+            private int rowAlignment;
+            private int planeAlignment;
             private IPrimitiveArray data;
             private string uid;
             private string time;
@@ -3448,11 +3448,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             {
                 get
                 {
-                    return ra;
+                    return rowAlignment;
                 }
                 set
                 {
-                    ra = value;
+                    rowAlignment = value;
                 }
             }
 
@@ -3460,11 +3460,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             {
                 get
                 {
-                    return pa;
+                    return planeAlignment;
                 }
                 set
                 {
-                    pa = value;
+                    planeAlignment = value;
                 }
             }
 
