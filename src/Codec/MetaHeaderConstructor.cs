@@ -6,6 +6,8 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 
+using Keys = Zentevik.EvvaVex.Private.Viewing.Display.IHE.Keys;
+
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 {
   /// <summary>
@@ -27,8 +29,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
     /// </summary>
     public virtual IDataObject ConstructMetaHeader(IDataObject dataObject)
     {
-      IDataObject dataObject1 = (IDataObject) this.contextBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[19]);
-      dataObject1.Init(dataObject.Type);
+      IDataObject metaHeader = (IDataObject) this.contextBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[19]);
+      metaHeader.Init(dataObject.Type);
       try
       {
         IDataAttribute attribute;
@@ -40,26 +42,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         }
         else
         {
-          int tag = 131073;
-          byte[] byteArray = new byte[2];
-          byteArray[1] = (byte) 1;
-          attribute = this.NewByteArrayAttribute((uint) tag, byteArray);
+          byte[] version = new byte[2];
+          version[1] = 1;
+          attribute = this.NewByteArrayAttribute(131073U, version);
         }
         if (attribute != null)
-          ((IDataObjectModify) dataObject1).AddAttribute(attribute);
+          ((IDataObjectModify) metaHeader).AddAttribute(attribute);
         // 131074 is 0x00020002, Media Storage SOP Class UID. When missing it is taken from SOP
         // Class UID 0x00080016 and left out if that is empty too.
         if (dataObject.HasAttribute(131074U))
         {
           attribute = dataObject.GetAttribute(131074U);
           if (attribute != null)
-            ((IDataObjectModify) dataObject1).AddAttribute(attribute);
+            ((IDataObjectModify) metaHeader).AddAttribute(attribute);
         }
         else
         {
-          string[] stringArray = ((IDataObjectReadAccess) dataObject).GetString(524310U);
-          if (stringArray != null && stringArray.Length > 0)
-            ((IDataObjectWriteAccess) dataObject1).SetString(131074U, (byte) 15, (byte) 21, stringArray);
+          string[] sopClassUID = ((IDataObjectReadAccess) dataObject).GetString(524310U);
+          if (sopClassUID != null && sopClassUID.Length > 0)
+            ((IDataObjectWriteAccess) metaHeader).SetString(131074U, (byte) 15, (byte) 21, sopClassUID);
         }
         // 131075 is 0x00020003, Media Storage SOP Instance UID. Its fallback is SOP Instance UID
         // 0x00080018.
@@ -67,13 +68,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         {
           attribute = dataObject.GetAttribute(131075U);
           if (attribute != null)
-            ((IDataObjectModify) dataObject1).AddAttribute(attribute);
+            ((IDataObjectModify) metaHeader).AddAttribute(attribute);
         }
         else
         {
-          string[] stringArray = ((IDataObjectReadAccess) dataObject).GetString(524312U);
-          if (stringArray != null && stringArray.Length > 0)
-            ((IDataObjectWriteAccess) dataObject1).SetString(131075U, (byte) 15, (byte) 21, stringArray);
+          string[] sopInstanceUID = ((IDataObjectReadAccess) dataObject).GetString(Keys.SOP_INSTANCE_UID);
+          if (sopInstanceUID != null && sopInstanceUID.Length > 0)
+            ((IDataObjectWriteAccess) metaHeader).SetString(131075U, (byte) 15, (byte) 21, sopInstanceUID);
         }
         // 131088 is 0x00020010, Transfer Syntax UID. The default is Explicit VR Little Endian.
         if (dataObject.HasAttribute(131088U))
@@ -82,11 +83,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         }
         else
         {
-          string filler = "1.2.840.10008.1.2.1";
-          attribute = this.NewStringAttribute(131088U, filler);
+          attribute = this.NewStringAttribute(131088U, "1.2.840.10008.1.2.1");
         }
         if (attribute != null)
-          ((IDataObjectModify) dataObject1).AddAttribute(attribute);
+          ((IDataObjectModify) metaHeader).AddAttribute(attribute);
         // 131090 and 131091 are 0x00020012 Implementation Class UID and 0x00020013 Implementation
         // Version Name.
         if (dataObject.HasAttribute(131090U))
@@ -95,29 +95,27 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         }
         else
         {
-          string filler = "1234567";
-          attribute = this.NewStringAttribute(131090U, filler);
+          attribute = this.NewStringAttribute(131090U, "1234567");
         }
         if (attribute != null)
-          ((IDataObjectModify) dataObject1).AddAttribute(attribute);
+          ((IDataObjectModify) metaHeader).AddAttribute(attribute);
         if (dataObject.HasAttribute(131091U))
         {
           attribute = dataObject.GetAttribute(131091U);
         }
         else
         {
-          string filler = "VCS4.2";
-          attribute = this.NewStringAttribute(131091U, filler);
+          attribute = this.NewStringAttribute(131091U, "VCS4.2");
         }
         if (attribute != null)
-          ((IDataObjectModify) dataObject1).AddAttribute(attribute);
+          ((IDataObjectModify) metaHeader).AddAttribute(attribute);
       }
       catch (System.Exception ex)
       {
-        JLog.Error = (object) ex;
-        dataObject1 = (IDataObject) null;
+        JLog.Error = ex;
+        metaHeader = null;
       }
-      return dataObject1;
+      return metaHeader;
     }
 
     public void RemoveMetaHeader(IDataObject dataObject)
@@ -130,20 +128,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
         uint[] attributeTags = dataObject.AttributeTags;
         for (int index = 0; index < numberOfAttributes; ++index)
         {
-          uint num1 = attributeTags[index];
+          uint tag = attributeTags[index];
           // Masks off the upper 16 bits (the group) and compares with 0x0002. For example,
           // 0x00020010 matches and 0x00080016 does not.
-          if (((int) num1 & (int) ushort.MaxValue << 16) == 131072 /*0x020000*/)
+          if (((int) tag & ushort.MaxValue << 16) == 131072 /*0x020000*/)
           {
-            ((IDataObjectWriteAccess) dataObject).RemoveTag(num1);
-            JLog.Info = (object) ("removed:" + num1.ToString("X8"));
+            ((IDataObjectWriteAccess) dataObject).RemoveTag(tag);
+            JLog.Info = "removed:" + tag.ToString("X8");
           }
         }
       }
       catch (System.Exception ex)
       {
         // On failure, tags removed before the exception stay removed.
-        JLog.Error = (object) ex;
+        JLog.Error = ex;
       }
     }
 
@@ -151,8 +149,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
     {
       IDataAttribute dataAttribute = (IDataAttribute) this.contextBroker.CreateInstance(DataAccessAliases.IDataAttributeAlias);
       ((IPkgDataAttribute) dataAttribute).Init(tag, DAIDictionaryUtil.DICOMDictionary);
-      string[] strArray = new string[1]{ val };
-      ((IDataAttributeWriteAccess) dataAttribute).String = strArray;
+      ((IDataAttributeWriteAccess) dataAttribute).String = new string[1]{ val };
       return dataAttribute;
     }
 
