@@ -19,9 +19,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private IDataObject[] GetOwnPerFrameGroups()
 		{
 			DisableRecursion();
-			IDataObject[] dataObjects = GetObjectArray(0x52009230);
+			IDataObject[] ownGroups = GetObjectArray(0x52009230);
 			EnableRecursion();
-			return dataObjects;
+			return ownGroups;
 		}
 
 		public override DICOM.ModalityGLTrafo[] ModalityGLTrafos 
@@ -29,33 +29,32 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get 
 			{ 
 				DICOM.ModalityGLTrafo[] val = null;
-				IDataObject[] dataObjects = GetOwnPerFrameGroups();
-				if (dataObjects != null && dataObjects.Length > 0)
+				IDataObject[] ownGroups = GetOwnPerFrameGroups();
+				if (ownGroups != null && ownGroups.Length > 0)
 				{
-					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(ownGroups[0]);
 					val = fgc.ModalityGLTrafos;
 					// OpOk from the frame group decides whether the parent is consulted at all.
 					OpOk = fgc.OpOk;
 					
 				}
-				DICOMCodec dfc = null;
+				DICOMCodec parentCodec = null;
 				if (!OpOk)
 				{
-					IDataObject df = ParentDataObject;
-					dfc = new DICOMCodec(df);
-					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
-					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					parentCodec = new DICOMCodec(ParentDataObject);
+					IDataObject[] sharedGroups = parentCodec.GetObjectArray(0x52009229);
+					if (sharedGroups != null && sharedGroups.Length > 0)
 					{
-						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(sharedGroups[0]);
 						val = fgc.ModalityGLTrafos;
 						OpOk = fgc.OpOk;
 					}
 				}
-				// If the first lookup failed dfc was created above, so it is not null here.
+				// If the first lookup failed parentCodec was created above, so it is not null here.
 				if (!OpOk)
 				{
-					val = dfc.ModalityGLTrafos;
-					OpOk = dfc.OpOk;
+					val = parentCodec.ModalityGLTrafos;
+					OpOk = parentCodec.OpOk;
 				}
 				
 				return val; 
@@ -67,31 +66,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get 
 			{ 
 				DICOM.VOIGLTrafo[] val = null;
-				IDataObject[] dataObjects = GetOwnPerFrameGroups();
-				if (dataObjects != null && dataObjects.Length > 0)
+				IDataObject[] ownGroups = GetOwnPerFrameGroups();
+				if (ownGroups != null && ownGroups.Length > 0)
 				{
-					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(ownGroups[0]);
 					val = fgc.VOIGLTrafos;
 					OpOk = fgc.OpOk;
 					
 				}
-				DICOMCodec dfc = null;
+				DICOMCodec parentCodec = null;
 				if (!OpOk)
 				{
-					IDataObject df = ParentDataObject;
-					dfc = new DICOMCodec(df);
-					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
-					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					parentCodec = new DICOMCodec(ParentDataObject);
+					IDataObject[] sharedGroups = parentCodec.GetObjectArray(0x52009229);
+					if (sharedGroups != null && sharedGroups.Length > 0)
 					{
-						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(sharedGroups[0]);
 						val = fgc.VOIGLTrafos;
 						OpOk = fgc.OpOk;
 					}
 				}
 				if (!OpOk)
 				{
-					val = dfc.VOIGLTrafos;
-					OpOk = dfc.OpOk;
+					val = parentCodec.VOIGLTrafos;
+					OpOk = parentCodec.OpOk;
 				}
 				
 				return val; 
@@ -103,31 +101,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] val = null;
-				IDataObject[] dataObjects = GetOwnPerFrameGroups();
-				if (dataObjects != null && dataObjects.Length > 0)
+				IDataObject[] ownGroups = GetOwnPerFrameGroups();
+				if (ownGroups != null && ownGroups.Length > 0)
 				{
-					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(ownGroups[0]);
 					val = fgc.Spacing;
 					OpOk = fgc.OpOk;
 					
 				}
-				DICOMCodec dfc = null;
+				DICOMCodec parentCodec = null;
 				if (!OpOk)
 				{
-					IDataObject df = ParentDataObject;
-					dfc = new DICOMCodec(df);
-					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
-					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					parentCodec = new DICOMCodec(ParentDataObject);
+					IDataObject[] sharedGroups = parentCodec.GetObjectArray(0x52009229);
+					if (sharedGroups != null && sharedGroups.Length > 0)
 					{
-						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(sharedGroups[0]);
 						val = fgc.Spacing;
 						OpOk = fgc.OpOk;
 					}
 				}
 				if (!OpOk)
 				{
-					val = dfc.Spacing;
-					OpOk = dfc.OpOk;
+					val = parentCodec.Spacing;
+					OpOk = parentCodec.OpOk;
 				}
 				
 				return val; 
@@ -139,31 +136,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double val = 0;
-				IDataObject[] dataObjects = GetOwnPerFrameGroups();
-				if (dataObjects != null && dataObjects.Length > 0)
+				IDataObject[] ownGroups = GetOwnPerFrameGroups();
+				if (ownGroups != null && ownGroups.Length > 0)
 				{
-					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(ownGroups[0]);
 					val = fgc.SpacingBetweenSlices;
 					OpOk = fgc.OpOk;
 					
 				}
-				DICOMCodec dfc = null;
+				DICOMCodec parentCodec = null;
 				if (!OpOk)
 				{
-					IDataObject df = ParentDataObject;
-					dfc = new DICOMCodec(df);
-					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
-					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					parentCodec = new DICOMCodec(ParentDataObject);
+					IDataObject[] sharedGroups = parentCodec.GetObjectArray(0x52009229);
+					if (sharedGroups != null && sharedGroups.Length > 0)
 					{
-						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(sharedGroups[0]);
 						val = fgc.SpacingBetweenSlices;
 						OpOk = fgc.OpOk;
 					}
 				}
 				if (!OpOk)
 				{
-					val = dfc.SpacingBetweenSlices;
-					OpOk = dfc.OpOk;
+					val = parentCodec.SpacingBetweenSlices;
+					OpOk = parentCodec.OpOk;
 				}
 		
 				return val; 
@@ -175,30 +171,29 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double val = 0;
-				IDataObject[] dataObjects = GetOwnPerFrameGroups();
-				if (dataObjects != null && dataObjects.Length > 0)
+				IDataObject[] ownGroups = GetOwnPerFrameGroups();
+				if (ownGroups != null && ownGroups.Length > 0)
 				{
-					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(ownGroups[0]);
 					val = fgc.SliceThickness;
 					OpOk = fgc.OpOk;
 				}
-				DICOMCodec dfc = null;
+				DICOMCodec parentCodec = null;
 				if (!OpOk)
 				{
-					IDataObject df = ParentDataObject;
-					dfc = new DICOMCodec(df);
-					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
-					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					parentCodec = new DICOMCodec(ParentDataObject);
+					IDataObject[] sharedGroups = parentCodec.GetObjectArray(0x52009229);
+					if (sharedGroups != null && sharedGroups.Length > 0)
 					{
-						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(sharedGroups[0]);
 						val = fgc.SliceThickness;
 						OpOk = fgc.OpOk;
 					}
 				}
 				if (!OpOk)
 				{
-					val = dfc.SliceThickness;
-					OpOk = dfc.OpOk;
+					val = parentCodec.SliceThickness;
+					OpOk = parentCodec.OpOk;
 				}
 			
 				return val; 
@@ -210,30 +205,29 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get
 			{
 				double[] val = null;
-				IDataObject[] dataObjects = GetOwnPerFrameGroups();
-				if (dataObjects != null && dataObjects.Length > 0)
+				IDataObject[] ownGroups = GetOwnPerFrameGroups();
+				if (ownGroups != null && ownGroups.Length > 0)
 				{
-					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]);
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(ownGroups[0]);
 					val = fgc.ImageOrientation;
 					OpOk = fgc.OpOk;
 				}
-				DICOMCodec dfc = null;
+				DICOMCodec parentCodec = null;
 				if (!OpOk)
 				{
-					IDataObject df = ParentDataObject;
-					dfc = new DICOMCodec(df);
-					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229);
-					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0)
+					parentCodec = new DICOMCodec(ParentDataObject);
+					IDataObject[] sharedGroups = parentCodec.GetObjectArray(0x52009229);
+					if (sharedGroups != null && sharedGroups.Length > 0)
 					{
-						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]);
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(sharedGroups[0]);
 						val = fgc.ImageOrientation;
 						OpOk = fgc.OpOk;
 					}
 				}
 				if (!OpOk)
 				{
-					val = dfc.ImageOrientation;
-					OpOk = dfc.OpOk;
+					val = parentCodec.ImageOrientation;
+					OpOk = parentCodec.OpOk;
 				}
 				
 				return val; 
@@ -245,10 +239,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			get 
 			{ 
 				double[] val = null;
-				IDataObject[] dataObjects = GetOwnPerFrameGroups();
-				if (dataObjects != null && dataObjects.Length > 0) 
+				IDataObject[] ownGroups = GetOwnPerFrameGroups();
+				if (ownGroups != null && ownGroups.Length > 0) 
 				{ 
-					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjects[0]); 
+					FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(ownGroups[0]); 
 					val = fgc.ImagePosition; 
 					OpOk = fgc.OpOk; 
 					// A position found in the frame's own groups is returned as is, without the
@@ -256,39 +250,38 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 					if (val != null) 
 						return val; 
 				} 
-				DICOMCodec dfc = null;
+				DICOMCodec parentCodec = null;
 				if (!OpOk) 
 				{ 
-					IDataObject df = ParentDataObject; 
-					dfc = new DICOMCodec(df); 
-					IDataObject[] dataObjectsPerFrame = dfc.GetObjectArray(0x52009229); 
-					if (dataObjectsPerFrame != null && dataObjectsPerFrame.Length > 0) 
+					parentCodec = new DICOMCodec(ParentDataObject); 
+					IDataObject[] sharedGroups = parentCodec.GetObjectArray(0x52009229); 
+					if (sharedGroups != null && sharedGroups.Length > 0) 
 					{ 
-						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(dataObjectsPerFrame[0]); 
+						FunctionalGroupsCodec fgc = new FunctionalGroupsCodec(sharedGroups[0]); 
 						val = fgc.ImagePosition; 
 						OpOk = fgc.OpOk; 
 					} 
 				} 
 				if (!OpOk) 
 				{ 
-					val = dfc.ImagePosition; 
-					OpOk = dfc.OpOk; 
+					val = parentCodec.ImagePosition; 
+					OpOk = parentCodec.OpOk; 
 				} 
 				if (val != null) 
 				{ 
 					// Ok takes the outcome of ImageOrientation (not its failed try of the frame's own group);
 					// with the frame number and spacing reads after it, Ok decides whether the position is adjusted.
-					double[] ui = ImageOrientation;
+					double[] orientation = ImageOrientation;
 					Ok = OpOk; 
 					
-					uint iFrameIndexNumber = GetUInt32(0x2001107C);
-					double d0 = GetDouble(0x00180088);
+					uint frameIndexNumber = GetUInt32(0x2001107C);
+					double sliceSpacing = GetDouble(0x00180088);
 					
 					if (Ok) 
 					{ 
 						// Shifts the shared position to this frame using the frame index number,
 						// the spacing value and the orientation.
-						val = ComputeImagePositionForFrame(ui, val, d0, iFrameIndexNumber);
+						val = ComputeImagePositionForFrame(orientation, val, sliceSpacing, frameIndexNumber);
 					} 
 				} 
 				
