@@ -3,6 +3,7 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Forms;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
 using Zentevik.EvvaVex.Public.Applications.ServiceToolkit;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using System;
 using System.Collections;
@@ -60,7 +61,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private const uint StationNameTag = 0x00081010;
 		private const uint StudyDescriptionTag = 0x00081030;
 		private const uint SeriesDescriptionTag = 0x0008103E;
-		private const uint SeriesNumber = 0x00200011;
+		private const uint SeriesNumberTag = 0x00200011;
 		private const uint ModalityTag = 0x00080060;
 		private const uint SOPClassUIDTag = 0x00080016;
 		private const uint SOPInstanceUIDTag = 0x00080018;
@@ -165,8 +166,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			// becomes the shared one for following objects.
 			currentImageSeriesInstanceUID = GetString(0x0020000EU);
 
-			if (!HasAttributeRecursive(SeriesNumber))
-				SetInt32(SeriesNumber, 1);
+			if (!HasAttributeRecursive(SeriesNumberTag))
+				SetInt32(SeriesNumberTag, 1);
 			if (!HasAttributeRecursive(0x00080021))
 				SetString(0x00080021, DEFAULT_DATE);
 			if (!HasAttributeRecursive(0x00200052))
@@ -208,16 +209,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				lastKnownImageSopInstanceUID = SOPInstanceUID;
 				if (!HasAttributeRecursive(ImageTypeTag))
 				{
-					String[] ImageType = new String[] {"ORIGINAL", "PRIMARY", "OTHER"};
-					SetStringArray(ImageTypeTag, ImageType);
+					String[] imageType = new String[] {"ORIGINAL", "PRIMARY", "OTHER"};
+					SetStringArray(ImageTypeTag, imageType);
 				}
 				// Patient orientation is only needed when orientation or position is missing.
 				if (!HasAttributeRecursive(ImageOrientationPatientTag) || !HasAttributeRecursive(ImagePositionPatientTag))
 				{
 					if (!HasAttributeRecursive(TagPatientOrientation))
 					{
-						String[] ImageOrientation = new String[] {"L", "P"};
-						SetStringArray(TagPatientOrientation, ImageOrientation);
+						String[] patientOrientation = new String[] {"L", "P"};
+						SetStringArray(TagPatientOrientation, patientOrientation);
 					}
 				}
 				// The modality-specific repairs are chosen from the class just stored, so a class
@@ -252,7 +253,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				Compare.EqualsIgnoreCase(GrayscaleSoftcopyPresentationStateStorage, SOPClassUID) ||
 				Compare.EqualsIgnoreCase("1.3.46.670589.2.2.1.1", SOPClassUID))
 			{
-				// Presentation Sate related attributes:
+				// Presentation State related attributes:
 				// ----------------------------------------
 				if (!HasAttributeRecursive(ModalityTag))
 					SetString(ModalityTag, "PR");
@@ -332,8 +333,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			SetStringArray(0x00180021, derivation);
 			if (!HasAttributeRecursive(tagTransferSyntaxUID))
 			{
-				String ts = "1.2.840.10008.1.2.1";
-				SetString(tagTransferSyntaxUID, ts);
+				SetString(tagTransferSyntaxUID, "1.2.840.10008.1.2.1");
 			}
 
 			// Runs last so that attributes added above are also checked for the private creator.
@@ -415,20 +415,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				IDataObject[] regions = new IDataObject[1];
 				// Builds a single ultrasound region with fixed calibration values when none exist.
 				IDataObject destRegion = CreateDataObject("USRegionCallibration", BrokerContext);
-				DICOMCodec c3 = new DICOMCodec(destRegion);
+				DICOMCodec regionCodec = new DICOMCodec(destRegion);
 
-				c3.SetUInt16(0x00186012, 1);
-				c3.SetUInt16(0x00186014, 2);
-				c3.SetUInt32(0x00186016, 2);
-				c3.SetUInt32(0x00186018, 40);
-				c3.SetUInt32(0x0018601A, 36);
-				c3.SetUInt32(0x0018601C, 599);
-				c3.SetUInt32(0x0018601E, 442);
-				c3.SetUInt16(0x00186024, 3);
-				c3.SetUInt16(0x00186026, 3);
-				c3.SetDouble(0x0018602C, 0.022);
-				c3.SetDouble(0x0018602E, 0.022);
-				c3.SetDouble(0x00186036, 0.0);
+				regionCodec.SetUInt16(0x00186012, 1);
+				regionCodec.SetUInt16(0x00186014, 2);
+				regionCodec.SetUInt32(0x00186016, 2);
+				regionCodec.SetUInt32(0x00186018, 40);
+				regionCodec.SetUInt32(0x0018601A, 36);
+				regionCodec.SetUInt32(0x0018601C, 599);
+				regionCodec.SetUInt32(0x0018601E, 442);
+				regionCodec.SetUInt16(0x00186024, 3);
+				regionCodec.SetUInt16(0x00186026, 3);
+				regionCodec.SetDouble(0x0018602C, 0.022);
+				regionCodec.SetDouble(0x0018602E, 0.022);
+				regionCodec.SetDouble(0x00186036, 0.0);
 
 				regions[0] = destRegion;
 				SetObjectArray(tagSequenceOfUltrasoundRegions, regions);
@@ -496,18 +496,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			map["Study ID"]					= currentStudyID;
 			map["Series instance UID"]		= currentImageSeriesInstanceUID;
 			map["convert to pure DICOM"]	= false;
-			EasyDialog d					= new EasyDialog(map, "Patient Settings", true, "Confirm", null);
-			if (!d.Canceled)
+			EasyDialog dialog				= new EasyDialog(map, "Patient Settings", true, "Confirm", null);
+			if (!dialog.Canceled)
 			{
-				map = d.InputForm;
+				map = dialog.InputForm;
 				currentPatient					= (String)map["Patient"];
 				currentPatientID				= (String)map["Patient ID"];
 				currentStudyID					= (String)map["Study ID"];
 				currentImageSeriesInstanceUID	= (String)map["Series instance UID"];
-				Boolean cp						= (Boolean)map["convert to pure DICOM"]; 
+				Boolean convertToPure			= (Boolean)map["convert to pure DICOM"]; 
 				// Conversion happens before the edited values are written and before the repair,
 				// so those attributes are added afterwards.
-				if (cp)
+				if (convertToPure)
 					ConvertToPureDICOM();
 
 				PatientName = currentPatient;
@@ -539,8 +539,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		public static String CreateFakeSOPInstanceUID()
 		{
 			// The tick count and a running number, so every call returns a new UID.
-			String d = UID_BASE + (Environment.TickCount & 0xFFFFFFFF) + "." + System.Threading.Interlocked.Increment(ref fakeUIDCount);
-			return d; 
+			return UID_BASE + (Environment.TickCount & 0xFFFFFFFF) + "." + System.Threading.Interlocked.Increment(ref fakeUIDCount);
 		}
 
 		public static String CreateFakeSOPInstanceUIDFrom(String name)
@@ -598,7 +597,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 					&& !(IsPureDicom(aDataObject)))
 				{
 					// It is a Zentevik's DataSlot element,
-					//插入 privateCreatorID
+					//insert privateCreatorID
 					new PIIMCodec(aDataObject).SetString(0x20010010, "Zentevik Imaging DD 001");
 				}
 				// Errors in one attribute are logged and the loop continues with the remaining
@@ -635,8 +634,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			{
 				uint tag = tags[i];
 				int vr = DAIUtil.GetPMSValueRepresentation(aDataObject,tag);
-				// 20 is the value representation code this check treats as a sequence.
-				if (vr == 20)
+				// Only sequence attributes are checked for items.
+				if (vr == PMSValueRepresentation.ATTR_SQ)
 				{
 					IDataAttributeValue val = aDataObject.GetAttributeValue(tag);
 					int subSize = val.NrOfElements;
