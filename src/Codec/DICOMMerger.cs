@@ -120,23 +120,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				}
 				else
 				{
-					IDataObject[] array1 = DICOMCodecUtils.ConvertToArray((IDataObjectArray)attributeValue1);
-					IDataObject[] array2 = DICOMCodecUtils.ConvertToArray((IDataObjectArray)attributeValue2);
+					IDataObject[] items1 = DICOMCodecUtils.ConvertToArray((IDataObjectArray)attributeValue1);
+					IDataObject[] items2 = DICOMCodecUtils.ConvertToArray((IDataObjectArray)attributeValue2);
 
 					// Other sequences are concatenated first, then duplicates are squeezed, then
 					// renumbered or deduplicated by tag.
-					array1 = (IDataObject[])ArrayFactory.Concatenate(array1, array2);
-					array1 = SqueezeAspects(array1, null);
-					array1 = RepairDuplicates(array1, tag1);
+					items1 = (IDataObject[])ArrayFactory.Concatenate(items1, items2);
+					items1 = SqueezeAspects(items1, null);
+					items1 = RepairDuplicates(items1, tag1);
 
 					// SqueezeAspects and RepairDuplicates may return null, which is treated here
 					// as an empty sequence.
-					int length   = (array1 != null ? array1.Length : 0);
+					int length   = (items1 != null ? items1.Length : 0);
 					mergedAttributeValue = (IDataObjectArray)DefaultBroker.CreateInstance(PMSValueRepresentationStrings.pmsVRInterfaceStrings[20]);
 					mergedAttributeValue.Init(length);
 					if (length > 0)
 					{
-						mergedAttributeValue.SetElementsRange(0, length - 1, array1);
+						mergedAttributeValue.SetElementsRange(0, length - 1, items1);
 					}
 				}
 
@@ -153,12 +153,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		private static IDataObjectArray MergeReferencedSeriesSequence(IDataObjectArray attributeValue1, IDataObjectArray attributeValue2)
 		{
-			IDataObject[] array = DICOMCodecUtils.ConvertToArray(attributeValue1);
+			IDataObject[] items1 = DICOMCodecUtils.ConvertToArray(attributeValue1);
 			DICOM.SeriesReferences seriesReferences1 = new DICOM.SeriesReferences();
 
-			for (int i = 0; i < array.Length; ++i)
+			for (int i = 0; i < items1.Length; ++i)
 			{
-				DICOMCodec codec = new DICOMCodec(array[i]);
+				DICOMCodec codec = new DICOMCodec(items1[i]);
 				DICOM.SeriesReference seriesReference = codec.SeriesReference;
 				if (seriesReference == null)
 				{
@@ -169,12 +169,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				seriesReferences1.Add(seriesReference);
 			}
 
-			IDataObject[] array2 = DICOMCodecUtils.ConvertToArray(attributeValue2);
+			IDataObject[] items2 = DICOMCodecUtils.ConvertToArray(attributeValue2);
 			DICOM.SeriesReferences seriesReferences2 = new DICOM.SeriesReferences();
 
-			for (int i = 0; i < array2.Length; ++i)
+			for (int i = 0; i < items2.Length; ++i)
 			{
-				DICOMCodec codec = new DICOMCodec(array2[i]);
+				DICOMCodec codec = new DICOMCodec(items2[i]);
 				DICOM.SeriesReference seriesReference = codec.SeriesReference;
 				if (seriesReference == null)
 				{
@@ -194,14 +194,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			// Snapshot taken before the loop, so series added below are not matched against later
 			// items of seriesReferences2.
-			DICOM.SeriesReference[] array1 = seriesReferences1.AsArray;
+			DICOM.SeriesReference[] existingSeries = seriesReferences1.AsArray;
 
 			foreach (DICOM.SeriesReference seriesReference2 in seriesReferences2.AsArray)
 			{
-				bool merge = true;
-				for (int i = 0; i < array1.Length; ++i)
+				bool isNewSeries = true;
+				for (int i = 0; i < existingSeries.Length; ++i)
 				{
-					DICOM.SeriesReference seriesReference1 = array1[i];
+					DICOM.SeriesReference seriesReference1 = existingSeries[i];
 
 					// A series already present takes the other image references into its own list;
 					// only unknown series are appended.
@@ -212,12 +212,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 						Merge(imageReferences1, imageReferences2);
 
-						merge = false;
+						isNewSeries = false;
 						break;
 					}
 				}
 
-				if (merge)
+				if (isNewSeries)
 				{
 					seriesReferences1.Add(seriesReference2);
 				}
@@ -229,38 +229,38 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			// Snapshot of the existing references; items added in this loop are not compared with
 			// each other.
-			DICOM.ImageReference[] array1 = imageReferences1.AsArray;
+			DICOM.ImageReference[] existingImages = imageReferences1.AsArray;
 
 			foreach (DICOM.ImageReference imageReference2 in imageReferences2.AsArray)
 			{
-				bool merge = true;
-				for (int i = 0; i < array1.Length; ++i)
+				bool isNewImage = true;
+				for (int i = 0; i < existingImages.Length; ++i)
 				{
-					DICOM.ImageReference imageReference1 = array1[i];
+					DICOM.ImageReference imageReference1 = existingImages[i];
 
 					if (imageReference1.SOPClassUID.Equals(imageReference2.SOPClassUID) &&
 						imageReference1.SOPInstanceUID.Equals(imageReference2.SOPInstanceUID))
 					{
-						int[] array1Frames = imageReference1.Frames;
-						int[] array2Frames = imageReference2.Frames;
+						int[] frames1 = imageReference1.Frames;
+						int[] frames2 = imageReference2.Frames;
 
 						// A null frame list refers to the whole image, so if either side is null
 						// the merged reference covers the whole image.
-						if (array1Frames == null || array2Frames == null)
+						if (frames1 == null || frames2 == null)
 						{
 							imageReference1.Frames = null;
 						}
 						else
 						{
-							imageReference1.AddFrames(array2Frames);
+							imageReference1.AddFrames(frames2);
 						}
 
-						merge = false;
+						isNewImage = false;
 						break;
 					}
 				}
 
-				if (merge)
+				if (isNewImage)
 				{
 					imageReferences1.Add(imageReference2);
 				}
@@ -301,8 +301,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			}
 			else if (tag == GraphicLayerSequenceTag)
 			{
-				List<string> layerNames       = new List<string>();
-				List<IDataObject> uniqueArray = new List<IDataObject>();
+				List<string> layerNames        = new List<string>();
+				List<IDataObject> uniqueLayers = new List<IDataObject>();
 				for (int i = 0; i < length; ++i)
 				{
 					IDataObject dataObject = objectArray[i];
@@ -320,10 +320,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 					if (!layerNames.Contains(layerName))
 					{
 						layerNames.Add(layerName);
-						uniqueArray.Add(objectArray[i]);
+						uniqueLayers.Add(objectArray[i]);
 					}
 				}
-				objectArray = uniqueArray.ToArray();
+				objectArray = uniqueLayers.ToArray();
 			}
 
 			return(objectArray);
@@ -337,19 +337,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				return(null);
 			}
 
-			IDataObject[] array = DICOMCodecUtils.ConvertToArray(dataObjectArray);
-			if (array == null)
+			IDataObject[] items = DICOMCodecUtils.ConvertToArray(dataObjectArray);
+			if (items == null)
 			{
 				return(null);
 			}
 
-			array = SqueezeAspects(array, report);
-			if (array == null) 
+			items = SqueezeAspects(items, report);
+			if (items == null) 
 			{
 				return(null);
 			}
 
-			int length = array.Length;
+			int length = items.Length;
 			// An empty result is returned as null, not as an empty sequence.
 			if (length == 0)
 			{
@@ -361,7 +361,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 			if (length > 0)
 			{
-				dataObjectArray.SetElementsRange(0, length - 1, array);
+				dataObjectArray.SetElementsRange(0, length - 1, items);
 			}
 			
 			return(dataObjectArray);
