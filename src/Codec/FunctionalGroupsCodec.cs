@@ -7,12 +7,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
     /// <summary>
     /// This codec reads values from the first item of the enhanced functional group sequences of a DataObject.
     /// 
-    /// This class is not part of the pubic interface since the delivered data conversion may be untypical.
+    /// This class is not part of the public interface since the delivered data conversion may be untypical.
     /// </summary>
     internal class FunctionalGroupsCodec : DICOMCodec
     {
         private const uint FunctionalGroupsModalityGLTrafos = 0x00289145u;
-        private const uint FunctionalGroupsVoiLutFunction = 0x00289132u;
+        private const uint FunctionalGroupsFrameVoiLut = 0x00289132u;
         private const uint FunctionalGroupsPixelMeasure = 0x00289110u;
         private const uint FunctionalGroupsPlaneOrientation = 0x00209116u;
         private const uint FunctionalGroupsPlanePosition = 0x00209113u;
@@ -53,7 +53,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             get
             {
                 VOIGLTrafo[] result = null;
-                IDataObject[] seq = GetObjectArray(FunctionalGroupsVoiLutFunction);
+                IDataObject[] seq = GetObjectArray(FunctionalGroupsFrameVoiLut);
                 if (seq != null && seq.Length > 0)
                 {
                     DICOMCodec codec = new DICOMCodec(seq[0]);
