@@ -360,11 +360,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		private static bool IsReferenceToSameImage(ImageReference imageReference1, ImageReference imageReference2)
 		{
-			string stringValue1 = imageReference1.SOPInstanceUID;
-			string stringValue2 = imageReference2.SOPInstanceUID;  
+			string sopInstanceUID1 = imageReference1.SOPInstanceUID;
+			string sopInstanceUID2 = imageReference2.SOPInstanceUID;  
 		    
 			// SOP instance UIDs are compared without regard to case; frames are ignored.
-			if (Compare.EqualsIgnoreCase(stringValue1, stringValue2))
+			if (Compare.EqualsIgnoreCase(sopInstanceUID1, sopInstanceUID2))
 			{
 				return (true);
 			}		
