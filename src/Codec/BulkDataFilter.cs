@@ -159,7 +159,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
            uint mask = 255; // 0xff
            if (clearHighBits && convertedHighBit < 7)
            {
-               mask = (uint)(mask >> (7 - convertedHighBit));
+               mask = mask >> (7 - convertedHighBit);
            }
            if (bitsAllocated == 16 && convertedBitsAllocated == 8)
            {
