@@ -78,8 +78,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		/// <param name="dicomCoord">dicomCoord</param>
 		public static PointF FromDICOM(PointF dicomCoord)
 		{
-			PointF imageCoord = new PointF(dicomCoord.X - 0.5f, dicomCoord.Y - 0.5f);
-			return(imageCoord);
+			return(new PointF(dicomCoord.X - 0.5f, dicomCoord.Y - 0.5f));
 		}
 
 
@@ -101,8 +100,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			// Exact inverse of FromDICOM: image (0, 0) becomes DICOM (0.5, 0.5). Keep both offsets
 			// equal or round trips drift.
-			PointF dicomCoord = new PointF(imageCoord.X + 0.5f, imageCoord.Y + 0.5f);
-			return(dicomCoord);
+			return(new PointF(imageCoord.X + 0.5f, imageCoord.Y + 0.5f));
 		}
 
 	}
