@@ -25,6 +25,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			return f;
 		}
 
+		static Bitmap Painted(Chart.Chart chart, int width, int height) {
+			Bitmap bmp = new Bitmap(width, height);
+			using (Graphics g = Graphics.FromImage(bmp)) {
+				chart.Paint(g, bmp.Size);
+			}
+			return bmp;
+		}
+
 		static int CountColor(Bitmap bmp, Func<Color, bool> match) {
 			int n = 0;
 			for (int y = 0; y < bmp.Height; y++) {
@@ -53,10 +61,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			note.ForeColor = Color.Black;
 			chart.Annotations.Add(note);
 			chart.LegendPosition = new PointF(0.12f, 0.91f);
-			using (Bitmap bmp = new Bitmap(400, 300)) {
-				using (Graphics g = Graphics.FromImage(bmp)) {
-					chart.Paint(g, bmp.Size);
-				}
+			using (Bitmap bmp = Painted(chart, 400, 300)) {
 				bmp.Save(CodecCoreTests.TempFile("chart-styles.png"), ImageFormat.Png);
 				Assert.Equal(new Range(-10, 90), chart.YAxis.Domain);
 				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
@@ -73,10 +78,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			bar.Clear();
 			bar[3] = 7;
 			chart.Functions.Add(bar);
-			using (Bitmap bmp = new Bitmap(200, 150)) {
-				using (Graphics g = Graphics.FromImage(bmp)) {
-					chart.Paint(g, bmp.Size);
-				}
+			using (Bitmap bmp = Painted(chart, 200, 150)) {
 				Assert.True(CountColor(bmp, c => c.B > 200 && c.R < 100 && c.G < 100) > 50);
 			}
 		}
@@ -87,10 +89,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 			chart.BackColor = Color.White;
 			chart.XAxis.Pen = null;
 			chart.XAxis.GridPen = new Pen(Color.Red, 1);
-			using (Bitmap bmp = new Bitmap(400, 300)) {
-				using (Graphics g = Graphics.FromImage(bmp)) {
-					chart.Paint(g, bmp.Size);
-				}
+			using (Bitmap bmp = Painted(chart, 400, 300)) {
 				Assert.True(CountColor(bmp, c => c.R > 200 && c.G < 100 && c.B < 100) > 100);
 			}
 		}
@@ -108,10 +107,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Tests {
 				f[x] = -30 + 10 * (float)Math.Sin(x / 3.0);
 			}
 			chart.Functions.Add(f);
-			using (Bitmap bmp = new Bitmap(400, 300)) {
-				using (Graphics g = Graphics.FromImage(bmp)) {
-					chart.Paint(g, bmp.Size);
-				}
+			using (Bitmap bmp = Painted(chart, 400, 300)) {
 				bmp.Save(CodecCoreTests.TempFile("chart-top-right-axes.png"), ImageFormat.Png);
 				Func<Color, bool> dark = c => c.R < 100 && c.G < 100 && c.B < 100;
 				using (Bitmap plot = bmp.Clone(new RectangleF(42, 33, 315, 235), bmp.PixelFormat)) {
